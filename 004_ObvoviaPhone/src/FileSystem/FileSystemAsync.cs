@@ -87,7 +87,7 @@ namespace Obvovia.Phone.FileSystem
 
             // With caching off, the override's own callback reaches the caller directly and
             // nothing is stored.
-            if (CachePolicy.Type ==  FileSystemCacheType.None)
+            if (CachePolicy.Type ==  FileSystemCacheType.Never)
             {
                 GetDirectoriesOverride(path, completed);
                 return;
@@ -138,7 +138,7 @@ namespace Obvovia.Phone.FileSystem
 
         protected virtual void GetDirectoryIconOverride(string path, Action<AsyncResult<string>> completed)
         {
-            completed(new AsyncResult<string>(null));
+            completed(new AsyncResult<string>((string)null));
         }
 
         #endregion
@@ -156,7 +156,7 @@ namespace Obvovia.Phone.FileSystem
             // The extension is computed but unused; the base class supplies no icon and completes
             // with null.
             var extension = System.IO.Path.GetExtension(path);
-            completed(new AsyncResult<string>(null));
+            completed(new AsyncResult<string>((string)null));
         }
 
         #endregion

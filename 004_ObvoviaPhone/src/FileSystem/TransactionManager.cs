@@ -358,5 +358,32 @@ namespace Obvovia.Phone.FileSystem {
                 if (transaction is Transaction<R> && ((Transaction<R>)transaction).Action == action)
                     _cachedTransactions.Remove(transaction);
         }
+
+        /// <summary>
+        /// Drops cached transactions of this delegate whose parameter matches the predicate.
+        /// </summary>
+        public void RemoveTransaction<T, R>(Action<T, Transaction<R>> action, Predicate<T> predicate) {
+            foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
+                var t = transaction as Transaction<T, R>;
+                if (t != null && t.Action == action && predicate(t.Parameter))
+                    _cachedTransactions.Remove(transaction);
+            }
+        }
+
+        public void RemoveTransaction<T1, T2, R>(Action<T1, T2, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2) {
+            foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
+                var t = transaction as Transaction<T1, T2, R>;
+                if (t != null && t.Action == action && predicate1(t.Parameter1) && predicate2(t.Parameter2))
+                    _cachedTransactions.Remove(transaction);
+            }
+        }
+
+        public void RemoveTransaction<T1, T2, T3, R>(Action<T1, T2, T3, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2, Predicate<T3> predicate3) {
+            foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
+                var t = transaction as Transaction<T1, T2, T3, R>;
+                if (t != null && t.Action == action && predicate1(t.Parameter1) && predicate2(t.Parameter2) && predicate3(t.Parameter3))
+                    _cachedTransactions.Remove(transaction);
+            }
+        }
     }
 }
