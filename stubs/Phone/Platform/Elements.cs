@@ -68,6 +68,24 @@ namespace System.Windows
             Height = height;
         }
 
+        public Rect(Point point1, Point point2)
+            : this(Math.Min(point1.X, point2.X), Math.Min(point1.Y, point2.Y), Math.Abs(point2.X - point1.X), Math.Abs(point2.Y - point1.Y))
+        {
+        }
+
+        /// <summary>
+        /// The rectangle with no position and negative size, as the platform has it.
+        /// </summary>
+        public static Rect Empty
+        {
+            get { return new Rect { X = double.PositiveInfinity, Y = double.PositiveInfinity, Width = double.NegativeInfinity, Height = double.NegativeInfinity }; }
+        }
+
+        public bool IsEmpty
+        {
+            get { return Width < 0; }
+        }
+
         public double X { get; set; }
 
         public double Y { get; set; }
@@ -481,5 +499,31 @@ namespace System.Windows.Media
 
     public abstract class Transform : DependencyObject
     {
+        /// <summary>
+        /// The matrix this transform applies (see Transforms.cs).
+        /// </summary>
+        internal virtual Matrix Value
+        {
+            get { return Matrix.Identity; }
+        }
+
+        /// <summary>
+        /// The smallest rectangle holding the transformed corners of rect.
+        /// </summary>
+        public Rect TransformBounds(Rect rect)
+        {
+            if (rect.IsEmpty)
+                return rect;
+            var m = Value;
+            var a = m.Transform(new Point(rect.Left, rect.Top));
+            var b = m.Transform(new Point(rect.Right, rect.Top));
+            var c = m.Transform(new Point(rect.Left, rect.Bottom));
+            var d = m.Transform(new Point(rect.Right, rect.Bottom));
+            var left = Math.Min(Math.Min(a.X, b.X), Math.Min(c.X, d.X));
+            var top = Math.Min(Math.Min(a.Y, b.Y), Math.Min(c.Y, d.Y));
+            var right = Math.Max(Math.Max(a.X, b.X), Math.Max(c.X, d.X));
+            var bottom = Math.Max(Math.Max(a.Y, b.Y), Math.Max(c.Y, d.Y));
+            return new Rect(left, top, right - left, bottom - top);
+        }
     }
 }
