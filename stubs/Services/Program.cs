@@ -31,6 +31,7 @@ namespace Obvovia.Services
         /// </summary>
         private static readonly (string Folder, Func<string, TokenStore, IService> Create, string[] Hosts)[] Services =
         {
+            ("google", (folder, tokens) => new Google(folder, tokens), new[] { "accounts.google.com" }),
         };
 
         public static void Main(string[] args)
