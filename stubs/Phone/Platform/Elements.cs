@@ -246,6 +246,23 @@ namespace System.Windows
         public void UpdateLayout()
         {
         }
+
+        public event EventHandler<Input.GestureEventArgs> Tap;
+
+        /// <summary>
+        /// Host side: raises Tap on this element, then on its parents until one handles it.
+        /// </summary>
+        internal void RaiseTap(Input.GestureEventArgs e)
+        {
+            if (e.OriginalSource == null)
+                e.OriginalSource = this;
+            for (UIElement element = this; element != null && !e.Handled; element = element.VisualParent)
+            {
+                var tap = element.Tap;
+                if (tap != null)
+                    tap(element, e);
+            }
+        }
     }
 
     public class FrameworkElement : UIElement
