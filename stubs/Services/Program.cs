@@ -32,6 +32,7 @@ namespace Obvovia.Services
         private static readonly (string Folder, Func<string, TokenStore, IService> Create, string[] Hosts)[] Services =
         {
             ("google", (folder, tokens) => new Google(folder, tokens), new[] { "accounts.google.com" }),
+            ("youtube", (folder, tokens) => new YouTube(folder, tokens), new[] { "gdata.youtube.com", "uploads.gdata.youtube.com" }),
         };
 
         public static void Main(string[] args)
