@@ -288,10 +288,24 @@ namespace System.Windows
     /// </summary>
     public abstract class FrameworkTemplate : DependencyObject
     {
+        /// <summary>
+        /// Builds a new copy of the template's elements (set by whoever made the template: the
+        /// XAML loader). The root's NameScope holds the named elements.
+        /// </summary>
+        internal Func<DependencyObject> Build { get; set; }
+
+        internal DependencyObject CreateContent()
+        {
+            return Build == null ? null : Build();
+        }
     }
 
     public class DataTemplate : FrameworkTemplate
     {
+        public DependencyObject LoadContent()
+        {
+            return CreateContent();
+        }
     }
 }
 

@@ -6,5 +6,18 @@ namespace System.Windows.Input
     public class GestureEventArgs : RoutedEventArgs
     {
         public bool Handled { get; set; }
+
+        /// <summary>
+        /// Where the host put the gesture.
+        /// </summary>
+        internal Point Position { get; set; }
+
+        /// <summary>
+        /// No layout: the gesture's point, whatever the element.
+        /// </summary>
+        public Point GetPosition(UIElement relativeTo)
+        {
+            return Position;
+        }
     }
 }

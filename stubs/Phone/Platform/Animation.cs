@@ -1,0 +1,174 @@
+// Stand-in for the phone platform's animations (System.Windows.Media.Animation, Duration):
+// nothing moves over time. Storyboard.Begin sets each animation's end value on its target
+// property at once and raises Completed on the dispatcher's next turn.
+using System.Collections.ObjectModel;
+
+namespace System.Windows
+{
+    public struct Duration
+    {
+        private readonly TimeSpan? _timeSpan;
+
+        public Duration(TimeSpan timeSpan)
+        {
+            _timeSpan = timeSpan;
+        }
+
+        public bool HasTimeSpan
+        {
+            get { return _timeSpan.HasValue; }
+        }
+
+        public TimeSpan TimeSpan
+        {
+            get { return _timeSpan ?? TimeSpan.Zero; }
+        }
+
+        public static implicit operator Duration(TimeSpan timeSpan)
+        {
+            return new Duration(timeSpan);
+        }
+    }
+}
+
+namespace System.Windows.Media.Animation
+{
+    public abstract class Timeline : DependencyObject
+    {
+        public Duration Duration { get; set; }
+
+        public event EventHandler Completed;
+
+        internal void RaiseCompleted()
+        {
+            var handler = Completed;
+            if (handler != null)
+                handler(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Sets the animation's end value on its target.
+        /// </summary>
+        internal virtual void ApplyEnd(DependencyObject target, PropertyPath path)
+        {
+        }
+    }
+
+    public sealed class TimelineCollection : Collection<Timeline>
+    {
+    }
+
+    public sealed class Storyboard : Timeline
+    {
+        public static readonly DependencyProperty TargetProperty = DependencyProperty.RegisterAttached("Target", typeof(DependencyObject), typeof(Storyboard), new PropertyMetadata(null));
+        public static readonly DependencyProperty TargetPropertyProperty = DependencyProperty.RegisterAttached("TargetProperty", typeof(PropertyPath), typeof(Storyboard), new PropertyMetadata(null));
+
+        private readonly TimelineCollection _children = new TimelineCollection();
+
+        public TimelineCollection Children
+        {
+            get { return _children; }
+        }
+
+        public static void SetTarget(Timeline timeline, DependencyObject target)
+        {
+            timeline.SetValue(TargetProperty, target);
+        }
+
+        public static void SetTargetProperty(Timeline element, PropertyPath path)
+        {
+            element.SetValue(TargetPropertyProperty, path);
+        }
+
+        public static PropertyPath GetTargetProperty(Timeline element)
+        {
+            return (PropertyPath)element.GetValue(TargetPropertyProperty);
+        }
+
+        /// <summary>
+        /// Children without their own target or property use the storyboard's.
+        /// </summary>
+        public void Begin()
+        {
+            ApplyEnd((DependencyObject)GetValue(TargetProperty), GetTargetProperty(this));
+            Dispatcher.BeginInvoke(() => RaiseCompleted());
+        }
+
+        internal override void ApplyEnd(DependencyObject target, PropertyPath path)
+        {
+            foreach (var child in _children)
+                child.ApplyEnd((DependencyObject)child.GetValue(TargetProperty) ?? target, GetTargetProperty(child) ?? path);
+        }
+
+        public void Stop()
+        {
+        }
+    }
+
+    public sealed class DoubleAnimation : Timeline
+    {
+        public double? From { get; set; }
+
+        public double? To { get; set; }
+
+        public double? By { get; set; }
+
+        public IEasingFunction EasingFunction { get; set; }
+
+        internal override void ApplyEnd(DependencyObject target, PropertyPath path)
+        {
+            if (target == null || path == null)
+                return;
+            var steps = path.Steps;
+            for (int i = 0; i < steps.Length - 1 && target != null; i++)
+                target = PropertyPath.GetStep(target, steps[i]) as DependencyObject;
+            var dp = target == null || steps.Length == 0 ? null : DependencyProperty.Find(target.GetType(), steps[steps.Length - 1]);
+            if (dp == null)
+                return;
+            if (To.HasValue)
+                target.SetValue(dp, To.Value);
+            else if (By.HasValue)
+                target.SetValue(dp, (From ?? (double)target.GetValue(dp)) + By.Value);
+        }
+    }
+
+    public interface IEasingFunction
+    {
+        double Ease(double normalizedTime);
+    }
+
+    public enum EasingMode
+    {
+        EaseOut = 0,
+        EaseIn = 1,
+        EaseInOut = 2
+    }
+
+    public abstract class EasingFunctionBase : DependencyObject, IEasingFunction
+    {
+        public EasingMode EasingMode { get; set; }
+
+        public double Ease(double normalizedTime)
+        {
+            switch (EasingMode)
+            {
+                case EasingMode.EaseIn:
+                    return EaseInCore(normalizedTime);
+                case EasingMode.EaseOut:
+                    return 1 - EaseInCore(1 - normalizedTime);
+                default:
+                    return normalizedTime < 0.5 ? EaseInCore(normalizedTime * 2) / 2 : 1 - EaseInCore((1 - normalizedTime) * 2) / 2;
+            }
+        }
+
+        protected abstract double EaseInCore(double normalizedTime);
+    }
+
+    public class QuarticEase : EasingFunctionBase
+    {
+        protected override double EaseInCore(double normalizedTime)
+        {
+            return Math.Pow(normalizedTime, 4);
+        }
+    }
+}
