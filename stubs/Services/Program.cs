@@ -33,6 +33,7 @@ namespace Obvovia.Services
         {
             ("google", (folder, tokens) => new Google(folder, tokens), new[] { "accounts.google.com" }),
             ("youtube", (folder, tokens) => new YouTube(folder, tokens), new[] { "gdata.youtube.com", "uploads.gdata.youtube.com" }),
+            ("skydrive", (folder, tokens) => new SkyDrive(folder, tokens), new[] { "login.live.com", "oauth.live.com", "apis.live.net" }),
         };
 
         public static void Main(string[] args)
