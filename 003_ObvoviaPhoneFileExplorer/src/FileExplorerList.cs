@@ -473,9 +473,9 @@ namespace Obvovia.Phone.FileExplorer
 
 		private void OnInvalidatedDirectory(object sender, DirectoryChangedEventArgs e)
 		{
-			// Only view-level changes to the directory being shown trigger a reload; changes
+			// Only content changes (as Refresh raises) of the directory being shown reload it; changes
 			// elsewhere are ignored.
-			if (e.Action != DirectoryChangedAction.View)
+			if (e.Action != DirectoryChangedAction.ContentChanged)
 				return;
 			if (e.FullPath != CurrencyManager.GetCurrentDirectory())
 				return;

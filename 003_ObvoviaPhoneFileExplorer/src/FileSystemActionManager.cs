@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Obvovia.Phone.Collections;
-using Obvovia.Phone.Common;
 using Obvovia.Phone.FileSystem;
 using Obvovia.Phone.FileExplorer.Resources;
 
 namespace Obvovia.Phone.FileExplorer
 {
+	using Obvovia.Phone.Common; // inside the namespace, so Tuple is Common's, not System's
 	/// <summary>
 	/// Actions manager for file systems
 	/// </summary>
@@ -376,7 +376,7 @@ namespace Obvovia.Phone.FileExplorer
 			// Each upload target is the destination directory combined with the item's Id, read
 			// only now so that edits made in the upload form are used.
 			var pathsToUpload = itemsViewModels.Select(itemVM => new Tuple<string, FileSystemItem, FileInfo>(Path.Combine(path, itemVM.Item1.Id), itemVM.Item1, itemVM.Item3)).ToList();
-			ExecuteMany(
+			ExecuteMany<string, FileSystemItem, FileInfo, FileSystemItem>(
 				(dirId, file, fileInfo, completed2) =>
 				{
 					var stream = fileInfo.OpenRead();
@@ -447,7 +447,7 @@ namespace Obvovia.Phone.FileExplorer
 								// Source and target paths are built from the same Id, so moved
 								// items keep their names in the target directory.
 								var transfers = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
-								ExecuteMany(
+								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceFilePath, targetFilePath, item, completed2) =>
 										FileSystem.MoveFile(sourceFilePath, targetFilePath, r => 
 											{
@@ -498,7 +498,7 @@ namespace Obvovia.Phone.FileExplorer
 							else
 							{
 								var transfers = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
-								ExecuteMany(
+								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceDirPath, targetDirPath, item, completed2) =>
 										FileSystem.MoveDirectory(sourceDirPath, targetDirPath, r => 
 											{
@@ -557,7 +557,7 @@ namespace Obvovia.Phone.FileExplorer
 							else
 							{
 								var source = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
-								ExecuteMany(
+								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceFilePath, targetFilePath, item, completed2) =>
 										FileSystem.CopyFile(sourceFilePath, targetFilePath, r =>
 										{
@@ -612,7 +612,7 @@ namespace Obvovia.Phone.FileExplorer
 							else
 							{
 								var source = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
-								ExecuteMany(
+								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceDirPath, targetDirPath, item, completed2) =>
 										FileSystem.CopyDirectory(sourceDirPath, targetDirPath, true, r => 
 											{
@@ -920,7 +920,7 @@ namespace Obvovia.Phone.FileExplorer
 									if (result == MessageBoxResult.Yes || result == MessageBoxResult.OK)
 									{
 										var items = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), fei))).ToList();
-										ExecuteMany(
+										ExecuteMany<string, FileSystemItem, bool>(
 											(sourceDirPath, item, completed2) => FileSystem.DeleteDirectory(sourceDirPath,
 												r =>
 												{
@@ -993,7 +993,7 @@ namespace Obvovia.Phone.FileExplorer
 									if (result == MessageBoxResult.Yes || result == MessageBoxResult.OK)
 									{
 										var items = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), fei))).ToList();
-										ExecuteMany(
+										ExecuteMany<string, FileSystemItem, bool>(
 											(sourceFilePath, item, completed2) => FileSystem.DeleteFile(sourceFilePath,
 												r =>
 												{
