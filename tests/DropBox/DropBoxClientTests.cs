@@ -140,12 +140,14 @@ namespace Obvovia.Tests.DropBox
             Assert.Equal("/ops/new", Call<DropBoxItem>(c => client.CreateFolderAsync("ops\\new", c)).Result.Path);
             Assert.True(Directory.Exists(Path.Combine(folder, "new")));
 
+            var progress = new List<double>();
             for (int i = 0; i < 2; i++)
             {
                 var upload = LocalServices.Wait<DropboxAsyncResult<DropBoxItem>>(c => client.UploadFileAsync("ops/new", "up.txt",
-                    new MemoryStream(Encoding.UTF8.GetBytes("uploaded " + i)), null, c));
+                    new MemoryStream(Encoding.UTF8.GetBytes("uploaded " + i)), progress.Add, c));
                 Assert.Equal(i == 0 ? "/ops/new/up.txt" : "/ops/new/up (1).txt", upload.Result.Path);
             }
+            Assert.Equal(100, progress.Last());
             Assert.Equal("uploaded 1", File.ReadAllText(Path.Combine(folder, "new", "up (1).txt")));
 
             Assert.Equal("/ops/moved.txt", Call<DropBoxItem>(c => client.MoveItemAsync("/ops/new/up.txt", "/ops/moved.txt", c)).Result.Path);
