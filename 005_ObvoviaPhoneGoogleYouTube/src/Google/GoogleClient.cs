@@ -17,11 +17,12 @@ namespace Obvovia.Phone.Google
         private static readonly string TokenUri = "https://accounts.google.com/o/oauth2/token";
 
         /// <summary>
-        /// The sign-in page's URL, asking for an authorization code for the space-separated scopes.
+        /// The sign-in page's URL, asking for an authorization code and, for offline use, a refresh
+        /// token for the space-separated scopes.
         /// </summary>
         public static string GetRequestUrl(string clientId, string scope, string callbackUrl)
         {
-            return GetRequestUrl(AuthorizeUri, clientId, scope, callbackUrl, "code", null, null, null);
+            return GetRequestUrl(AuthorizeUri, clientId, scope, callbackUrl, "code", null, "offline", null);
         }
 
         /// <summary>
