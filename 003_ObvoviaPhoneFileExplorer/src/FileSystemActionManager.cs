@@ -397,7 +397,7 @@ namespace Obvovia.Phone.FileExplorer
 				                                  			// duplicate name.
 				                                  			if (errors.Count() != 1)
 				                                  			{
-				                                  				message = string.Format(uploadFilesErrorMessage ?? GlobalResources.UploadFilesError, errors.Count());
+				                                  				message = string.Format(uploadFilesErrorMessage ?? GlobalResources.UploadFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 				                                  			}
 				                                  			else
 				                                  			{
@@ -468,7 +468,7 @@ namespace Obvovia.Phone.FileExplorer
 									                       			// formatted with 2, and exactly 1 gives
 									                       			// MoveFileError.
 									                       			if (errors.Count() != 1)
-									                       				message = string.Format(GlobalResources.MoveFilesError, errors.Count());
+									                       				message = string.Format(GlobalResources.MoveFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 									                       			else
 									                       				message = GlobalResources.MoveFileError;
 									                       			AppService.ShowErrorAsync(e.Dispatcher, message, null, null);
@@ -515,7 +515,7 @@ namespace Obvovia.Phone.FileExplorer
 									                       		{
 									                       			string message;
 									                       			if (errors.Count() != 1)
-									                       				message = string.Format(GlobalResources.MoveFoldersError, errors.Count());
+									                       				message = string.Format(GlobalResources.MoveFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 									                       			else
 									                       				message = GlobalResources.MoveFolderError;
 									                       			AppService.ShowErrorAsync(e.Dispatcher, message, null, null);
@@ -578,7 +578,7 @@ namespace Obvovia.Phone.FileExplorer
 											// With exactly one failure, a duplicate name in the
 											// target gets its own message.
 											if (errors.Count() != 1)
-												message = string.Format(GlobalResources.CopyFilesError, errors.Count());
+												message = string.Format(GlobalResources.CopyFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 											else
                                                 if (errors.First() is DuplicatedFileException)
                                                     message = GlobalResources.DuplicatedFileError;
@@ -630,7 +630,7 @@ namespace Obvovia.Phone.FileExplorer
 											// For a single failure, DuplicatedDirectoryException
 											// selects the duplicate-folder message.
 											if (errors.Count() != 1)
-												message = string.Format(GlobalResources.CopyFoldersError, errors.Count());
+												message = string.Format(GlobalResources.CopyFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 											else
                                                 if (errors.First() is DuplicatedDirectoryException)
                                                     message = GlobalResources.DuplicatedFolderError;
@@ -943,7 +943,7 @@ namespace Obvovia.Phone.FileExplorer
 													// One failure gives the single-folder message. More
 													// than one gives the plural message formatted with
 													// the count.
-													var message2 = errors.Count() == 1 ? GlobalResources.DeleteFolderError : string.Format(GlobalResources.DeleteFoldersError, errors.Count());
+													var message2 = errors.Count() == 1 ? GlobalResources.DeleteFolderError : string.Format(GlobalResources.DeleteFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 													AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
 													completed(new AsyncResponse(new AggregateException(errors)));
 												}
@@ -1013,7 +1013,7 @@ namespace Obvovia.Phone.FileExplorer
 													{
 														// For example, 2 failures give DeleteFilesError
 														// formatted with 2.
-														var message2 = errors.Count() == 1 ? GlobalResources.DeleteFileError : string.Format(GlobalResources.DeleteFilesError, errors.Count());
+														var message2 = errors.Count() == 1 ? GlobalResources.DeleteFileError : string.Format(GlobalResources.DeleteFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 														AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
 														completed(new AsyncResponse(new AggregateException(errors)));
 													}
