@@ -43,7 +43,8 @@ namespace Obvovia.Tests.Pdf
             try { viewer.LoadDocument(stream); }
             finally { stream.Close(); }
             Dispatcher.CurrentDispatcher.DoEvents();
-            var panel = (Panel)VisualTreeHelper.GetChild(viewer, 0);
+            var scrollViewer = (ScrollViewer)VisualTreeHelper.GetChild(viewer, 0);
+            var panel = (Panel)VisualTreeHelper.GetChild(scrollViewer, 0);
             return panel.Children.Cast<PdfPageElement>().ToList();
         }
 

@@ -6,9 +6,10 @@ using System.Windows.Controls;
 namespace C1.Phone.PdfViewer
 {
     /// <summary>
-    /// Shows a PDF document: its pages one below the other, each with its text and links.
+    /// Shows a PDF document: its pages one below the other in a scroll viewer, each with its text
+    /// and links.
     /// </summary>
-    public class C1PdfViewer : Border
+    public class C1PdfViewer : UserControl
     {
         #region Fields
         private C1PdfDocument _document;
@@ -21,7 +22,7 @@ namespace C1.Phone.PdfViewer
         /// </summary>
         public C1PdfViewer()
         {
-            this.Child = this._pagesPanel;
+            this.Content = new ScrollViewer { Content = this._pagesPanel };
         }
         #endregion
 
