@@ -389,7 +389,7 @@ namespace Obvovia.Services
                     return Error(400, "request_method_invalid", "Only files can be copied.");
                 }
                 string target;
-                Answer clash = NewPath(folder, Path.GetFileName(path), false, out target, path);
+                Answer clash = NewPath(folder, Path.GetFileName(path), false, out target, method == "MOVE" ? path : null);
                 if (clash != null)
                 {
                     return clash;
