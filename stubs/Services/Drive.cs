@@ -68,7 +68,7 @@ namespace Obvovia.Services
             if (url.Host == "docs.google.com")
             {
                 // A content link, as the image controls load it: no token.
-                string path = url.AbsolutePath == "/uc" ? PathOf(QueryHelpers.ParseQuery(url.Query)["id"]) : null;
+                string path = url.AbsolutePath == "/uc" ? PathOf(QueryHelpers.ParseQuery(url.Query).GetValueOrDefault("id")) : null;
                 await (path == null ? Error(context, 404, "notFound", "File not found") : Content(context, path));
                 return;
             }
@@ -104,7 +104,7 @@ namespace Obvovia.Services
             {
                 if (request.Method == "GET")
                 {
-                    await List(context, query["q"]);
+                    await List(context, query.GetValueOrDefault("q"));
                 }
                 else if (request.Method == "POST")
                 {
@@ -132,7 +132,7 @@ namespace Obvovia.Services
             {
                 await Error(context, 405, "methodNotAllowed", "Method Not Allowed");
             }
-            else if (request.Method == "GET" && query["alt"] == "media")
+            else if (request.Method == "GET" && query.GetValueOrDefault("alt") == "media")
             {
                 await Content(context, itemPath);
             }

@@ -33,6 +33,7 @@ namespace Obvovia.Services
         {
             ("dropbox", (folder, tokens) => new DropBox(folder, tokens), new[] { "api.dropbox.com", "api-content.dropbox.com", "www.dropbox.com" }),
             ("google", (folder, tokens) => new Google(folder, tokens), new[] { "accounts.google.com" }),
+            ("drive", (folder, tokens) => new Drive(folder, tokens), new[] { "www.googleapis.com", "docs.google.com" }),
             ("youtube", (folder, tokens) => new YouTube(folder, tokens), new[] { "gdata.youtube.com", "uploads.gdata.youtube.com" }),
             ("picasa", (folder, tokens) => new Picasa(folder, tokens), new[] { "picasaweb.google.com" }),
             ("skydrive", (folder, tokens) => new SkyDrive(folder, tokens), new[] { "login.live.com", "oauth.live.com", "apis.live.net" }),
