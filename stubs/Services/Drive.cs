@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -79,14 +78,13 @@ namespace Obvovia.Services
             }
 
             var query = QueryHelpers.ParseQuery(url.Query);
-            string fileId;
             Match m = Regex.Match(url.AbsolutePath, @"^(?<upload>/upload)?/drive/v2/files(?:/(?<id>[^/]+)(?<copy>/copy)?)?/?$");
             if (!m.Success)
             {
                 await Error(context, 404, "notFound", "Not Found");
                 return;
             }
-            fileId = m.Groups["id"].Success ? Uri.UnescapeDataString(m.Groups["id"].Value) : null;
+            string fileId = m.Groups["id"].Success ? Uri.UnescapeDataString(m.Groups["id"].Value) : null;
 
             if (m.Groups["upload"].Success)
             {
