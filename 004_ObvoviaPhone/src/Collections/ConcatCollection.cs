@@ -200,11 +200,16 @@ namespace Obvovia.Phone.Collections
 
         /// <summary>
         /// completed runs once, after the last list finishes loading; lists that cannot load
-        /// asynchronously count as done straight away. With no lists completed is never called.
+        /// asynchronously count as done straight away. With no lists it runs at once.
         /// </summary>
         public void LoadAsync(Action<AsyncResult> completed)
         {
             var pendings = _collections.Count;
+            if (pendings == 0)
+            {
+                completed(new AsyncResult());
+                return;
+            }
             Action afterGetCount = () => { if (pendings == 0) completed(new AsyncResult<int>(0)); };
             foreach (var kvp in _collections)
             {

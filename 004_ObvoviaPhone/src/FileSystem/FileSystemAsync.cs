@@ -25,6 +25,7 @@ namespace Obvovia.Phone.FileSystem
         public FileSystemAsync()
         {
             Cache = new FileSystemCache();
+            TransactionManager = new TransactionManager();
         }
 
         /// <summary>
@@ -43,8 +44,8 @@ namespace Obvovia.Phone.FileSystem
 
         public TransactionManager TransactionManager { get; set; }
         /// <summary>
-        /// Throws NullReferenceException while TransactionManager has not been assigned; the
-        /// constructor does not set it.
+        /// The running transactions of TransactionManager, which the constructor makes; another
+        /// may be assigned to share one between file systems.
         /// </summary>
         public IList<Transaction> Transactions { get { return TransactionManager.Transactions; } }
 

@@ -62,14 +62,23 @@ namespace Obvovia.Phone.FileSystem {
         }
 
         /// <summary>
+        /// The saved file's place under "files", with '/' between folders: on this platform the
+        /// store takes a backslash as part of a name, so every file would sit beside "files", not
+        /// in it, and ClearCache would find none.
+        /// </summary>
+        private static string StorePath(string path) {
+            return Path.Combine(FilesDirectory, path).Replace(Path.DirectorySeparatorChar, '/');
+        }
+
+        /// <summary>
         /// Runs synchronously despite the name; every outcome, including any exception, is reported
         /// through completed.
         /// </summary>
         public void SaveFileAsync(string path, Stream stream, Action<AsyncResult> completed) {
             try {
                 IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication();
-                path = Path.Combine(FilesDirectory, path);
-                string directory = Path.GetParentPath(path);
+                path = StorePath(path);
+                string directory = System.IO.Path.GetDirectoryName(path);
 
                 if (!isoFile.DirectoryExists(directory))
                     isoFile.CreateDirectory(directory);
@@ -99,7 +108,7 @@ namespace Obvovia.Phone.FileSystem {
         /// </summary>
         public void TryGetSavedFileAsync(string path, Action<AsyncResponse<Stream>> completed) {
             IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication();
-            path = Path.Combine(FilesDirectory, path);
+            path = StorePath(path);
 
             if (isoFile.FileExists(path)) {
                 try {

@@ -107,8 +107,8 @@ namespace Obvovia.Phone.FileSystem {
             }
 
             if (count > 0 && _backwardDirectories.Count > 0) {
-                // Assumes count does not exceed the backward stack depth; the guard only checks
-                // that the stack is not empty.
+                // Going back further than the history stops at its oldest entry.
+                count = Math.Min(count, _backwardDirectories.Count);
                 for (int i = 0; i < count; i++) {
                     string directory = _backwardDirectories.Pop();
                     _forwardDirectories.Push(_currentDirectory);
@@ -130,6 +130,7 @@ namespace Obvovia.Phone.FileSystem {
             }
 
             if (count > 0 && _forwardDirectories.Count > 0) {
+                count = Math.Min(count, _forwardDirectories.Count);
                 for (int i = 0; i < count; i++) {
                     string directory = _forwardDirectories.Pop();
                     _backwardDirectories.Push(_currentDirectory);

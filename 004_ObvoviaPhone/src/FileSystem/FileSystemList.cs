@@ -44,6 +44,7 @@ namespace Obvovia.Phone.FileSystem
                 // Cached items are invalidated after every assignment, including assignment of the
                 // same list or null.
                 InvalidateItems();
+                RaiseCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
             }
         }
 

@@ -55,8 +55,8 @@ namespace Obvovia.Phone.FileSystem
         {
             get { return _endTime; }
             // Setting the end time also signals Duration and Result, because both are derived from
-            // or set alongside it. End assigns Result right after this, so handlers reacting here
-            // see the previous Result.
+            // or set alongside it. End assigns Result just before this, so handlers reacting here
+            // see the final Result.
             protected set
             {
                 _endTime = value;
@@ -237,8 +237,8 @@ namespace Obvovia.Phone.FileSystem
         /// <param name="result"></param>
         public void End(R result)
         {
-            EndTime = DateTime.Now;
             Result = new AsyncResult<R>(result);
+            EndTime = DateTime.Now;
 
             OnCompleted();
         }
@@ -249,8 +249,8 @@ namespace Obvovia.Phone.FileSystem
         /// <param name="result"></param>
         public void End(Func<R> result)
         {
-            EndTime = DateTime.Now;
             Result = new AsyncResult<R>(result);
+            EndTime = DateTime.Now;
 
             OnCompleted();
         }
@@ -262,8 +262,8 @@ namespace Obvovia.Phone.FileSystem
         /// <param name="error"></param>
         public void End(Exception error)
         {
-            EndTime = DateTime.Now;
             Result = new AsyncResult<R>(error);
+            EndTime = DateTime.Now;
 
             OnCompleted();
         }
@@ -335,6 +335,12 @@ namespace Obvovia.Phone.FileSystem
 
         public T Parameter { get; private set; }
 
+        public override bool Equals(object obj)
+        {
+            var t = obj as Transaction<T, R>;
+            return t != null && this.Action == t.Action && object.Equals(this.Parameter, t.Parameter);
+        }
+
         public override int GetHashCode()
         {
             // The parameter's hash code is added to the name-based hash code. A null parameter
@@ -368,6 +374,12 @@ namespace Obvovia.Phone.FileSystem
 
         public T2 Parameter2 { get; private set; }
 
+
+        public override bool Equals(object obj)
+        {
+            var t = obj as Transaction<T1, T2, R>;
+            return t != null && this.Action == t.Action && object.Equals(this.Parameter1, t.Parameter1) && object.Equals(this.Parameter2, t.Parameter2);
+        }
 
         public override int GetHashCode()
         {
@@ -403,6 +415,12 @@ namespace Obvovia.Phone.FileSystem
         public T2 Parameter2 { get; private set; }
 
         public T3 Parameter3 { get; private set; }
+
+        public override bool Equals(object obj)
+        {
+            var t = obj as Transaction<T1, T2, T3, R>;
+            return t != null && this.Action == t.Action && object.Equals(this.Parameter1, t.Parameter1) && object.Equals(this.Parameter2, t.Parameter2) && object.Equals(this.Parameter3, t.Parameter3);
+        }
 
         public override int GetHashCode()
         {

@@ -23,12 +23,23 @@ namespace Obvovia.Phone.FileSystem {
         public ObservableCollection<Transaction> Transactions { get; private set; }
 
         /// <summary>
+        /// Only a cached request joins or replays an equal cached transaction; a request with
+        /// cache false (an upload, a delete, a rename) always runs on its own.
+        /// </summary>
+        private Transaction FindCached(Transaction candidate) {
+            if (!candidate.Cached)
+                return null;
+
+            return _cachedTransactions.FirstOrDefault(t => t.Cached && candidate.Equals(t));
+        }
+
+        /// <summary>
         /// Builds a candidate transaction only to compare it against the cache; if an equal one
         /// exists the candidate is discarded and never hooked to Completed.
         /// </summary>
         private Transaction<R> GetOrCreateTransaction<R>(Action<Transaction<R>> action, bool cache, out bool isNew) {
             Transaction<R> transaction = new Transaction<R>(action, cache);
-            Transaction<R> existingTransaction = _cachedTransactions.FirstOrDefault(t => transaction.Equals(t)) as Transaction<R>;
+            Transaction<R> existingTransaction = FindCached(transaction) as Transaction<R>;
 
             if (existingTransaction == null) {
                 // Only a new transaction gets the completion handler, so a shared one is never
@@ -46,7 +57,7 @@ namespace Obvovia.Phone.FileSystem {
 
         private Transaction<T, R> GetOrCreateTransaction<T, R>(Action<T, Transaction<R>> action, T parameter, bool cache, out bool isNew) {
             Transaction<T, R> transaction = new Transaction<T, R>(action, parameter, cache);
-            Transaction<T, R> existingTransaction = _cachedTransactions.FirstOrDefault(t => transaction.Equals(t)) as Transaction<T, R>;
+            Transaction<T, R> existingTransaction = FindCached(transaction) as Transaction<T, R>;
 
             if (existingTransaction == null) {
                 transaction.Completed += this.OnTransactionCompleted;
@@ -62,7 +73,7 @@ namespace Obvovia.Phone.FileSystem {
 
         private Transaction<T1, T2, R> GetOrCreateTransaction<T1, T2, R>(Action<T1, T2, Transaction<R>> action, T1 parameter1, T2 parameter2, bool cache, out bool isNew) {
             Transaction<T1, T2, R> transaction = new Transaction<T1, T2, R>(action, parameter1, parameter2, cache);
-            Transaction<T1, T2, R> existingTransaction = _cachedTransactions.FirstOrDefault(t => transaction.Equals(t)) as Transaction<T1, T2, R>;
+            Transaction<T1, T2, R> existingTransaction = FindCached(transaction) as Transaction<T1, T2, R>;
 
             if (existingTransaction == null) {
                 transaction.Completed += this.OnTransactionCompleted;
@@ -78,7 +89,7 @@ namespace Obvovia.Phone.FileSystem {
 
         private Transaction<T1, T2, T3, R> GetOrCreateTransaction<T1, T2, T3, R>(Action<T1, T2, T3, Transaction<R>> action, T1 parameter1, T2 parameter2, T3 parameter3, bool cache, out bool isNew) {
             Transaction<T1, T2, T3, R> transaction = new Transaction<T1, T2, T3, R>(action, parameter1, parameter2, parameter3, cache);
-            Transaction<T1, T2, T3, R> existingTransaction = _cachedTransactions.FirstOrDefault(t => transaction.Equals(t)) as Transaction<T1, T2, T3, R>;
+            Transaction<T1, T2, T3, R> existingTransaction = FindCached(transaction) as Transaction<T1, T2, T3, R>;
 
             if (existingTransaction == null) {
                 transaction.Completed += this.OnTransactionCompleted;
