@@ -402,9 +402,9 @@ namespace Obvovia.Phone.FileExplorer
 				                                  			else
 				                                  			{
 				                                  				if (errors.First() is DuplicatedFileException)
-				                                  					message = duplicatedFileErrorMessage ?? GlobalResources.DuplicatedFileError;
+				                                  					message = string.Format(duplicatedFileErrorMessage ?? GlobalResources.DuplicatedFileError, path, errors.First().Message);
 				                                  				else
-				                                  					message = uploadFileErrorMessage ?? GlobalResources.UploadFileError;
+				                                  					message = string.Format(uploadFileErrorMessage ?? GlobalResources.UploadFileError, errors.First().Message);
 				                                  			}
 				                                  			AppService.ShowErrorAsync(dispatcher, message, null, null);
 				                                  			// Every failure is wrapped in one AggregateException
@@ -470,7 +470,7 @@ namespace Obvovia.Phone.FileExplorer
 									                       			if (errors.Count() != 1)
 									                       				message = string.Format(GlobalResources.MoveFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 									                       			else
-									                       				message = GlobalResources.MoveFileError;
+									                       				message = string.Format(GlobalResources.MoveFileError, errors.First().Message);
 									                       			AppService.ShowErrorAsync(e.Dispatcher, message, null, null);
 									                       			completed(new AsyncResponse(new AggregateException(errors)));
 									                       		}
@@ -517,7 +517,7 @@ namespace Obvovia.Phone.FileExplorer
 									                       			if (errors.Count() != 1)
 									                       				message = string.Format(GlobalResources.MoveFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 									                       			else
-									                       				message = GlobalResources.MoveFolderError;
+									                       				message = string.Format(GlobalResources.MoveFolderError, errors.First().Message);
 									                       			AppService.ShowErrorAsync(e.Dispatcher, message, null, null);
 									                       			completed(new AsyncResponse(new AggregateException(errors)));
 									                       		}
@@ -581,9 +581,9 @@ namespace Obvovia.Phone.FileExplorer
 												message = string.Format(GlobalResources.CopyFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 											else
                                                 if (errors.First() is DuplicatedFileException)
-                                                    message = GlobalResources.DuplicatedFileError;
+                                                    message = string.Format(GlobalResources.DuplicatedFileError, targetDirectoryId, errors.First().Message);
                                                 else
-												    message = GlobalResources.CopyFileError;
+												    message = string.Format(GlobalResources.CopyFileError, errors.First().Message);
 											AppService.ShowErrorAsync(e.Dispatcher, message, null, null);
 											completed(new AsyncResponse(new AggregateException(errors)));
 										}
@@ -633,9 +633,9 @@ namespace Obvovia.Phone.FileExplorer
 												message = string.Format(GlobalResources.CopyFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 											else
                                                 if (errors.First() is DuplicatedDirectoryException)
-                                                    message = GlobalResources.DuplicatedFolderError;
+                                                    message = string.Format(GlobalResources.DuplicatedFolderError, targetDirectoryId, errors.First().Message);
                                                 else
-												    message = GlobalResources.CopyFolderError;
+												    message = string.Format(GlobalResources.CopyFolderError, errors.First().Message);
 											AppService.ShowErrorAsync(e.Dispatcher, message, null, null);
 											completed(new AsyncResponse(new AggregateException(errors)));
 										}
@@ -704,9 +704,9 @@ namespace Obvovia.Phone.FileExplorer
 															if (r2.Error != null)
 															{
 																if (r2.Error is DuplicatedDirectoryException)
-																	AppService.ShowErrorAsync(e.Dispatcher, GlobalResources.DuplicatedFolderError, null, null);
+																	AppService.ShowErrorAsync(e.Dispatcher, string.Format(GlobalResources.DuplicatedFolderError, context.SingleGroup.BaseDirectory, item.Name), null, null);
 																else
-																	AppService.ShowErrorAsync(e.Dispatcher, GlobalResources.UpdateFolderError, null, null);
+																	AppService.ShowErrorAsync(e.Dispatcher, string.Format(GlobalResources.UpdateFolderError, item.Name, r2.Error.Message), null, null);
 																completed(new AsyncResponse(r2.Error));
 															}
 															else
@@ -776,9 +776,9 @@ namespace Obvovia.Phone.FileExplorer
 																if (r2.Error != null)
 																{
 																	if (r2.Error is DuplicatedFileException)
-																		AppService.ShowErrorAsync(e.Dispatcher, GlobalResources.DuplicatedFileError, null, null);
+																		AppService.ShowErrorAsync(e.Dispatcher, string.Format(GlobalResources.DuplicatedFileError, context.SingleGroup.BaseDirectory, item.Name), null, null);
 																	else
-																		AppService.ShowErrorAsync(e.Dispatcher, GlobalResources.UpdateFileError, null, null);
+																		AppService.ShowErrorAsync(e.Dispatcher, string.Format(GlobalResources.UpdateFileError, item.Name, r2.Error.Message), null, null);
 																	completed(new AsyncResponse(r2.Error));
 																}
 																else
@@ -852,9 +852,9 @@ namespace Obvovia.Phone.FileExplorer
 																			if (r2.Error != null)
 																			{
 																				if (r2.Error is DuplicatedDirectoryException)
-																					AppService.ShowErrorAsync(e.Dispatcher, duplicatedFolderErrorMessage ?? GlobalResources.DuplicatedFolderError, null, null);
+																					AppService.ShowErrorAsync(e.Dispatcher, string.Format(duplicatedFolderErrorMessage ?? GlobalResources.DuplicatedFolderError, context.SingleGroup.BaseDirectory, item.Name), null, null);
 																				else
-																					AppService.ShowErrorAsync(e.Dispatcher, createFolderErrorMessage ?? GlobalResources.CreateFolderError, null, null);
+																					AppService.ShowErrorAsync(e.Dispatcher, string.Format(createFolderErrorMessage ?? GlobalResources.CreateFolderError, item.Name, context.SingleGroup.BaseDirectory, r2.Error.Message), null, null);
 																				completed(new AsyncResponse(r2.Error));
 																			}
 																			else
@@ -943,7 +943,7 @@ namespace Obvovia.Phone.FileExplorer
 													// One failure gives the single-folder message. More
 													// than one gives the plural message formatted with
 													// the count.
-													var message2 = errors.Count() == 1 ? GlobalResources.DeleteFolderError : string.Format(GlobalResources.DeleteFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
+													var message2 = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFolderError, errors.First().Message) : string.Format(GlobalResources.DeleteFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 													AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
 													completed(new AsyncResponse(new AggregateException(errors)));
 												}
@@ -1013,7 +1013,7 @@ namespace Obvovia.Phone.FileExplorer
 													{
 														// For example, 2 failures give DeleteFilesError
 														// formatted with 2.
-														var message2 = errors.Count() == 1 ? GlobalResources.DeleteFileError : string.Format(GlobalResources.DeleteFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
+														var message2 = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFileError, errors.First().Message) : string.Format(GlobalResources.DeleteFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
 														AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
 														completed(new AsyncResponse(new AggregateException(errors)));
 													}

@@ -139,5 +139,17 @@ namespace Obvovia.Tests.FileExplorer
             Assert.Equal(new[] { message }, _app.Errors);
             Assert.Equal(spec.Split(',').Length, _selection.Selection.Items.Count());
         }
+
+        [Theory]
+        [InlineData("docs:a.txt", "An error occurred while deleting one file: cannot delete docs\\a.txt")]
+        [InlineData("docs:sub", "An error occurred while deleting one folder: cannot delete docs\\sub")]
+        public void A_single_failed_delete_shows_its_error_in_the_message(string spec, string message)
+        {
+            _fs.Broken.UnionWith(_fs.Items.Keys);
+
+            Run("Delete", spec);
+
+            Assert.Equal(new[] { message }, _app.Errors);
+        }
     }
 }
