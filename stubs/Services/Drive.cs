@@ -422,10 +422,10 @@ namespace Obvovia.Services
             if (mimeType.StartsWith("image/", StringComparison.Ordinal))
             {
                 item["thumbnailLink"] = content;
-                int[] size = ImageSize(FullPath(path));
-                if (size != null)
+                (int width, int height) = DataFiles.ImageSize(FullPath(path));
+                if (width > 0)
                 {
-                    item["imageMediaMetadata"] = new JsonObject { ["width"] = size[0], ["height"] = size[1] };
+                    item["imageMediaMetadata"] = new JsonObject { ["width"] = width, ["height"] = height };
                 }
             }
             return item;
@@ -460,34 +460,6 @@ namespace Obvovia.Services
             }
             return MimeTypeOf(path).StartsWith("text/", StringComparison.Ordinal)
                 && System.IO.File.ReadAllText(FullPath(path)).Contains(text, StringComparison.OrdinalIgnoreCase);
-        }
-
-        /// <summary>
-        /// The pixel size of a PNG or JPEG (from its header), or null.
-        /// </summary>
-        private static int[] ImageSize(string file)
-        {
-            var b = new byte[65536];
-            int n;
-            using (FileStream stream = System.IO.File.OpenRead(file))
-            {
-                n = stream.Read(b, 0, b.Length);
-            }
-            if (n >= 24 && b[0] == 0x89 && b[1] == 'P' && b[2] == 'N' && b[3] == 'G')
-            {
-                return new[] { (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19], (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23] };
-            }
-            int i = 2;
-            while (n >= 4 && b[0] == 0xFF && b[1] == 0xD8 && i + 9 < n && b[i] == 0xFF)
-            {
-                int marker = b[i + 1];
-                if (marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC)
-                {
-                    return new[] { (b[i + 7] << 8) | b[i + 8], (b[i + 5] << 8) | b[i + 6] };
-                }
-                i += 2 + ((b[i + 2] << 8) | b[i + 3]);
-            }
-            return null;
         }
 
         /// <summary>

@@ -16,6 +16,9 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Primitives;
 
+using static Obvovia.Services.AtomFeeds;
+using static Obvovia.Services.DataFiles;
+
 namespace Obvovia.Services
 {
     public sealed class YouTube : IService
@@ -88,14 +91,14 @@ namespace Obvovia.Services
             }
             else if (users && path.Length == 5 && path[4] == "playlists" && method == "POST")
             {
-                XElement entry = await ReadEntry(context);
+                XElement entry = await ReadEntry(context.Request.Body);
                 string title = entry == null ? null : (string)entry.Element(Atom + "title");
                 if (string.IsNullOrWhiteSpace(title))
                 {
                     await Error(context, StatusCodes.Status400BadRequest, "yt:validation", "required");
                     return;
                 }
-                string folder = Unique(_account, title);
+                string folder = Unique(_account, title, '|', '?', '#', '%');
                 Directory.CreateDirectory(folder);
                 SaveMeta(folder, entry);
                 await Xml(context, StatusCodes.Status201Created, Declare(PlaylistEntry("default", folder)));
@@ -109,7 +112,7 @@ namespace Obvovia.Services
                 }
                 else if (method == "PUT")
                 {
-                    XElement entry = await ReadEntry(context);
+                    XElement entry = await ReadEntry(context.Request.Body);
                     if (entry == null)
                     {
                         await Error(context, StatusCodes.Status400BadRequest, "GData", "ParseException");
@@ -153,7 +156,7 @@ namespace Obvovia.Services
                 }
                 else if (method == "PUT")
                 {
-                    XElement entry = await ReadEntry(context);
+                    XElement entry = await ReadEntry(context.Request.Body);
                     if (entry == null)
                     {
                         await Error(context, StatusCodes.Status400BadRequest, "GData", "ParseException");
@@ -177,7 +180,7 @@ namespace Obvovia.Services
             }
             else if (path.Length == 2 && path[0] == "action" && path[1] == "GetUploadToken" && method == "POST")
             {
-                XElement entry = await ReadEntry(context);
+                XElement entry = await ReadEntry(context.Request.Body);
                 if (entry == null)
                 {
                     await Error(context, StatusCodes.Status400BadRequest, "GData", "ParseException");
@@ -221,7 +224,7 @@ namespace Obvovia.Services
                 context.Response.StatusCode = StatusCodes.Status400BadRequest;
                 return;
             }
-            string target = Unique(_account, Path.GetFileName(file.FileName));
+            string target = Unique(_account, Path.GetFileName(file.FileName), '|', '?', '#', '%');
             using (FileStream stream = File.Create(target))
             {
                 await file.CopyToAsync(stream);
@@ -326,11 +329,6 @@ namespace Obvovia.Services
                 new XElement(Yt + "username", new XAttribute("display", name), name));
         }
 
-        private static XElement Link(string rel, string type, string href)
-        {
-            return new XElement(Atom + "link", new XAttribute("rel", rel), new XAttribute("type", type), new XAttribute("href", href));
-        }
-
         /// <summary>
         /// Declares the GData prefixes on a document's root.
         /// </summary>
@@ -371,11 +369,6 @@ namespace Obvovia.Services
             return Directory.GetDirectories(folder).Where(d => Visible(Path.GetFileName(d)));
         }
 
-        private static string MetaPath(string item)
-        {
-            return Path.Combine(Path.GetDirectoryName(item), "." + Path.GetFileName(item) + ".xml");
-        }
-
         private static XElement Meta(string item)
         {
             string meta = MetaPath(item);
@@ -408,52 +401,13 @@ namespace Obvovia.Services
                 .Where(e => e.Name == Media + "description" || e.Name == Media + "keywords").Select(e => e.Value)));
         }
 
-        /// <summary>
-        /// A new path in the folder for the name, made safe for a file name and a URL path segment
-        /// ("name (2)" when taken).
-        /// </summary>
-        private static string Unique(string folder, string name)
-        {
-            char[] bad = Path.GetInvalidFileNameChars().Concat(new[] { '\\', '|', '?', '#', '%' }).ToArray();
-            name = new string(name.Select(c => bad.Contains(c) ? '_' : c).ToArray()).Trim();
-            if (name.Length == 0 || name.StartsWith("."))
-            {
-                name = "_" + name;
-            }
-            string path = Path.Combine(folder, name);
-            for (int i = 2; File.Exists(path) || Directory.Exists(path); i++)
-            {
-                path = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + " (" + i + ")" + Path.GetExtension(name));
-            }
-            return path;
-        }
-
         private static string ETag(string item)
         {
             long stamp = Math.Max(File.GetLastWriteTimeUtc(item).Ticks, File.Exists(MetaPath(item)) ? File.GetLastWriteTimeUtc(MetaPath(item)).Ticks : 0);
             return "W/\"" + stamp.ToString("x") + "\"";
         }
 
-        private static string Time(DateTime utc)
-        {
-            return utc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
-        }
-
         #endregion
-
-        private static async Task<XElement> ReadEntry(HttpContext context)
-        {
-            string body = await new StreamReader(context.Request.Body).ReadToEndAsync();
-            try
-            {
-                XElement root = XElement.Parse(body);
-                return root.Name == Atom + "entry" ? root : null;
-            }
-            catch (System.Xml.XmlException)
-            {
-                return null;
-            }
-        }
 
         private static Task Xml(HttpContext context, int status, XElement root)
         {
