@@ -113,22 +113,7 @@ namespace Obvovia.Phone.Google.Drive
                         "\r\n--" + Boundary + "\r\nContent-Type: " + file.MimeType + "\r\n\r\n");
                     requestStream.Write(head, 0, head.Length);
 
-                    var buffer = new byte[16384];
-                    long length = fileStream.CanSeek ? fileStream.Length : 0;
-                    long written = 0;
-                    int read;
-                    while ((read = fileStream.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        requestStream.Write(buffer, 0, read);
-                        written += read;
-                        if (progressChanged != null && length > 0)
-                        {
-                            progressChanged(written * 100.0 / length);
-                        }
-                    }
-
-                    var tail = Encoding.UTF8.GetBytes("\r\n--" + Boundary + "--\r\n");
-                    requestStream.Write(tail, 0, tail.Length);
+                    GoogleClient.WriteMediaPart(requestStream, fileStream, Boundary, progressChanged);
                     requestStream.Close();
 
                     client.BeginGetResponse(r2 => ReadFile(client, r2, completed), null);

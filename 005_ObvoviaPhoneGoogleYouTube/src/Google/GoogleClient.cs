@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Obvovia.Phone.Common;
 
 namespace Obvovia.Phone.Google
@@ -59,6 +61,30 @@ namespace Obvovia.Phone.Google
             if (orderby != null) parameters.Add("orderby=" + Uri.EscapeDataString(orderby));
 
             return new Uri(parameters.Count == 0 ? baseUrl : baseUrl + "?" + string.Join("&", parameters), UriKind.Absolute);
+        }
+
+        /// <summary>
+        /// Writes the media part of a multipart/related upload, whose headers the caller wrote:
+        /// the content, reporting the percentage sent, then the closing boundary.
+        /// </summary>
+        internal static void WriteMediaPart(Stream requestStream, Stream content, string boundary, Action<double> progressChanged)
+        {
+            long total = content.CanSeek ? content.Length - content.Position : 0;
+            long sent = 0;
+            var buffer = new byte[16384];
+            int read;
+            while ((read = content.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                requestStream.Write(buffer, 0, read);
+                sent += read;
+                if (progressChanged != null && total > 0)
+                {
+                    progressChanged(100.0 * sent / total);
+                }
+            }
+
+            var tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+            requestStream.Write(tail, 0, tail.Length);
         }
     }
 }

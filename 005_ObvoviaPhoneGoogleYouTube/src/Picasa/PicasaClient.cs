@@ -142,22 +142,7 @@ namespace Obvovia.Phone.Google.Picasa
                         + GetPhotoXml(name, summary, keywords) + "\r\n--" + boundary + "\r\nContent-Type: " + contentType + "\r\n\r\n");
                     requestStream.Write(head, 0, head.Length);
 
-                    long total = stream.CanSeek ? stream.Length - stream.Position : 0;
-                    long sent = 0;
-                    var buffer = new byte[16384];
-                    int read;
-                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                    {
-                        requestStream.Write(buffer, 0, read);
-                        sent += read;
-                        if (progressChanged != null && total > 0)
-                        {
-                            progressChanged(100.0 * sent / total);
-                        }
-                    }
-
-                    var tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
-                    requestStream.Write(tail, 0, tail.Length);
+                    WriteMediaPart(requestStream, stream, boundary, progressChanged);
                     requestStream.Close();
 
                     client.BeginGetResponse(r2 =>
