@@ -75,21 +75,7 @@ namespace System.Windows.Controls
             object found;
             if (root.NameScope != null && root.NameScope.TryGetValue(childName, out found))
                 return found as DependencyObject;
-            return FindChild(root, childName);
-        }
-
-        private static FrameworkElement FindChild(UIElement element, string name)
-        {
-            var fe = element as FrameworkElement;
-            if (fe != null && fe.Name == name)
-                return fe;
-            foreach (var child in element.VisualChildren)
-            {
-                var found = FindChild(child, name);
-                if (found != null)
-                    return found;
-            }
-            return null;
+            return (root.Name == childName ? root : FindDescendant(root, childName)) as DependencyObject;
         }
 
         /// <summary>

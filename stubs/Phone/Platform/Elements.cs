@@ -401,7 +401,7 @@ namespace System.Windows
             return FindDescendant(this, name);
         }
 
-        private static object FindDescendant(UIElement element, string name)
+        internal static object FindDescendant(UIElement element, string name)
         {
             foreach (var child in element.VisualChildren)
             {
