@@ -75,11 +75,6 @@ namespace Obvovia.Phone.Common
         private static void WriteBody(Stream body, string boundary, IDictionary<string, string> values,
                                       IEnumerable<MultiPartPostPart> files, Action<double> progressChanged)
         {
-            var fields = new List<KeyValuePair<string, string>>();
-            if (values != null)
-            {
-                fields.AddRange(values);
-            }
             long total = 0;
             foreach (var part in files)
             {
@@ -89,9 +84,12 @@ namespace Obvovia.Phone.Common
                 }
             }
 
-            foreach (var field in fields)
+            if (values != null)
             {
-                WriteText(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field.Key + "\"\r\n\r\n" + field.Value + "\r\n");
+                foreach (var field in values)
+                {
+                    WriteText(body, "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + field.Key + "\"\r\n\r\n" + field.Value + "\r\n");
+                }
             }
             long sent = 0;
             var buffer = new byte[16384];
