@@ -227,22 +227,7 @@ namespace Obvovia.Tests.Drive
         /// </summary>
         private static string SignIn()
         {
-            LocalServices.Folder("drive");
-            var page = (HttpWebRequest)WebRequestCreator.ClientHttp.Create(new Uri(GoogleClient.GetRequestUrl("drive-tests", "https://www.googleapis.com/auth/drive", "http://localhost")));
-            page.AllowAutoRedirect = false;
-            WebResponse response;
-            try
-            {
-                response = page.GetResponse();
-            }
-            catch (WebException e)
-            {
-                response = e.Response;
-            }
-            string location = response.Headers["Location"];
-            string code = location.Substring(location.IndexOf("code=") + 5);
-            var token = Wait<AsyncResult<OAuth2Token>>(cb => GoogleClient.ExchangeCodeForAccessTokenAsync(code, "drive-tests", "secret", "http://localhost", cb));
-            return token.Result.AccessToken;
+            return Obvovia.Tests.YouTube.GoogleClientTests.SignIn("https://www.googleapis.com/auth/drive").AccessToken;
         }
 
         #endregion

@@ -40,9 +40,7 @@ namespace Obvovia.Tests.DropBox
             var client = new DropBoxClient(_consumer);
             DropBoxToken request = Call<DropBoxToken>(c => client.GetRequestTokenAsync(c)).Result;
 
-            var page = (HttpWebRequest)WebRequestCreator.ClientHttp.Create(new Uri(client.GetAuthorizeUrl(request.Token, "http://localhost/done")));
-            page.AllowAutoRedirect = false;
-            string location = page.GetResponse().Headers["Location"];
+            string location = LocalServices.Redirect(client.GetAuthorizeUrl(request.Token, "http://localhost/done"));
             Assert.StartsWith("http://localhost/done?uid=", location);
             Assert.EndsWith("&oauth_token=" + request.Token, location);
 

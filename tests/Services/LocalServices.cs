@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Browser;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
@@ -34,6 +36,27 @@ namespace Obvovia.Tests.Services
         public static string Folder(string service)
         {
             return Path.Combine(_data.Value, service);
+        }
+
+        /// <summary>
+        /// Opens a sign-in page as the browser would, through the phone's network, and returns the
+        /// address it redirects to.
+        /// </summary>
+        public static string Redirect(string url)
+        {
+            _ = _data.Value;
+            var page = (HttpWebRequest)WebRequestCreator.ClientHttp.Create(new Uri(url));
+            page.AllowAutoRedirect = false;
+            WebResponse response;
+            try
+            {
+                response = page.GetResponse();
+            }
+            catch (WebException e)
+            {
+                response = e.Response;
+            }
+            return response.Headers["Location"];
         }
 
         /// <summary>

@@ -241,18 +241,7 @@ namespace Obvovia.Tests.SkyDrive
         private static string SignIn()
         {
             LocalServices.Folder("skydrive");
-            var page = (HttpWebRequest)WebRequestCreator.ClientHttp.Create(new Uri(SkyDriveClient.GetRequestUrl(ClientId, "wl.skydrive wl.offline_access")));
-            page.AllowAutoRedirect = false;
-            WebResponse response;
-            try
-            {
-                response = page.GetResponse();
-            }
-            catch (WebException e)
-            {
-                response = e.Response;
-            }
-            string location = response.Headers["Location"];
+            string location = LocalServices.Redirect(SkyDriveClient.GetRequestUrl(ClientId, "wl.skydrive wl.offline_access"));
             Assert.StartsWith("https://oauth.live.com/desktop?code=", location);
             return location.Substring(location.IndexOf("code=") + 5);
         }

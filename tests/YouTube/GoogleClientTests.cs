@@ -22,18 +22,8 @@ namespace Obvovia.Tests.YouTube
         internal static string GetCode(string scope)
         {
             LocalServices.Folder("google");
-            var page = (HttpWebRequest)WebRequestCreator.ClientHttp.Create(new Uri(GoogleClient.GetRequestUrl(ClientId, scope, "http://localhost")));
-            page.AllowAutoRedirect = false;
-            WebResponse response;
-            try
-            {
-                response = page.GetResponse();
-            }
-            catch (WebException e)
-            {
-                response = e.Response;
-            }
-            var callback = new Uri(response.Headers["Location"]);
+            string location = LocalServices.Redirect(GoogleClient.GetRequestUrl(ClientId, scope, "http://localhost"));
+            var callback = new Uri(location);
             Assert.Equal("localhost", callback.Host);
             return callback.Query.Substring(callback.Query.IndexOf("code=") + 5);
         }
