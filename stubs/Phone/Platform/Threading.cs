@@ -108,6 +108,8 @@ namespace System.Windows.Threading
                 timer.RaiseTick();
                 count++;
             }
+            if (Media.CompositionTarget.RaiseRendering())
+                count++;
             return count;
         }
     }
