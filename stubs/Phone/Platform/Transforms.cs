@@ -1,5 +1,5 @@
 // Stand-in for the phone platform's transforms (System.Windows.Media): Matrix, MatrixTransform,
-// TranslateTransform and TransformGroup as values, and the bounds a transform maps a rectangle to.
+// TranslateTransform, CompositeTransform and TransformGroup as values, and the bounds a transform maps a rectangle to.
 // Nothing is drawn with them.
 using System.Collections.ObjectModel;
 
@@ -91,6 +91,60 @@ namespace System.Windows.Media
         internal override Matrix Value
         {
             get { return new Matrix(1, 0, 0, 1, X, Y); }
+        }
+    }
+
+    /// <summary>
+    /// Scales about (CenterX, CenterY), then translates.
+    /// </summary>
+    public sealed class CompositeTransform : Transform
+    {
+        public static readonly DependencyProperty ScaleXProperty = DependencyProperty.Register("ScaleX", typeof(double), typeof(CompositeTransform), new PropertyMetadata(1.0));
+        public static readonly DependencyProperty ScaleYProperty = DependencyProperty.Register("ScaleY", typeof(double), typeof(CompositeTransform), new PropertyMetadata(1.0));
+        public static readonly DependencyProperty TranslateXProperty = DependencyProperty.Register("TranslateX", typeof(double), typeof(CompositeTransform), new PropertyMetadata(0.0));
+        public static readonly DependencyProperty TranslateYProperty = DependencyProperty.Register("TranslateY", typeof(double), typeof(CompositeTransform), new PropertyMetadata(0.0));
+        public static readonly DependencyProperty CenterXProperty = DependencyProperty.Register("CenterX", typeof(double), typeof(CompositeTransform), new PropertyMetadata(0.0));
+        public static readonly DependencyProperty CenterYProperty = DependencyProperty.Register("CenterY", typeof(double), typeof(CompositeTransform), new PropertyMetadata(0.0));
+
+        public double ScaleX
+        {
+            get { return (double)GetValue(ScaleXProperty); }
+            set { SetValue(ScaleXProperty, value); }
+        }
+
+        public double ScaleY
+        {
+            get { return (double)GetValue(ScaleYProperty); }
+            set { SetValue(ScaleYProperty, value); }
+        }
+
+        public double TranslateX
+        {
+            get { return (double)GetValue(TranslateXProperty); }
+            set { SetValue(TranslateXProperty, value); }
+        }
+
+        public double TranslateY
+        {
+            get { return (double)GetValue(TranslateYProperty); }
+            set { SetValue(TranslateYProperty, value); }
+        }
+
+        public double CenterX
+        {
+            get { return (double)GetValue(CenterXProperty); }
+            set { SetValue(CenterXProperty, value); }
+        }
+
+        public double CenterY
+        {
+            get { return (double)GetValue(CenterYProperty); }
+            set { SetValue(CenterYProperty, value); }
+        }
+
+        internal override Matrix Value
+        {
+            get { return new Matrix(ScaleX, 0, 0, ScaleY, CenterX - ScaleX * CenterX + TranslateX, CenterY - ScaleY * CenterY + TranslateY); }
         }
     }
 
