@@ -13,15 +13,10 @@ namespace System.Windows.Navigation
 
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(object content, Uri uri)
+        internal NavigationEventArgs(object content, Uri uri, NavigationMode mode)
         {
             Content = content;
             Uri = uri;
-        }
-
-        internal NavigationEventArgs(object content, Uri uri, NavigationMode mode)
-            : this(content, uri)
-        {
             NavigationMode = mode;
         }
 

@@ -215,11 +215,9 @@ namespace Microsoft.Phone.Controls
 
         public event EventHandler<CancelEventArgs> BackKeyPress;
 
-        public event EventHandler<OrientationChangedEventArgs> OrientationChanged;
-
         /// <summary>
         /// The page's orientation; the host sets it when the phone turns, which calls
-        /// OnOrientationChanged.
+        /// OnOrientationChanged while the page is shown.
         /// </summary>
         public PageOrientation Orientation
         {
@@ -263,9 +261,6 @@ namespace Microsoft.Phone.Controls
 
         protected virtual void OnOrientationChanged(OrientationChangedEventArgs e)
         {
-            var handler = OrientationChanged;
-            if (handler != null)
-                handler(this, e);
         }
 
         internal void RaiseNavigatedTo(NavigationEventArgs e)
@@ -285,7 +280,9 @@ namespace Microsoft.Phone.Controls
 
         private static void OnOrientationPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((PhoneApplicationPage)d).OnOrientationChanged(new OrientationChangedEventArgs((PageOrientation)e.NewValue));
+            var page = (PhoneApplicationPage)d;
+            if (page.IsLoaded)
+                page.OnOrientationChanged(new OrientationChangedEventArgs((PageOrientation)e.NewValue));
         }
     }
 }
@@ -301,20 +298,6 @@ namespace Microsoft.Phone.Shell
         IList Buttons { get; }
 
         IList MenuItems { get; }
-    }
-
-    public interface IApplicationBarMenuItem
-    {
-        string Text { get; set; }
-
-        bool IsEnabled { get; set; }
-
-        event EventHandler Click;
-    }
-
-    public interface IApplicationBarIconButton : IApplicationBarMenuItem
-    {
-        Uri IconUri { get; set; }
     }
 
     /// <summary>
@@ -346,7 +329,7 @@ namespace Microsoft.Phone.Shell
         }
     }
 
-    public class ApplicationBarMenuItem : IApplicationBarMenuItem
+    public class ApplicationBarMenuItem
     {
         public ApplicationBarMenuItem()
         {
@@ -376,43 +359,17 @@ namespace Microsoft.Phone.Shell
         }
     }
 
-    public class ApplicationBarIconButton : ApplicationBarMenuItem, IApplicationBarIconButton
+    public class ApplicationBarIconButton : ApplicationBarMenuItem
     {
-        public ApplicationBarIconButton()
-        {
-        }
-
-        public ApplicationBarIconButton(Uri iconUri)
-        {
-            IconUri = iconUri;
-        }
-
         public Uri IconUri { get; set; }
     }
 
     /// <summary>
-    /// The status bar at the top of the screen: whether a page shows it.
+    /// The status bar at the top of the screen: whether a page shows it (kept; not drawn).
     /// </summary>
     public static class SystemTray
     {
         public static readonly DependencyProperty IsVisibleProperty = DependencyProperty.RegisterAttached("IsVisible", typeof(bool), typeof(SystemTray), new PropertyMetadata(true));
-
-        public static bool IsVisible
-        {
-            get
-            {
-                var frame = Application.Current == null ? null : Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
-                var page = frame == null ? null : frame.Content as DependencyObject;
-                return page == null || GetIsVisible(page);
-            }
-            set
-            {
-                var frame = Application.Current == null ? null : Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
-                var page = frame == null ? null : frame.Content as DependencyObject;
-                if (page != null)
-                    SetIsVisible(page, value);
-            }
-        }
 
         public static bool GetIsVisible(DependencyObject element)
         {
