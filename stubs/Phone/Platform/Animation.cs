@@ -1,6 +1,8 @@
 // Stand-in for the phone platform's animations (System.Windows.Media.Animation, Duration):
 // nothing moves over time. Storyboard.Begin sets each animation's end value on its target
-// property at once and raises Completed on the dispatcher's next turn.
+// property at once and raises Completed on the dispatcher's next turn. A TargetName is looked up
+// in the names of the XAML the timeline was read from.
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 namespace System.Windows
@@ -39,6 +41,27 @@ namespace System.Windows.Media.Animation
 
         public event EventHandler Completed;
 
+        /// <summary>
+        /// The names of the XAML this timeline was read from (set by the XAML reader).
+        /// </summary>
+        internal Dictionary<string, object> NameScope { get; set; }
+
+        /// <summary>
+        /// Storyboard.Target, else the element named by Storyboard.TargetName.
+        /// </summary>
+        internal DependencyObject Target
+        {
+            get
+            {
+                var target = (DependencyObject)GetValue(Storyboard.TargetProperty);
+                var name = (string)GetValue(Storyboard.TargetNameProperty);
+                object named;
+                if (target == null && name != null && NameScope != null && NameScope.TryGetValue(name, out named))
+                    target = named as DependencyObject;
+                return target;
+            }
+        }
+
         internal void RaiseCompleted()
         {
             var handler = Completed;
@@ -62,6 +85,7 @@ namespace System.Windows.Media.Animation
     {
         public static readonly DependencyProperty TargetProperty = DependencyProperty.RegisterAttached("Target", typeof(DependencyObject), typeof(Storyboard), new PropertyMetadata(null));
         public static readonly DependencyProperty TargetPropertyProperty = DependencyProperty.RegisterAttached("TargetProperty", typeof(PropertyPath), typeof(Storyboard), new PropertyMetadata(null));
+        public static readonly DependencyProperty TargetNameProperty = DependencyProperty.RegisterAttached("TargetName", typeof(string), typeof(Storyboard), new PropertyMetadata(null));
 
         private readonly TimelineCollection _children = new TimelineCollection();
 
@@ -85,19 +109,29 @@ namespace System.Windows.Media.Animation
             return (PropertyPath)element.GetValue(TargetPropertyProperty);
         }
 
+        public static void SetTargetName(Timeline element, string name)
+        {
+            element.SetValue(TargetNameProperty, name);
+        }
+
+        public static string GetTargetName(Timeline element)
+        {
+            return (string)element.GetValue(TargetNameProperty);
+        }
+
         /// <summary>
         /// Children without their own target or property use the storyboard's.
         /// </summary>
         public void Begin()
         {
-            ApplyEnd((DependencyObject)GetValue(TargetProperty), GetTargetProperty(this));
+            ApplyEnd(Target, GetTargetProperty(this));
             Dispatcher.BeginInvoke(() => RaiseCompleted());
         }
 
         internal override void ApplyEnd(DependencyObject target, PropertyPath path)
         {
             foreach (var child in _children)
-                child.ApplyEnd((DependencyObject)child.GetValue(TargetProperty) ?? target, GetTargetProperty(child) ?? path);
+                child.ApplyEnd(child.Target ?? target, GetTargetProperty(child) ?? path);
         }
 
         public void Stop()

@@ -1,13 +1,61 @@
 // Stand-in for the phone platform's application object (System.Windows.Application) and the
 // designer flag (System.ComponentModel.DesignerProperties): the app made last is the current
-// one; code never runs in a designer here.
+// one; code never runs in a designer here. LoadComponent reads a component's XAML (Xaml.cs).
+using System.Collections;
+using System.Collections.Generic;
+
 namespace System.Windows
 {
     public class Application
     {
+        private readonly List<object> _lifetimeObjects = new List<object>();
+        private ResourceDictionary _resources = new ResourceDictionary();
+
         public Application()
         {
             Current = this;
+        }
+
+        /// <summary>
+        /// Reads the XAML at the component address (/Assembly;component/path) onto the component:
+        /// what a generated InitializeComponent calls.
+        /// </summary>
+        public static void LoadComponent(object component, Uri resourceLocator)
+        {
+            Markup.XamlLoader.LoadComponent(component, resourceLocator);
+        }
+
+        /// <summary>
+        /// The application's resources: App.xaml's, and where {StaticResource} looks after the
+        /// element's own.
+        /// </summary>
+        public ResourceDictionary Resources
+        {
+            get { return _resources; }
+            set { _resources = value; }
+        }
+
+        /// <summary>
+        /// The services declared in App.xaml (the phone's application service).
+        /// </summary>
+        public IList ApplicationLifetimeObjects
+        {
+            get { return _lifetimeObjects; }
+        }
+
+        public event EventHandler<ApplicationUnhandledExceptionEventArgs> UnhandledException;
+
+        /// <summary>
+        /// Host side: reports an exception that escaped the app's code; true when a handler
+        /// marked it handled.
+        /// </summary>
+        internal bool RaiseUnhandledException(Exception exception)
+        {
+            var e = new ApplicationUnhandledExceptionEventArgs(exception, false);
+            var handler = UnhandledException;
+            if (handler != null)
+                handler(this, e);
+            return e.Handled;
         }
 
         public static Application Current { get; private set; }
@@ -16,6 +64,19 @@ namespace System.Windows
         /// The element the phone shows: the app's frame.
         /// </summary>
         public UIElement RootVisual { get; set; }
+    }
+
+    public class ApplicationUnhandledExceptionEventArgs : EventArgs
+    {
+        public ApplicationUnhandledExceptionEventArgs(Exception ex, bool handled)
+        {
+            ExceptionObject = ex;
+            Handled = handled;
+        }
+
+        public Exception ExceptionObject { get; set; }
+
+        public bool Handled { get; set; }
     }
 }
 

@@ -1,8 +1,10 @@
 // Stand-in for the phone platform's control model (System.Windows.Controls): Control with its
 // template, ContentControl, ContentPresenter and UserControl. A control builds its Template's
 // elements when it enters the shown tree (there is no measure pass), then calls
-// OnApplyTemplate; GetTemplateChild finds the template's named parts. A content control without
-// a template shows its content itself; with one, the template's first ContentPresenter does.
+// OnApplyTemplate; GetTemplateChild finds the template's named parts. Setting DefaultStyleKey
+// applies the style of that key from the control's assembly's themes/generic.xaml at once (see
+// Xaml.cs). A content control without a template shows its content itself; with one, the
+// template's first ContentPresenter does.
 using System.Collections.Generic;
 
 namespace System.Windows.Controls
@@ -12,8 +14,13 @@ namespace System.Windows.Controls
         public static readonly DependencyProperty TemplateProperty = DependencyProperty.Register("Template", typeof(ControlTemplate), typeof(Control), new PropertyMetadata(null, OnTemplateChanged));
         public static readonly DependencyProperty IsEnabledProperty = DependencyProperty.Register("IsEnabled", typeof(bool), typeof(Control), new PropertyMetadata(true));
         public static readonly DependencyProperty FontWeightProperty = DependencyProperty.Register("FontWeight", typeof(FontWeight), typeof(Control), new PropertyMetadata(FontWeights.Normal));
+        public static readonly DependencyProperty FontFamilyProperty = DependencyProperty.Register("FontFamily", typeof(Media.FontFamily), typeof(Control), new PropertyMetadata(null));
+        public static readonly DependencyProperty FontSizeProperty = DependencyProperty.Register("FontSize", typeof(double), typeof(Control), new PropertyMetadata(20.0));
+        public static readonly DependencyProperty ForegroundProperty = DependencyProperty.Register("Foreground", typeof(Media.Brush), typeof(Control), new PropertyMetadata(null));
+        public static readonly DependencyProperty HorizontalContentAlignmentProperty = DependencyProperty.Register("HorizontalContentAlignment", typeof(HorizontalAlignment), typeof(Control), new PropertyMetadata(HorizontalAlignment.Center));
 
         private UIElement _templateRoot;
+        private object _defaultStyleKey;
 
         public ControlTemplate Template
         {
@@ -33,10 +40,45 @@ namespace System.Windows.Controls
             set { SetValue(FontWeightProperty, value); }
         }
 
+        public Media.FontFamily FontFamily
+        {
+            get { return (Media.FontFamily)GetValue(FontFamilyProperty); }
+            set { SetValue(FontFamilyProperty, value); }
+        }
+
+        public double FontSize
+        {
+            get { return (double)GetValue(FontSizeProperty); }
+            set { SetValue(FontSizeProperty, value); }
+        }
+
+        public Media.Brush Foreground
+        {
+            get { return (Media.Brush)GetValue(ForegroundProperty); }
+            set { SetValue(ForegroundProperty, value); }
+        }
+
+        public HorizontalAlignment HorizontalContentAlignment
+        {
+            get { return (HorizontalAlignment)GetValue(HorizontalContentAlignmentProperty); }
+            set { SetValue(HorizontalContentAlignmentProperty, value); }
+        }
+
         /// <summary>
-        /// The key of the control's default style in its assembly's themes/generic.xaml.
+        /// The key of the control's default style in its assembly's themes/generic.xaml: setting
+        /// it (in the control's constructor) sets that style's values.
         /// </summary>
-        protected object DefaultStyleKey { get; set; }
+        protected object DefaultStyleKey
+        {
+            get { return _defaultStyleKey; }
+            set
+            {
+                _defaultStyleKey = value;
+                var style = Markup.XamlLoader.GetDefaultStyle(value as Type);
+                if (style != null)
+                    style.Apply(this);
+            }
+        }
 
         internal UIElement TemplateRoot
         {
@@ -51,7 +93,7 @@ namespace System.Windows.Controls
         {
             if (_templateRoot != null || Template == null)
                 return false;
-            _templateRoot = Template.CreateContent() as UIElement;
+            _templateRoot = Template.CreateContent(this) as UIElement;
             if (_templateRoot == null)
                 return false;
             AddVisualChild(_templateRoot);

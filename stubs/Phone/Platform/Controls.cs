@@ -289,14 +289,15 @@ namespace System.Windows
     public abstract class FrameworkTemplate : DependencyObject
     {
         /// <summary>
-        /// Builds a new copy of the template's elements (set by whoever made the template: the
-        /// XAML loader). The root's NameScope holds the named elements.
+        /// Builds a new copy of the template's elements for the templated parent (null for a
+        /// data template); set by whoever made the template: the XAML loader. The root's
+        /// NameScope holds the named elements.
         /// </summary>
-        internal Func<DependencyObject> Build { get; set; }
+        internal Func<DependencyObject, DependencyObject> Build { get; set; }
 
-        internal DependencyObject CreateContent()
+        internal DependencyObject CreateContent(DependencyObject templatedParent)
         {
-            return Build == null ? null : Build();
+            return Build == null ? null : Build(templatedParent);
         }
     }
 
@@ -304,7 +305,7 @@ namespace System.Windows
     {
         public DependencyObject LoadContent()
         {
-            return CreateContent();
+            return CreateContent(null);
         }
     }
 }

@@ -1,8 +1,8 @@
 // Stand-in for the phone platform's styles, templates, resources and visual states
 // (System.Windows, System.Windows.Markup): styles set their values when assigned, control
 // templates build their elements when the control is loaded (see ControlModel.cs), visual states
-// run their storyboards. Reading XAML (ResourceDictionary.Source, XamlReader) is the XAML
-// runtime's work, which this stand-in does not have yet.
+// run their storyboards. ResourceDictionary.Source and XamlReader read XAML with the reader in
+// Xaml.cs.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -84,6 +84,25 @@ namespace System.Windows
             set { SetValue(StyleProperty, value); }
         }
 
+        private ResourceDictionary _resources;
+
+        /// <summary>
+        /// The element's own resources (XAML's Resources property element), made on first read.
+        /// </summary>
+        public ResourceDictionary Resources
+        {
+            get { return _resources ?? (_resources = new ResourceDictionary()); }
+            set { _resources = value; }
+        }
+
+        /// <summary>
+        /// The resources if the element has any, without making them.
+        /// </summary>
+        internal ResourceDictionary LocalResources
+        {
+            get { return _resources; }
+        }
+
         private static void OnStyleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var style = e.NewValue as Style;
@@ -98,20 +117,40 @@ namespace System.Windows
     }
 
     /// <summary>
-    /// Keyed resources. A missing key reads as null.
+    /// Keyed resources, then those of the merged dictionaries (the last merged first). A missing
+    /// key reads as null.
     /// </summary>
     public class ResourceDictionary : DependencyObject
     {
         private readonly Dictionary<object, object> _values = new Dictionary<object, object>();
+        private readonly Collection<ResourceDictionary> _mergedDictionaries = new Collection<ResourceDictionary>();
+        private Uri _source;
 
         public object this[object key]
         {
             get
             {
                 object value;
-                return _values.TryGetValue(key, out value) ? value : null;
+                return TryGetValue(key, out value) ? value : null;
             }
             set { _values[key] = value; }
+        }
+
+        internal bool TryGetValue(object key, out object value)
+        {
+            if (_values.TryGetValue(key, out value))
+                return true;
+            for (int i = _mergedDictionaries.Count - 1; i >= 0; i--)
+            {
+                if (_mergedDictionaries[i].TryGetValue(key, out value))
+                    return true;
+            }
+            return false;
+        }
+
+        public Collection<ResourceDictionary> MergedDictionaries
+        {
+            get { return _mergedDictionaries; }
         }
 
         public int Count
@@ -136,9 +175,18 @@ namespace System.Windows
 
         /// <summary>
         /// The XAML file (a /Assembly;component/path address) whose resources this dictionary
-        /// holds; reading it is the XAML runtime's work.
+        /// holds: setting it reads them in.
         /// </summary>
-        public Uri Source { get; set; }
+        public Uri Source
+        {
+            get { return _source; }
+            set
+            {
+                _source = value;
+                if (value != null)
+                    Markup.XamlLoader.LoadDictionary(this, value);
+            }
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -219,12 +267,11 @@ namespace System.Windows.Markup
     public static class XamlReader
     {
         /// <summary>
-        /// Builds the object that the XAML text describes: the XAML runtime's work, not in this
-        /// stand-in yet.
+        /// Builds the object that the XAML text describes (its root needs the xmlns declarations).
         /// </summary>
         public static object Load(string xaml)
         {
-            throw new NotSupportedException("The platform stand-in has no XAML runtime yet.");
+            return XamlLoader.Load(xaml);
         }
     }
 }
