@@ -362,8 +362,6 @@ namespace Obvovia.Phone
         }
 
         public void ShowUploadFormAsync<M, V>(IDispatcher dispatcher, List<Common.Tuple<M, V, Common.FileInfo>> data, DataTemplate template = null, string caption = null, MessageBoxButton button = MessageBoxButton.OKCancel, Action<MessageBoxResult> completed = null)
-            where M : FileSystemItemViewModel
-            where V : FileSystemItemViewModel
         {
             // Only the second item of the first tuple is shown. An empty list throws from First().
             this.ShowFormAsync(dispatcher, data.First().Item2, template, caption, button, completed);
@@ -444,6 +442,7 @@ namespace Obvovia.Phone
             dispatcher.BeginInvoke(() =>
             {
                 // AlbumPath is cleared so a previous album doesn't stay on the shared viewer.
+                PhotoViewerViewModel.Instance.Context = dispatcher;
                 PhotoViewerViewModel.Instance.PhotoPath = photoPath;
                 PhotoViewerViewModel.Instance.AlbumPath = null;
                 

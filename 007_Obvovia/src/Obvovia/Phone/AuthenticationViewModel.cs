@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using Obvovia.Phone.UI.Resources;
 
 namespace Obvovia.Phone

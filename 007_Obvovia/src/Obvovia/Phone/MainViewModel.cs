@@ -80,8 +80,7 @@ namespace Obvovia.Phone
                     RaisePropertyChanged("LastTwoSelectedItem");
                     RaisePropertyChanged("LastThreeSelectedItem");
                 };
-                RaisePropertyChanged("FileSystem");
-                RaisePropertyChanged("ActionManager");
+                RaisePropertyChanged("GlobalManager");
             }
         }
 

@@ -242,11 +242,11 @@ namespace Obvovia.Phone
                     _scrollToBottom = false;
                     if (_draggingDirection == null)
                     {
-                        _draggingDirection = Math.Abs(e.DeltaManipulation.Translation.X) > Math.Abs(e.DeltaManipulation.Translation.Y) ? Orientation.Horizontal : Orientation.Vertical;
+                        _draggingDirection = Math.Abs(e.DeltaManipulation.Translation.X) > Math.Abs(e.DeltaManipulation.Translation.Y) ? System.Windows.Controls.Orientation.Horizontal : System.Windows.Controls.Orientation.Vertical;
                     }
 
                     // The null test is redundant after the assignment above and has no effect.
-                    if (_draggingDirection == Orientation.Vertical && (_draggingDirection != null))
+                    if (_draggingDirection == System.Windows.Controls.Orientation.Vertical && (_draggingDirection != null))
                     {
                         // A vertical drag switches to Details mode, which shows the comments that
                         // scroll up below the photo.
@@ -296,7 +296,7 @@ namespace Obvovia.Phone
                 {
                     // Only the velocity on the locked axis is kept, so a flick on the photo strip
                     // never also scrolls the comments.
-                    if (_draggingDirection == Orientation.Horizontal && (_draggingDirection != null))
+                    if (_draggingDirection == System.Windows.Controls.Orientation.Horizontal && (_draggingDirection != null))
                     {
                         _horizontalVelocity = e.FinalVelocities.LinearVelocity.X / _bounce;
                     }

@@ -37,7 +37,7 @@ namespace Obvovia.Phone.Views
         {
             if (e.PropertyName == "Document")
             {
-                UpdateDocument();
+                Dispatcher.BeginInvoke(() => UpdateDocument());
             }
         }
 
