@@ -499,9 +499,9 @@ namespace Obvovia.Phone.FileSystem
 
 						SkyDriveDirectory directory = item as SkyDriveDirectory;
 
-						// Only a directory whose Type is exactly "Album" is created as an album.
-						// Every other value creates an ordinary folder.
-						if (directory.Type == "Album")
+						// Only a directory whose Type is "album", in any case, is created as an
+						// album. Every other value creates an ordinary folder.
+						if (string.Equals(directory.Type, "Album", StringComparison.OrdinalIgnoreCase))
 						{
 								SkyDriveClient client = new SkyDriveClient(_accessToken);
 								client.CreateAlbumAsync(parentId, item.Name, "", r =>
@@ -589,7 +589,7 @@ namespace Obvovia.Phone.FileSystem
 						}
 						else
 						{
-								base.UploadFile(path, item, fileStream, progressChanged, completed);
+								base.UploadFileOverride(path, item, fileStream, progressChanged, completed);
 						}
 				}
 
@@ -913,7 +913,7 @@ namespace Obvovia.Phone.FileSystem
 						string dirId = Path.GetFileName(sourceDirPath);
 						// A blank target parent means the drive root, so the root id stored by
 						// Load is used instead.
-						string folderId = Path.GetParentPath(targetDirPath);
+						string folderId = GetDirectoryId(Path.GetParentPath(targetDirPath));
 
 						if (string.IsNullOrWhiteSpace(folderId))
 						{
@@ -931,7 +931,7 @@ namespace Obvovia.Phone.FileSystem
 												// change, so both listings are invalidated.
 												Refresh(Path.GetParentPath(sourceDirPath));
 												Refresh(Path.GetParentPath(targetDirPath));
-												transaction.End(new SkyDriveFile(r.Result));
+												transaction.End(new SkyDriveDirectory(r.Result));
 										}
 										else
 										{
@@ -963,7 +963,7 @@ namespace Obvovia.Phone.FileSystem
 				private void MoveFileTransaction(string sourceFilePath, string targetFilePath, Transaction<FileSystemItem> transaction)
 				{
 						string fileId = Path.GetFileName(sourceFilePath);
-						string folderId = Path.GetParentPath(targetFilePath);
+						string folderId = GetDirectoryId(Path.GetParentPath(targetFilePath));
 
 						// A blank target folder maps to the root id obtained in Load.
 						if (string.IsNullOrWhiteSpace(folderId))
@@ -1007,7 +1007,7 @@ namespace Obvovia.Phone.FileSystem
 				private void CopyFileTransaction(string sourceFilePath, string targetFilePath, Transaction<FileSystemItem> transaction)
 				{
 						string fileId = Path.GetFileName(sourceFilePath);
-						string folderId = Path.GetParentPath(targetFilePath);
+						string folderId = GetDirectoryId(Path.GetParentPath(targetFilePath));
 
 						if (string.IsNullOrWhiteSpace(folderId))
 						{

@@ -535,9 +535,9 @@ namespace Obvovia.Phone.FileSystem
                             // The parent of the upload path is refreshed so the new video shows up
                             // when the folder is listed next.
                             this.Refresh(Path.GetParentPath(path), true, true);
-                            // The item returned is built from an empty Video, not from the
-                            // uploaded one. Callers get no id or metadata from it.
-                            transaction.End(new YouTubeVideo(new Video()));
+                            // The upload's answer carries no video, so the item passed in is
+                            // returned. Callers get no id from it until the folder is listed again.
+                            transaction.End(item);
                         }
                         else
                         {
@@ -696,7 +696,7 @@ namespace Obvovia.Phone.FileSystem
 
         protected override void DeleteFileOverride(string path, Action<AsyncResult> completed)
         {
-            this.ExecuteTransaction(DeleteVideoTransaction, path, r =>
+            this.ExecuteTransaction<string, bool>(DeleteVideoTransaction, path, r =>
                 {
                     if (r.Error == null)
                     {
@@ -743,7 +743,7 @@ namespace Obvovia.Phone.FileSystem
 
         protected override void DeleteDirectoryOverride(string path, Action<AsyncResult> completed)
         {
-            this.ExecuteTransaction(DeletePlaylistTransaction, path, r =>
+            this.ExecuteTransaction<string, bool>(DeletePlaylistTransaction, path, r =>
                 {
                     if (r.Error == null)
                     {
