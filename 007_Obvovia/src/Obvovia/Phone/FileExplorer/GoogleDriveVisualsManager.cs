@@ -6,10 +6,13 @@ namespace Obvovia.Phone.FileExplorer
     public class GoogleDriveVisualsManager : VisualsManager
     {
         /// <summary>
-        /// Every item, file or folder, gets a GoogleDriveFileViewModel whatever the directory.
+        /// A folder gets a GoogleDriveDirectoryViewModel and a file a GoogleDriveFileViewModel,
+        /// whatever the directory.
         /// </summary>
         public override FileSystemItemViewModel GetViewModel(string directoryId, FileSystemItem item)
         {
+            if (item.IsDirectory)
+                return new GoogleDriveDirectoryViewModel { Data = item };
             return new GoogleDriveFileViewModel { Data = item };
         }
     }

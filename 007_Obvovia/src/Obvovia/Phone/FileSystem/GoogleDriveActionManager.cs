@@ -29,13 +29,13 @@ namespace Obvovia.Phone.FileSystem
             AddOpenFileLinkAction(context, actions, Phone.UI.Resources.GoogleDriveResources.OpenLabel);
 
             // New uploads start as a file with the "image/jpeg" content type; the second delegate
-            // wraps the created item in a view model and casts it with "as", so an item of another
-            // type ends up with null Data.
+            // names it after the picked file and wraps it in a view model, casting it with "as",
+            // so an item of another type ends up with null Data.
             AddUploadFiles<GoogleDriveFileViewModel>(
                 context,
                 actions,
                 () => new GoogleDriveFile("image/jpeg"),
-                (item, name, fileStream) => new GoogleDriveFileViewModel() { Data = item as GoogleDriveFile });
+                (item, name, fileStream) => { item.Name = name; return new GoogleDriveFileViewModel() { Data = item as GoogleDriveFile }; });
 
             var newFolderTitle = GlobalResources.CreateFolderLabel;
             // The new folder gets its default name from the global resources rather than from the

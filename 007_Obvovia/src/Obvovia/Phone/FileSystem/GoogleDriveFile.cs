@@ -61,9 +61,9 @@ namespace Obvovia.Phone.FileSystem
             }
         }
 
-        public double Width { get; private set; }
+        public double Width { get; protected set; }
 
-        public double Height { get; private set; }
+        public double Height { get; protected set; }
 
         public Uri Content { get; private set; }
 

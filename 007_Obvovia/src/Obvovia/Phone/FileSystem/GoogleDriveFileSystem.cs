@@ -606,9 +606,9 @@ namespace Obvovia.Phone.FileSystem
         {
             var sourceFileId = Path.GetFileName(sourceFilePath);
 
-            // For copy and move, the target path is the new item's path, and its parent segment
-            // names the destination folder.
-            var targetFolderId = Path.GetParentPath(targetFilePath);
+            // For copy and move, the target path is the new item's path, and the last segment of
+            // its parent path names the destination folder.
+            var targetFolderId = Path.GetFileName(Path.GetParentPath(targetFilePath));
             if (string.IsNullOrWhiteSpace(targetFolderId))
             {
                 targetFolderId = "root";
@@ -665,7 +665,7 @@ namespace Obvovia.Phone.FileSystem
         {
             var sourceDirId = Path.GetFileName(sourceDirPath);
 
-            var targetParentDirId = Path.GetParentPath(targetDirPath);
+            var targetParentDirId = Path.GetFileName(Path.GetParentPath(targetDirPath));
             if (string.IsNullOrWhiteSpace(targetParentDirId))
             {
                 targetParentDirId = "root";
@@ -731,7 +731,7 @@ namespace Obvovia.Phone.FileSystem
         {
             var sourceFileId = Path.GetFileName(sourceFilePath);
 
-            var targetFolderId = Path.GetParentPath(targetFilePath);
+            var targetFolderId = Path.GetFileName(Path.GetParentPath(targetFilePath));
             if (string.IsNullOrWhiteSpace(targetFolderId))
             {
                 targetFolderId = "root";
