@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using Obvovia.Phone.Common;
+using Obvovia.Tests.Services;
 
 namespace Obvovia.Tests.FileExplorer
 {
@@ -30,6 +31,7 @@ namespace Obvovia.Tests.FileExplorer
         public int BuyAppCalls;
         public string OpenableContentType;
         public List<string> OpenedFiles = new List<string>();
+        public List<FileInfo> ChosenFiles;
 
         public void BuyApp(IDispatcher dispatcher) { BuyAppCalls++; }
         public bool IsBusy { get; set; }
@@ -63,9 +65,35 @@ namespace Obvovia.Tests.FileExplorer
         public void NavigateUrl(IDispatcher dispatcher, Uri url) { throw new NotSupportedException(); }
         public void ShowMessageAsync(IDispatcher dispatcher, string message, string caption = null, MessageBoxButton button = MessageBoxButton.OK, Action<MessageBoxResult> completed = null) { throw new NotSupportedException(); }
         public void ShowFormAsync(IDispatcher dispatcher, object data, DataTemplate template = null, string caption = null, MessageBoxButton button = MessageBoxButton.OKCancel, Action<MessageBoxResult> completed = null) { throw new NotSupportedException(); }
-        public void ShowUploadFormAsync<M, V>(IDispatcher dispatcher, List<Obvovia.Phone.Common.Tuple<M, V, FileInfo>> data, DataTemplate template = null, string caption = null, MessageBoxButton button = MessageBoxButton.OKCancel, Action<MessageBoxResult> completed = null) { throw new NotSupportedException(); }
-        public void AuthenticationBrokerAsync(IDispatcher dispatcher, Uri url, Uri callbackUrl, bool isScriptEnabled = true, double width = 480, double height = 320, Action<AsyncResponse<Uri>> completed = null) { throw new NotSupportedException(); }
-        public void ChooseFilesAsync(IDispatcher dispatcher, bool multiSelect = false, string[] filters = null, Action<AsyncResponse<IEnumerable<FileInfo>>> completed = null) { throw new NotSupportedException(); }
+        public void ShowUploadFormAsync<M, V>(IDispatcher dispatcher, List<Obvovia.Phone.Common.Tuple<M, V, FileInfo>> data, DataTemplate template = null, string caption = null, MessageBoxButton button = MessageBoxButton.OKCancel, Action<MessageBoxResult> completed = null) { completed(Answer); }
+
+        /// <summary>
+        /// The sign-in popup: opens the page through the phone's network and follows its
+        /// redirects until one reaches the callback address, which it hands back.
+        /// </summary>
+        public void AuthenticationBrokerAsync(IDispatcher dispatcher, Uri url, Uri callbackUrl, bool isScriptEnabled = true, double width = 480, double height = 320, Action<AsyncResponse<Uri>> completed = null)
+        {
+            for (int redirects = 0; url != null && redirects < 10; redirects++)
+            {
+                if (url.AbsoluteUri.StartsWith(callbackUrl.AbsoluteUri, StringComparison.Ordinal))
+                {
+                    completed(new AsyncResponse<Uri>(url));
+                    return;
+                }
+                string location = LocalServices.Redirect(url.AbsoluteUri);
+                url = location == null ? null : new Uri(url, location);
+            }
+            completed(new AsyncResponse<Uri>(false));
+        }
+
+        /// <summary>
+        /// The photo chooser: picks ChosenFiles, or is dismissed when there are none.
+        /// </summary>
+        public void ChooseFilesAsync(IDispatcher dispatcher, bool multiSelect = false, string[] filters = null, Action<AsyncResponse<IEnumerable<FileInfo>>> completed = null)
+        {
+            completed(ChosenFiles == null ? new AsyncResponse<IEnumerable<FileInfo>>(false) : new AsyncResponse<IEnumerable<FileInfo>>(ChosenFiles));
+        }
+
         public void OpenAlbum(IDispatcher dispatcher, string albumPath, int photoIndex) { throw new NotSupportedException(); }
         public void OpenPhoto(IDispatcher dispatcher, string photoPath) { throw new NotSupportedException(); }
     }
