@@ -37,6 +37,7 @@ namespace Obvovia.Services
             ("youtube", (folder, tokens) => new YouTube(folder, tokens), new[] { "gdata.youtube.com", "uploads.gdata.youtube.com" }),
             ("picasa", (folder, tokens) => new Picasa(folder, tokens), new[] { "picasaweb.google.com" }),
             ("skydrive", (folder, tokens) => new SkyDrive(folder, tokens), new[] { "login.live.com", "oauth.live.com", "apis.live.net" }),
+            ("facebook", (folder, tokens) => new Facebook(folder, tokens), new[] { "graph.facebook.com", "www.facebook.com" }),
         };
 
         public static void Main(string[] args)
