@@ -41,10 +41,10 @@ namespace Obvovia.Phone.FileSystem
                 // Same extension list as the Flickr manager; a file with any other extension is
                 // not offered for upload.
                 var extensions = new string[] { ".jpg", ".jpeg", ".png", ".gif", ".psd", ".tiff", ".jp2", ".iff", ".wbmp", ".xbm" };
-                // New photos start with default settings; the picked file stream and the new photo
-                // are wrapped together in one view model.
+                // New photos start with default settings and the picked file's name; the picked
+                // file stream and the new photo are wrapped together in one view model.
                 AddUploadFiles<FacebookPhotoViewModel>(context, actions, () => new FacebookPhoto(),
-                    (item, name, filestream) => new FacebookPhotoViewModel { File = filestream, Data = item as FacebookPhoto },
+                    (item, name, filestream) => { item.Name = name; return new FacebookPhotoViewModel { File = filestream, Data = item as FacebookPhoto }; },
                     label, extensions, false);
             }
 
