@@ -50,7 +50,7 @@ namespace Obvovia.Services
             {
                 return SharedFile(context, segments[1]);
             }
-            string error = CheckSignature(query);
+            string error = OAuth1.CheckSignature(query);
             if (error != null)
             {
                 return Error(context, 401, error);
@@ -99,21 +99,6 @@ namespace Obvovia.Services
         }
 
         #region Sign-in
-        /// <summary>
-        /// Every call but the authorize page carries the oauth parameters, signed with HMAC-SHA1.
-        /// </summary>
-        private static string CheckSignature(IQueryCollection query)
-        {
-            foreach (string name in new[] { "oauth_consumer_key", "oauth_signature", "oauth_timestamp", "oauth_nonce" })
-            {
-                if (string.IsNullOrEmpty(query[name]))
-                {
-                    return "Missing " + name;
-                }
-            }
-            return query["oauth_signature_method"] == "HMAC-SHA1" ? null : "Unsupported oauth_signature_method";
-        }
-
         private Task RequestToken(HttpContext context, IQueryCollection query)
         {
             string token = TokenStore.NewToken();

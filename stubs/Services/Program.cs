@@ -1,6 +1,6 @@
 // Stand-in for the services the app talks to (DropBox, SkyDrive, Google, YouTube, Picasa, Drive,
-// and their sign-in pages): one program that serves each service's endpoints from real files
-// under DIR/<service>/. The phone stand-in sends every request here when PHONE_SERVICES is set,
+// Flickr, and their sign-in pages): one program that serves each service's endpoints from real
+// files under DIR/<service>/. The phone stand-in sends every request here when PHONE_SERVICES is set,
 // with the original URL in the header X-Original-Url; the host of that URL picks the service.
 //
 //   dotnet run --project stubs/Services -- --urls http://127.0.0.1:5080 --data DIR
@@ -37,6 +37,7 @@ namespace Obvovia.Services
             ("youtube", (folder, tokens) => new YouTube(folder, tokens), new[] { "gdata.youtube.com", "uploads.gdata.youtube.com" }),
             ("picasa", (folder, tokens) => new Picasa(folder, tokens), new[] { "picasaweb.google.com" }),
             ("skydrive", (folder, tokens) => new SkyDrive(folder, tokens), new[] { "login.live.com", "oauth.live.com", "apis.live.net" }),
+            ("flickr", (folder, tokens) => new Flickr(folder, tokens), new[] { "www.flickr.com", "api.flickr.com", "up.flickr.com", "farm1.staticflickr.com" }),
         };
 
         public static void Main(string[] args)

@@ -1,12 +1,14 @@
 // Part of the service replacements: what several of them share. DataFiles: the data folder's
 // hidden metadata files, safe new names and image sizes read from file headers. AtomFeeds: the
-// Atom pieces of the GData replacements (YouTube, Picasa).
+// Atom pieces of the GData replacements (YouTube, Picasa). OAuth1: the check of the signed
+// oauth parameters (DropBox, Flickr).
 using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Microsoft.AspNetCore.Http;
 
 namespace Obvovia.Services
 {
@@ -100,6 +102,25 @@ namespace Obvovia.Services
             {
                 return null;
             }
+        }
+    }
+
+    internal static class OAuth1
+    {
+        /// <summary>
+        /// Every OAuth 1.0 call but the authorize page carries the oauth parameters, signed with
+        /// HMAC-SHA1: null when they are there, else what is wrong.
+        /// </summary>
+        internal static string CheckSignature(IQueryCollection query)
+        {
+            foreach (string name in new[] { "oauth_consumer_key", "oauth_signature", "oauth_timestamp", "oauth_nonce" })
+            {
+                if (string.IsNullOrEmpty(query[name]))
+                {
+                    return "Missing " + name;
+                }
+            }
+            return query["oauth_signature_method"] == "HMAC-SHA1" ? null : "Unsupported oauth_signature_method";
         }
     }
 }
