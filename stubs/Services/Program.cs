@@ -1,7 +1,7 @@
 // Stand-in for the services the app talks to (DropBox, SkyDrive, Google, YouTube, Picasa, Drive,
 // Flickr, and their sign-in pages): one program that serves each service's endpoints from real
-// files under DIR/<service>/. The phone stand-in sends every request here when PHONE_SERVICES is set,
-// with the original URL in the header X-Original-Url; the host of that URL picks the service.
+// files under DIR/<service>/. The phone stand-in sends every request here when PHONE_SERVICES is
+// set, with the original URL in the header X-Original-Url; the host of that URL picks the service.
 //
 //   dotnet run --project stubs/Services -- --urls http://127.0.0.1:5080 --data DIR
 using System;
