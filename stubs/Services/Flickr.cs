@@ -188,6 +188,7 @@ namespace Obvovia.Services
                     {
                         return Fail(1, "No title specified");
                     }
+                    photo = FindPhoto(query["primary_photo_id"]);
                     if (photo == null)
                     {
                         return Fail(2, "Photo not found");
