@@ -1,7 +1,7 @@
 // Stand-in for the services the app talks to (DropBox, SkyDrive, Google, YouTube, Picasa, Drive,
-// and their sign-in pages): one program that serves each service's endpoints from real files
-// under DIR/<service>/. The phone stand-in sends every request here when PHONE_SERVICES is set,
-// with the original URL in the header X-Original-Url; the host of that URL picks the service.
+// Flickr, and their sign-in pages): one program that serves each service's endpoints from real
+// files under DIR/<service>/. The phone stand-in sends every request here when PHONE_SERVICES is
+// set, with the original URL in the header X-Original-Url; the host of that URL picks the service.
 //
 //   dotnet run --project stubs/Services -- --urls http://127.0.0.1:5080 --data DIR
 using System;
@@ -38,6 +38,7 @@ namespace Obvovia.Services
             ("picasa", (folder, tokens) => new Picasa(folder, tokens), new[] { "picasaweb.google.com" }),
             ("skydrive", (folder, tokens) => new SkyDrive(folder, tokens), new[] { "login.live.com", "oauth.live.com", "apis.live.net" }),
             ("facebook", (folder, tokens) => new Facebook(folder, tokens), new[] { "graph.facebook.com", "www.facebook.com" }),
+            ("flickr", (folder, tokens) => new Flickr(folder, tokens), new[] { "www.flickr.com", "api.flickr.com", "up.flickr.com", "farm1.staticflickr.com" }),
         };
 
         public static void Main(string[] args)
