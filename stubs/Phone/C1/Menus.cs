@@ -1,7 +1,9 @@
 // Stand-in for C1's context menu (C1.Phone: C1ContextMenu, C1MenuItem, C1Separator): Show
 // opens the menu (a popup, outside the page's tree) and raises Opened; a tap on a menu item
-// without sub-items raises ItemTap with that item as sender and closes the menu (Closed).
+// without sub-items raises ItemTap with that item as sender and closes the menu (Closed). The host
+// shows the open menus over the page.
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -25,6 +27,11 @@ namespace C1.Phone
 
     public class C1ContextMenu : ItemsControl
     {
+        /// <summary>
+        /// Host side: the menus open now, the latest last.
+        /// </summary>
+        internal static readonly List<C1ContextMenu> OpenMenus = new List<C1ContextMenu>();
+
         public C1ContextMenu()
         {
             Tap += OnTap;
@@ -53,6 +60,8 @@ namespace C1.Phone
             PlacementTarget = element;
             Position = position;
             IsOpen = true;
+            OpenMenus.Remove(this);
+            OpenMenus.Add(this);
             var opened = Opened;
             if (opened != null)
                 opened(this, new RoutedEventArgs { OriginalSource = this });
@@ -63,6 +72,7 @@ namespace C1.Phone
             if (!IsOpen)
                 return;
             IsOpen = false;
+            OpenMenus.Remove(this);
             var closed = Closed;
             if (closed != null)
                 closed(this, new RoutedEventArgs { OriginalSource = this });

@@ -1,12 +1,51 @@
 // Stand-in for the phone's network stack (System.Net.Browser.WebRequestCreator) and network
 // information (Microsoft.Phone.Net.NetworkInformation). Requests go to the local service
-// replacements when the environment variable PHONE_SERVICES names their address.
+// replacements when the environment variable PHONE_SERVICES names their address. The host reads
+// how many requests are waiting for their answer, to know when the app is idle.
+using System.Diagnostics;
+using System.Threading;
 
 namespace System.Net.Browser
 {
     public static class WebRequestCreator
     {
+        private const string RequestActivity = "System.Net.Http.HttpRequestOut";
+
         private static readonly IWebRequestCreate _clientHttp = new ClientHttpCreator();
+        private static readonly ActivityListener _requests = ListenToRequests();
+        private static int _requestsInFlight;
+
+        /// <summary>
+        /// Host side: the HTTP requests sent and not yet answered.
+        /// </summary>
+        internal static int RequestsInFlight
+        {
+            get { return Volatile.Read(ref _requestsInFlight); }
+        }
+
+        /// <summary>
+        /// Counts the requests through the activity that the HTTP stack starts for each one.
+        /// </summary>
+        private static ActivityListener ListenToRequests()
+        {
+            var listener = new ActivityListener
+            {
+                ShouldListenTo = source => source.Name == "System.Net.Http",
+                Sample = (ref ActivityCreationOptions<ActivityContext> options) => ActivitySamplingResult.PropagationData,
+                ActivityStarted = activity =>
+                {
+                    if (activity.OperationName == RequestActivity)
+                        Interlocked.Increment(ref _requestsInFlight);
+                },
+                ActivityStopped = activity =>
+                {
+                    if (activity.OperationName == RequestActivity)
+                        Interlocked.Decrement(ref _requestsInFlight);
+                }
+            };
+            ActivitySource.AddActivityListener(listener);
+            return listener;
+        }
 
         /// <summary>
         /// The client HTTP stack.

@@ -1,0 +1,237 @@
+// Stand-in for the phone's screen (the host's part): what the phone drew, written as text. Each
+// visible element that shows something is one line, indented by the depth of the shown elements
+// that hold it: texts, text boxes with their text, buttons, list items with their texts, images
+// with their source or size, the browser's address. Layout panels, templates and invisible or
+// collapsed elements add no line. The same walk finds the element the user names in a command.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media.Imaging;
+using C1.Phone;
+using Microsoft.Phone.Controls;
+
+namespace Obvovia.PhoneHost
+{
+    /// <summary>
+    /// One element as shown: its line, and the texts and name a command can call it by.
+    /// </summary>
+    public sealed class ShownElement
+    {
+        public ShownElement(UIElement element, int depth, string line, IList<string> texts)
+        {
+            Element = element;
+            Depth = depth;
+            Line = line;
+            Texts = texts;
+        }
+
+        public UIElement Element { get; private set; }
+
+        public int Depth { get; private set; }
+
+        public string Line { get; private set; }
+
+        public IList<string> Texts { get; private set; }
+
+        public string Name
+        {
+            get
+            {
+                var element = Element as FrameworkElement;
+                return element == null ? "" : element.Name;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Walks the shown elements under a root, in the order the phone drew them.
+    /// </summary>
+    public static class ScreenText
+    {
+        /// <summary>
+        /// The lines of the elements under root (root itself included), at depth and below.
+        /// </summary>
+        public static List<ShownElement> Walk(UIElement root, int depth)
+        {
+            var shown = new List<ShownElement>();
+            Walk(root, depth, shown, new HashSet<UIElement>());
+            return shown;
+        }
+
+        public static bool IsShown(UIElement element)
+        {
+            return element.Visibility == Visibility.Visible && element.Opacity > 0;
+        }
+
+        private static void Walk(UIElement element, int depth, List<ShownElement> shown, HashSet<UIElement> items)
+        {
+            if (element == null || !IsShown(element))
+                return;
+            var texts = new List<string>();
+            string line = Describe(element, items, texts);
+            if (line != null)
+            {
+                shown.Add(new ShownElement(element, depth, line, texts));
+                if (IsLeaf(element, items))
+                    return;
+                depth++;
+            }
+            var itemsControl = element as ItemsControl;
+            if (itemsControl != null)
+            {
+                DependencyObject container;
+                for (int i = 0; (container = itemsControl.ItemContainerGenerator.ContainerFromIndex(i)) != null; i++)
+                    items.Add((UIElement)container);
+            }
+            foreach (var child in element.VisualChildren.ToList())
+                Walk(child, depth, shown, items);
+        }
+
+        /// <summary>
+        /// Elements shown as one line with everything they hold: buttons, text boxes, menu items,
+        /// and list items without buttons or boxes of their own.
+        /// </summary>
+        private static bool IsLeaf(UIElement element, HashSet<UIElement> items)
+        {
+            return element is ButtonBase || element is TextBox || element is C1TextBoxBase || element is C1MenuItem
+                || element is Image || element is TextBlock || element is WebBrowser
+                || (items.Contains(element) && !HoldsControls(element));
+        }
+
+        private static bool HoldsControls(UIElement element)
+        {
+            foreach (var child in element.VisualChildren)
+                if ((IsShown(child) && (child is ButtonBase || child is TextBox || child is C1TextBoxBase)) || HoldsControls(child))
+                    return true;
+            return false;
+        }
+
+        /// <summary>
+        /// The element's line, or null for an element that only holds others; texts gets what
+        /// the line shows, for finding the element by it.
+        /// </summary>
+        private static string Describe(UIElement element, HashSet<UIElement> items, List<string> texts)
+        {
+            string name = NameOf(element);
+            var textBlock = element as TextBlock;
+            if (textBlock != null)
+            {
+                if (string.IsNullOrWhiteSpace(textBlock.Text))
+                    return null;
+                texts.Add(textBlock.Text.Trim());
+                return name == "" ? texts[0] : "[text " + name + "] " + texts[0];
+            }
+            var textBox = element as TextBox;
+            if (textBox != null)
+                return Control("textbox", name, textBox, "\"" + textBox.Text + "\"");
+            var c1TextBox = element as C1TextBoxBase;
+            if (c1TextBox != null)
+                return Control("textbox", name, c1TextBox, "\"" + c1TextBox.C1Text + "\"");
+            var menuItem = element as C1MenuItem;
+            if (menuItem != null)
+            {
+                texts.Add(Convert.ToString(menuItem.Header));
+                return Control("item", name, menuItem, texts[0]);
+            }
+            var image = element as Image;
+            if (image != null)
+            {
+                string source = ImageText(image);
+                return source == null ? null : "[image" + (name == "" ? "" : " " + name) + "] " + source;
+            }
+            var browser = element as WebBrowser;
+            if (browser != null)
+                return "[browser" + (name == "" ? "" : " " + name) + "] " + browser.Source;
+            var progress = element as PerformanceProgressBar;
+            if (progress != null)
+                return progress.IsIndeterminate ? "[working]" : null;
+            var button = element as ButtonBase;
+            if (button != null)
+                return Control("button", name, button, Inner(element, texts));
+            if (items.Contains(element) && !HoldsControls(element))
+            {
+                string inner = Inner(element, texts);
+                return inner == "" ? null : "[item" + (name == "" ? "" : " " + name) + "] " + inner;
+            }
+            if (element is ItemsControl && !(element is C1ContextMenu) && ((ItemsControl)element).ItemContainerGenerator.ContainerFromIndex(0) != null)
+                return "[list" + (name == "" ? "" : " " + name) + "]";
+            return null;
+        }
+
+        private static string Control(string kind, string name, System.Windows.Controls.Control control, string text)
+        {
+            return "[" + kind + (name == "" ? "" : " " + name) + "] " + text + (control.IsEnabled ? "" : " (disabled)");
+        }
+
+        /// <summary>
+        /// The texts and images inside an element shown as one line, joined by " | ".
+        /// </summary>
+        private static string Inner(UIElement element, List<string> texts)
+        {
+            var parts = new List<string>();
+            var shown = new List<ShownElement>();
+            foreach (var child in element.VisualChildren.ToList())
+                Walk(child, 0, shown, new HashSet<UIElement>());
+            foreach (var inner in shown)
+            {
+                if (inner.Element is TextBlock)
+                {
+                    if (!texts.Contains(inner.Texts[0]))
+                    {
+                        texts.Add(inner.Texts[0]);
+                        parts.Add(inner.Texts[0]);
+                    }
+                }
+                else if (inner.Element is Image)
+                {
+                    parts.Add(inner.Line);
+                }
+            }
+            return string.Join(" | ", parts);
+        }
+
+        private static string ImageText(Image image)
+        {
+            var bitmap = image.Source as BitmapSource;
+            if (bitmap == null)
+                return null;
+            var bitmapImage = bitmap as BitmapImage;
+            if (bitmap.Content != null)
+                return bitmap.Content.Length + " bytes";
+            if (bitmapImage != null && bitmapImage.UriSource != null)
+                return bitmapImage.UriSource.OriginalString;
+            return null;
+        }
+
+        private static string NameOf(UIElement element)
+        {
+            var fe = element as FrameworkElement;
+            return fe == null || fe.Name == null ? "" : fe.Name;
+        }
+
+        /// <summary>
+        /// The lines, indented two spaces a level.
+        /// </summary>
+        public static void Write(StringBuilder text, IEnumerable<ShownElement> shown)
+        {
+            foreach (var element in shown)
+                text.Append(' ', element.Depth * 2).AppendLine(element.Line);
+        }
+
+        /// <summary>
+        /// The first shown element called that: by its name or one of its texts, exactly (ignoring
+        /// case), else the first whose texts hold it.
+        /// </summary>
+        public static ShownElement Find(IEnumerable<ShownElement> shown, string called)
+        {
+            var list = shown.ToList();
+            return list.FirstOrDefault(e => string.Equals(e.Name, called, StringComparison.OrdinalIgnoreCase))
+                ?? list.FirstOrDefault(e => e.Texts.Any(t => string.Equals(t, called, StringComparison.OrdinalIgnoreCase)))
+                ?? list.FirstOrDefault(e => e.Texts.Any(t => t.IndexOf(called, StringComparison.OrdinalIgnoreCase) >= 0));
+        }
+    }
+}
