@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -74,16 +73,10 @@ namespace Obvovia.Tests.Xaml
             }
         }
 
-        // As the host does when it shows an element, and when the user taps one.
-        private static void Show(FrameworkElement element)
-        {
-            typeof(FrameworkElement).GetMethod("RaiseLoaded", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(element, null);
-        }
-
+        // As the host does when the user taps an element.
         private static void Tap(UIElement element)
         {
-            typeof(UIElement).GetMethod("RaiseTap", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(element, new object[] { new System.Windows.Input.GestureEventArgs() });
+            element.RaiseTap(new System.Windows.Input.GestureEventArgs());
         }
 
         private static IEnumerable<T> Descendants<T>(DependencyObject parent)
@@ -138,7 +131,7 @@ namespace Obvovia.Tests.Xaml
             manager.CurrencyManager.SetCurrentDirectory("docs/sub");
             var breadcrumb = new FileExplorerBreadcrumb { GlobalManager = manager };
 
-            Show(breadcrumb);
+            breadcrumb.RaiseLoaded();
             Dispatcher.CurrentDispatcher.DoEvents();
 
             Assert.NotNull(breadcrumb.ScrollViewer);
@@ -157,7 +150,7 @@ namespace Obvovia.Tests.Xaml
             manager.CurrencyManager.SetCurrentDirectory("docs/sub");
             var list = new FileExplorerList { GlobalManager = manager };
 
-            Show(list);
+            list.RaiseLoaded();
             Dispatcher.CurrentDispatcher.DoEvents();
 
             var empty = Descendants<TextBlock>(list).Single(t => t.Name == "EmptyFolderTextBlock");

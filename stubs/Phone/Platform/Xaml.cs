@@ -816,6 +816,15 @@ namespace System.Windows.Markup
         }
 
         /// <summary>
+        /// A value kept as XAML text until its target is known (an object key frame's Value)
+        /// converted to the target's type as an attribute's text would be.
+        /// </summary>
+        internal static object ConvertValue(object value, Type type)
+        {
+            return Convert(value, type, null, new Context());
+        }
+
+        /// <summary>
         /// The value as the property's type: objects as they are (a colour becomes a brush, a
         /// number another number), text converted.
         /// </summary>
