@@ -381,13 +381,10 @@ namespace Obvovia.Phone.FileSystem {
             }
         }
 
-        /// <summary>
-        /// A null predicate matches any value of its parameter.
-        /// </summary>
         public void RemoveTransaction<T1, T2, R>(Action<T1, T2, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2) {
             foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
                 var t = transaction as Transaction<T1, T2, R>;
-                if (t != null && t.Action == action && (predicate1 == null || predicate1(t.Parameter1)) && (predicate2 == null || predicate2(t.Parameter2)))
+                if (t != null && t.Action == action && Matches(predicate1, t.Parameter1) && Matches(predicate2, t.Parameter2))
                     _cachedTransactions.Remove(transaction);
             }
         }
@@ -395,9 +392,16 @@ namespace Obvovia.Phone.FileSystem {
         public void RemoveTransaction<T1, T2, T3, R>(Action<T1, T2, T3, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2, Predicate<T3> predicate3) {
             foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
                 var t = transaction as Transaction<T1, T2, T3, R>;
-                if (t != null && t.Action == action && (predicate1 == null || predicate1(t.Parameter1)) && (predicate2 == null || predicate2(t.Parameter2)) && (predicate3 == null || predicate3(t.Parameter3)))
+                if (t != null && t.Action == action && Matches(predicate1, t.Parameter1) && Matches(predicate2, t.Parameter2) && Matches(predicate3, t.Parameter3))
                     _cachedTransactions.Remove(transaction);
             }
+        }
+
+        /// <summary>
+        /// A parameter with no predicate matches any value.
+        /// </summary>
+        private static bool Matches<T>(Predicate<T> predicate, T value) {
+            return predicate == null || predicate(value);
         }
     }
 }
