@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using Obvovia.Phone.Common;
+using Obvovia.Tests.Services;
 
 namespace Obvovia.Tests.FileExplorer
 {
@@ -64,7 +65,27 @@ namespace Obvovia.Tests.FileExplorer
         public void ShowMessageAsync(IDispatcher dispatcher, string message, string caption = null, MessageBoxButton button = MessageBoxButton.OK, Action<MessageBoxResult> completed = null) { throw new NotSupportedException(); }
         public void ShowFormAsync(IDispatcher dispatcher, object data, DataTemplate template = null, string caption = null, MessageBoxButton button = MessageBoxButton.OKCancel, Action<MessageBoxResult> completed = null) { throw new NotSupportedException(); }
         public void ShowUploadFormAsync<M, V>(IDispatcher dispatcher, List<Obvovia.Phone.Common.Tuple<M, V, FileInfo>> data, DataTemplate template = null, string caption = null, MessageBoxButton button = MessageBoxButton.OKCancel, Action<MessageBoxResult> completed = null) { throw new NotSupportedException(); }
-        public void AuthenticationBrokerAsync(IDispatcher dispatcher, Uri url, Uri callbackUrl, bool isScriptEnabled = true, double width = 480, double height = 320, Action<AsyncResponse<Uri>> completed = null) { throw new NotSupportedException(); }
+
+        /// <summary>
+        /// The sign-in browser: follows the pages' redirects over HTTP, as the phone's browser does,
+        /// until an address starts with the callback, and returns that address (a failure if none
+        /// does within a few hops).
+        /// </summary>
+        public void AuthenticationBrokerAsync(IDispatcher dispatcher, Uri url, Uri callbackUrl, bool isScriptEnabled = true, double width = 480, double height = 320, Action<AsyncResponse<Uri>> completed = null)
+        {
+            string address = url.AbsoluteUri;
+            for (int hop = 0; hop < 5 && address != null; hop++)
+            {
+                address = LocalServices.Redirect(address);
+                if (address != null && new Uri(address).AbsoluteUri.StartsWith(callbackUrl.AbsoluteUri))
+                {
+                    completed(new AsyncResponse<Uri>(new Uri(address)));
+                    return;
+                }
+            }
+            completed(new AsyncResponse<Uri>(false));
+        }
+
         public void ChooseFilesAsync(IDispatcher dispatcher, bool multiSelect = false, string[] filters = null, Action<AsyncResponse<IEnumerable<FileInfo>>> completed = null) { throw new NotSupportedException(); }
         public void OpenAlbum(IDispatcher dispatcher, string albumPath, int photoIndex) { throw new NotSupportedException(); }
         public void OpenPhoto(IDispatcher dispatcher, string photoPath) { throw new NotSupportedException(); }

@@ -17,6 +17,7 @@ namespace Obvovia.Tests.YouTube
     /// YouTubeFileSystem. The signed-in account's channel is the data folder's youtube/default;
     /// each test uses its own names there.
     /// </summary>
+    [Collection("YouTube channel")]
     public class YouTubeClientTests
     {
         private const string PlaylistFields = "openSearch:totalResults,entry(yt:playlistId,title,yt:countHint,media:group(media:thumbnail[@yt:name='default']),link[@rel='alternate'])";
