@@ -688,12 +688,12 @@ namespace Obvovia.Phone.FileSystem
             TransactionManager.RemoveTransaction<T, R>(action, predicate);
         }
 
-        protected void RemoveQuery<T1, T2, R>(Action<T1, T2, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2)
+        protected void RemoveQuery<T1, T2, R>(Action<T1, T2, Transaction<R>> action, Predicate<T1> predicate1 = null, Predicate<T2> predicate2 = null)
         {
             TransactionManager.RemoveTransaction<T1, T2, R>(action, predicate1, predicate2);
         }
 
-        protected void RemoveQuery<T1, T2, T3, R>(Action<T1, T2, T3, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2, Predicate<T3> predicate3)
+        protected void RemoveQuery<T1, T2, T3, R>(Action<T1, T2, T3, Transaction<R>> action, Predicate<T1> predicate1 = null, Predicate<T2> predicate2 = null, Predicate<T3> predicate3 = null)
         {
             TransactionManager.RemoveTransaction<T1, T2, T3, R>(action, predicate1, predicate2, predicate3);
         }

@@ -371,7 +371,8 @@ namespace Obvovia.Phone.FileSystem {
         }
 
         /// <summary>
-        /// Drops cached transactions of this delegate whose parameter matches the predicate.
+        /// Drops cached transactions of this delegate whose parameter matches the predicate. In the
+        /// forms below, a predicate left out (null) matches every value of its parameter.
         /// </summary>
         public void RemoveTransaction<T, R>(Action<T, Transaction<R>> action, Predicate<T> predicate) {
             foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
@@ -384,7 +385,7 @@ namespace Obvovia.Phone.FileSystem {
         public void RemoveTransaction<T1, T2, R>(Action<T1, T2, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2) {
             foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
                 var t = transaction as Transaction<T1, T2, R>;
-                if (t != null && t.Action == action && predicate1(t.Parameter1) && predicate2(t.Parameter2))
+                if (t != null && t.Action == action && (predicate1 == null || predicate1(t.Parameter1)) && (predicate2 == null || predicate2(t.Parameter2)))
                     _cachedTransactions.Remove(transaction);
             }
         }
@@ -392,7 +393,7 @@ namespace Obvovia.Phone.FileSystem {
         public void RemoveTransaction<T1, T2, T3, R>(Action<T1, T2, T3, Transaction<R>> action, Predicate<T1> predicate1, Predicate<T2> predicate2, Predicate<T3> predicate3) {
             foreach (Transaction transaction in new List<Transaction>(_cachedTransactions)) {
                 var t = transaction as Transaction<T1, T2, T3, R>;
-                if (t != null && t.Action == action && predicate1(t.Parameter1) && predicate2(t.Parameter2) && predicate3(t.Parameter3))
+                if (t != null && t.Action == action && (predicate1 == null || predicate1(t.Parameter1)) && (predicate2 == null || predicate2(t.Parameter2)) && (predicate3 == null || predicate3(t.Parameter3)))
                     _cachedTransactions.Remove(transaction);
             }
         }
