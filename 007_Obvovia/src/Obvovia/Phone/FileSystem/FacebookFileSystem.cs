@@ -228,49 +228,37 @@ namespace Obvovia.Phone.FileSystem
         [Description("Get Facebook albums.")]
         private void GetAlbumsQuery(int offset, int limit, Transaction<IList<FileSystemItem>> transaction)
         {
-            new FacebookClient(_accessToken).GetAlbumsAsync(offset, limit, r =>
-            {
-                if (r.Error == null)
-                {
-                    var albums = new List<FileSystemItem>();
-                    foreach (var album in r.Result)
-                    {
-                        var facebookAlbum = new FacebookAlbum(album);
-                        _albumsCache[album.Id] = facebookAlbum;
-                        albums.Add(facebookAlbum);
-                    }
-
-                    transaction.End(albums);
-                }
-                else
-                {
-                    transaction.End(r.Error);
-                }
-            });
+            new FacebookClient(_accessToken).GetAlbumsAsync(offset, limit, r => EndPage(r, album => new FacebookAlbum(album), _albumsCache, transaction));
         }
 
         [Description("Get Facebook photos.")]
         private void GetPhotosQuery(string albumId, int offset, int limit, Transaction<IList<FileSystemItem>> transaction)
         {
-            new FacebookClient(_accessToken).GetPhotosAsync(albumId, offset, limit, r =>
-            {
-                if (r.Error == null)
-                {
-                    var photos = new List<FileSystemItem>();
-                    foreach (var photo in r.Result)
-                    {
-                        var facebookPhoto = new FacebookPhoto(photo);
-                        _photosCache[photo.Id] = facebookPhoto;
-                        photos.Add(facebookPhoto);
-                    }
+            new FacebookClient(_accessToken).GetPhotosAsync(albumId, offset, limit, r => EndPage(r, photo => new FacebookPhoto(photo), _photosCache, transaction));
+        }
 
-                    transaction.End(photos);
-                }
-                else
+        /// <summary>
+        /// Ends a page query with the items made from the service's objects, each kept in the
+        /// cache by its id (a later fetch replaces an earlier one).
+        /// </summary>
+        private static void EndPage<TSource, TItem>(AsyncResult<IList<TSource>> r, Func<TSource, TItem> create, Dictionary<string, TItem> cache, Transaction<IList<FileSystemItem>> transaction) where TItem : FileSystemItem
+        {
+            if (r.Error == null)
+            {
+                var items = new List<FileSystemItem>();
+                foreach (var source in r.Result)
                 {
-                    transaction.End(r.Error);
+                    var item = create(source);
+                    cache[item.Id] = item;
+                    items.Add(item);
                 }
-            });
+
+                transaction.End(items);
+            }
+            else
+            {
+                transaction.End(r.Error);
+            }
         }
 
         [Description("Get Facebook photo.")]
@@ -312,29 +300,33 @@ namespace Obvovia.Phone.FileSystem
         {
             var album = item as FacebookAlbum;
             var client = new FacebookClient(_accessToken);
-            client.CreateAlbumAsync(album.Name, album.Description, album.Privacy, r =>
+            // The album pages are invalidated so the new album shows up in the root.
+            client.CreateAlbumAsync(album.Name, album.Description, album.Privacy, r => EndCreated<Album>(r, client.GetAlbumAsync, created => new FacebookAlbum(created), String.Empty, transaction));
+        }
+
+        /// <summary>
+        /// The service answers a create with the new id alone, so the item is read back with get
+        /// (the result then carries its link and sizes) and the listing at refreshPath is
+        /// refreshed before the transaction ends.
+        /// </summary>
+        private void EndCreated<T>(AsyncResult<string> r, Action<string, Action<AsyncResult<T>>> get, Func<T, FileSystemItem> create, string refreshPath, Transaction<FileSystemItem> transaction)
+        {
+            if (r.Error != null)
             {
-                if (r.Error == null)
+                transaction.End(r.Error);
+                return;
+            }
+
+            get(r.Result, r2 =>
+            {
+                if (r2.Error == null)
                 {
-                    // The service answers with the id alone; the album is read back so the
-                    // result carries its link and count.
-                    client.GetAlbumAsync(r.Result, r2 =>
-                    {
-                        if (r2.Error == null)
-                        {
-                            // The album pages are invalidated so the new album shows up in the root.
-                            Refresh(String.Empty, true, true);
-                            transaction.End(new FacebookAlbum(r2.Result));
-                        }
-                        else
-                        {
-                            transaction.End(r2.Error);
-                        }
-                    });
+                    Refresh(refreshPath, true, true);
+                    transaction.End(create(r2.Result));
                 }
                 else
                 {
-                    transaction.End(r.Error);
+                    transaction.End(r2.Error);
                 }
             });
         }
@@ -357,31 +349,10 @@ namespace Obvovia.Phone.FileSystem
             var albumId = Path.GetFileName(path);
             var photo = item as FacebookPhoto;
             var client = new FacebookClient(_accessToken);
-            // The description is the photo's caption.
-            client.UploadPhotoAsync(albumId, photo.Description, photo.Name, photo.ContentType, fileStream, percentage => transaction.UpdateProgress(percentage), r =>
-            {
-                if (r.Error == null)
-                {
-                    client.GetPhotoAsync(r.Result, r2 =>
-                    {
-                        if (r2.Error == null)
-                        {
-                            // The album is refreshed before completion, so the next listing
-                            // includes the new photo.
-                            Refresh(albumId, true, true);
-                            transaction.End(new FacebookPhoto(r2.Result));
-                        }
-                        else
-                        {
-                            transaction.End(r2.Error);
-                        }
-                    });
-                }
-                else
-                {
-                    transaction.End(r.Error);
-                }
-            });
+            // The description is the photo's caption. The album is refreshed before completion, so
+            // the next listing includes the new photo.
+            client.UploadPhotoAsync(albumId, photo.Description, photo.Name, photo.ContentType, fileStream, percentage => transaction.UpdateProgress(percentage),
+                r => EndCreated<Photo>(r, client.GetPhotoAsync, created => new FacebookPhoto(created), albumId, transaction));
         }
 
         protected override bool CanDownloadFileOverride(string path)
