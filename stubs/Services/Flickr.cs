@@ -8,7 +8,8 @@
 // Not done as the real service does: requests are checked for a complete, HMAC-SHA1 signed set of
 // oauth parameters and a token it issued, not against the app's secret; the token's permission is
 // not checked; a photo is in at most one set; the upload takes the first file of the form, under
-// any field name; every size of a photo (url_t, url_o, ...) is the image file itself.
+// any field name, and names it by its title and its image type; every size of a photo (url_t,
+// url_o, ...) is the image file itself.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -379,15 +380,13 @@ namespace Obvovia.Services
             {
                 Func<string, string> value = name => context.Request.Query[name].Count > 0 ? context.Request.Query[name] : form[name];
                 string title = value("title");
-                string extension = Path.GetExtension(file.FileName);
-                string name = string.IsNullOrWhiteSpace(title) ? Path.GetFileName(file.FileName) : title + extension;
+                var bytes = new MemoryStream();
+                await file.CopyToAsync(bytes);
+                string name = (string.IsNullOrWhiteSpace(title) ? Path.GetFileNameWithoutExtension(file.FileName) : title) + ImageExtension(bytes.GetBuffer());
                 lock (_lock)
                 {
-                    string photo = Unique(StreamFolder(), ImageExtensions.Contains(Path.GetExtension(name).ToLowerInvariant()) ? name : name + ".jpg");
-                    using (Stream target = File.Create(photo))
-                    {
-                        file.CopyTo(target);
-                    }
+                    string photo = Unique(StreamFolder(), name);
+                    File.WriteAllBytes(photo, bytes.ToArray());
                     XElement meta = Meta(photo);
                     meta.SetAttributeValue("title", title ?? Path.GetFileNameWithoutExtension(file.FileName));
                     meta.SetAttributeValue("description", value("description") ?? "");
@@ -399,6 +398,22 @@ namespace Obvovia.Services
             }
             context.Response.ContentType = "text/xml; charset=utf-8";
             await context.Response.WriteAsync(new XDocument(new XDeclaration("1.0", "utf-8", null), answer).Declaration + "\n" + answer);
+        }
+
+        /// <summary>
+        /// The file extension of an image by its first bytes: PNG, GIF, BMP, else JPEG.
+        /// </summary>
+        private static string ImageExtension(byte[] head)
+        {
+            if (head.Length >= 2 && head[0] == 0x89 && head[1] == 'P')
+            {
+                return ".png";
+            }
+            if (head.Length >= 2 && head[0] == 'G' && head[1] == 'I')
+            {
+                return ".gif";
+            }
+            return head.Length >= 2 && head[0] == 'B' && head[1] == 'M' ? ".bmp" : ".jpg";
         }
 
         /// <summary>
