@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Navigation;
 using System.Windows.Threading;
@@ -17,7 +18,8 @@ namespace Obvovia.Tests.Platform
     }
 
     /// <summary>
-    /// The class of Pages/RecordingPage.xaml: records the navigation calls it gets.
+    /// The class of Pages/RecordingPage.xaml, which hooks its back key: records the navigation
+    /// calls it gets.
     /// </summary>
     public class RecordingPage : PhoneApplicationPage
     {
@@ -26,8 +28,13 @@ namespace Obvovia.Tests.Platform
 
         public RecordingPage()
         {
+            Application.LoadComponent(this, new Uri("/Obvovia.Tests;component/Platform/Pages/RecordingPage.xaml", UriKind.Relative));
             Loaded += (s, e) => Calls.Add("loaded " + ActualWidth + "x" + ActualHeight);
-            BackKeyPress += (s, e) => e.Cancel = CancelBack;
+        }
+
+        private void Page_BackKeyPress(object sender, CancelEventArgs e)
+        {
+            e.Cancel = CancelBack;
         }
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
