@@ -1,6 +1,7 @@
 // Stand-in for the phone platform's animations (System.Windows.Media.Animation, Duration):
 // nothing moves over time. Storyboard.Begin sets each animation's end value on its target
-// property at once and raises Completed on the dispatcher's next turn. A TargetName is looked up
+// property at once (a key-frame animation, its last key frame's value) and raises Completed on
+// the dispatcher's next turn. A TargetName is looked up
 // in the names of the XAML the timeline was read from.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -35,7 +36,7 @@ namespace System.Windows
 
 namespace System.Windows.Media.Animation
 {
-    public abstract class Timeline : DependencyObject
+    public abstract partial class Timeline : DependencyObject
     {
         public Duration Duration { get; set; }
 
@@ -151,18 +152,144 @@ namespace System.Windows.Media.Animation
 
         internal override void ApplyEnd(DependencyObject target, PropertyPath path)
         {
-            if (target == null || path == null)
-                return;
-            var steps = path.Steps;
-            for (int i = 0; i < steps.Length - 1 && target != null; i++)
-                target = PropertyPath.GetStep(target, steps[i]) as DependencyObject;
-            var dp = target == null || steps.Length == 0 ? null : DependencyProperty.Find(target.GetType(), steps[steps.Length - 1]);
+            DependencyProperty dp;
+            target = FindProperty(target, path, out dp);
             if (dp == null)
                 return;
             if (To.HasValue)
                 target.SetValue(dp, To.Value);
             else if (By.HasValue)
                 target.SetValue(dp, (From ?? (double)target.GetValue(dp)) + By.Value);
+        }
+    }
+
+    public partial class Timeline
+    {
+        /// <summary>
+        /// The object that holds the path's last property, and that property (null when the path
+        /// leads nowhere).
+        /// </summary>
+        internal static DependencyObject FindProperty(DependencyObject target, PropertyPath path, out DependencyProperty dp)
+        {
+            dp = null;
+            if (target == null || path == null)
+                return null;
+            var steps = path.Steps;
+            for (int i = 0; i < steps.Length - 1 && target != null; i++)
+                target = PropertyPath.GetStep(target, steps[i]) as DependencyObject;
+            dp = target == null || steps.Length == 0 ? null : DependencyProperty.Find(target.GetType(), steps[steps.Length - 1]);
+            return target;
+        }
+
+        /// <summary>
+        /// A key-frame animation ends at the value of its latest key frame.
+        /// </summary>
+        internal static void ApplyLastKeyFrame<T>(DependencyObject target, PropertyPath path, IEnumerable<T> keyFrames, Func<T, KeyTime> keyTime, Func<T, object> value)
+        {
+            DependencyProperty dp;
+            target = FindProperty(target, path, out dp);
+            if (dp == null)
+                return;
+            bool found = false;
+            T last = default(T);
+            foreach (var frame in keyFrames)
+                if (!found || keyTime(frame).TimeSpan >= keyTime(last).TimeSpan)
+                {
+                    last = frame;
+                    found = true;
+                }
+            if (found)
+                target.SetValue(dp, Markup.XamlLoader.ConvertValue(value(last), dp.PropertyType));
+        }
+    }
+
+    public struct KeyTime
+    {
+        private readonly TimeSpan _timeSpan;
+
+        private KeyTime(TimeSpan timeSpan)
+        {
+            _timeSpan = timeSpan;
+        }
+
+        public TimeSpan TimeSpan
+        {
+            get { return _timeSpan; }
+        }
+
+        public static KeyTime FromTimeSpan(TimeSpan timeSpan)
+        {
+            return new KeyTime(timeSpan);
+        }
+
+        public static implicit operator KeyTime(TimeSpan timeSpan)
+        {
+            return new KeyTime(timeSpan);
+        }
+    }
+
+    public class ObjectKeyFrame : DependencyObject
+    {
+        public KeyTime KeyTime { get; set; }
+
+        public object Value { get; set; }
+    }
+
+    public sealed class DiscreteObjectKeyFrame : ObjectKeyFrame
+    {
+    }
+
+    public sealed class ObjectKeyFrameCollection : Collection<ObjectKeyFrame>
+    {
+    }
+
+    public sealed class ObjectAnimationUsingKeyFrames : Timeline
+    {
+        private readonly ObjectKeyFrameCollection _keyFrames = new ObjectKeyFrameCollection();
+
+        public ObjectKeyFrameCollection KeyFrames
+        {
+            get { return _keyFrames; }
+        }
+
+        internal override void ApplyEnd(DependencyObject target, PropertyPath path)
+        {
+            ApplyLastKeyFrame(target, path, _keyFrames, f => f.KeyTime, f => f.Value);
+        }
+    }
+
+    public class DoubleKeyFrame : DependencyObject
+    {
+        public KeyTime KeyTime { get; set; }
+
+        public double Value { get; set; }
+    }
+
+    public sealed class EasingDoubleKeyFrame : DoubleKeyFrame
+    {
+        public IEasingFunction EasingFunction { get; set; }
+    }
+
+    public sealed class DiscreteDoubleKeyFrame : DoubleKeyFrame
+    {
+    }
+
+    public sealed class DoubleKeyFrameCollection : Collection<DoubleKeyFrame>
+    {
+    }
+
+    public sealed class DoubleAnimationUsingKeyFrames : Timeline
+    {
+        private readonly DoubleKeyFrameCollection _keyFrames = new DoubleKeyFrameCollection();
+
+        public DoubleKeyFrameCollection KeyFrames
+        {
+            get { return _keyFrames; }
+        }
+
+        internal override void ApplyEnd(DependencyObject target, PropertyPath path)
+        {
+            ApplyLastKeyFrame(target, path, _keyFrames, f => f.KeyTime, f => f.Value);
         }
     }
 

@@ -63,7 +63,23 @@ namespace System.Windows
         /// <summary>
         /// The element the phone shows: the app's frame.
         /// </summary>
-        public UIElement RootVisual { get; set; }
+        public UIElement RootVisual
+        {
+            get { return _rootVisual; }
+            set
+            {
+                // The element the phone shows from now on enters the shown tree (Loaded).
+                var old = _rootVisual as FrameworkElement;
+                _rootVisual = value;
+                if (old != null && old != value)
+                    old.RaiseUnloaded();
+                var root = value as FrameworkElement;
+                if (root != null && root != old)
+                    root.RaiseLoaded();
+            }
+        }
+
+        private UIElement _rootVisual;
     }
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs

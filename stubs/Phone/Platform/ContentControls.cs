@@ -1,5 +1,5 @@
 // Stand-in for the phone platform's buttons, scroll viewer and image (System.Windows.Controls,
-// .Primitives, System.Windows.Media.Stretch): a tap on a button raises Click; a scroll viewer
+// .Primitives, System.Windows.Media.Stretch): a tap on a button raises Click and runs its Command; a scroll viewer
 // keeps its offsets (nothing scrolls on screen); an image raises ImageOpened on the next turn
 // after it gets a source (nothing is decoded).
 namespace System.Windows.Controls.Primitives
@@ -15,13 +15,31 @@ namespace System.Windows.Controls.Primitives
             };
         }
 
+        public static readonly DependencyProperty CommandProperty = DependencyProperty.Register("Command", typeof(Input.ICommand), typeof(ButtonBase), new PropertyMetadata(null));
+        public static readonly DependencyProperty CommandParameterProperty = DependencyProperty.Register("CommandParameter", typeof(object), typeof(ButtonBase), new PropertyMetadata(null));
+
         public event RoutedEventHandler Click;
+
+        public Input.ICommand Command
+        {
+            get { return (Input.ICommand)GetValue(CommandProperty); }
+            set { SetValue(CommandProperty, value); }
+        }
+
+        public object CommandParameter
+        {
+            get { return GetValue(CommandParameterProperty); }
+            set { SetValue(CommandParameterProperty, value); }
+        }
 
         protected virtual void OnClick()
         {
             var handler = Click;
             if (handler != null)
                 handler(this, new RoutedEventArgs { OriginalSource = this });
+            var command = Command;
+            if (command != null && command.CanExecute(CommandParameter))
+                command.Execute(CommandParameter);
         }
     }
 }

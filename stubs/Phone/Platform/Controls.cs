@@ -124,6 +124,32 @@ namespace System.Windows.Controls
         public static void SetRowSpan(FrameworkElement element, int value) { element.SetValue(RowSpanProperty, value); }
 
         public static void SetColumnSpan(FrameworkElement element, int value) { element.SetValue(ColumnSpanProperty, value); }
+
+        private readonly Collection<RowDefinition> _rowDefinitions = new Collection<RowDefinition>();
+        private readonly Collection<ColumnDefinition> _columnDefinitions = new Collection<ColumnDefinition>();
+
+        public Collection<RowDefinition> RowDefinitions
+        {
+            get { return _rowDefinitions; }
+        }
+
+        public Collection<ColumnDefinition> ColumnDefinitions
+        {
+            get { return _columnDefinitions; }
+        }
+    }
+
+    /// <summary>
+    /// Kept, not measured: a grid stacks nothing.
+    /// </summary>
+    public class RowDefinition : DependencyObject
+    {
+        public GridLength Height { get; set; }
+    }
+
+    public class ColumnDefinition : DependencyObject
+    {
+        public GridLength Width { get; set; }
     }
 
     public class Border : FrameworkElement
@@ -321,5 +347,47 @@ namespace System.Windows.Media.Animation
 {
     internal static class NamespaceHolder
     {
+    }
+}
+
+namespace System.Windows
+{
+    public enum GridUnitType
+    {
+        Auto = 0,
+        Pixel = 1,
+        Star = 2
+    }
+
+    public struct GridLength
+    {
+        private readonly double _value;
+        private readonly GridUnitType _unitType;
+
+        public GridLength(double pixels)
+            : this(pixels, GridUnitType.Pixel)
+        {
+        }
+
+        public GridLength(double value, GridUnitType type)
+        {
+            _value = value;
+            _unitType = type;
+        }
+
+        public static GridLength Auto
+        {
+            get { return new GridLength(1.0, GridUnitType.Auto); }
+        }
+
+        public double Value
+        {
+            get { return _value; }
+        }
+
+        public GridUnitType GridUnitType
+        {
+            get { return _unitType; }
+        }
     }
 }
