@@ -150,10 +150,10 @@ namespace Obvovia.Phone.FileSystem
         {
             if (String.IsNullOrWhiteSpace(path))
             {
-                RemoveQuery<int, int, GoogleResponse<FlickrAlbum>>(GetAlbumsQuery, p => true, p => true);
+                RemoveQuery<int, int, GoogleResponse<FlickrAlbum>>(GetAlbumsQuery);
                 return;
             }
-            RemoveQuery<string, int, int, GoogleResponse<FlickrPhoto>>(GetPhotosQuery, setId => setId == path, p => true, p => true);
+            RemoveQuery<string, int, int, GoogleResponse<FlickrPhoto>>(GetPhotosQuery, setId => setId == path);
             _photoCollectionCache.Remove(path);
         }
 
