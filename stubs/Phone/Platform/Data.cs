@@ -1,8 +1,9 @@
 // Stand-in for the phone platform's data binding (System.Windows.Data, PropertyPath,
 // FrameworkElement.SetBinding): a binding reads its path from Source, or from the element's
-// DataContext, through the converter into the element's property, and again whenever a
-// property on the path changes (INotifyPropertyChanged or a dependency property change). A
-// two-way binding also writes the element's changes back to the source.
+// DataContext (a binding of DataContext itself: the parent's), through the converter into the
+// element's property, and again whenever a property on the path changes (INotifyPropertyChanged
+// or a dependency property change). A two-way binding also writes the element's changes back to
+// the source.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
@@ -100,6 +101,17 @@ namespace System.Windows
             expression.Attach();
             return expression;
         }
+
+        /// <summary>
+        /// A binding of DataContext itself reads the parent's DataContext: it reads again when
+        /// the element gets another parent.
+        /// </summary>
+        internal void RebindDataContext()
+        {
+            BindingExpression expression;
+            if (_bindings != null && _bindings.TryGetValue(DataContextProperty, out expression))
+                expression.Refresh();
+        }
     }
 }
 
@@ -149,6 +161,7 @@ namespace System.Windows.Data
         private readonly DependencyProperty _property;
         private readonly Binding _binding;
         private readonly List<object> _listened = new List<object>();
+        private FrameworkElement _contextParent;
         private object _leaf;
         private string _leafName;
         private bool _updating;
@@ -175,6 +188,39 @@ namespace System.Windows.Data
         {
             _target.ValueChanged -= OnTargetChanged;
             Unlisten();
+            if (_contextParent != null)
+                _contextParent.ValueChanged -= OnContextParentChanged;
+        }
+
+        internal void Refresh()
+        {
+            UpdateTarget();
+        }
+
+        /// <summary>
+        /// Where a binding without Source reads: the element's DataContext; for a binding of
+        /// DataContext itself, the parent's, followed while it changes.
+        /// </summary>
+        private object Context()
+        {
+            if (_property != FrameworkElement.DataContextProperty)
+                return _target.DataContext;
+            var parent = _target.InheritanceParent as FrameworkElement;
+            if (parent != _contextParent)
+            {
+                if (_contextParent != null)
+                    _contextParent.ValueChanged -= OnContextParentChanged;
+                _contextParent = parent;
+                if (parent != null)
+                    parent.ValueChanged += OnContextParentChanged;
+            }
+            return parent == null ? null : parent.DataContext;
+        }
+
+        private void OnContextParentChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (!_updating && e.Property == FrameworkElement.DataContextProperty)
+                UpdateTarget();
         }
 
         private void OnTargetChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -194,7 +240,7 @@ namespace System.Windows.Data
         private void UpdateTarget()
         {
             Unlisten();
-            object value = _binding.Source ?? _target.DataContext;
+            object value = _binding.Source ?? Context();
             var steps = _binding.Path == null ? new string[0] : _binding.Path.Steps;
             _leaf = null;
             _leafName = null;

@@ -473,6 +473,7 @@ namespace System.Windows
 
         internal override void OnVisualParentChanged(object inheritedBefore)
         {
+            RebindDataContext();
             InheritedParentChanged(DataContextProperty, inheritedBefore);
             var parent = VisualParent as FrameworkElement;
             if (parent != null && parent.IsLoaded)
