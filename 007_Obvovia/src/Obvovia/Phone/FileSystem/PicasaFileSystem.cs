@@ -749,6 +749,8 @@ namespace Obvovia.Phone.FileSystem
             {
                 if (r.Error == null)
                 {
+                    // The photo's cached comments are dropped so the next read shows the new one.
+                    RemoveQuery<string, int, int, GoogleResponse<FileSystemComment>>(GetCommentsQuery, id => id == photoId);
                     completed(new AsyncResult());
                 }
                 else
