@@ -43,7 +43,6 @@ namespace Obvovia.PhoneHost
         private readonly TextWriter _output;
         private readonly Func<string> _readLine;
         private Dispatcher _dispatcher;
-        private UIElement _shownRoot;
 
         /// <summary>
         /// The phone writes to output and reads the user's answers (to a message box or the photo
@@ -81,23 +80,11 @@ namespace Obvovia.PhoneHost
         }
 
         /// <summary>
-        /// One turn of the UI thread: the queued work, due timers and a frame; then the element the
-        /// app shows enters the shown tree.
+        /// One turn of the UI thread: the queued work, due timers and a frame.
         /// </summary>
         public void Pump()
         {
             Run(() => _dispatcher.DoEvents());
-            var root = Application.Current == null ? null : Application.Current.RootVisual;
-            if (root != _shownRoot)
-            {
-                var old = _shownRoot as FrameworkElement;
-                _shownRoot = root;
-                if (old != null)
-                    Run(old.RaiseUnloaded);
-                var shown = root as FrameworkElement;
-                if (shown != null)
-                    Run(shown.RaiseLoaded);
-            }
         }
 
         /// <summary>
@@ -172,6 +159,9 @@ namespace Obvovia.PhoneHost
             {
                 case "screen":
                     break;
+                case "dump":
+                    Dump(Frame, 0);
+                    return !HasEnded;
                 case "quit":
                     Quit();
                     return false;
@@ -395,6 +385,17 @@ namespace Obvovia.PhoneHost
         #endregion
 
         #region The screen
+
+        private void Dump(UIElement e, int depth)
+        {
+            if (e == null) return;
+            var fe = e as FrameworkElement;
+            string extra = "";
+            if (e is TextBlock) extra = " '" + ((TextBlock)e).Text + "'";
+            if (e is Image) extra = " src=" + ((Image)e).Source;
+            Say(new string(' ', depth * 2) + e.GetType().Name + " " + (fe != null ? fe.Name : "") + " vis=" + e.Visibility + " op=" + e.Opacity + " dc=" + (fe != null && fe.DataContext != null ? fe.DataContext.GetType().Name : "null") + " w=" + (fe != null ? fe.Width : 0) + extra);
+            foreach (var c in e.VisualChildren) Dump(c, depth + 1);
+        }
 
         private PhoneApplicationFrame Frame
         {

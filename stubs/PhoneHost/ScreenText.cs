@@ -52,13 +52,15 @@ namespace Obvovia.PhoneHost
     /// </summary>
     public static class ScreenText
     {
+        private const double ScreenWidth = 480;
+
         /// <summary>
         /// The lines of the elements under root (root itself included), at depth and below.
         /// </summary>
         public static List<ShownElement> Walk(UIElement root, int depth)
         {
             var shown = new List<ShownElement>();
-            Walk(root, depth, shown, new HashSet<UIElement>());
+            Walk(root, depth, 0, shown, new HashSet<UIElement>());
             return shown;
         }
 
@@ -67,9 +69,23 @@ namespace Obvovia.PhoneHost
             return element.Visibility == Visibility.Visible && element.Opacity > 0;
         }
 
-        private static void Walk(UIElement element, int depth, List<ShownElement> shown, HashSet<UIElement> items)
+        /// <summary>
+        /// No layout: an element sits as far left as its parent, moved by its render transform;
+        /// one moved wholly off the screen sideways (as the photo viewer moves the photos beside
+        /// the current one) is not shown. left is where the parent sits.
+        /// </summary>
+        private static bool IsOnScreen(UIElement element, ref double left)
         {
-            if (element == null || !IsShown(element))
+            var fe = element as FrameworkElement;
+            double width = fe == null ? 0 : fe.ActualWidth;
+            if (element.RenderTransform != null)
+                left += element.RenderTransform.TransformBounds(new Rect(0, 0, width, fe == null ? 0 : fe.ActualHeight)).X;
+            return left < ScreenWidth && left + Math.Max(width, 1) > 0;
+        }
+
+        private static void Walk(UIElement element, int depth, double left, List<ShownElement> shown, HashSet<UIElement> items)
+        {
+            if (element == null || !IsShown(element) || !IsOnScreen(element, ref left))
                 return;
             var texts = new List<string>();
             string line = Describe(element, items, texts);
@@ -88,7 +104,7 @@ namespace Obvovia.PhoneHost
                     items.Add((UIElement)container);
             }
             foreach (var child in element.VisualChildren.ToList())
-                Walk(child, depth, shown, items);
+                Walk(child, depth, left, shown, items);
         }
 
         /// <summary>
@@ -127,10 +143,10 @@ namespace Obvovia.PhoneHost
             }
             var textBox = element as TextBox;
             if (textBox != null)
-                return Control("textbox", name, textBox, "\"" + textBox.Text + "\"");
+                return Control("textbox", name, textBox, Quote(textBox.Text));
             var c1TextBox = element as C1TextBoxBase;
             if (c1TextBox != null)
-                return Control("textbox", name, c1TextBox, "\"" + c1TextBox.C1Text + "\"");
+                return Control("textbox", name, c1TextBox, Quote(c1TextBox.C1Text));
             var menuItem = element as C1MenuItem;
             if (menuItem != null)
             {
@@ -162,6 +178,14 @@ namespace Obvovia.PhoneHost
             return null;
         }
 
+        /// <summary>
+        /// A box's text on one line: in quotes, its line breaks as \n.
+        /// </summary>
+        private static string Quote(string text)
+        {
+            return "\"" + (text ?? "").TrimEnd('\r', '\n').Replace("\r\n", "\n").Replace("\n", "\\n") + "\"";
+        }
+
         private static string Control(string kind, string name, System.Windows.Controls.Control control, string text)
         {
             return "[" + kind + (name == "" ? "" : " " + name) + "] " + text + (control.IsEnabled ? "" : " (disabled)");
@@ -175,7 +199,7 @@ namespace Obvovia.PhoneHost
             var parts = new List<string>();
             var shown = new List<ShownElement>();
             foreach (var child in element.VisualChildren.ToList())
-                Walk(child, 0, shown, new HashSet<UIElement>());
+                Walk(child, 0, 0, shown, new HashSet<UIElement>());
             foreach (var inner in shown)
             {
                 if (inner.Element is TextBlock)
@@ -203,7 +227,11 @@ namespace Obvovia.PhoneHost
             if (bitmap.Content != null)
                 return bitmap.Content.Length + " bytes";
             if (bitmapImage != null && bitmapImage.UriSource != null)
-                return bitmapImage.UriSource.OriginalString;
+            {
+                // A web address without its query (keys and signatures).
+                var uri = bitmapImage.UriSource;
+                return uri.IsAbsoluteUri ? uri.GetLeftPart(UriPartial.Path) : uri.OriginalString;
+            }
             return null;
         }
 
