@@ -469,11 +469,23 @@ namespace Obvovia.PhoneHost
         {
             if (bar == null || !bar.IsVisible)
                 return;
-            Func<ApplicationBarMenuItem, string> entry = e => "[" + e.Text + (e.IsEnabled ? "" : " (disabled)") + "]";
+            Func<ApplicationBarMenuItem, string> entry = e => "[" + e.Text + Icon(e as ApplicationBarIconButton) + (e.IsEnabled ? "" : " (disabled)") + "]";
             if (bar.Buttons.Count > 0)
                 text.AppendLine("bar " + string.Join(" ", bar.Buttons.Cast<ApplicationBarMenuItem>().Select(entry)));
             if (bar.IsMenuEnabled && bar.MenuItems.Count > 0)
                 text.AppendLine("bar menu " + string.Join(" ", bar.MenuItems.Cast<ApplicationBarMenuItem>().Select(entry)));
+        }
+
+        /// <summary>
+        /// A button's icon by its file name (/icons/appbar.thumb.up.add.png: thumb.up.add), as
+        /// some buttons show their state by their icon.
+        /// </summary>
+        private static string Icon(ApplicationBarIconButton button)
+        {
+            if (button == null || button.IconUri == null)
+                return "";
+            string icon = Path.GetFileNameWithoutExtension(button.IconUri.OriginalString);
+            return " (" + (icon.StartsWith("appbar.") ? icon.Substring("appbar.".Length) : icon) + ")";
         }
 
         public void WriteScreen()

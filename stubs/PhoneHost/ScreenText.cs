@@ -157,7 +157,10 @@ namespace Obvovia.PhoneHost
             if (image != null)
             {
                 string source = ImageText(image);
-                return source == null ? null : "[image" + (name == "" ? "" : " " + name) + "] " + source;
+                if (source == null)
+                    return null;
+                texts.Add(source);
+                return "[image" + (name == "" ? "" : " " + name) + "] " + source;
             }
             var browser = element as WebBrowser;
             if (browser != null)
@@ -212,6 +215,7 @@ namespace Obvovia.PhoneHost
                 }
                 else if (inner.Element is Image)
                 {
+                    texts.Add(inner.Line);
                     parts.Add(inner.Line);
                 }
             }
