@@ -223,10 +223,10 @@ namespace Obvovia.PhoneHost
         {
             var found = FindShown(called);
             if (found != null)
-                Run(() => gesture(found.Element));
+                Run(() => gesture(found));
         }
 
-        private ShownElement FindShown(string called)
+        private UIElement FindShown(string called)
         {
             if (called.Length == 0)
             {
@@ -249,8 +249,8 @@ namespace Obvovia.PhoneHost
             if (found == null)
                 return;
             string text = words.Length > 1 ? words[1] : "";
-            var textBox = found.Element as TextBox;
-            var c1TextBox = found.Element as C1TextBoxBase;
+            var textBox = found as TextBox;
+            var c1TextBox = found as C1TextBoxBase;
             if (textBox == null && c1TextBox == null)
             {
                 Say("[?] " + words[0] + " is no text box");
@@ -258,7 +258,7 @@ namespace Obvovia.PhoneHost
             }
             Run(() =>
             {
-                ((System.Windows.Controls.Control)found.Element).Focus();
+                ((System.Windows.Controls.Control)found).Focus();
                 if (textBox != null)
                     textBox.Text = text;
                 else
@@ -283,10 +283,10 @@ namespace Obvovia.PhoneHost
                 return;
             Run(() =>
             {
-                var control = found.Element as System.Windows.Controls.Control;
+                var control = found as System.Windows.Controls.Control;
                 if (control != null)
                     control.Focus();
-                found.Element.RaiseKeyDown(new KeyEventArgs(key));
+                found.RaiseKeyDown(new KeyEventArgs(key));
             });
         }
 
@@ -368,12 +368,12 @@ namespace Obvovia.PhoneHost
             var found = FindShown(words[0]);
             if (found == null)
                 return;
-            for (UIElement element = found.Element; element != null; element = element.VisualParent)
+            for (UIElement element = found; element != null; element = element.VisualParent)
             {
                 var listener = C1GestureService.FindGestureListener(element);
                 if (listener != null)
                 {
-                    var fe = found.Element as FrameworkElement;
+                    var fe = found as FrameworkElement;
                     var center = fe == null ? new Point() : new Point(fe.ActualWidth / 2, fe.ActualHeight / 2);
                     Run(() => listener.RaisePinch(center, ratio));
                     return;

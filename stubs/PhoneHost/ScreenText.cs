@@ -21,7 +21,7 @@ namespace Obvovia.PhoneHost
     /// </summary>
     public sealed class ShownElement
     {
-        public ShownElement(UIElement element, int depth, string line, IList<string> texts)
+        public ShownElement(UIElement element, int depth, string line, IList<KeyValuePair<string, UIElement>> texts)
         {
             Element = element;
             Depth = depth;
@@ -35,7 +35,10 @@ namespace Obvovia.PhoneHost
 
         public string Line { get; private set; }
 
-        public IList<string> Texts { get; private set; }
+        /// <summary>
+        /// The texts shown, each with the element inside this one that shows it.
+        /// </summary>
+        public IList<KeyValuePair<string, UIElement>> Texts { get; private set; }
 
         public string Name
         {
@@ -87,7 +90,7 @@ namespace Obvovia.PhoneHost
         {
             if (element == null || !IsShown(element) || !IsOnScreen(element, ref left))
                 return;
-            var texts = new List<string>();
+            var texts = new List<KeyValuePair<string, UIElement>>();
             string line = Describe(element, items, texts);
             if (line != null)
             {
@@ -130,7 +133,7 @@ namespace Obvovia.PhoneHost
         /// The element's line, or null for an element that only holds others; texts gets what
         /// the line shows, for finding the element by it.
         /// </summary>
-        private static string Describe(UIElement element, HashSet<UIElement> items, List<string> texts)
+        private static string Describe(UIElement element, HashSet<UIElement> items, List<KeyValuePair<string, UIElement>> texts)
         {
             string name = NameOf(element);
             var textBlock = element as TextBlock;
@@ -138,8 +141,9 @@ namespace Obvovia.PhoneHost
             {
                 if (string.IsNullOrWhiteSpace(textBlock.Text))
                     return null;
-                texts.Add(textBlock.Text.Trim());
-                return name == "" ? texts[0] : "[text " + name + "] " + texts[0];
+                string text = textBlock.Text.Trim();
+                texts.Add(new KeyValuePair<string, UIElement>(text, element));
+                return name == "" ? text : "[text " + name + "] " + text;
             }
             var textBox = element as TextBox;
             if (textBox != null)
@@ -150,8 +154,9 @@ namespace Obvovia.PhoneHost
             var menuItem = element as C1MenuItem;
             if (menuItem != null)
             {
-                texts.Add(Convert.ToString(menuItem.Header));
-                return Control("item", name, menuItem, texts[0]);
+                string header = Convert.ToString(menuItem.Header);
+                texts.Add(new KeyValuePair<string, UIElement>(header, element));
+                return Control("item", name, menuItem, header);
             }
             var image = element as Image;
             if (image != null)
@@ -159,7 +164,7 @@ namespace Obvovia.PhoneHost
                 string source = ImageText(image);
                 if (source == null)
                     return null;
-                texts.Add(source);
+                texts.Add(new KeyValuePair<string, UIElement>(source, element));
                 return "[image" + (name == "" ? "" : " " + name) + "] " + source;
             }
             var browser = element as WebBrowser;
@@ -197,7 +202,7 @@ namespace Obvovia.PhoneHost
         /// <summary>
         /// The texts and images inside an element shown as one line, joined by " | ".
         /// </summary>
-        private static string Inner(UIElement element, List<string> texts)
+        private static string Inner(UIElement element, List<KeyValuePair<string, UIElement>> texts)
         {
             var parts = new List<string>();
             var shown = new List<ShownElement>();
@@ -207,15 +212,15 @@ namespace Obvovia.PhoneHost
             {
                 if (inner.Element is TextBlock)
                 {
-                    if (!texts.Contains(inner.Texts[0]))
+                    if (!parts.Contains(inner.Texts[0].Key))
                     {
                         texts.Add(inner.Texts[0]);
-                        parts.Add(inner.Texts[0]);
+                        parts.Add(inner.Texts[0].Key);
                     }
                 }
                 else if (inner.Element is Image)
                 {
-                    texts.Add(inner.Line);
+                    texts.Add(new KeyValuePair<string, UIElement>(inner.Line, inner.Element));
                     parts.Add(inner.Line);
                 }
             }
@@ -256,14 +261,20 @@ namespace Obvovia.PhoneHost
 
         /// <summary>
         /// The first shown element called that: by its name or one of its texts, exactly (ignoring
-        /// case), else the first whose texts hold it.
+        /// case), else the first whose texts hold it. Found by a text, it is the element inside
+        /// that shows the text, so a gesture on it goes up through everything that holds it.
         /// </summary>
-        public static ShownElement Find(IEnumerable<ShownElement> shown, string called)
+        public static UIElement Find(IEnumerable<ShownElement> shown, string called)
         {
             var list = shown.ToList();
-            return list.FirstOrDefault(e => string.Equals(e.Name, called, StringComparison.OrdinalIgnoreCase))
-                ?? list.FirstOrDefault(e => e.Texts.Any(t => string.Equals(t, called, StringComparison.OrdinalIgnoreCase)))
-                ?? list.FirstOrDefault(e => e.Texts.Any(t => t.IndexOf(called, StringComparison.OrdinalIgnoreCase) >= 0));
+            var named = list.FirstOrDefault(e => string.Equals(e.Name, called, StringComparison.OrdinalIgnoreCase));
+            if (named != null)
+                return named.Element;
+            var texts = list.SelectMany(e => e.Texts).ToList();
+            var text = texts.FirstOrDefault(t => string.Equals(t.Key, called, StringComparison.OrdinalIgnoreCase));
+            if (text.Value == null)
+                text = texts.FirstOrDefault(t => t.Key.IndexOf(called, StringComparison.OrdinalIgnoreCase) >= 0);
+            return text.Value;
         }
     }
 }
