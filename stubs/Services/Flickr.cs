@@ -382,7 +382,7 @@ namespace Obvovia.Services
                 string title = value("title");
                 var bytes = new MemoryStream();
                 await file.CopyToAsync(bytes);
-                string name = (string.IsNullOrWhiteSpace(title) ? Path.GetFileNameWithoutExtension(file.FileName) : title) + ImageExtension(bytes.GetBuffer());
+                string name = Path.GetFileNameWithoutExtension(string.IsNullOrWhiteSpace(title) ? file.FileName : title) + ImageExtension(bytes.GetBuffer());
                 lock (_lock)
                 {
                     string photo = Unique(StreamFolder(), name);

@@ -36,10 +36,10 @@ namespace Obvovia.Phone.FileSystem
                 // Only files with one of these extensions are offered for upload. The Facebook
                 // manager uses the same list.
                 var extensions = new string[] { ".jpg", ".jpeg", ".png", ".gif", ".psd", ".tiff", ".jp2", ".iff", ".wbmp", ".xbm" };
-                // Each new photo starts with IsPublic true and SafetyLevel 1 before the view model
-                // wraps it together with the picked file.
+                // Each new photo starts with IsPublic true, SafetyLevel 1 and the picked file's name
+                // before the view model wraps it together with the picked file.
                 AddUploadFiles<FlickrPhotoViewModel>(context, actions, () => new FlickrPhoto { IsPublic = true, SafetyLevel = 1 },
-                    (item, name, file) => new FlickrPhotoViewModel { File = file, Data = item as FlickrPhoto },
+                    (item, name, file) => { item.Name = name; return new FlickrPhotoViewModel { File = file, Data = item as FlickrPhoto }; },
                     label, extensions, false);
             }
 
