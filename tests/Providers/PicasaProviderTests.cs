@@ -5,6 +5,7 @@ using Obvovia.Phone.FileExplorer.Resources;
 using Obvovia.Phone.FileSystem;
 using Obvovia.Tests.Services;
 using Xunit;
+using Path = System.IO.Path;
 
 namespace Obvovia.Tests.Providers
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows;
 using Microsoft.Phone.Tasks;
 using Obvovia.Phone;
 using Obvovia.Phone.Collections;
@@ -27,6 +28,12 @@ namespace Obvovia.Tests.Providers
 
         public ProviderAccount(IProvider provider)
         {
+            // On the phone the app is running; the action forms look their templates up in its
+            // resources.
+            if (Application.Current == null)
+            {
+                new Application();
+            }
             MainViewModel.Instance.App = App;
             Provider = provider;
             Assert.Null(LocalServices.Wait<AsyncResult>(provider.Load).Error);
@@ -53,7 +60,7 @@ namespace Obvovia.Tests.Providers
         {
             var r = LocalServices.Wait(list);
             Assert.Null(r.Error);
-            var paged = r.Result as IAsyncCollection<FileSystemItem>;
+            var paged = r.Result as AsyncCollection<FileSystemItem>;
             if (paged == null)
             {
                 return r.Result.ToList();
