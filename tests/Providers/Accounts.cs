@@ -1,14 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Windows;
 using System.Windows.Threading;
+using Microsoft.Phone.Tasks;
 using Obvovia.Phone;
 using Obvovia.Phone.Collections;
 using Obvovia.Phone.Common;
+using Obvovia.Phone.FileExplorer;
 using Obvovia.Phone.FileSystem;
 using Obvovia.Tests.FileExplorer;
 using Obvovia.Tests.Services;
 using Xunit;
+using FileInfo = Obvovia.Phone.Common.FileInfo;
 
 namespace Obvovia.Tests.Providers
 {
@@ -81,6 +87,35 @@ namespace Obvovia.Tests.Providers
             AsyncResult<T> r = LocalServices.Wait<AsyncResult<T>>(call);
             Assert.Null(r.Error);
             return r.Result;
+        }
+
+        /// <summary>
+        /// Runs the upload action that the provider's actions offer in the folder: the file is
+        /// picked as the photo chooser would pick it and the upload form is answered with OK.
+        /// </summary>
+        internal static AsyncResponse Upload(IProvider provider, IFileSystemAsync fileSystem, string folder, string label, string fileName, byte[] content)
+        {
+            // On the phone the app is running; the upload form looks its template up in its
+            // resources.
+            if (Application.Current == null)
+            {
+                new Application();
+            }
+            var app = new AppServiceDouble();
+            app.ChosenFiles = new List<FileInfo> { new FileInfo(new PhotoResult { OriginalFileName = fileName, ChosenPhoto = new MemoryStream(content) }) };
+            var context = new FileSystemActionContext();
+            context.Groups.Add(new FileSystemActionContextGroup { BaseDirectory = folder });
+            var actions = provider.GetActionManager(fileSystem, app, new FileSystemCurrency(fileSystem), provider.GetVisualsManager(), new FileSystemSelectionManager());
+            FileSystemAction upload = actions.GetActions(context, folder).Single(a => a.DisplayName == label);
+            return LocalServices.Wait<AsyncResponse>(cb => upload.ExecuteAction(new InlineDispatcher(), app, cb));
+        }
+
+        /// <summary>
+        /// The start of a PNG file: enough for the services to read its size.
+        /// </summary>
+        internal static byte[] Png(int width, int height)
+        {
+            return new byte[] { 0x89, 0x50, 0x4E, 0x47, 13, 10, 26, 10, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, (byte)width, 0, 0, 0, (byte)height, 8, 2, 0, 0, 0 };
         }
     }
 }
