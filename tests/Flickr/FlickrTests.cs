@@ -19,55 +19,70 @@ namespace Obvovia.Tests.Flickr
     public class FlickrTests
     {
         private static readonly string _root = LocalServices.Folder("flickr");
+        private readonly FlickrProvider _provider = new FlickrProvider();
+        private readonly FlickrFileSystem _fileSystem;
 
-        private static FileSystemItem Set(ProviderAccount account, string name)
+        /// <summary>
+        /// Each test links the account: the provider's three sign-in steps, then the load of the
+        /// connection it hands back.
+        /// </summary>
+        public FlickrTests()
         {
-            return account.Directories("").SingleOrDefault(s => s.Name == name);
+            _fileSystem = Accounts.Open<FlickrFileSystem>(_provider);
         }
 
-        private static List<FlickrPhoto> Photos(ProviderAccount account, FileSystemItem set)
+        private FileSystemItem Set(string name)
         {
-            return account.Files(set.Id).Cast<FlickrPhoto>().ToList();
+            return Accounts.List(_fileSystem.GetDirectories, "").SingleOrDefault(s => s.Name == name);
+        }
+
+        private List<FlickrPhoto> Photos(FileSystemItem set)
+        {
+            return Accounts.List(_fileSystem.GetFiles, set.Id).Cast<FlickrPhoto>().ToList();
+        }
+
+        private void Upload(string folder, string fileName)
+        {
+            Assert.True(Accounts.Upload(_provider, _fileSystem, folder, GlobalResources.UploadPhotosLabel, fileName, Accounts.Png(4, 3)).Success);
         }
 
         /// <summary>
-        /// A new album, made a set by the upload of its first photo through the upload action.
+        /// A new album, made a set by the upload of its first photo.
         /// </summary>
-        private static FileSystemItem NewSet(ProviderAccount account, string name, string photo)
+        private FileSystemItem NewSet(string name, string photo)
         {
-            var album = LocalServices.Wait<AsyncResult<FileSystemItem>>(c => account.FileSystem.CreateDirectory("", new FlickrAlbum { Name = name }, true, c)).Result;
-            Assert.Same(album, Set(account, name));
-            Assert.True(account.Upload(album.Id, GlobalResources.UploadPhotosLabel, photo, ProviderAccount.Png(4, 3)).Success);
-            return Set(account, name);
+            FileSystemItem album = Accounts.Done<FileSystemItem>(c => _fileSystem.CreateDirectory("", new FlickrAlbum { Name = name }, true, c));
+            Assert.Same(album, Set(name));
+            Upload(album.Id, photo);
+            return Set(name);
         }
 
         [Fact]
-        public void SignedInTheAccountListsItsSetsAndTheirPhotos()
+        public void TheLinkedAccountListsItsSetsAndTheirPhotos()
         {
             string folder = Path.Combine(_root, "Listed set");
             Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "a.png"), ProviderAccount.Png(10, 20));
-            File.WriteAllBytes(Path.Combine(folder, "b.png"), ProviderAccount.Png(30, 40));
+            File.WriteAllBytes(Path.Combine(folder, "a.png"), Accounts.Png(10, 20));
+            File.WriteAllBytes(Path.Combine(folder, "b.png"), Accounts.Png(30, 40));
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a photo");
-            var account = new ProviderAccount(new FlickrProvider());
 
-            FileSystemItem set = Set(account, "Listed set");
-            List<FlickrPhoto> photos = Photos(account, set);
-            var download = LocalServices.Wait<AsyncResult<Stream>>(c => account.FileSystem.DownloadFile(set.Id + "\\" + photos[1].Id, p => { }, c));
+            FileSystemItem set = Set("Listed set");
+            List<FlickrPhoto> photos = Photos(set);
+            Stream content = Accounts.Done<Stream>(c => _fileSystem.DownloadFile(set.Id + "\\" + photos[1].Id, p => { }, c));
 
             Assert.StartsWith("http://www.flickr.com/photos/", set.Link.ToString());
             Assert.Equal(new[] { "a", "b" }, photos.Select(p => p.Name));
             Assert.Equal(new[] { 30.0, 40.0 }, new[] { photos[1].Width, photos[1].Height });
             Assert.True(photos[0].IsPublic);
-            Assert.Equal(ProviderAccount.Png(30, 40), ((MemoryStream)download.Result).ToArray());
+            Assert.Equal(Accounts.Png(30, 40), ((MemoryStream)content).ToArray());
         }
 
         [Fact]
         public void AnUnknownTokenFailsTheLoad()
         {
-            var fileSystem = (IFileSystemExtension)new FlickrProvider().CreateFileSystem(new GlobalDirectory());
+            var fileSystem = (IFileSystemExtension)_provider.CreateFileSystem(new GlobalDirectory());
 
-            var r = LocalServices.Wait<AsyncResult>(c => fileSystem.Load("unknown&secret", c));
+            AsyncResult r = LocalServices.Wait<AsyncResult>(c => fileSystem.Load("unknown&secret", c));
 
             Assert.IsType<AuthenticationDeniedException>(r.Error);
         }
@@ -75,29 +90,25 @@ namespace Obvovia.Tests.Flickr
         [Fact]
         public void ANewAlbumBecomesASetWithItsFirstUploadAndTakesMore()
         {
-            var account = new ProviderAccount(new FlickrProvider());
+            FileSystemItem set = NewSet("New set", "sea.png");
+            Upload(set.Id, "rock.png");
 
-            FileSystemItem set = NewSet(account, "New set", "sea.png");
-            Assert.True(account.Upload(set.Id, GlobalResources.UploadPhotosLabel, "rock.png", ProviderAccount.Png(4, 3)).Success);
-
-            Assert.Equal(new[] { "rock.png", "sea.png" }, Photos(account, set).Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "rock.png", "sea.png" }, Photos(set).Select(p => p.Name).OrderBy(n => n));
         }
 
         [Fact]
         public void ChangedPhotoPropertiesAreReadBack()
         {
-            var account = new ProviderAccount(new FlickrProvider());
-            FileSystemItem set = NewSet(account, "Changed set", "before.png");
-            FlickrPhoto photo = Photos(account, set).Single();
+            FileSystemItem set = NewSet("Changed set", "before.png");
+            FlickrPhoto photo = Photos(set).Single();
 
             photo.Name = "After";
             photo.Description = "changed";
             photo.IsPublic = false;
             photo.SafetyLevel = 3;
-            var r = LocalServices.Wait<AsyncResult<FileSystemItem>>(c => account.FileSystem.UpdateFile(set.Id + "\\" + photo.Id, photo, c));
+            Accounts.Done<FileSystemItem>(c => _fileSystem.UpdateFile(set.Id + "\\" + photo.Id, photo, c));
 
-            Assert.Null(r.Error);
-            FlickrPhoto read = Photos(account, set).Single();
+            FlickrPhoto read = Photos(set).Single();
             Assert.Equal(new object[] { "After", "changed", false }, new object[] { read.Name, read.Description, read.IsPublic });
             // The listing carries no safety level; the service keeps it beside the photo.
             string kept = Directory.GetFiles(Path.Combine(_root, "Changed set"), ".*.xml").Single();
@@ -107,16 +118,15 @@ namespace Obvovia.Tests.Flickr
         [Fact]
         public void DeletedPhotosAndSetsAreGoneAndTheSetsPhotosAreKept()
         {
-            var account = new ProviderAccount(new FlickrProvider());
-            FileSystemItem set = NewSet(account, "Deleted set", "one.png");
-            Assert.True(account.Upload(set.Id, GlobalResources.UploadPhotosLabel, "two.png", ProviderAccount.Png(4, 3)).Success);
-            FlickrPhoto one = Photos(account, set).Single(p => p.Name == "one.png");
+            FileSystemItem set = NewSet("Deleted set", "one.png");
+            Upload(set.Id, "two.png");
+            FlickrPhoto one = Photos(set).Single(p => p.Name == "one.png");
 
-            Assert.Null(LocalServices.Wait<AsyncResult>(c => account.FileSystem.DeleteFile(set.Id + "\\" + one.Id, c)).Error);
-            Assert.Equal(new[] { "two.png" }, Photos(account, set).Select(p => p.Name));
-            Assert.Null(LocalServices.Wait<AsyncResult>(c => account.FileSystem.DeleteDirectory(set.Id, c)).Error);
+            Assert.Null(LocalServices.Wait<AsyncResult>(c => _fileSystem.DeleteFile(set.Id + "\\" + one.Id, c)).Error);
+            Assert.Equal(new[] { "two.png" }, Photos(set).Select(p => p.Name));
+            Assert.Null(LocalServices.Wait<AsyncResult>(c => _fileSystem.DeleteDirectory(set.Id, c)).Error);
 
-            Assert.Null(Set(account, "Deleted set"));
+            Assert.Null(Set("Deleted set"));
             Assert.False(Directory.Exists(Path.Combine(_root, "Deleted set")));
             Assert.True(File.Exists(Path.Combine(_root, ".stream", "two.png")));
         }
