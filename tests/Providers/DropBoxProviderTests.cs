@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Obvovia.Phone.Common;
 using Obvovia.Phone.FileSystem;
 using Obvovia.Tests.Services;
 using Xunit;
@@ -8,59 +9,59 @@ using Xunit;
 namespace Obvovia.Tests.Providers
 {
     /// <summary>
-    /// A DropBox account linked through DropBoxProvider and browsed through DropBoxFileSystem,
-    /// against the DropBox replacement (each test in its own folder of DIR/dropbox).
+    /// The file storage account through DropBoxProvider against the local DropBox, each test in its
+    /// own folder of the data folder's dropbox.
     /// </summary>
     public class DropBoxProviderTests
     {
         private static string Folder(params string[] files)
         {
-            string name = "provider " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = "Provider " + Guid.NewGuid().ToString("N").Substring(0, 8);
             string folder = System.IO.Path.Combine(LocalServices.Folder("dropbox"), name);
             Directory.CreateDirectory(folder);
             foreach (string file in files)
             {
-                File.WriteAllBytes(System.IO.Path.Combine(folder, file), new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 });
+                File.WriteAllBytes(System.IO.Path.Combine(folder, file), ProviderAccount.Png(4, 3));
             }
             return name;
         }
 
         [Fact]
-        public void SignsInListsTheTopLevelAndCreatesAFolder()
+        public void SignsInListsTheTopLevelAndCreatesAFolderSeenInItsListing()
         {
-            string name = Folder("photo.jpg");
-            var fileSystem = Accounts.Open<DropBoxFileSystem>(new DropBoxProvider());
+            string name = Folder("photo.png");
+            var account = new ProviderAccount(new DropBoxProvider());
 
-            Assert.IsType<DropBoxDirectory>(Assert.Single(Accounts.List(fileSystem.GetDirectories, ""), d => d.Name == name));
-            var photo = Assert.IsType<DropBoxPhoto>(Assert.Single(Accounts.List(fileSystem.GetFiles, name)));
-            Assert.True(photo.HasThumbnail);
+            Assert.IsType<DropBoxDirectory>(account.Directories("").Single(d => d.Name == name));
+            var photo = Assert.IsType<DropBoxPhoto>(account.Files(name).Single());
             Assert.True(new Uri(photo.Thumbnail).IsAbsoluteUri);
 
-            Assert.True(fileSystem.CanCreateDirectory(name));
-            Accounts.Done<FileSystemItem>(cb => fileSystem.CreateDirectory(name, new DropBoxDirectory { Name = "made here" }, true, cb));
+            Assert.True(account.FileSystem.CanCreateDirectory(name));
+            var created = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.CreateDirectory(name, new DropBoxDirectory { Name = "made here" }, true, cb));
 
-            Assert.Equal(new[] { "made here" }, Accounts.List(fileSystem.GetDirectories, name).Select(d => d.Name));
+            Assert.Null(created.Error);
+            Assert.Equal(new[] { "made here" }, account.Directories(name).Select(d => d.Name));
         }
 
         /// <summary>
-        /// The properties form renames by moving within the folder; a taken name is a duplicate.
+        /// The properties form renames by a move within the folder; a taken name is a duplicate.
         /// </summary>
         [Fact]
         public void RenameMovesTheFileAndATakenNameIsADuplicate()
         {
-            string name = Folder("a.jpg", "b.jpg");
-            var fileSystem = Accounts.Open<DropBoxFileSystem>(new DropBoxProvider());
-            Accounts.List(fileSystem.GetDirectories, "");
-            var files = Accounts.List(fileSystem.GetFiles, name);
+            string name = Folder("a.png", "b.png");
+            var account = new ProviderAccount(new DropBoxProvider());
+            account.Directories("");
+            FileSystemItem a = account.Files(name).Single(f => f.Name == "a.png");
 
-            FileSystemItem a = files.Single(f => f.Name == "a.jpg");
-            a.Name = "b.jpg";
-            var clash = LocalServices.Wait<Obvovia.Phone.Common.AsyncResult<FileSystemItem>>(cb => fileSystem.UpdateFile(name + "\\a.jpg", a, cb));
-            a.Name = "c.jpg";
-            Accounts.Done<FileSystemItem>(cb => fileSystem.UpdateFile(name + "\\a.jpg", a, cb));
+            a.Name = "b.png";
+            var clash = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UpdateFile(name + "\\a.png", a, cb));
+            a.Name = "c.png";
+            var renamed = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UpdateFile(name + "\\a.png", a, cb));
 
             Assert.IsType<DuplicatedFileException>(clash.Error);
-            Assert.Equal(new[] { "b.jpg", "c.jpg" }, Accounts.List(fileSystem.GetFiles, name).Select(f => f.Name));
+            Assert.Null(renamed.Error);
+            Assert.Equal(new[] { "b.png", "c.png" }, account.Files(name).Select(f => f.Name));
         }
     }
 }

@@ -9,9 +9,8 @@ using Xunit;
 namespace Obvovia.Tests.Providers
 {
     /// <summary>
-    /// A SkyDrive account linked through SkyDriveProvider and browsed through SkyDriveFileSystem,
-    /// against the SkyDrive replacement (each test in its own folders of DIR/skydrive). Paths there
-    /// are chains of item ids.
+    /// The cloud drive account through SkyDriveProvider against the local SkyDrive, each test with
+    /// its own folders in the data folder's skydrive. Paths there are chains of item ids.
     /// </summary>
     public class SkyDriveProviderTests
     {
@@ -20,37 +19,31 @@ namespace Obvovia.Tests.Providers
             return prefix + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
-        private static string Id(SkyDriveFileSystem fileSystem, string parentPath, string name)
-        {
-            return Accounts.List(fileSystem.GetDirectories, parentPath).Single(d => d.Name == name).Id;
-        }
-
         /// <summary>
         /// A directory of the service's type "album" is made as an album.
         /// </summary>
         [Fact]
-        public void SignsInListsTheTopLevelAndCreatesAnAlbum()
+        public void SignsInListsTheTopLevelAndCreatesAnAlbumSeenInItsListing()
         {
-            string folder = NewName("folder");
+            string folder = NewName("Folder"), album = NewName("Album");
             Directory.CreateDirectory(System.IO.Path.Combine(LocalServices.Folder("skydrive"), folder));
-            string album = NewName("album");
-            var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
+            var account = new ProviderAccount(new SkyDriveProvider());
 
-            Assert.Contains(Accounts.List(fileSystem.GetDirectories, ""), d => d.Name == folder);
-            Assert.True(fileSystem.CanCreateDirectory(""));
-            Accounts.Done<FileSystemItem>(cb => fileSystem.CreateDirectory("", new SkyDriveDirectory { Name = album, Type = "album" }, true, cb));
+            Assert.Contains(account.Directories(""), d => d.Name == folder);
+            Assert.True(account.FileSystem.CanCreateDirectory(""));
+            var created = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.CreateDirectory("", new SkyDriveDirectory { Name = album, Type = "album" }, true, cb));
 
-            var created = Assert.IsType<SkyDriveDirectory>(Assert.Single(Accounts.List(fileSystem.GetDirectories, ""), d => d.Name == album));
-            Assert.Equal("album", created.Type);
+            Assert.Null(created.Error);
+            Assert.Equal("album", Assert.IsType<SkyDriveDirectory>(account.Directories("").Single(d => d.Name == album)).Type);
         }
 
         [Fact]
-        public void UploadIntoAnUnlistedFolderFails()
+        public void UploadIntoAnUnlistedFolderFailsInsteadOfCallingItselfAgain()
         {
-            var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
+            var account = new ProviderAccount(new SkyDriveProvider());
 
-            Assert.False(fileSystem.CanUploadFile("folder.unlisted"));
-            var r = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => fileSystem.UploadFile("folder.unlisted", new SkyDriveFile { Name = "a.txt" }, new MemoryStream(new byte[] { 1 }), p => { }, cb));
+            Assert.False(account.FileSystem.CanUploadFile("folder.unlisted"));
+            var r = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UploadFile("folder.unlisted", new SkyDriveFile { Name = "a.txt" }, new MemoryStream(new byte[] { 1 }), p => { }, cb));
             Assert.IsType<NotImplementedException>(r.Error);
         }
 
@@ -60,18 +53,20 @@ namespace Obvovia.Tests.Providers
         [Fact]
         public void AMovedFolderComesBackAsAFolderInItsNewPlace()
         {
-            string source = NewName("from"), target = NewName("to");
+            string source = NewName("From"), target = NewName("To");
             string root = LocalServices.Folder("skydrive");
             Directory.CreateDirectory(System.IO.Path.Combine(root, source, "moved"));
             Directory.CreateDirectory(System.IO.Path.Combine(root, target, "deep"));
-            var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
-            string sourceId = Id(fileSystem, "", source), targetId = Id(fileSystem, "", target);
-            string movedId = Id(fileSystem, sourceId, "moved"), deepPath = targetId + "\\" + Id(fileSystem, targetId, "deep");
+            var account = new ProviderAccount(new SkyDriveProvider());
+            string sourceId = account.Directories("").Single(d => d.Name == source).Id;
+            string targetId = account.Directories("").Single(d => d.Name == target).Id;
+            string movedId = account.Directories(sourceId).Single().Id;
+            string deepPath = targetId + "\\" + account.Directories(targetId).Single().Id;
 
-            var moved = Accounts.Done<FileSystemItem>(cb => fileSystem.MoveDirectory(sourceId + "\\" + movedId, deepPath + "\\" + movedId, cb));
+            var moved = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.MoveDirectory(sourceId + "\\" + movedId, deepPath + "\\" + movedId, cb));
 
-            Assert.IsType<SkyDriveDirectory>(moved);
-            Assert.IsType<SkyDriveDirectory>(Assert.Single(Accounts.List(fileSystem.GetDirectories, deepPath), d => d.Name == "moved"));
+            Assert.IsType<SkyDriveDirectory>(moved.Result);
+            Assert.IsType<SkyDriveDirectory>(account.Directories(deepPath).Single(d => d.Name == "moved"));
         }
     }
 }

@@ -2,32 +2,35 @@ using System;
 using System.IO;
 using System.Linq;
 using Obvovia.Phone.FileSystem;
+using Obvovia.Phone.UI.Resources;
 using Obvovia.Tests.Services;
 using Xunit;
 
 namespace Obvovia.Tests.Providers
 {
     /// <summary>
-    /// A YouTube account linked through YouTubeProvider and browsed through YouTubeFileSystem,
-    /// against the YouTube replacement, whose channel is DIR/youtube/default (shared with the client
-    /// tests, which count it, hence one collection).
+    /// The video account through YouTubeProvider against the local YouTube, whose channel is the
+    /// data folder's youtube/default; the client tests count that channel, hence one collection.
     /// </summary>
     [Collection("YouTube channel")]
     public class YouTubeProviderTests
     {
+        /// <summary>
+        /// The upload action of YouTubeActionManager; the video shows among the uploads at the top.
+        /// </summary>
         [Fact]
-        public void SignsInListsTheTopLevelAndUploadsAVideo()
+        public void SignsInListsTheTopLevelAndUploadsAVideoSeenInItsListing()
         {
-            string playlist = "provider list " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string playlist = "Provider list " + Guid.NewGuid().ToString("N").Substring(0, 8);
             Directory.CreateDirectory(System.IO.Path.Combine(LocalServices.Folder("youtube"), "default", playlist));
-            string title = "provider clip " + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var fileSystem = Accounts.Open<YouTubeFileSystem>(new YouTubeProvider());
+            string clip = "Provider clip " + Guid.NewGuid().ToString("N").Substring(0, 8) + ".mp4";
+            var account = new ProviderAccount(new YouTubeProvider());
 
-            Assert.IsType<YoutubePlaylist>(Assert.Single(Accounts.List(fileSystem.GetDirectories, ""), d => d.Name == playlist));
-            Assert.True(fileSystem.CanUploadFile(""));
-            Accounts.Done<FileSystemItem>(cb => fileSystem.UploadFile("", new YouTubeVideo { Name = title + ".mp4" }, new MemoryStream(new byte[] { 1, 2, 3 }), p => { }, cb));
+            Assert.IsType<YoutubePlaylist>(account.Directories("").Single(d => d.Name == playlist));
+            var upload = account.Upload("", YouTubeResources.UploadVideosLabel, clip, new byte[] { 1, 2, 3 });
 
-            Assert.Contains(Accounts.List(fileSystem.GetFiles, ""), v => v.Name == title + ".mp4");
+            Assert.True(upload.Success);
+            Assert.Contains(account.Files(""), v => v.Name == clip);
         }
     }
 }
