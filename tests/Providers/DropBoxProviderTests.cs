@@ -44,6 +44,18 @@ namespace Obvovia.Tests.Providers
         }
 
         /// <summary>
+        /// A connection the service no longer accepts asks for a new sign-in.
+        /// </summary>
+        [Fact]
+        public void ARefusedConnectionIsDeniedAuthentication()
+        {
+            LocalServices.Folder("dropbox");
+            var fileSystem = (IFileSystemExtension)new DropBoxProvider().CreateFileSystem(new GlobalDirectory());
+
+            Assert.IsType<AuthenticationDeniedException>(LocalServices.Wait<AsyncResult>(cb => fileSystem.Load("unknown&secret", cb)).Error);
+        }
+
+        /// <summary>
         /// The properties form renames by a move within the folder; a taken name is a duplicate.
         /// </summary>
         [Fact]
