@@ -21,7 +21,7 @@ namespace Obvovia.Tests.Providers
             Directory.CreateDirectory(folder);
             foreach (string file in files)
             {
-                File.WriteAllBytes(System.IO.Path.Combine(folder, file), ProviderAccount.Png(4, 3));
+                File.WriteAllBytes(System.IO.Path.Combine(folder, file), Accounts.Png(4, 3));
             }
             return name;
         }
@@ -30,17 +30,16 @@ namespace Obvovia.Tests.Providers
         public void SignsInListsTheTopLevelAndCreatesAFolderSeenInItsListing()
         {
             string name = Folder("photo.png");
-            var account = new ProviderAccount(new DropBoxProvider());
+            var fileSystem = Accounts.Open<DropBoxFileSystem>(new DropBoxProvider());
 
-            Assert.IsType<DropBoxDirectory>(account.Directories("").Single(d => d.Name == name));
-            var photo = Assert.IsType<DropBoxPhoto>(account.Files(name).Single());
+            Assert.IsType<DropBoxDirectory>(Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == name));
+            var photo = Assert.IsType<DropBoxPhoto>(Accounts.List(fileSystem.GetFiles, name).Single());
             Assert.True(new Uri(photo.Thumbnail).IsAbsoluteUri);
 
-            Assert.True(account.FileSystem.CanCreateDirectory(name));
-            var created = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.CreateDirectory(name, new DropBoxDirectory { Name = "made here" }, true, cb));
+            Assert.True(fileSystem.CanCreateDirectory(name));
+            Accounts.Done<FileSystemItem>(cb => fileSystem.CreateDirectory(name, new DropBoxDirectory { Name = "made here" }, true, cb));
 
-            Assert.Null(created.Error);
-            Assert.Equal(new[] { "made here" }, account.Directories(name).Select(d => d.Name));
+            Assert.Equal(new[] { "made here" }, Accounts.List(fileSystem.GetDirectories, name).Select(d => d.Name));
         }
 
         /// <summary>
@@ -62,18 +61,17 @@ namespace Obvovia.Tests.Providers
         public void RenameMovesTheFileAndATakenNameIsADuplicate()
         {
             string name = Folder("a.png", "b.png");
-            var account = new ProviderAccount(new DropBoxProvider());
-            account.Directories("");
-            FileSystemItem a = account.Files(name).Single(f => f.Name == "a.png");
+            var fileSystem = Accounts.Open<DropBoxFileSystem>(new DropBoxProvider());
+            Accounts.List(fileSystem.GetDirectories, "");
+            FileSystemItem a = Accounts.List(fileSystem.GetFiles, name).Single(f => f.Name == "a.png");
 
             a.Name = "b.png";
-            var clash = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UpdateFile(name + "\\a.png", a, cb));
+            var clash = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => fileSystem.UpdateFile(name + "\\a.png", a, cb));
             a.Name = "c.png";
-            var renamed = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UpdateFile(name + "\\a.png", a, cb));
+            Accounts.Done<FileSystemItem>(cb => fileSystem.UpdateFile(name + "\\a.png", a, cb));
 
             Assert.IsType<DuplicatedFileException>(clash.Error);
-            Assert.Null(renamed.Error);
-            Assert.Equal(new[] { "b.png", "c.png" }, account.Files(name).Select(f => f.Name));
+            Assert.Equal(new[] { "b.png", "c.png" }, Accounts.List(fileSystem.GetFiles, name).Select(f => f.Name));
         }
     }
 }

@@ -27,23 +27,22 @@ namespace Obvovia.Tests.Providers
         {
             string folder = NewName("Folder"), album = NewName("Album");
             Directory.CreateDirectory(System.IO.Path.Combine(LocalServices.Folder("skydrive"), folder));
-            var account = new ProviderAccount(new SkyDriveProvider());
+            var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
 
-            Assert.Contains(account.Directories(""), d => d.Name == folder);
-            Assert.True(account.FileSystem.CanCreateDirectory(""));
-            var created = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.CreateDirectory("", new SkyDriveDirectory { Name = album, Type = "album" }, true, cb));
+            Assert.Contains(Accounts.List(fileSystem.GetDirectories, ""), d => d.Name == folder);
+            Assert.True(fileSystem.CanCreateDirectory(""));
+            Accounts.Done<FileSystemItem>(cb => fileSystem.CreateDirectory("", new SkyDriveDirectory { Name = album, Type = "album" }, true, cb));
 
-            Assert.Null(created.Error);
-            Assert.Equal("album", Assert.IsType<SkyDriveDirectory>(account.Directories("").Single(d => d.Name == album)).Type);
+            Assert.Equal("album", Assert.IsType<SkyDriveDirectory>(Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == album)).Type);
         }
 
         [Fact]
         public void UploadIntoAnUnlistedFolderFailsInsteadOfCallingItselfAgain()
         {
-            var account = new ProviderAccount(new SkyDriveProvider());
+            var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
 
-            Assert.False(account.FileSystem.CanUploadFile("folder.unlisted"));
-            var r = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UploadFile("folder.unlisted", new SkyDriveFile { Name = "a.txt" }, new MemoryStream(new byte[] { 1 }), p => { }, cb));
+            Assert.False(fileSystem.CanUploadFile("folder.unlisted"));
+            var r = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => fileSystem.UploadFile("folder.unlisted", new SkyDriveFile { Name = "a.txt" }, new MemoryStream(new byte[] { 1 }), p => { }, cb));
             Assert.IsType<NotImplementedException>(r.Error);
         }
 
@@ -57,16 +56,16 @@ namespace Obvovia.Tests.Providers
             string root = LocalServices.Folder("skydrive");
             Directory.CreateDirectory(System.IO.Path.Combine(root, source, "moved"));
             Directory.CreateDirectory(System.IO.Path.Combine(root, target, "deep"));
-            var account = new ProviderAccount(new SkyDriveProvider());
-            string sourceId = account.Directories("").Single(d => d.Name == source).Id;
-            string targetId = account.Directories("").Single(d => d.Name == target).Id;
-            string movedId = account.Directories(sourceId).Single().Id;
-            string deepPath = targetId + "\\" + account.Directories(targetId).Single().Id;
+            var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
+            string sourceId = Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == source).Id;
+            string targetId = Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == target).Id;
+            string movedId = Accounts.List(fileSystem.GetDirectories, sourceId).Single().Id;
+            string deepPath = targetId + "\\" + Accounts.List(fileSystem.GetDirectories, targetId).Single().Id;
 
-            var moved = LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.MoveDirectory(sourceId + "\\" + movedId, deepPath + "\\" + movedId, cb));
+            var moved = Accounts.Done<FileSystemItem>(cb => fileSystem.MoveDirectory(sourceId + "\\" + movedId, deepPath + "\\" + movedId, cb));
 
-            Assert.IsType<SkyDriveDirectory>(moved.Result);
-            Assert.IsType<SkyDriveDirectory>(account.Directories(deepPath).Single(d => d.Name == "moved"));
+            Assert.IsType<SkyDriveDirectory>(moved);
+            Assert.IsType<SkyDriveDirectory>(Accounts.List(fileSystem.GetDirectories, deepPath).Single(d => d.Name == "moved"));
         }
     }
 }

@@ -24,13 +24,14 @@ namespace Obvovia.Tests.Providers
             string playlist = "Provider list " + Guid.NewGuid().ToString("N").Substring(0, 8);
             Directory.CreateDirectory(System.IO.Path.Combine(LocalServices.Folder("youtube"), "default", playlist));
             string clip = "Provider clip " + Guid.NewGuid().ToString("N").Substring(0, 8) + ".mp4";
-            var account = new ProviderAccount(new YouTubeProvider());
+            var provider = new YouTubeProvider();
+            var fileSystem = Accounts.Open<YouTubeFileSystem>(provider);
 
-            Assert.IsType<YoutubePlaylist>(account.Directories("").Single(d => d.Name == playlist));
-            var upload = account.Upload("", YouTubeResources.UploadVideosLabel, clip, new byte[] { 1, 2, 3 });
+            Assert.IsType<YoutubePlaylist>(Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == playlist));
+            var upload = Accounts.Upload(provider, fileSystem, "", YouTubeResources.UploadVideosLabel, clip, new byte[] { 1, 2, 3 });
 
             Assert.True(upload.Success);
-            Assert.Contains(account.Files(""), v => v.Name == clip);
+            Assert.Contains(Accounts.List(fileSystem.GetFiles, ""), v => v.Name == clip);
         }
     }
 }
