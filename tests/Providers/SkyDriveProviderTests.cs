@@ -9,9 +9,8 @@ using Xunit;
 namespace Obvovia.Tests.Providers
 {
     /// <summary>
-    /// A SkyDrive account linked through SkyDriveProvider and browsed through SkyDriveFileSystem,
-    /// against the SkyDrive replacement (each test in its own folders of DIR/skydrive). Paths there
-    /// are chains of item ids.
+    /// The cloud drive account through SkyDriveProvider against the local SkyDrive, each test with
+    /// its own folders in the data folder's skydrive. Paths there are chains of item ids.
     /// </summary>
     public class SkyDriveProviderTests
     {
@@ -20,32 +19,25 @@ namespace Obvovia.Tests.Providers
             return prefix + " " + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
-        private static string Id(SkyDriveFileSystem fileSystem, string parentPath, string name)
-        {
-            return Accounts.List(fileSystem.GetDirectories, parentPath).Single(d => d.Name == name).Id;
-        }
-
         /// <summary>
         /// A directory of the service's type "album" is made as an album.
         /// </summary>
         [Fact]
-        public void SignsInListsTheTopLevelAndCreatesAnAlbum()
+        public void SignsInListsTheTopLevelAndCreatesAnAlbumSeenInItsListing()
         {
-            string folder = NewName("folder");
+            string folder = NewName("Folder"), album = NewName("Album");
             Directory.CreateDirectory(System.IO.Path.Combine(LocalServices.Folder("skydrive"), folder));
-            string album = NewName("album");
             var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
 
             Assert.Contains(Accounts.List(fileSystem.GetDirectories, ""), d => d.Name == folder);
             Assert.True(fileSystem.CanCreateDirectory(""));
             Accounts.Done<FileSystemItem>(cb => fileSystem.CreateDirectory("", new SkyDriveDirectory { Name = album, Type = "album" }, true, cb));
 
-            var created = Assert.IsType<SkyDriveDirectory>(Assert.Single(Accounts.List(fileSystem.GetDirectories, ""), d => d.Name == album));
-            Assert.Equal("album", created.Type);
+            Assert.Equal("album", Assert.IsType<SkyDriveDirectory>(Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == album)).Type);
         }
 
         [Fact]
-        public void UploadIntoAnUnlistedFolderFails()
+        public void UploadIntoAnUnlistedFolderFailsInsteadOfCallingItselfAgain()
         {
             var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
 
@@ -60,18 +52,20 @@ namespace Obvovia.Tests.Providers
         [Fact]
         public void AMovedFolderComesBackAsAFolderInItsNewPlace()
         {
-            string source = NewName("from"), target = NewName("to");
+            string source = NewName("From"), target = NewName("To");
             string root = LocalServices.Folder("skydrive");
             Directory.CreateDirectory(System.IO.Path.Combine(root, source, "moved"));
             Directory.CreateDirectory(System.IO.Path.Combine(root, target, "deep"));
             var fileSystem = Accounts.Open<SkyDriveFileSystem>(new SkyDriveProvider());
-            string sourceId = Id(fileSystem, "", source), targetId = Id(fileSystem, "", target);
-            string movedId = Id(fileSystem, sourceId, "moved"), deepPath = targetId + "\\" + Id(fileSystem, targetId, "deep");
+            string sourceId = Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == source).Id;
+            string targetId = Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == target).Id;
+            string movedId = Accounts.List(fileSystem.GetDirectories, sourceId).Single().Id;
+            string deepPath = targetId + "\\" + Accounts.List(fileSystem.GetDirectories, targetId).Single().Id;
 
             var moved = Accounts.Done<FileSystemItem>(cb => fileSystem.MoveDirectory(sourceId + "\\" + movedId, deepPath + "\\" + movedId, cb));
 
             Assert.IsType<SkyDriveDirectory>(moved);
-            Assert.IsType<SkyDriveDirectory>(Assert.Single(Accounts.List(fileSystem.GetDirectories, deepPath), d => d.Name == "moved"));
+            Assert.IsType<SkyDriveDirectory>(Accounts.List(fileSystem.GetDirectories, deepPath).Single(d => d.Name == "moved"));
         }
     }
 }
