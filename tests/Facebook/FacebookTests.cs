@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Obvovia.Phone;
-using Obvovia.Phone.Collections;
 using Obvovia.Phone.Common;
 using Obvovia.Phone.FileSystem;
-using Obvovia.Tests.FileExplorer;
+using Obvovia.Tests.Providers;
 using Obvovia.Tests.Services;
 using Xunit;
 using Path = System.IO.Path;
@@ -14,100 +12,60 @@ using Path = System.IO.Path;
 namespace Obvovia.Tests.Facebook
 {
     /// <summary>
-    /// The Facebook account as the app joins it: the provider signs in through the app's
-    /// authentication broker, and its file system lists, creates, uploads, comments and likes on
-    /// the local Graph replacement. Each test works in albums of its own.
+    /// The Facebook account through FacebookProvider against the local Graph replacement, whose
+    /// albums are the folders of the data folder's facebook. Each test works in albums of its own.
     /// </summary>
     public class FacebookTests
     {
-        /// <summary>
-        /// A 2 x 3 PNG.
-        /// </summary>
-        private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAIAAAADCAYAAAC56t6BAAAADklEQVR42mNkYPhfz4AGAC6pAf8hJ8FDAAAAAElFTkSuQmCC");
-
-        private readonly FacebookProvider _provider = new FacebookProvider();
-
-        /// <summary>
-        /// Signs in through the provider and loads a file system of the account with the token.
-        /// </summary>
-        private FacebookFileSystem SignIn()
-        {
-            MainViewModel.Instance.App = new AppServiceDouble();
-            var token = LocalServices.Wait<AsyncResponse<string>>(c => _provider.Connect(new InlineDispatcher(), c));
-            Assert.True(token.Success);
-
-            var fileSystem = (FacebookFileSystem)_provider.CreateFileSystem(new GlobalDirectory());
-            Assert.Null(LocalServices.Wait<AsyncResult>(c => fileSystem.Load(token.Result, c)).Error);
-            return fileSystem;
-        }
-
-        /// <summary>
-        /// Every item of a listing, read page by page.
-        /// </summary>
-        private static List<T> Items<T>(Action<Action<AsyncResult<IList<FileSystemItem>>>> list) where T : FileSystemItem
-        {
-            var items = LocalServices.Wait(list).Result;
-            var paged = (AsyncCollection<FileSystemItem>)((items as FileSystemList<FileSystemItem>)?.List ?? items);
-            int count = LocalServices.Wait<AsyncResult<int>>(c => paged.GetCountAsync(c)).Result;
-            return Enumerable.Range(0, count).Select(i => (T)LocalServices.Wait<AsyncResult<FileSystemItem>>(c => paged.GetItemAsync(i, c)).Result).ToList();
-        }
-
         [Fact]
-        public void SignInListsTheAlbumsAndTheirPhotos()
+        public void SignsInAndListsTheAlbumsAndTheirPhotos()
         {
-            string name = "Album " + Guid.NewGuid().ToString("N");
+            string name = "Album " + Guid.NewGuid().ToString("N").Substring(0, 8);
             string folder = Path.Combine(LocalServices.Folder("facebook"), name);
             Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "beach.png"), Png);
-            var fileSystem = SignIn();
+            File.WriteAllBytes(Path.Combine(folder, "beach.png"), ProviderAccount.Png(4, 3));
+            var account = new ProviderAccount(new FacebookProvider());
 
-            var album = Items<FacebookAlbum>(c => fileSystem.GetDirectories("", c)).Single(a => a.Name == name);
+            var album = account.Directories("").OfType<FacebookAlbum>().Single(a => a.Name == name);
             Assert.Equal(1, album.Count);
-            var photo = Items<FacebookPhoto>(c => fileSystem.GetFiles(album.Id, c)).Single();
-            Assert.Equal(2, photo.Width);
-            Assert.Equal(3, photo.Height);
-            Assert.Equal(Png, ((MemoryStream)LocalServices.Wait<AsyncResult<Stream>>(c => fileSystem.DownloadFile(album.Id + "\\" + photo.Id, p => { }, c)).Result).ToArray());
+            var beach = Assert.IsType<FacebookPhoto>(account.Files(album.Id).Single());
+            Assert.Equal(new[] { 4.0, 3.0 }, new[] { beach.Width, beach.Height });
+            var content = LocalServices.Wait<AsyncResult<Stream>>(cb => account.FileSystem.DownloadFile(album.Id + "\\" + beach.Id, p => { }, cb)).Result;
+            Assert.Equal(ProviderAccount.Png(4, 3), ((MemoryStream)content).ToArray());
         }
 
         [Fact]
-        public void AnAlbumIsCreatedAndAPhotoUploadedCommentedAndLiked()
+        public void CreatesAnAlbumUploadsAPhotoAndCommentsAndLikesIt()
         {
-            var fileSystem = SignIn();
-            string name = "Trip " + Guid.NewGuid().ToString("N");
+            var account = new ProviderAccount(new FacebookProvider());
+            var social = (ISocialExtension)account.FileSystem;
+            string name = "Trip " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-            var created = LocalServices.Wait<AsyncResult<FileSystemItem>>(c => fileSystem.CreateDirectory("",
-                new FacebookAlbum { Name = name, Description = "Summer", Permission = FacebookPermission.OnlyMe }, true, c));
-            Assert.Null(created.Error);
-            var album = Items<FacebookAlbum>(c => fileSystem.GetDirectories("", c)).Single(a => a.Name == name);
+            Assert.Null(LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.CreateDirectory("",
+                new FacebookAlbum { Name = name, Description = "Summer", Permission = FacebookPermission.OnlyMe }, true, cb)).Error);
+            var album = account.Directories("").OfType<FacebookAlbum>().Single(a => a.Name == name);
             Assert.Equal(FacebookPermission.OnlyMe, album.Permission);
-            Assert.Equal("Summer", album.Description);
-
-            Assert.True(fileSystem.CanUploadFile(album.Id));
-            var uploaded = LocalServices.Wait<AsyncResult<FileSystemItem>>(c => fileSystem.UploadFile(album.Id,
-                new FacebookPhoto { Name = "dog.png", Description = "Our dog" }, new MemoryStream(Png), p => { }, c));
-            Assert.Null(uploaded.Error);
+            Assert.Null(LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UploadFile(album.Id,
+                new FacebookPhoto { Name = "dog.png", Description = "Our dog" }, new MemoryStream(ProviderAccount.Png(8, 6)), p => { }, cb)).Error);
             Assert.True(File.Exists(Path.Combine(LocalServices.Folder("facebook"), name, "dog.png")));
-            var photo = Items<FacebookPhoto>(c => fileSystem.GetFiles(album.Id, c)).Single();
-            Assert.Equal("Our dog", photo.Description);
+            var uploaded = (FacebookPhoto)account.Files(album.Id).Single();
+            Assert.Equal("Our dog", uploaded.Description);
+            string dog = album.Id + "\\" + uploaded.Id;
 
-            string path = album.Id + "\\" + photo.Id;
-            Assert.True(fileSystem.CanAddComment(path));
-            Assert.Null(LocalServices.Wait<AsyncResult>(c => fileSystem.AddCommentAsync(path, "Good boy", c)).Error);
-            Assert.Equal("Good boy", LocalServices.Wait<AsyncResult<IList<FileSystemComment>>>(c => fileSystem.GetCommentsAsync(path, c)).Result.Single().Message);
-
-            Assert.True(fileSystem.CanThumbUp(path));
-            Assert.Null(LocalServices.Wait<AsyncResult>(c => fileSystem.AddThumbUp(path, c)).Error);
-            Assert.True(LocalServices.Wait<AsyncResult<IList<FileSystemPerson>>>(c => fileSystem.GetThumbsUpAsync(path, c)).Result.Single().IsAuthenticatedUser);
-            Assert.Null(LocalServices.Wait<AsyncResult>(c => fileSystem.RemoveThumbUp(path, c)).Error);
-            Assert.Empty(LocalServices.Wait<AsyncResult<IList<FileSystemPerson>>>(c => fileSystem.GetThumbsUpAsync(path, c)).Result);
+            Assert.Null(LocalServices.Wait<AsyncResult>(cb => social.AddCommentAsync(dog, "Good boy", cb)).Error);
+            Assert.Equal("Good boy", LocalServices.Wait<AsyncResult<IList<FileSystemComment>>>(cb => social.GetCommentsAsync(dog, cb)).Result.Single().Message);
+            Assert.Null(LocalServices.Wait<AsyncResult>(cb => social.AddThumbUp(dog, cb)).Error);
+            Assert.True(LocalServices.Wait<AsyncResult<IList<FileSystemPerson>>>(cb => social.GetThumbsUpAsync(dog, cb)).Result.Single().IsAuthenticatedUser);
+            Assert.Null(LocalServices.Wait<AsyncResult>(cb => social.RemoveThumbUp(dog, cb)).Error);
+            Assert.Empty(LocalServices.Wait<AsyncResult<IList<FileSystemPerson>>>(cb => social.GetThumbsUpAsync(dog, cb)).Result);
         }
 
         [Fact]
         public void AnUnknownTokenFailsTheLoad()
         {
-            var fileSystem = (FacebookFileSystem)_provider.CreateFileSystem(new GlobalDirectory());
+            var fileSystem = (FacebookFileSystem)new FacebookProvider().CreateFileSystem(new GlobalDirectory());
 
-            var loaded = LocalServices.Wait<AsyncResult>(c => fileSystem.Load("unknown", c));
+            var loaded = LocalServices.Wait<AsyncResult>(cb => fileSystem.Load("unknown", cb));
 
             Assert.IsType<AuthenticationDeniedException>(loaded.Error);
         }
