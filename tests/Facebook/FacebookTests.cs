@@ -23,32 +23,32 @@ namespace Obvovia.Tests.Facebook
             string name = "Album " + Guid.NewGuid().ToString("N").Substring(0, 8);
             string folder = Path.Combine(LocalServices.Folder("facebook"), name);
             Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "beach.png"), ProviderAccount.Png(4, 3));
-            var account = new ProviderAccount(new FacebookProvider());
+            File.WriteAllBytes(Path.Combine(folder, "beach.png"), Accounts.Png(4, 3));
+            var fileSystem = Accounts.Open<FacebookFileSystem>(new FacebookProvider());
 
-            var album = account.Directories("").OfType<FacebookAlbum>().Single(a => a.Name == name);
+            var album = Accounts.List(fileSystem.GetDirectories, "").OfType<FacebookAlbum>().Single(a => a.Name == name);
             Assert.Equal(1, album.Count);
-            var beach = Assert.IsType<FacebookPhoto>(account.Files(album.Id).Single());
+            var beach = Assert.IsType<FacebookPhoto>(Accounts.List(fileSystem.GetFiles, album.Id).Single());
             Assert.Equal(new[] { 4.0, 3.0 }, new[] { beach.Width, beach.Height });
-            var content = LocalServices.Wait<AsyncResult<Stream>>(cb => account.FileSystem.DownloadFile(album.Id + "\\" + beach.Id, p => { }, cb)).Result;
-            Assert.Equal(ProviderAccount.Png(4, 3), ((MemoryStream)content).ToArray());
+            var content = LocalServices.Wait<AsyncResult<Stream>>(cb => fileSystem.DownloadFile(album.Id + "\\" + beach.Id, p => { }, cb)).Result;
+            Assert.Equal(Accounts.Png(4, 3), ((MemoryStream)content).ToArray());
         }
 
         [Fact]
         public void CreatesAnAlbumUploadsAPhotoAndCommentsAndLikesIt()
         {
-            var account = new ProviderAccount(new FacebookProvider());
-            var social = (ISocialExtension)account.FileSystem;
+            var fileSystem = Accounts.Open<FacebookFileSystem>(new FacebookProvider());
+            var social = (ISocialExtension)fileSystem;
             string name = "Trip " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-            Assert.Null(LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.CreateDirectory("",
+            Assert.Null(LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => fileSystem.CreateDirectory("",
                 new FacebookAlbum { Name = name, Description = "Summer", Permission = FacebookPermission.OnlyMe }, true, cb)).Error);
-            var album = account.Directories("").OfType<FacebookAlbum>().Single(a => a.Name == name);
+            var album = Accounts.List(fileSystem.GetDirectories, "").OfType<FacebookAlbum>().Single(a => a.Name == name);
             Assert.Equal(FacebookPermission.OnlyMe, album.Permission);
-            Assert.Null(LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => account.FileSystem.UploadFile(album.Id,
-                new FacebookPhoto { Name = "dog.png", Description = "Our dog" }, new MemoryStream(ProviderAccount.Png(8, 6)), p => { }, cb)).Error);
+            Assert.Null(LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => fileSystem.UploadFile(album.Id,
+                new FacebookPhoto { Name = "dog.png", Description = "Our dog" }, new MemoryStream(Accounts.Png(8, 6)), p => { }, cb)).Error);
             Assert.True(File.Exists(Path.Combine(LocalServices.Folder("facebook"), name, "dog.png")));
-            var uploaded = (FacebookPhoto)account.Files(album.Id).Single();
+            var uploaded = (FacebookPhoto)Accounts.List(fileSystem.GetFiles, album.Id).Single();
             Assert.Equal("Our dog", uploaded.Description);
             string dog = album.Id + "\\" + uploaded.Id;
 
@@ -63,9 +63,9 @@ namespace Obvovia.Tests.Facebook
         [Fact]
         public void AnUnknownTokenFailsTheLoad()
         {
-            var fileSystem = (FacebookFileSystem)new FacebookProvider().CreateFileSystem(new GlobalDirectory());
+            var unknown = (FacebookFileSystem)new FacebookProvider().CreateFileSystem(new GlobalDirectory());
 
-            var loaded = LocalServices.Wait<AsyncResult>(cb => fileSystem.Load("unknown", cb));
+            var loaded = LocalServices.Wait<AsyncResult>(cb => unknown.Load("unknown", cb));
 
             Assert.IsType<AuthenticationDeniedException>(loaded.Error);
         }

@@ -52,6 +52,26 @@ namespace System.Windows.Controls
     {
     }
 
+    /// <summary>
+    /// A click flips IsChecked.
+    /// </summary>
+    public class CheckBox : Primitives.ButtonBase
+    {
+        public static readonly DependencyProperty IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool?), typeof(CheckBox), new PropertyMetadata(false));
+
+        public bool? IsChecked
+        {
+            get { return (bool?)GetValue(IsCheckedProperty); }
+            set { SetValue(IsCheckedProperty, value); }
+        }
+
+        protected override void OnClick()
+        {
+            IsChecked = IsChecked != true;
+            base.OnClick();
+        }
+    }
+
     public sealed class ScrollViewer : ContentControl
     {
         public double HorizontalOffset { get; private set; }
