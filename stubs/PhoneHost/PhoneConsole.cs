@@ -18,7 +18,7 @@ using Microsoft.Phone;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 
-namespace Obvovia.PhoneHost
+namespace Obvovia.Host
 {
     /// <summary>
     /// The phone as a console: commands in, the screen out. Every call runs on the thread that

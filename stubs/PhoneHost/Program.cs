@@ -7,7 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Threading;
 
-namespace Obvovia.PhoneHost
+namespace Obvovia.Host
 {
     public static class Program
     {

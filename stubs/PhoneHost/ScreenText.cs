@@ -14,7 +14,7 @@ using System.Windows.Media.Imaging;
 using C1.Phone;
 using Microsoft.Phone.Controls;
 
-namespace Obvovia.PhoneHost
+namespace Obvovia.Host
 {
     /// <summary>
     /// One element as shown: its line, and the texts and name a command can call it by.

@@ -1,0 +1,61 @@
+using System;
+using System.IO;
+using System.IO.IsolatedStorage;
+using Obvovia.Host;
+using Obvovia.Tests.Platform;
+using Obvovia.Tests.Services;
+using Xunit;
+
+namespace Obvovia.Tests.Host
+{
+    /// <summary>
+    /// The app started by the phone's console and driven by its commands, from an empty store
+    /// (the linked accounts file in the test host's isolated storage, removed before and after)
+    /// against the service replacements.
+    /// </summary>
+    [Collection(PhoneHostDouble.Collection)]
+    public class PhoneConsoleTests : IDisposable
+    {
+        private const string ConnectionsFile = "connections.xml";
+
+        public PhoneConsoleTests()
+        {
+            Dispose();
+        }
+
+        public void Dispose()
+        {
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+                if (store.FileExists(ConnectionsFile))
+                    store.DeleteFile(ConnectionsFile);
+        }
+
+        [Fact]
+        public void LinksAnAccountAndListsItsFolders()
+        {
+            Directory.CreateDirectory(Path.Combine(LocalServices.Folder("dropbox"), "Host holidays"));
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            try
+            {
+                string connections = phone.Screen();
+                Assert.StartsWith("page /Views/ConnectionsPage.xaml", connections);
+                foreach (string service in new[] { "Facebook", "Flickr", "DropBox", "Picasa", "Google Drive", "YouTube", "SkyDrive" })
+                    Assert.Contains("[button] " + service + Environment.NewLine, connections);
+
+                phone.Execute("tap DropBox");
+                string main = phone.Screen();
+                Assert.StartsWith("page /Views/Main.xaml", main);
+                Assert.Contains("[item] DropBox" + Environment.NewLine, main);
+
+                phone.Execute("tap DropBox");
+                Assert.Contains("[item] Host holidays" + Environment.NewLine, phone.Screen());
+            }
+            finally
+            {
+                // Closing clears the app's saved files.
+                phone.Execute("quit");
+            }
+        }
+    }
+}
