@@ -244,10 +244,13 @@ namespace Obvovia.Host
             return null;
         }
 
+        /// <summary>
+        /// The element's name; none when it only repeats its type (a template's "Button").
+        /// </summary>
         private static string NameOf(UIElement element)
         {
             var fe = element as FrameworkElement;
-            return fe == null || fe.Name == null ? "" : fe.Name;
+            return fe == null || fe.Name == null || fe.Name == element.GetType().Name ? "" : fe.Name;
         }
 
         /// <summary>
