@@ -159,9 +159,6 @@ namespace Obvovia.Host
             {
                 case "screen":
                     break;
-                case "dump":
-                    Dump(Frame, 0);
-                    return !HasEnded;
                 case "quit":
                     Quit();
                     return false;
@@ -385,17 +382,6 @@ namespace Obvovia.Host
         #endregion
 
         #region The screen
-
-        private void Dump(UIElement e, int depth)
-        {
-            if (e == null) return;
-            var fe = e as FrameworkElement;
-            string extra = "";
-            if (e is TextBlock) extra = " '" + ((TextBlock)e).Text + "'";
-            if (e is Image) extra = " src=" + ((Image)e).Source;
-            Say(new string(' ', depth * 2) + e.GetType().Name + " " + (fe != null ? fe.Name : "") + " vis=" + e.Visibility + " op=" + e.Opacity + " dc=" + (fe != null && fe.DataContext != null ? fe.DataContext.GetType().Name : "null") + " w=" + (fe != null ? fe.Width : 0) + extra);
-            foreach (var c in e.VisualChildren) Dump(c, depth + 1);
-        }
 
         private PhoneApplicationFrame Frame
         {

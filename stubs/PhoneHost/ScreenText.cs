@@ -63,7 +63,7 @@ namespace Obvovia.Host
         public static List<ShownElement> Walk(UIElement root, int depth)
         {
             var shown = new List<ShownElement>();
-            Walk(root, depth, 0, shown, new HashSet<UIElement>());
+            Walk(root, depth, 0, 1, shown, new HashSet<UIElement>());
             return shown;
         }
 
@@ -75,23 +75,27 @@ namespace Obvovia.Host
         /// <summary>
         /// No layout: an element sits as far left as its parent, moved by its render transform;
         /// one moved wholly off the screen sideways (as the photo viewer moves the photos beside
-        /// the current one) is not shown. left is where the parent sits.
+        /// the current one) is not shown. left is where the parent sits and scale how much it is
+        /// enlarged (a zoomed photo).
         /// </summary>
-        private static bool IsOnScreen(UIElement element, ref double left)
+        private static bool IsOnScreen(UIElement element, ref double left, ref double scale)
         {
             var fe = element as FrameworkElement;
             double width = fe == null ? 0 : fe.ActualWidth;
             if (element.RenderTransform != null)
+            {
                 left += element.RenderTransform.TransformBounds(new Rect(0, 0, width, fe == null ? 0 : fe.ActualHeight)).X;
+                scale *= element.RenderTransform.TransformBounds(new Rect(0, 0, 1, 1)).Width;
+            }
             return left < ScreenWidth && left + Math.Max(width, 1) > 0;
         }
 
-        private static void Walk(UIElement element, int depth, double left, List<ShownElement> shown, HashSet<UIElement> items)
+        private static void Walk(UIElement element, int depth, double left, double scale, List<ShownElement> shown, HashSet<UIElement> items)
         {
-            if (element == null || !IsShown(element) || !IsOnScreen(element, ref left))
+            if (element == null || !IsShown(element) || !IsOnScreen(element, ref left, ref scale))
                 return;
             var texts = new List<KeyValuePair<string, UIElement>>();
-            string line = Describe(element, items, texts);
+            string line = Describe(element, scale, items, texts);
             if (line != null)
             {
                 shown.Add(new ShownElement(element, depth, line, texts));
@@ -107,7 +111,7 @@ namespace Obvovia.Host
                     items.Add((UIElement)container);
             }
             foreach (var child in element.VisualChildren.ToList())
-                Walk(child, depth, left, shown, items);
+                Walk(child, depth, left, scale, shown, items);
         }
 
         /// <summary>
@@ -133,7 +137,7 @@ namespace Obvovia.Host
         /// The element's line, or null for an element that only holds others; texts gets what
         /// the line shows, for finding the element by it.
         /// </summary>
-        private static string Describe(UIElement element, HashSet<UIElement> items, List<KeyValuePair<string, UIElement>> texts)
+        private static string Describe(UIElement element, double scale, HashSet<UIElement> items, List<KeyValuePair<string, UIElement>> texts)
         {
             string name = NameOf(element);
             var textBlock = element as TextBlock;
@@ -165,7 +169,8 @@ namespace Obvovia.Host
                 if (source == null)
                     return null;
                 texts.Add(new KeyValuePair<string, UIElement>(source, element));
-                return "[image" + (name == "" ? "" : " " + name) + "] " + source;
+                string zoom = Math.Abs(scale - 1) < 0.01 ? "" : string.Format(System.Globalization.CultureInfo.InvariantCulture, " (zoom {0:0.#})", scale);
+                return "[image" + (name == "" ? "" : " " + name) + "] " + source + zoom;
             }
             var browser = element as WebBrowser;
             if (browser != null)
@@ -207,7 +212,7 @@ namespace Obvovia.Host
             var parts = new List<string>();
             var shown = new List<ShownElement>();
             foreach (var child in element.VisualChildren.ToList())
-                Walk(child, 0, 0, shown, new HashSet<UIElement>());
+                Walk(child, 0, 0, 1, shown, new HashSet<UIElement>());
             foreach (var inner in shown)
             {
                 if (inner.Element is TextBlock)
