@@ -80,7 +80,8 @@ namespace Obvovia.Phone
                     RaisePropertyChanged("LastTwoSelectedItem");
                     RaisePropertyChanged("LastThreeSelectedItem");
                 };
-                RaisePropertyChanged("GlobalManager");
+                RaisePropertyChanged("FileSystem");
+                RaisePropertyChanged("ActionManager");
             }
         }
 
