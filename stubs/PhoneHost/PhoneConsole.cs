@@ -27,7 +27,7 @@ namespace Obvovia.Host
     public sealed class PhoneConsole : IPhoneHost
     {
         public const string Commands =
-            "screen | tap <text or name> | hold <text or name> | type <name> <text> | key <name> <key> | " +
+            "screen | tap <text or name> | hold <text or name> | select <text or name> | type <name> <text> | key <name> <key> | " +
             "bar <text> | back | swipe left|right|up|down | doubletap <name> | pinch <name> <ratio> | quit";
 
         /// <summary>
@@ -168,6 +168,9 @@ namespace Obvovia.Host
                 case "hold":
                     Act(argument, e => e.RaiseHold(new GestureEventArgs()));
                     break;
+                case "select":
+                    Select(argument);
+                    break;
                 case "doubletap":
                     Act(argument, e => e.RaiseDoubleTap());
                     break;
@@ -221,6 +224,23 @@ namespace Obvovia.Host
             var found = FindShown(called);
             if (found != null)
                 Run(() => gesture(found));
+        }
+
+        /// <summary>
+        /// select TEXT: the selection gesture on the tile showing that text; it joins the list's
+        /// selection, or leaves it.
+        /// </summary>
+        private void Select(string called)
+        {
+            var found = FindShown(called);
+            if (found == null)
+                return;
+            C1ListBoxItem tile;
+            var list = ScreenText.TileListOf(found, out tile);
+            if (list == null)
+                Say("[?] \"" + called + "\" is no tile of a list");
+            else
+                Run(() => list.ToggleSelection(tile));
         }
 
         private UIElement FindShown(string called)

@@ -184,11 +184,34 @@ namespace Obvovia.Host
             if (items.Contains(element) && !HoldsControls(element))
             {
                 string inner = Inner(element, texts);
-                return inner == "" ? null : "[item" + (name == "" ? "" : " " + name) + "] " + inner;
+                return inner == "" ? null : "[item" + (name == "" ? "" : " " + name) + (IsSelected(element) ? " selected" : "") + "] " + inner;
             }
             if (element is ItemsControl && !(element is C1ContextMenu) && ((ItemsControl)element).ItemContainerGenerator.ContainerFromIndex(0) != null)
                 return "[list" + (name == "" ? "" : " " + name) + "]";
             return null;
+        }
+
+        /// <summary>
+        /// The tile list that element is in, with the tile holding it; null when it is in none.
+        /// </summary>
+        public static C1TileListBox TileListOf(UIElement element, out C1ListBoxItem tile)
+        {
+            tile = null;
+            for (; element != null; element = element.VisualParent)
+            {
+                if (tile == null)
+                    tile = element as C1ListBoxItem;
+                else if (element is C1TileListBox)
+                    return (C1TileListBox)element;
+            }
+            return null;
+        }
+
+        private static bool IsSelected(UIElement element)
+        {
+            C1ListBoxItem tile;
+            var list = TileListOf(element, out tile);
+            return list != null && list.SelectedItems.Contains(list.ItemContainerGenerator.ItemFromContainer(tile));
         }
 
         /// <summary>

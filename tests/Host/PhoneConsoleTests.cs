@@ -57,5 +57,32 @@ namespace Obvovia.Tests.Host
                 phone.Execute("quit");
             }
         }
+
+        [Fact]
+        public void SelectedTilesGoToTheBasketWhichClearsThem()
+        {
+            string folder = Path.Combine(LocalServices.Folder("dropbox"), "Host basket");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(folder, "b.txt"), "b");
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            try
+            {
+                foreach (string command in new[] { "tap DropBox", "tap DropBox", "tap Host basket", "select a.txt", "select b.txt" })
+                    phone.Execute(command);
+                Assert.Contains("2 fichiers sélectionnés", phone.Screen());
+
+                phone.Execute("tap 2 fichiers");
+                Assert.Contains("[item] Effacer la sélection", phone.Screen());
+
+                phone.Execute("tap Effacer la sélection");
+                Assert.DoesNotContain("sélection", phone.Screen());
+            }
+            finally
+            {
+                phone.Execute("quit");
+            }
+        }
     }
 }

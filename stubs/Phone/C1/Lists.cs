@@ -1,8 +1,8 @@
 // Stand-in for the C1 list controls the app uses (C1.Phone: C1TileListBox, C1TileListBoxPanel,
 // C1ListBoxItem, C1DataTemplateSelector; the C1.Phone.Lists and C1.Phone.SpecialLists
 // namespaces): an items control whose containers are list box items, whose item template can
-// be picked per item, which keeps a selection, and which passes taps and holds on its items to
-// OnItemTap and OnItemHold. Its template's ScrollViewer part is its ScrollViewer.
+// be picked per item, which keeps a selection (the user's selection gesture on a tile adds it
+// or takes it out), and which passes taps and holds on its items to OnItemTap and OnItemHold. Its template's ScrollViewer part is its ScrollViewer.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -68,6 +68,18 @@ namespace C1.Phone
             if (_selectedItems.Count == 0)
                 return;
             _selectedItems.Clear();
+            OnSelectionChanged(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The user's selection gesture on a tile: its item joins the selection, or leaves it if
+        /// it was in; raises OnSelectionChanged.
+        /// </summary>
+        public void ToggleSelection(C1ListBoxItem container)
+        {
+            object item = ItemContainerGenerator.ItemFromContainer(container);
+            if (!_selectedItems.Remove(item))
+                _selectedItems.Add(item);
             OnSelectionChanged(this, EventArgs.Empty);
         }
 
