@@ -2,7 +2,8 @@
 // C1ListBoxItem, C1DataTemplateSelector; the C1.Phone.Lists and C1.Phone.SpecialLists
 // namespaces): an items control whose containers are list box items, whose item template can
 // be picked per item, which keeps a selection (the user's selection gesture on a tile adds it
-// or takes it out), and which passes taps and holds on its items to OnItemTap and OnItemHold. Its template's ScrollViewer part is its ScrollViewer.
+// or takes it out), and which passes taps and holds on its items to OnItemTap and OnItemHold.
+// Its template's ScrollViewer part is its ScrollViewer.
 using System;
 using System.Collections;
 using System.Collections.Generic;
