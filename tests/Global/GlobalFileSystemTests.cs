@@ -86,7 +86,7 @@ namespace Obvovia.Tests.Global
         }
 
         [Fact]
-        public void An_added_account_is_saved_and_listed_at_the_next_start()
+        public void AnAddedAccountIsSavedAndListedAtTheNextStart()
         {
             StartWithAccount("token");
 
@@ -100,7 +100,7 @@ namespace Obvovia.Tests.Global
         }
 
         [Fact]
-        public void An_account_s_folders_are_reached_under_its_id()
+        public void AnAccountsFoldersAreReachedUnderItsId()
         {
             var fileSystem = StartWithAccount("token");
             var account = (AccountFileSystem)fileSystem.GetConnection("1").FileSystem;
@@ -124,7 +124,7 @@ namespace Obvovia.Tests.Global
         }
 
         [Fact]
-        public void A_renamed_account_keeps_its_name_and_a_removed_one_is_gone_at_the_next_start()
+        public void ARenamedAccountKeepsItsNameAndARemovedOneIsGoneAtTheNextStart()
         {
             var fileSystem = StartWithAccount("token");
             var account = (AccountFileSystem)fileSystem.GetConnection("1").FileSystem;
@@ -141,7 +141,7 @@ namespace Obvovia.Tests.Global
         }
 
         [Fact]
-        public void The_root_offers_the_account_actions_and_an_account_its_provider_s()
+        public void TheRootOffersTheAccountActionsAndAnAccountItsProviders()
         {
             var fileSystem = StartWithAccount("token");
             fileSystem.AddConnection("Memory", new MemoryProvider(), "denied", r => { });
@@ -157,7 +157,7 @@ namespace Obvovia.Tests.Global
         }
 
         [Fact]
-        public void A_refused_account_signs_in_again_and_keeps_the_new_connection()
+        public void ARefusedAccountSignsInAgainAndKeepsTheNewConnection()
         {
             var fileSystem = StartWithAccount("denied");
             var account = fileSystem.GetConnection("1");
@@ -171,7 +171,7 @@ namespace Obvovia.Tests.Global
         }
 
         [Fact]
-        public void A_trial_user_is_asked_to_buy_and_the_account_stays()
+        public void ATrialUserIsAskedToBuyAndTheAccountStays()
         {
             var fileSystem = StartWithAccount("token");
             _app.IsTrial = true;

@@ -53,7 +53,7 @@ namespace Obvovia.Tests.Global
         }
 
         [Fact]
-        public void A_refresh_drops_the_kept_pages_of_what_it_names_only()
+        public void ARefreshDropsTheKeptPagesOfWhatItNamesOnly()
         {
             var fileSystem = new PagedFileSystem();
             Action read = () =>

@@ -92,7 +92,7 @@ namespace Obvovia.Tests.Xaml
         }
 
         [Fact]
-        public void A_page_binds_through_its_converter_hooks_its_handler_and_finds_names_and_resources()
+        public void APageBindsThroughItsConverterHooksItsHandlerAndFindsNamesAndResources()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
             var page = new TestPage();
@@ -117,7 +117,7 @@ namespace Obvovia.Tests.Xaml
         }
 
         [Fact]
-        public void A_colour_reads_from_hex_and_names()
+        public void AColourReadsFromHexAndNames()
         {
             Assert.Equal("#FF102030", Obvovia.Phone.FileExplorer.Extensions.ColorFromString("#102030").ToString());
             Assert.Equal("#FFFF0000", Obvovia.Phone.FileExplorer.Extensions.ColorFromString("Red").ToString());
@@ -125,7 +125,7 @@ namespace Obvovia.Tests.Xaml
         }
 
         [Fact]
-        public void The_breadcrumb_takes_its_templates_from_the_theme_and_a_tap_on_a_folder_opens_it()
+        public void TheBreadcrumbTakesItsTemplatesFromTheThemeAndATapOnAFolderOpensIt()
         {
             var manager = new ExplorerManager(new MemoryFileSystem("docs", "docs/sub"));
             manager.CurrencyManager.SetCurrentDirectory("docs/sub");
@@ -144,7 +144,7 @@ namespace Obvovia.Tests.Xaml
         }
 
         [Fact]
-        public void The_file_list_takes_its_template_from_the_theme_and_shows_the_empty_folder_message()
+        public void TheFileListTakesItsTemplateFromTheThemeAndShowsTheEmptyFolderMessage()
         {
             var manager = new ExplorerManager(new MemoryFileSystem("docs", "docs/sub", "docs/a.txt"));
             manager.CurrencyManager.SetCurrentDirectory("docs/sub");
