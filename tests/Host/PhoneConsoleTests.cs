@@ -59,6 +59,35 @@ namespace Obvovia.Tests.Host
         }
 
         [Fact]
+        public void OpensAPhotoAndATextFileAndFindsThemBySearch()
+        {
+            string folder = Path.Combine(LocalServices.Folder("dropbox"), "Host files");
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "hostphoto.png"), Obvovia.Tests.Providers.Accounts.Png(4, 3));
+            File.WriteAllText(Path.Combine(folder, "hostnotes.txt"), "hello notes");
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            try
+            {
+                foreach (string command in new[] { "tap DropBox", "tap DropBox", "tap Host files", "tap hostphoto.png" })
+                    phone.Execute(command);
+                Assert.StartsWith("page /Views/PhotoViewer.xaml", phone.Screen());
+
+                foreach (string command in new[] { "back", "tap hostnotes.txt" })
+                    phone.Execute(command);
+                Assert.Contains("\"hello notes\"", phone.Screen());
+
+                foreach (string command in new[] { "back", "bar Search", "type QueryTextBox hostnotes" })
+                    phone.Execute(command);
+                Assert.Contains("hostnotes.txt", phone.Screen());
+            }
+            finally
+            {
+                phone.Execute("quit");
+            }
+        }
+
+        [Fact]
         public void SelectedTilesGoToTheBasketWhichClearsThem()
         {
             string folder = Path.Combine(LocalServices.Folder("dropbox"), "Host basket");
