@@ -11,7 +11,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Net.Http.Headers;
 
@@ -29,7 +28,6 @@ namespace Obvovia.Services
             @"\G\s*(?:mimeType\s*(?<op>!?=)\s*'(?<mime>(?:[^'\\]|\\.)*)'|'(?<parent>(?:[^'\\]|\\.)*)'\s+in\s+parents" +
             @"|fullText\s+contains\s+'(?<text>(?:[^'\\]|\\.)*)'|trashed\s*=\s*false)\s*(?:and\b|$)");
 
-        private static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
 
         private readonly string _root;
         private readonly string _idsFile;
@@ -446,7 +444,7 @@ namespace Obvovia.Services
                     return mimeType;
                 }
             }
-            return ContentTypes.TryGetContentType(path, out mimeType) ? mimeType : "application/octet-stream";
+            return DataFiles.TypeOf(path);
         }
 
         /// <summary>

@@ -13,7 +13,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.StaticFiles;
 
 namespace Obvovia.Services
 {
@@ -25,7 +24,6 @@ namespace Obvovia.Services
         private const long Uid = 1;
         private const long Quota = 2L * 1024 * 1024 * 1024;
 
-        private static readonly FileExtensionContentTypeProvider _types = new FileExtensionContentTypeProvider();
         private readonly string _root;
         private readonly TokenStore _tokens;
 
@@ -200,7 +198,7 @@ namespace Obvovia.Services
             {
                 return Error(context, 415, "Image is invalid and cannot be thumbnailed");
             }
-            context.Response.ContentType = MimeType(full);
+            context.Response.ContentType = DataFiles.TypeOf(full);
             return context.Response.SendFileAsync(full);
         }
 
@@ -229,7 +227,7 @@ namespace Obvovia.Services
                 context.Response.StatusCode = 404;
                 return Task.CompletedTask;
             }
-            context.Response.ContentType = MimeType(full);
+            context.Response.ContentType = DataFiles.TypeOf(full);
             return context.Response.SendFileAsync(full);
         }
 
@@ -332,7 +330,7 @@ namespace Obvovia.Services
             {
                 return NotFound(context, full);
             }
-            context.Response.ContentType = MimeType(full);
+            context.Response.ContentType = DataFiles.TypeOf(full);
             return context.Response.SendFileAsync(full);
         }
         #endregion
@@ -384,7 +382,7 @@ namespace Obvovia.Services
             };
             if (!dir)
             {
-                item["mime_type"] = MimeType(full);
+                item["mime_type"] = DataFiles.TypeOf(full);
                 item["client_mtime"] = modified;
             }
             return item;
@@ -407,15 +405,9 @@ namespace Obvovia.Services
             return value.ToString("0.#", CultureInfo.InvariantCulture) + " " + units[unit];
         }
 
-        private static string MimeType(string full)
-        {
-            string type;
-            return _types.TryGetContentType(full, out type) ? type : "application/octet-stream";
-        }
-
         private static bool IsImage(string full)
         {
-            return MimeType(full).StartsWith("image/");
+            return DataFiles.TypeOf(full).StartsWith("image/");
         }
 
         private static long Used(string folder)

@@ -16,7 +16,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Primitives;
 
@@ -41,8 +40,6 @@ namespace Obvovia.Services
         private const int DefaultLimit = 25;
 
         private static readonly string[] Privacies = { "EVERYONE", "ALL_FRIENDS", "SELF" };
-        private static readonly string[] ImageExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
-        private static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
 
         private readonly string _root;
         private readonly TokenStore _tokens;
@@ -96,8 +93,7 @@ namespace Obvovia.Services
             context.Response.StatusCode = answer.Status;
             if (answer.File != null)
             {
-                string type;
-                context.Response.ContentType = ContentTypes.TryGetContentType(answer.File, out type) ? type : "application/octet-stream";
+                context.Response.ContentType = TypeOf(answer.File);
                 await context.Response.SendFileAsync(answer.File);
             }
             else
@@ -240,7 +236,7 @@ namespace Obvovia.Services
             string name = file == null ? "" : Path.GetFileName(file.FileName ?? "");
             if (file != null && !IsImage(name))
             {
-                string extension = ImageExtensions.FirstOrDefault(e => { string t; return ContentTypes.TryGetContentType(e, out t) && t == file.ContentType; });
+                string extension = ImageExtensions.FirstOrDefault(e => TypeOf(e) == file.ContentType);
                 name = extension == null ? null : "photo" + extension;
             }
             if (file == null || name == null)
@@ -358,15 +354,6 @@ namespace Obvovia.Services
             return Albums().Concat(Albums().SelectMany(Photos)).FirstOrDefault(i => Id(i) == id);
         }
 
-        private static bool Visible(string item)
-        {
-            return !Path.GetFileName(item).StartsWith(".");
-        }
-
-        private static bool IsImage(string name)
-        {
-            return ImageExtensions.Contains(Path.GetExtension(name).ToLowerInvariant());
-        }
 
         /// <summary>
         /// The values kept for an item; an item without them gets a new id, kept from now on.

@@ -21,7 +21,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.StaticFiles;
 
 using static Obvovia.Services.DataFiles;
 
@@ -37,9 +36,6 @@ namespace Obvovia.Services
 
         private const string StaticUrl = "http://farm1.staticflickr.com/1/";
         private const string StreamFolderName = ".stream";
-
-        private static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
-        private static readonly string[] ImageExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
 
         private readonly string _folder;
         private readonly TokenStore _tokens;
@@ -432,8 +428,7 @@ namespace Obvovia.Services
                 context.Response.StatusCode = StatusCodes.Status404NotFound;
                 return Task.CompletedTask;
             }
-            string type;
-            context.Response.ContentType = ContentTypes.TryGetContentType(photo, out type) ? type : "application/octet-stream";
+            context.Response.ContentType = TypeOf(photo);
             return context.Response.SendFileAsync(photo);
         }
 
@@ -448,7 +443,7 @@ namespace Obvovia.Services
 
         private static IEnumerable<string> Photos(string folder)
         {
-            return Directory.GetFiles(folder).Where(f => Visible(f) && ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
+            return Directory.GetFiles(folder).Where(f => Visible(f) && IsImage(f))
                 .OrderBy(f => f, StringComparer.Ordinal);
         }
 
@@ -476,11 +471,6 @@ namespace Obvovia.Services
             Meta(photo);
             File.Move(photo, target);
             File.Move(MetaPath(photo), MetaPath(target));
-        }
-
-        private static bool Visible(string item)
-        {
-            return !Path.GetFileName(item).StartsWith(".");
         }
 
         /// <summary>

@@ -16,7 +16,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Net.Http.Headers;
@@ -44,9 +43,6 @@ namespace Obvovia.Services
         /// The storage of a free account: 1 GiB.
         /// </summary>
         private const long QuotaLimit = 1L << 30;
-
-        private static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
-        private static readonly string[] ImageExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
 
         private readonly string _folder;
         private readonly GoogleTokens _tokens;
@@ -484,21 +480,6 @@ namespace Obvovia.Services
             return Albums().SelectMany(Photos).FirstOrDefault(p => Id(p) == id);
         }
 
-        private static bool Visible(string item)
-        {
-            return !Path.GetFileName(item).StartsWith(".");
-        }
-
-        private static bool IsImage(string name)
-        {
-            return ImageExtensions.Contains(Path.GetExtension(name).ToLowerInvariant());
-        }
-
-        private static string TypeOf(string name)
-        {
-            string type;
-            return ContentTypes.TryGetContentType(name, out type) ? type : "application/octet-stream";
-        }
 
         private static string CommentsPath(string photo)
         {

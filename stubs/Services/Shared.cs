@@ -1,5 +1,6 @@
 // Part of the service replacements: what several of them share. DataFiles: the data folder's
-// hidden metadata files, safe new names and image sizes read from file headers. AtomFeeds: the
+// hidden items and metadata files, safe new names, content types by extension and image sizes
+// read from file headers. AtomFeeds: the
 // Atom pieces of the GData replacements (YouTube, Picasa). OAuth1: the check of the signed
 // oauth parameters (DropBox, Flickr).
 using System;
@@ -9,11 +10,41 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.StaticFiles;
 
 namespace Obvovia.Services
 {
     internal static class DataFiles
     {
+        private static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
+
+        /// <summary>
+        /// The files that are photos.
+        /// </summary>
+        internal static readonly string[] ImageExtensions = { ".jpg", ".jpeg", ".png", ".gif", ".bmp" };
+
+        /// <summary>
+        /// Items whose names start with '.' are the replacements' own (metadata, ids).
+        /// </summary>
+        internal static bool Visible(string item)
+        {
+            return !Path.GetFileName(item).StartsWith(".");
+        }
+
+        internal static bool IsImage(string name)
+        {
+            return ImageExtensions.Contains(Path.GetExtension(name).ToLowerInvariant());
+        }
+
+        /// <summary>
+        /// The content type of a file by its extension; application/octet-stream when unknown.
+        /// </summary>
+        internal static string TypeOf(string name)
+        {
+            string type;
+            return ContentTypes.TryGetContentType(name, out type) ? type : "application/octet-stream";
+        }
+
         /// <summary>
         /// The hidden ".&lt;name&gt;.xml" kept beside an item.
         /// </summary>

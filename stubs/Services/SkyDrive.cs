@@ -16,7 +16,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Primitives;
 
@@ -38,7 +37,6 @@ namespace Obvovia.Services
         /// </summary>
         private static readonly Regex Destination = new Regex("\"?destination\"?\\s*:\\s*\"([^\"]*)\"");
 
-        private static readonly FileExtensionContentTypeProvider ContentTypes = new FileExtensionContentTypeProvider();
 
         private readonly string _root;
         private readonly TokenStore _tokens;
@@ -294,12 +292,7 @@ namespace Obvovia.Services
             }
             if (action == "GET content" && !isFolder)
             {
-                string contentType;
-                return new Answer
-                {
-                    Content = path,
-                    ContentType = ContentTypes.TryGetContentType(path, out contentType) ? contentType : "application/octet-stream"
-                };
+                return new Answer { Content = path, ContentType = DataFiles.TypeOf(path) };
             }
             if (action == "POST files" && isFolder && file != null)
             {
@@ -478,9 +471,7 @@ namespace Obvovia.Services
 
         private static string FileType(string path)
         {
-            string contentType;
-            ContentTypes.TryGetContentType(path, out contentType);
-            contentType = contentType ?? "";
+            string contentType = DataFiles.TypeOf(path);
             return contentType.StartsWith("image/") ? "photo" : contentType.StartsWith("video/") ? "video"
                 : contentType.StartsWith("audio/") ? "audio" : "file";
         }
