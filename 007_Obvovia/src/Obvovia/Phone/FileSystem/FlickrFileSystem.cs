@@ -315,20 +315,22 @@ namespace Obvovia.Phone.FileSystem
         private void DeleteDirectoryTransaction(string path, Transaction<bool> transaction)
         {
             var album = _albumsCache[path];
-            if (_newAlbums.Remove(album))
+            Action deleted = () =>
             {
                 _albumsCache.Remove(path);
                 Refresh(String.Empty, true, true);
                 transaction.End(true);
+            };
+            if (_newAlbums.Remove(album))
+            {
+                deleted();
                 return;
             }
             CreateClient().DeletePhotosetAsync(album.Id, r =>
             {
                 if (r.Error == null)
                 {
-                    _albumsCache.Remove(path);
-                    Refresh(String.Empty, true, true);
-                    transaction.End(true);
+                    deleted();
                 }
                 else
                 {
