@@ -349,6 +349,54 @@ namespace Obvovia.Phone.FileSystem
         }
 
         /// <summary>
+        /// Whether the signed-in account that path lies in allows it, asked with the path within
+        /// the account; false outside an account.
+        /// </summary>
+        private bool CanInAccount(string path, Func<IFileSystemAsync, string, bool> can)
+        {
+            string providerPath;
+            var fileSystem = GetFileSystem(path, out providerPath);
+            return fileSystem != null && can(fileSystem, providerPath);
+        }
+
+        /// <summary>
+        /// Hands the work to the signed-in account that path lies in, with the path within the
+        /// account; outside an account, otherwise runs.
+        /// </summary>
+        private void InAccount(string path, Action<IFileSystemAsync, string> run, Action otherwise)
+        {
+            string providerPath;
+            var fileSystem = GetFileSystem(path, out providerPath);
+            if (fileSystem != null)
+                run(fileSystem, providerPath);
+            else
+                otherwise();
+        }
+
+        /// <summary>
+        /// CanInAccount for two paths in the same signed-in account.
+        /// </summary>
+        private bool CanInAccount(string sourcePath, string targetPath, Func<IFileSystemAsync, string, string, bool> can)
+        {
+            string source, target;
+            var fileSystem = GetFileSystem(sourcePath, targetPath, out source, out target);
+            return fileSystem != null && can(fileSystem, source, target);
+        }
+
+        /// <summary>
+        /// InAccount for two paths in the same signed-in account.
+        /// </summary>
+        private void InAccount(string sourcePath, string targetPath, Action<IFileSystemAsync, string, string> run, Action otherwise)
+        {
+            string source, target;
+            var fileSystem = GetFileSystem(sourcePath, targetPath, out source, out target);
+            if (fileSystem != null)
+                run(fileSystem, source, target);
+            else
+                otherwise();
+        }
+
+        /// <summary>
         /// True for a path that names an account itself.
         /// </summary>
         private bool IsConnection(string path)
@@ -386,34 +434,20 @@ namespace Obvovia.Phone.FileSystem
 
         protected override void ExistsDirectoryOverride(string path, Action<AsyncResult<bool>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.ExistsDirectory(providerPath, completed);
-            else
-                completed(new AsyncResult<bool>(path == ""));
+            InAccount(path, (fileSystem, providerPath) => fileSystem.ExistsDirectory(providerPath, completed),
+                () => completed(new AsyncResult<bool>(path == "")));
         }
 
         protected override void GetDirectoriesOverride(string path, Action<AsyncResult<IList<FileSystemItem>>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.GetDirectories(providerPath, completed);
-            else if (path == "")
-                completed(new AsyncResult<IList<FileSystemItem>>(Connections.Cast<FileSystemItem>().ToList()));
-            else
-                completed(new AsyncResult<IList<FileSystemItem>>(new List<FileSystemItem>()));
+            InAccount(path, (fileSystem, providerPath) => fileSystem.GetDirectories(providerPath, completed),
+                () => completed(new AsyncResult<IList<FileSystemItem>>(path == "" ? Connections.Cast<FileSystemItem>().ToList() : new List<FileSystemItem>())));
         }
 
         protected override void GetFilesOverride(string path, Action<AsyncResult<IList<FileSystemItem>>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.GetFiles(providerPath, completed);
-            else
-                completed(new AsyncResult<IList<FileSystemItem>>(new List<FileSystemItem>()));
+            InAccount(path, (fileSystem, providerPath) => fileSystem.GetFiles(providerPath, completed),
+                () => completed(new AsyncResult<IList<FileSystemItem>>(new List<FileSystemItem>())));
         }
 
         /// <summary>
@@ -421,34 +455,23 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override void GetDirectoryOverride(string path, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
             if (IsConnection(path))
                 completed(new AsyncResult<FileSystemItem>(GetConnection(path)));
-            else if (fileSystem != null)
-                fileSystem.GetDirectory(providerPath, completed);
             else
-                base.GetDirectoryOverride(path, completed);
+                InAccount(path, (fileSystem, providerPath) => fileSystem.GetDirectory(providerPath, completed),
+                    () => base.GetDirectoryOverride(path, completed));
         }
 
         protected override void GetFileOverride(string path, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.GetFile(providerPath, completed);
-            else
-                base.GetFileOverride(path, completed);
+            InAccount(path, (fileSystem, providerPath) => fileSystem.GetFile(providerPath, completed),
+                () => base.GetFileOverride(path, completed));
         }
 
         protected override void GetFileLinkOverride(string path, Action<AsyncResult<Uri>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.GetFileLink(providerPath, completed);
-            else
-                base.GetFileLinkOverride(path, completed);
+            InAccount(path, (fileSystem, providerPath) => fileSystem.GetFileLink(providerPath, completed),
+                () => base.GetFileLinkOverride(path, completed));
         }
 
         /// <summary>
@@ -456,19 +479,18 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override void RefreshOverride(string path, bool invalidateSubdirectories, bool invalidateFiles)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem == null)
-                return;
-            _refreshingFileSystem = fileSystem;
-            try
+            InAccount(path, (fileSystem, providerPath) =>
             {
-                fileSystem.Refresh(providerPath, invalidateSubdirectories, invalidateFiles);
-            }
-            finally
-            {
-                _refreshingFileSystem = null;
-            }
+                _refreshingFileSystem = fileSystem;
+                try
+                {
+                    fileSystem.Refresh(providerPath, invalidateSubdirectories, invalidateFiles);
+                }
+                finally
+                {
+                    _refreshingFileSystem = null;
+                }
+            }, () => { });
         }
 
         #endregion
@@ -477,36 +499,24 @@ namespace Obvovia.Phone.FileSystem
 
         protected override bool CanDownloadFileOverride(string path)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            return fileSystem != null && fileSystem.CanDownloadFile(providerPath);
+            return CanInAccount(path, (fileSystem, providerPath) => fileSystem.CanDownloadFile(providerPath));
         }
 
         protected override void DownloadFileOverride(string path, Action<double> progressChanged, Action<AsyncResult<Stream>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.DownloadFile(providerPath, progressChanged, completed);
-            else
-                base.DownloadFileOverride(path, progressChanged, completed);
+            InAccount(path, (fileSystem, providerPath) => fileSystem.DownloadFile(providerPath, progressChanged, completed),
+                () => base.DownloadFileOverride(path, progressChanged, completed));
         }
 
         protected override bool CanUploadFileOverride(string path)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            return fileSystem != null && fileSystem.CanUploadFile(providerPath);
+            return CanInAccount(path, (fileSystem, providerPath) => fileSystem.CanUploadFile(providerPath));
         }
 
         protected override void UploadFileOverride(string path, FileSystemItem item, Stream fileStream, Action<double> progressChanged, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.UploadFile(providerPath, item, fileStream, progressChanged, completed);
-            else
-                base.UploadFileOverride(path, item, fileStream, progressChanged, completed);
+            InAccount(path, (fileSystem, providerPath) => fileSystem.UploadFile(providerPath, item, fileStream, progressChanged, completed),
+                () => base.UploadFileOverride(path, item, fileStream, progressChanged, completed));
         }
 
         /// <summary>
@@ -514,19 +524,13 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override bool CanCreateDirectoryOverride(string path)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            return fileSystem != null && fileSystem.CanCreateDirectory(providerPath);
+            return CanInAccount(path, (fileSystem, providerPath) => fileSystem.CanCreateDirectory(providerPath));
         }
 
         protected override void CreateDirectoryOverride(string path, FileSystemItem item, bool renameIfAlreadyExist, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.CreateDirectory(providerPath, item, renameIfAlreadyExist, completed);
-            else
-                base.CreateDirectoryOverride(path, item, renameIfAlreadyExist, completed);
+            InAccount(path, (fileSystem, providerPath) => fileSystem.CreateDirectory(providerPath, item, renameIfAlreadyExist, completed),
+                () => base.CreateDirectoryOverride(path, item, renameIfAlreadyExist, completed));
         }
 
         /// <summary>
@@ -534,9 +538,7 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override bool CanUpdateDirectoryOverride(string path)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            return IsConnection(path) || (fileSystem != null && fileSystem.CanUpdateDirectory(providerPath));
+            return IsConnection(path) || CanInAccount(path, (fileSystem, providerPath) => fileSystem.CanUpdateDirectory(providerPath));
         }
 
         /// <summary>
@@ -544,8 +546,6 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override void UpdateDirectoryOverride(string path, FileSystemItem item, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
             if (IsConnection(path))
             {
                 var connection = GetConnection(path);
@@ -554,27 +554,20 @@ namespace Obvovia.Phone.FileSystem
                 RaiseDirectoryChanged(new DirectoryChangedEventArgs("", DirectoryChangedAction.ContentChanged));
                 completed(new AsyncResult<FileSystemItem>(connection));
             }
-            else if (fileSystem != null)
-                fileSystem.UpdateDirectory(providerPath, item, completed);
             else
-                base.UpdateDirectoryOverride(path, item, completed);
+                InAccount(path, (fileSystem, providerPath) => fileSystem.UpdateDirectory(providerPath, item, completed),
+                    () => base.UpdateDirectoryOverride(path, item, completed));
         }
 
         protected override bool CanUpdateFileOverride(string path)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            return fileSystem != null && fileSystem.CanUpdateFile(providerPath);
+            return CanInAccount(path, (fileSystem, providerPath) => fileSystem.CanUpdateFile(providerPath));
         }
 
         protected override void UpdateFileOverride(string path, FileSystemItem item, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.UpdateFile(providerPath, item, completed);
-            else
-                base.UpdateFileOverride(path, item, completed);
+            InAccount(path, (fileSystem, providerPath) => fileSystem.UpdateFile(providerPath, item, completed),
+                () => base.UpdateFileOverride(path, item, completed));
         }
 
         /// <summary>
@@ -582,9 +575,7 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override bool CanDeleteDirectoryOverride(string path)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            return IsConnection(path) || (fileSystem != null && fileSystem.CanDeleteDirectory(providerPath));
+            return IsConnection(path) || CanInAccount(path, (fileSystem, providerPath) => fileSystem.CanDeleteDirectory(providerPath));
         }
 
         /// <summary>
@@ -592,8 +583,6 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override void DeleteDirectoryOverride(string path, Action<AsyncResult> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
             if (IsConnection(path))
             {
                 var connection = GetConnection(path);
@@ -610,27 +599,20 @@ namespace Obvovia.Phone.FileSystem
                 RaiseDirectoryChanged(new DirectoryChangedEventArgs("", DirectoryChangedAction.ContentChanged));
                 completed(new AsyncResult());
             }
-            else if (fileSystem != null)
-                fileSystem.DeleteDirectory(providerPath, completed);
             else
-                base.DeleteDirectoryOverride(path, completed);
+                InAccount(path, (fileSystem, providerPath) => fileSystem.DeleteDirectory(providerPath, completed),
+                    () => base.DeleteDirectoryOverride(path, completed));
         }
 
         protected override bool CanDeleteFileOverride(string path)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            return fileSystem != null && fileSystem.CanDeleteFile(providerPath);
+            return CanInAccount(path, (fileSystem, providerPath) => fileSystem.CanDeleteFile(providerPath));
         }
 
         protected override void DeleteFileOverride(string path, Action<AsyncResult> completed)
         {
-            string providerPath;
-            var fileSystem = GetFileSystem(path, out providerPath);
-            if (fileSystem != null)
-                fileSystem.DeleteFile(providerPath, completed);
-            else
-                base.DeleteFileOverride(path, completed);
+            InAccount(path, (fileSystem, providerPath) => fileSystem.DeleteFile(providerPath, completed),
+                () => base.DeleteFileOverride(path, completed));
         }
 
         #endregion
@@ -639,70 +621,46 @@ namespace Obvovia.Phone.FileSystem
 
         protected override bool CanCopyDirectoryOverride(string sourceDirPath, string targetDirPath)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceDirPath, targetDirPath, out source, out target);
-            return fileSystem != null && fileSystem.CanCopyDirectory(source, target);
+            return CanInAccount(sourceDirPath, targetDirPath, (fileSystem, source, target) => fileSystem.CanCopyDirectory(source, target));
         }
 
         protected override void CopyDirectoryOverride(string sourceDirPath, string targetDirPath, bool renameIfAlreadyExist, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceDirPath, targetDirPath, out source, out target);
-            if (fileSystem != null)
-                fileSystem.CopyDirectory(source, target, renameIfAlreadyExist, completed);
-            else
-                base.CopyDirectoryOverride(sourceDirPath, targetDirPath, renameIfAlreadyExist, completed);
+            InAccount(sourceDirPath, targetDirPath, (fileSystem, source, target) => fileSystem.CopyDirectory(source, target, renameIfAlreadyExist, completed),
+                () => base.CopyDirectoryOverride(sourceDirPath, targetDirPath, renameIfAlreadyExist, completed));
         }
 
         protected override bool CanCopyFileOverride(string sourceFilePath, string targetFilePath)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceFilePath, targetFilePath, out source, out target);
-            return fileSystem != null && fileSystem.CanCopyFile(source, target);
+            return CanInAccount(sourceFilePath, targetFilePath, (fileSystem, source, target) => fileSystem.CanCopyFile(source, target));
         }
 
         protected override void CopyFileOverride(string sourceFilePath, string targetFilePath, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceFilePath, targetFilePath, out source, out target);
-            if (fileSystem != null)
-                fileSystem.CopyFile(source, target, completed);
-            else
-                base.CopyFileOverride(sourceFilePath, targetFilePath, completed);
+            InAccount(sourceFilePath, targetFilePath, (fileSystem, source, target) => fileSystem.CopyFile(source, target, completed),
+                () => base.CopyFileOverride(sourceFilePath, targetFilePath, completed));
         }
 
         protected override bool CanMoveDirectoryOverride(string sourceDirPath, string destDirPath)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceDirPath, destDirPath, out source, out target);
-            return fileSystem != null && fileSystem.CanMoveDirectory(source, target);
+            return CanInAccount(sourceDirPath, destDirPath, (fileSystem, source, target) => fileSystem.CanMoveDirectory(source, target));
         }
 
         protected override void MoveDirectoryOverride(string sourceDirPath, string targetDirPath, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceDirPath, targetDirPath, out source, out target);
-            if (fileSystem != null)
-                fileSystem.MoveDirectory(source, target, completed);
-            else
-                base.MoveDirectoryOverride(sourceDirPath, targetDirPath, completed);
+            InAccount(sourceDirPath, targetDirPath, (fileSystem, source, target) => fileSystem.MoveDirectory(source, target, completed),
+                () => base.MoveDirectoryOverride(sourceDirPath, targetDirPath, completed));
         }
 
         protected override bool CanMoveFileOverride(string sourceFilePath, string destDirPath)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceFilePath, destDirPath, out source, out target);
-            return fileSystem != null && fileSystem.CanMoveFile(source, target);
+            return CanInAccount(sourceFilePath, destDirPath, (fileSystem, source, target) => fileSystem.CanMoveFile(source, target));
         }
 
         protected override void MoveFileOverride(string sourceFilePath, string targetFilePath, Action<AsyncResult<FileSystemItem>> completed)
         {
-            string source, target;
-            var fileSystem = GetFileSystem(sourceFilePath, targetFilePath, out source, out target);
-            if (fileSystem != null)
-                fileSystem.MoveFile(source, target, completed);
-            else
-                base.MoveFileOverride(sourceFilePath, targetFilePath, completed);
+            InAccount(sourceFilePath, targetFilePath, (fileSystem, source, target) => fileSystem.MoveFile(source, target, completed),
+                () => base.MoveFileOverride(sourceFilePath, targetFilePath, completed));
         }
 
         #endregion
