@@ -1,8 +1,8 @@
 // Stand-in for the phone's screen (the host's part): what the phone drew, written as text. Each
 // visible element that shows something is one line, indented by the depth of the shown elements
 // that hold it: texts, text boxes with their text, buttons, list items with their texts, images
-// with their source or size, the browser's address. Layout panels, templates and invisible or
-// collapsed elements add no line. The same walk finds the element the user names in a command.
+// with their source or size, the browser's address, the ad. Layout panels, templates and invisible
+// or collapsed elements add no line. The same walk finds the element the user names in a command.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -175,6 +175,8 @@ namespace Obvovia.Host
             var browser = element as WebBrowser;
             if (browser != null)
                 return "[browser" + (name == "" ? "" : " " + name) + "] " + browser.Source;
+            if (element is AdDuplex.AdControl)
+                return "[ad" + (name == "" ? "" : " " + name) + "]";
             var progress = element as PerformanceProgressBar;
             if (progress != null)
                 return progress.IsIndeterminate ? "[working]" : null;
