@@ -90,10 +90,13 @@ namespace Obvovia.Tests.Flickr
         [Fact]
         public void ANewAlbumBecomesASetWithItsFirstUploadAndTakesMore()
         {
-            FileSystemItem set = NewSet("New set", "sea.png");
-            Upload(set.Id, "rock.png");
+            // The user stays in the album's path from before its first upload.
+            string path = Accounts.Done<FileSystemItem>(c => _fileSystem.CreateDirectory("", new FlickrAlbum { Name = "New set" }, true, c)).Id;
+            Upload(path, "sea.png");
+            Assert.Equal(new[] { "sea.png" }, Accounts.List(_fileSystem.GetFiles, path).Select(p => p.Name));
+            Upload(path, "rock.png");
 
-            Assert.Equal(new[] { "rock.png", "sea.png" }, Photos(set).Select(p => p.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "rock.png", "sea.png" }, Photos(Set("New set")).Select(p => p.Name).OrderBy(n => n));
         }
 
         [Fact]

@@ -39,7 +39,8 @@ namespace Obvovia.Phone.FileSystem
         private string _userId;
         /// <summary>
         /// Keyed by set id (a new album by its own id), so a directory path is its key. It is filled
-        /// as set pages are fetched.
+        /// as set pages are fetched. A new album made a set stays under its own id too, as the
+        /// path the user is in.
         /// </summary>
         private Dictionary<string, FlickrAlbum> _albumsCache = new Dictionary<string, FlickrAlbum>();
         /// <summary>
@@ -153,8 +154,19 @@ namespace Obvovia.Phone.FileSystem
                 RemoveQuery<int, int, GoogleResponse<FlickrAlbum>>(GetAlbumsQuery);
                 return;
             }
+            path = SetIdOf(path);
             RemoveQuery<string, int, int, GoogleResponse<FlickrPhoto>>(GetPhotosQuery, setId => setId == path);
             _photoCollectionCache.Remove(path);
+        }
+
+        /// <summary>
+        /// The set id of a directory path: the album's id, which a new album's path keeps no more
+        /// once its first upload has made it a set.
+        /// </summary>
+        private string SetIdOf(string path)
+        {
+            FlickrAlbum album;
+            return _albumsCache.TryGetValue(Path.GetFileName(path), out album) ? album.Id : Path.GetFileName(path);
         }
 
         /// <summary>
@@ -188,7 +200,7 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         protected override void GetFilesOverride(string path, Action<AsyncResult<IList<FileSystemItem>>> completed)
         {
-            var setId = Path.GetFileName(path);
+            var setId = SetIdOf(path);
             if (_userId != null && !String.IsNullOrWhiteSpace(path) && !_newAlbums.Any(a => a.Id == setId))
             {
                 PagedCollection pagedCollection;
@@ -392,7 +404,8 @@ namespace Obvovia.Phone.FileSystem
                         if (r2.Error == null)
                         {
                             _newAlbums.Remove(album);
-                            _albumsCache.Remove(path);
+                            album.Id = r2.Result.Id;
+                            _albumsCache[album.Id] = album;
                             Refresh(String.Empty, true, true);
                         }
                         added(r2);
