@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Net;
+using System.Net.Sockets;
 using Obvovia.Host;
 using Obvovia.Tests.Platform;
 using Obvovia.Tests.Services;
@@ -55,6 +57,38 @@ namespace Obvovia.Tests.Host
             {
                 // Closing clears the app's saved files.
                 phone.Execute("quit");
+            }
+        }
+
+        [Fact]
+        public void TheBackKeyClosesAnUnansweredSignInAndTheConnectionsPageStaysUsable()
+        {
+            // The services are started first; then the phone's network points at a port where
+            // nothing listens, for this test only (its collection runs alone).
+            LocalServices.Folder("picasa");
+            string services = Environment.GetEnvironmentVariable("PHONE_SERVICES");
+            var nothing = new TcpListener(IPAddress.Loopback, 0);
+            nothing.Start();
+            int port = ((IPEndPoint)nothing.LocalEndpoint).Port;
+            nothing.Stop();
+            Environment.SetEnvironmentVariable("PHONE_SERVICES", "http://127.0.0.1:" + port);
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            try
+            {
+                phone.Execute("tap Picasa");
+                Assert.Contains("popup Authentication", phone.Screen());
+
+                phone.Execute("back");
+                string screen = phone.Screen();
+                Assert.StartsWith("page /Views/ConnectionsPage.xaml", screen);
+                Assert.DoesNotContain("popup", screen);
+                Assert.DoesNotContain("(disabled)", screen);
+            }
+            finally
+            {
+                phone.Execute("quit");
+                Environment.SetEnvironmentVariable("PHONE_SERVICES", services);
             }
         }
 

@@ -28,6 +28,11 @@ namespace Microsoft.Phone.Controls
         public event NavigationFailedEventHandler NavigationFailed;
 
         /// <summary>
+        /// The hardware back key, heard by the frame before the page; cancelled, it goes no further.
+        /// </summary>
+        public event EventHandler<CancelEventArgs> BackKeyPress;
+
+        /// <summary>
         /// The address of the page shown, or null before the first navigation.
         /// </summary>
         public Uri CurrentSource { get; private set; }
@@ -81,16 +86,20 @@ namespace Microsoft.Phone.Controls
         }
 
         /// <summary>
-        /// Host side: the hardware back key. The page's BackKeyPress may cancel it; otherwise the
-        /// frame goes back, or, at the first page, the app closes: the host is told (Exit) and
-        /// false is returned.
+        /// Host side: the hardware back key. The frame's BackKeyPress, then the page's, may cancel
+        /// it; otherwise the frame goes back, or, at the first page, the app closes: the host is
+        /// told (Exit) and false is returned.
         /// </summary>
         public bool HandleBackKey()
         {
+            var e = new CancelEventArgs();
+            if (BackKeyPress != null)
+                BackKeyPress(this, e);
+            if (e.Cancel)
+                return true;
             var page = Content as PhoneApplicationPage;
             if (page != null)
             {
-                var e = new CancelEventArgs();
                 page.RaiseBackKeyPress(e);
                 if (e.Cancel)
                     return true;

@@ -2,7 +2,9 @@
 // element shown over the page (sign-in, forms) until it is closed. Its template (themes/generic.xaml)
 // holds the page's presenter and the popup's PopupFrame.
 using System;
+using System.ComponentModel;
 using System.Windows;
+using Obvovia.Phone;
 
 namespace Microsoft.Phone.Controls
 {
@@ -19,6 +21,7 @@ namespace Microsoft.Phone.Controls
         public TransitionFrame()
         {
             DefaultStyleKey = typeof(TransitionFrame);
+            BackKeyPress += OnBackKeyPress;
         }
 
         /// <summary>
@@ -71,6 +74,22 @@ namespace Microsoft.Phone.Controls
             {
                 RemovePopup(element);
             }
+        }
+
+        /// <summary>
+        /// While a popup is open, the back key is used up closing it: a form is cancelled as its
+        /// cancel button does, any other popup is closed (its closed action runs).
+        /// </summary>
+        private void OnBackKeyPress(object sender, CancelEventArgs e)
+        {
+            if (PopupContent == null)
+                return;
+            e.Cancel = true;
+            var element = PopupContent as FrameworkElement;
+            if (element != null && element.DataContext is FormViewModel)
+                ((FormViewModel)element.DataContext).CancelCommand.Execute(null);
+            else
+                ClosePopup();
         }
 
         private void RemovePopup(UIElement element)
