@@ -407,6 +407,14 @@ namespace Obvovia.Tests.Core
         }
 
         [Fact]
+        public void EnumeratingGivesEveryItemTransformed()
+        {
+            IEnumerable<string> names = new Names(new List<FileSystemItem> { F("a"), F("b") });
+
+            Assert.Equal(new[] { "a", "b" }, names.Select(n => n));
+        }
+
+        [Fact]
         public void ChangesAndLoadingArePassedThrough()
         {
             var seq = new SequencialCollection<FileSystemItem>();

@@ -9,7 +9,7 @@ namespace Obvovia.Phone.Collections {
     /// Presents an IList of T1 as a list of T2, converting each item on every read without storing
     /// the results.
     /// </summary>
-    public abstract class TransformedCollection<T1, T2> : WrappedCollection<T2> where T1 : class where T2 : class {
+    public abstract class TransformedCollection<T1, T2> : WrappedCollection<T2>, IEnumerable<T2> where T1 : class where T2 : class {
 
         private IVirtualizingCollection<T1> innerList;
         private IList<T1> InnerList { get; set; }
