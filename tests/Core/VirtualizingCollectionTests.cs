@@ -102,6 +102,25 @@ namespace Obvovia.Tests.Core
         }
 
         [Fact]
+        public void AddAndRemoveDropTheCache()
+        {
+            var list = new CountingCollection(true) { Items = { "a", "b" } };
+            Assert.Equal(2, list.Count);
+            Assert.Equal("a", list[0]);
+
+            list.Items.Insert(0, "z");
+            list.Raise(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, "z", 0));
+            Assert.Equal(3, list.Count);
+            Assert.Equal("z", list[0]);
+            Assert.Equal("a", list[1]);
+
+            list.Items.RemoveAt(0);
+            list.Raise(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, "z", 0));
+            Assert.Equal(2, list.Count);
+            Assert.Equal("a", list[0]);
+        }
+
+        [Fact]
         public void WithoutTheCacheEveryReadAsksAgain()
         {
             var list = new CountingCollection(false) { Items = { "a" } };

@@ -172,9 +172,8 @@ namespace Obvovia.Phone.Collections
 
         #region INotifyCollectionChanged
         /// <summary>
-        /// Add and Remove leave the cache as it is, so cached indexes can point at shifted items
-        /// after such a notice; Replace drops one slot and Reset drops everything, the count
-        /// included.
+        /// Replace drops one slot; Add, Remove and Reset drop everything, the count included,
+        /// because an Add or Remove shifts the items after it.
         /// </summary>
         protected virtual void RaiseCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
@@ -184,6 +183,7 @@ namespace Obvovia.Phone.Collections
                 {
                     case NotifyCollectionChangedAction.Add:
                     case NotifyCollectionChangedAction.Remove:
+                        InvalidateItems();
                         break;
 
                     case NotifyCollectionChangedAction.Replace:
