@@ -200,7 +200,8 @@ namespace Obvovia.Phone.Collections
 
         /// <summary>
         /// completed runs once, after the last list finishes loading; lists that cannot load
-        /// asynchronously count as done straight away. With no lists it runs at once.
+        /// asynchronously count as done straight away. With no lists it runs at once. The first
+        /// error of a list is reported.
         /// </summary>
         public void LoadAsync(Action<AsyncResult> completed)
         {
@@ -210,12 +211,13 @@ namespace Obvovia.Phone.Collections
                 completed(new AsyncResult());
                 return;
             }
-            Action afterGetCount = () => { if (pendings == 0) completed(new AsyncResult<int>(0)); };
+            Exception error = null;
+            Action afterGetCount = () => { if (pendings == 0) completed(error == null ? new AsyncResult<int>(0) : new AsyncResult<int>(error)); };
             foreach (var kvp in _collections)
             {
                 var al = kvp.Value as IAsyncCollection<T>;
                 if (al != null)
-                    al.LoadAsync(r => { pendings--; afterGetCount(); });
+                    al.LoadAsync(r => { pendings--; error = error ?? r.Error; afterGetCount(); });
                 else
                 {
                     pendings--;
