@@ -269,27 +269,33 @@ namespace Obvovia.Phone.FileSystem
         }
 
         /// <summary>
-        /// Any exception from a handler or listener is swallowed. The remaining listeners are then
-        /// skipped and the progress listeners are not cleared.
+        /// Any exception from a handler or listener is swallowed; the remaining listeners still
+        /// run and the progress listeners are still cleared.
         /// </summary>
         void OnCompleted()
         {
             try
             {
                 RaiseCompleted();
-
-                while (_completedListeners.Count > 0)
-                {
-                    var listener = _completedListeners.Dequeue();
-                    listener(this.Result);
-                }
-
-                // Progress listeners are dropped only after every completion listener has run.
-                ClearProgressListeners();
             }
             catch (Exception)
             {
             }
+
+            while (_completedListeners.Count > 0)
+            {
+                var listener = _completedListeners.Dequeue();
+                try
+                {
+                    listener(this.Result);
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            // Progress listeners are dropped only after every completion listener has run.
+            ClearProgressListeners();
         }
 
         internal void RegisterCompleted(Action<AsyncResult<R>> onCompleted)
