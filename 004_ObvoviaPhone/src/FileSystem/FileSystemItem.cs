@@ -53,13 +53,12 @@ namespace Obvovia.Phone.FileSystem
         }
 
         /// <summary>
-        /// Without an Id, the hash falls back to object identity, while Equals still treats two
-        /// items with null Ids as equal.
+        /// Without an Id the hash is 0, as Equals treats two items with null Ids as equal.
         /// </summary>
         public override int GetHashCode()
         {
             if (Id == null)
-                return base.GetHashCode();
+                return 0;
             return Id.GetHashCode();
         }
     }
