@@ -680,8 +680,8 @@ namespace Obvovia.Phone.SkyDrive
             var uri = BuildApiUri(directoryId);
 
             HttpWebRequest client = CreateRequest(uri);
-            // Unlike the create calls, no ContentType is set for this PUT.
             client.Method = "PUT";
+            client.ContentType = "application/json";
             client.BeginGetRequestStream(delegate(IAsyncResult r)
             {
                 try

@@ -328,6 +328,11 @@ namespace Obvovia.Services
             }
             if (action == "PUT " && path != _root)
             {
+                // The update is read only as JSON that says so.
+                if (request.ContentType == null || !request.ContentType.StartsWith("application/json"))
+                {
+                    return Error(415, "request_body_invalid_media_type", "The request body's Content-Type isn't supported.");
+                }
                 JsonObject fields = ReadJson(body);
                 if (fields == null)
                 {

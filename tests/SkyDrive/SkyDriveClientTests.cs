@@ -155,6 +155,19 @@ namespace Obvovia.Tests.SkyDrive
             Assert.Equal(new[] { "b.txt" }, Items(parent.Id).Select(i => i.Name));
         }
 
+        [Fact]
+        public void RenamesAFolderAndSetsItsDescription()
+        {
+            string dir = Data("RenameFolder");
+            Directory.CreateDirectory(Path.Combine(dir, "Old"));
+            var old = Items(Folder("RenameFolder").Id).Single();
+
+            var renamed = Wait<AsyncResult<Item>>(cb => _client.UpdateDirectoryAsync(old.Id, "New", "about new", cb));
+            Assert.Null(renamed.Error);
+            Assert.Equal(new[] { "New", "about new" }, new[] { renamed.Result.Name, renamed.Result.Description });
+            Assert.True(Directory.Exists(Path.Combine(dir, "New")));
+        }
+
         [Theory]
         [InlineData("folder")]
         [InlineData("upload")]
