@@ -182,16 +182,14 @@ namespace Obvovia.Phone.SkyDrive
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(SkyDriveItems));
                     var result = ((SkyDriveItems)ser.ReadObject(response.GetResponseStream()));
                     var itemCollection = result.data;
-                    // completed is optional in the signature but is called without a null check,
-                    // so a null callback throws here; that exception is caught and completed is
-                    // called again with the error, which throws outside the handler.
-                    completed.Invoke(new AsyncResult<IList<Item>>(itemCollection));
+                    // completed is optional in the signature; without it the answer is dropped.
+                    completed?.Invoke(new AsyncResult<IList<Item>>(itemCollection));
                 }
                 catch (Exception exception)
                 {
                     // Every failure, including one while reading the JSON, reaches the caller as a
                     // result that holds a SkyDriveException and is never thrown.
-                    completed.Invoke(new AsyncResult<IList<Item>>(ProcessException(exception)));
+                    completed?.Invoke(new AsyncResult<IList<Item>>(ProcessException(exception)));
                 }
             }, null);
         }
@@ -218,11 +216,11 @@ namespace Obvovia.Phone.SkyDrive
 
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Item));
                     var result = ((Item)ser.ReadObject(response.GetResponseStream()));
-                    completed.Invoke(new AsyncResult<Item>(result));
+                    completed?.Invoke(new AsyncResult<Item>(result));
                 }
                 catch (Exception exception)
                 {
-                    completed.Invoke(new AsyncResult<Item>(ProcessException(exception)));
+                    completed?.Invoke(new AsyncResult<Item>(ProcessException(exception)));
                 }
             }, null);
         }
@@ -275,11 +273,11 @@ namespace Obvovia.Phone.SkyDrive
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(SkyDriveItems));
                     var result = ((SkyDriveItems)ser.ReadObject(response.GetResponseStream()));
                     var itemCollection = result.data;
-                    completed.Invoke(new AsyncResult<IList<Item>>(itemCollection));
+                    completed?.Invoke(new AsyncResult<IList<Item>>(itemCollection));
                 }
                 catch (Exception exception)
                 {
-                    completed.Invoke(new AsyncResult<IList<Item>>(ProcessException(exception)));
+                    completed?.Invoke(new AsyncResult<IList<Item>>(ProcessException(exception)));
                 }
             }, null);
         }
@@ -324,11 +322,11 @@ namespace Obvovia.Phone.SkyDrive
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(SkyDriveComments));
                     var result = ((SkyDriveComments)ser.ReadObject(response.GetResponseStream()));
                     var itemCollection = result.data;
-                    completed.Invoke(new AsyncResult<IList<Comment>>(itemCollection));
+                    completed?.Invoke(new AsyncResult<IList<Comment>>(itemCollection));
                 }
                 catch (Exception exception)
                 {
-                    completed.Invoke(new AsyncResult<IList<Comment>>(ProcessException(exception)));
+                    completed?.Invoke(new AsyncResult<IList<Comment>>(ProcessException(exception)));
                 }
             }, null);
         }
@@ -352,11 +350,11 @@ namespace Obvovia.Phone.SkyDrive
 
                     DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Quota));
                     var result = ((Quota)ser.ReadObject(response.GetResponseStream()));
-                    completed.Invoke(new AsyncResult<Quota>(result));
+                    completed?.Invoke(new AsyncResult<Quota>(result));
                 }
                 catch (Exception exception)
                 {
-                    completed.Invoke(new AsyncResult<Quota>(ProcessException(exception)));
+                    completed?.Invoke(new AsyncResult<Quota>(ProcessException(exception)));
                 }
             }, null);
         }

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Browser;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Obvovia.Phone.Common;
 using Obvovia.Phone.SkyDrive;
 using Obvovia.Tests.Services;
@@ -201,6 +203,37 @@ namespace Obvovia.Tests.SkyDrive
         {
             var r = Wait<AsyncResult<IList<Item>>>(cb => new SkyDriveClient("unknown").GetItemsAsync("", null, null, null, null, cb));
             Assert.Equal("request_token_invalid", Assert.IsType<SkyDriveException>(r.Error).Error.Code);
+        }
+
+        /// <summary>
+        /// The reading calls' callback is optional: without one the answer is dropped, and nothing
+        /// fails on the web thread (where the failure is lost, or on the phone ends the app).
+        /// </summary>
+        [Fact]
+        public void ReadingCallsWithoutACallbackFailNothing()
+        {
+            var failures = new List<Exception>();
+            EventHandler<UnobservedTaskExceptionEventArgs> lost = (s, e) =>
+            {
+                if (e.Exception.ToString().Contains(typeof(SkyDriveClient).FullName)) lock (failures) failures.Add(e.Exception);
+            };
+            TaskScheduler.UnobservedTaskException += lost;
+            try
+            {
+                _client.GetItemsAsync("");
+                _client.GetItemAsync("");
+                _client.SearchAsync("a");
+                _client.GetCommentsAsync("");
+                _client.GetQuotaAsync();
+                Thread.Sleep(1000);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            finally
+            {
+                TaskScheduler.UnobservedTaskException -= lost;
+            }
+            Assert.Empty(failures);
         }
 
         [Fact]
