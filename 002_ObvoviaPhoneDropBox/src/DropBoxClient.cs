@@ -297,11 +297,11 @@ namespace Obvovia.Phone.DropBox
                     var jsonSerializer = new DataContractJsonSerializer(typeof(DropBoxItem[]));
                     DropBoxItem[] item = jsonSerializer.ReadObject(response.GetResponseStream()) as DropBoxItem[];
                     
-                    completed(new DropboxAsyncResult<IList<DropBoxItem>>(item));
+                    completed?.Invoke(new DropboxAsyncResult<IList<DropBoxItem>>(item));
                 }
                 catch (Exception ex)
                 {
-                    completed(new DropboxAsyncResult<IList<DropBoxItem>>(ex));        
+                    completed?.Invoke(new DropboxAsyncResult<IList<DropBoxItem>>(ex));        
                 }    
             }, null);
         }
@@ -347,11 +347,11 @@ namespace Obvovia.Phone.DropBox
                     var ms = response.GetResponseStream();
                     byte[] thumbnailBytes = new byte[ms.Length];
                     ms.Read(thumbnailBytes, 0, thumbnailBytes.Length);
-                    completed.Invoke(new DropboxAsyncResult<byte[]>(thumbnailBytes));
+                    completed?.Invoke(new DropboxAsyncResult<byte[]>(thumbnailBytes));
                 }
                 catch (Exception ex)
                 {
-                    completed.Invoke(new DropboxAsyncResult<byte[]>(ex));        
+                    completed?.Invoke(new DropboxAsyncResult<byte[]>(ex));        
                 }    
          }, null);
         }

@@ -61,8 +61,8 @@ namespace Obvovia.Phone.Google.YouTube
 
             var client = CreateRequest(uri);
 
-            // Both transport and parse failures reach the callback as an error response. A missing
-            // completed callback would throw here and not be reported.
+            // Both transport and parse failures reach the callback as an error response. Without a
+            // completed callback the answer is dropped.
             client.BeginGetResponse(r2 =>
             {
                 try
@@ -86,11 +86,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Playlist.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Playlist>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Playlist>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Playlist>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Playlist>(exc));
                 }
             }, null);
         }
@@ -268,11 +268,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Video.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Video>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(exc));
                 }
             }, null);
         }
@@ -303,11 +303,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Video.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Video>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(exc));
                 }
             }, null);
         }
@@ -336,11 +336,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Subscription.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Subscription>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Subscription>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Subscription>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Subscription>(exc));
                 }
             }, null);
         }
