@@ -405,32 +405,39 @@ namespace Obvovia.Phone.Google.YouTube
             // element UploadToken.Parse reads.
             request.BeginGetRequestStream(delegate(IAsyncResult asyncResult)
             {
-                using (Stream requestStream = request.EndGetRequestStream(asyncResult))
+                try
                 {
-                    string post = GetVideoXml(title, description, category, keywords, location, isPrivate, noEmbed, where);
-                    byte[] byteArray = Encoding.UTF8.GetBytes(post);
-                    requestStream.Write(byteArray, 0, byteArray.Length);
-                    requestStream.Close();
+                    using (Stream requestStream = request.EndGetRequestStream(asyncResult))
+                    {
+                        string post = GetVideoXml(title, description, category, keywords, location, isPrivate, noEmbed, where);
+                        byte[] byteArray = Encoding.UTF8.GetBytes(post);
+                        requestStream.Write(byteArray, 0, byteArray.Length);
+                        requestStream.Close();
+                    }
+
+                    request.BeginGetResponse(asyncResponse =>
+                    {
+                        try
+                        {
+                            // Any HTTP error status surfaces as a WebException from EndGetResponse and
+                            // is delivered as a failed result.
+                            var resp = request.EndGetResponse(asyncResponse);
+
+                            XDocument XmlResult = XDocument.Load(resp.GetResponseStream());
+                            var token = UploadToken.Parse(XmlResult.Root);
+
+                            completed(new AsyncResult<UploadToken>(token));
+                        }
+                        catch (Exception exc)
+                        {
+                            completed(new AsyncResult<UploadToken>(exc));
+                        }
+                    }, null);
                 }
-
-                request.BeginGetResponse(asyncResponse =>
+                catch (Exception exc)
                 {
-                    try
-                    {
-                        // Any HTTP error status surfaces as a WebException from EndGetResponse and
-                        // is delivered as a failed result.
-                        var resp = request.EndGetResponse(asyncResponse);
-
-                        XDocument XmlResult = XDocument.Load(resp.GetResponseStream());
-                        var token = UploadToken.Parse(XmlResult.Root);
-
-                        completed(new AsyncResult<UploadToken>(token));
-                    }
-                    catch (Exception exc)
-                    {
-                        completed(new AsyncResult<UploadToken>(exc));
-                    }
-                }, null);
+                    completed(new AsyncResult<UploadToken>(exc));
+                }
             }, null);
         }
 
