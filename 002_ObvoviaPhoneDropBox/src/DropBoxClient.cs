@@ -753,7 +753,7 @@ namespace Obvovia.Phone.DropBox
 
         public bool IsCompleted
         {
-            get { return _error != null; }
+            get { return true; }
         }
 
         public Exception Error
