@@ -61,8 +61,8 @@ namespace Obvovia.Phone.Google.YouTube
 
             var client = CreateRequest(uri);
 
-            // Both transport and parse failures reach the callback as an error response. A missing
-            // completed callback would throw here and not be reported.
+            // Both transport and parse failures reach the callback as an error response. Without a
+            // completed callback the answer is dropped.
             client.BeginGetResponse(r2 =>
             {
                 try
@@ -86,11 +86,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Playlist.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Playlist>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Playlist>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Playlist>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Playlist>(exc));
                 }
             }, null);
         }
@@ -268,11 +268,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Video.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Video>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(exc));
                 }
             }, null);
         }
@@ -303,11 +303,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Video.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Video>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Video>(exc));
                 }
             }, null);
         }
@@ -336,11 +336,11 @@ namespace Obvovia.Phone.Google.YouTube
                     var countC = count != null ? int.Parse(count.Value) : -1;
 
                     var list = feed.Elements(XName.Get("entry", "http://www.w3.org/2005/Atom")).Select(e => Subscription.Parse(e)).ToList();
-                    completed(new GoogleFeedResponse<Subscription>(totalC, startC, countC, list));
+                    completed?.Invoke(new GoogleFeedResponse<Subscription>(totalC, startC, countC, list));
                 }
                 catch (Exception exc)
                 {
-                    completed(new GoogleFeedResponse<Subscription>(exc));
+                    completed?.Invoke(new GoogleFeedResponse<Subscription>(exc));
                 }
             }, null);
         }
@@ -405,32 +405,39 @@ namespace Obvovia.Phone.Google.YouTube
             // element UploadToken.Parse reads.
             request.BeginGetRequestStream(delegate(IAsyncResult asyncResult)
             {
-                using (Stream requestStream = request.EndGetRequestStream(asyncResult))
+                try
                 {
-                    string post = GetVideoXml(title, description, category, keywords, location, isPrivate, noEmbed, where);
-                    byte[] byteArray = Encoding.UTF8.GetBytes(post);
-                    requestStream.Write(byteArray, 0, byteArray.Length);
-                    requestStream.Close();
+                    using (Stream requestStream = request.EndGetRequestStream(asyncResult))
+                    {
+                        string post = GetVideoXml(title, description, category, keywords, location, isPrivate, noEmbed, where);
+                        byte[] byteArray = Encoding.UTF8.GetBytes(post);
+                        requestStream.Write(byteArray, 0, byteArray.Length);
+                        requestStream.Close();
+                    }
+
+                    request.BeginGetResponse(asyncResponse =>
+                    {
+                        try
+                        {
+                            // Any HTTP error status surfaces as a WebException from EndGetResponse and
+                            // is delivered as a failed result.
+                            var resp = request.EndGetResponse(asyncResponse);
+
+                            XDocument XmlResult = XDocument.Load(resp.GetResponseStream());
+                            var token = UploadToken.Parse(XmlResult.Root);
+
+                            completed(new AsyncResult<UploadToken>(token));
+                        }
+                        catch (Exception exc)
+                        {
+                            completed(new AsyncResult<UploadToken>(exc));
+                        }
+                    }, null);
                 }
-
-                request.BeginGetResponse(asyncResponse =>
+                catch (Exception exc)
                 {
-                    try
-                    {
-                        // Any HTTP error status surfaces as a WebException from EndGetResponse and
-                        // is delivered as a failed result.
-                        var resp = request.EndGetResponse(asyncResponse);
-
-                        XDocument XmlResult = XDocument.Load(resp.GetResponseStream());
-                        var token = UploadToken.Parse(XmlResult.Root);
-
-                        completed(new AsyncResult<UploadToken>(token));
-                    }
-                    catch (Exception exc)
-                    {
-                        completed(new AsyncResult<UploadToken>(exc));
-                    }
-                }, null);
+                    completed(new AsyncResult<UploadToken>(exc));
+                }
             }, null);
         }
 
