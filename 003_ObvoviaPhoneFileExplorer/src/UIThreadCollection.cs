@@ -33,12 +33,15 @@ namespace Obvovia.Phone.FileExplorer
         protected override void RaiseCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             // Incremented before queuing so GetCount and GetItem report empty straight away,
-            // before the UI has seen the event.
-            _syncing++;
-            _pendingActions.Enqueue(e);
+            // before the UI has seen the event. Changes come on other threads than the UI's, so
+            // the queues and the count are only changed under the lock.
+            lock (_pendingActions)
+            {
+                _syncing++;
+                _pendingActions.Enqueue(e);
+            }
             _dispatcher.BeginInvoke(() =>
             {
-                _syncing--;
                 // Drains the whole queue, so one dispatched callback may raise several events and
                 // later callbacks find nothing left.
                 RaisePendingEvents();
@@ -47,9 +50,16 @@ namespace Obvovia.Phone.FileExplorer
 
         void RaisePendingEvents()
         {
+            // Only the UI thread dequeues, so a queue seen not empty stays so until the dequeue.
             while (_pendingActions.Count > 0)
             {
-                NotifyCollectionChangedEventArgs item = _pendingActions.Dequeue();
+                NotifyCollectionChangedEventArgs item;
+                lock (_pendingActions)
+                {
+                    item = _pendingActions.Dequeue();
+                    // Counted down as each event is raised, so the last one sees the contents.
+                    _syncing--;
+                }
                 switch (item.Action)
                 {
                     case NotifyCollectionChangedAction.Replace:
@@ -69,7 +79,9 @@ namespace Obvovia.Phone.FileExplorer
             // its final state.
             while (_pendingLoads.Count > 0)
             {
-                var completed = _pendingLoads.Dequeue();
+                Action<AsyncResult> completed;
+                lock (_pendingActions)
+                    completed = _pendingLoads.Dequeue();
                 completed(new AsyncResult());
             }
         }
@@ -80,7 +92,8 @@ namespace Obvovia.Phone.FileExplorer
             // the UI thread after the queued events.
             base.LoadAsync(r =>
             {
-                _pendingLoads.Enqueue(completed);
+                lock (_pendingActions)
+                    _pendingLoads.Enqueue(completed);
                 _dispatcher.BeginInvoke(() => RaisePendingEvents());
             });
         }
