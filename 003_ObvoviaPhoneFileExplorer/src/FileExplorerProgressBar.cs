@@ -172,6 +172,11 @@ namespace Obvovia.Phone.FileExplorer
 
         private void SetProgressBar()
         {
+            // The manager may have been cleared since the update was queued.
+            if (_fileSystemManager == null)
+            {
+                return;
+            }
 
             // Opacity hides the bar but keeps it in layout. Zero pending transactions makes it
             // fully transparent, and any positive count makes it fully opaque.

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Obvovia.Phone.Collections;
 using Obvovia.Phone.FileExplorer;
+using Obvovia.Phone.FileSystem;
 using Xunit;
 
 namespace Obvovia.Tests.FileExplorer
@@ -14,6 +15,22 @@ namespace Obvovia.Tests.FileExplorer
     /// </summary>
     public class ExplorerControlsTests
     {
+        private class Manager : FileSystemManager
+        {
+            private readonly IFileSystemAsync _fileSystem;
+
+            public Manager(IFileSystemAsync fileSystem)
+                : base(new AppServiceDouble())
+            {
+                _fileSystem = fileSystem;
+            }
+
+            public override IFileSystemAsync FileSystem
+            {
+                get { return _fileSystem; }
+            }
+        }
+
         private static void OnAnotherThread(ThreadStart work)
         {
             var thread = new Thread(work);
@@ -64,6 +81,24 @@ namespace Obvovia.Tests.FileExplorer
             Assert.Equal(200000, changes);
             Assert.Equal(200000, loads);
             Assert.Equal(1, list.Count);
+        }
+
+        [Fact]
+        public void TheProgressBarLetGoOfItsManagerIgnoresAnUpdateStillQueued()
+        {
+            var fileSystem = new Obvovia.Tests.Core.MemoryFileSystem("docs") { Deferred = true };
+            var bar = new FileExplorerProgressBar { GlobalManager = new Manager(fileSystem) };
+
+            // A listing begins and ends on a web thread.
+            OnAnotherThread(() =>
+            {
+                fileSystem.GetFiles("docs", r => { });
+                Obvovia.Tests.Core.MemoryFileSystem.Pump();
+            });
+            bar.GlobalManager = null;
+            Dispatcher.CurrentDispatcher.DoEvents();
+
+            Assert.Equal(0.0, bar.Opacity);
         }
     }
 }
