@@ -31,11 +31,10 @@ namespace Obvovia.Phone.FileExplorer
         }
 
         /// <summary>
-        /// The default metadata value is null while Stretch is an enum, so reading the property
-        /// before it is set can fail on the cast.
+        /// Uniform until set, as an Image's own Stretch.
         /// </summary>
         public static readonly DependencyProperty StretchProperty =
-            DependencyProperty.Register("Stretch", typeof(Stretch), typeof(MyImage), new PropertyMetadata(null));
+            DependencyProperty.Register("Stretch", typeof(Stretch), typeof(MyImage), new PropertyMetadata(Stretch.Uniform));
 
         public Stretch Stretch
         {
