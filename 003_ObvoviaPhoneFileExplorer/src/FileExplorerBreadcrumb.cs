@@ -107,49 +107,52 @@ namespace Obvovia.Phone.FileExplorer
             {
                 // Panel width before the rebuild, kept to detect that the path got shorter.
                 var actualNodeTotalWidth = Panel != null ? Panel.ActualWidth : 0;     
-                UpdateSource();                
-                // Forces a layout pass so ActualWidth and container positions reflect the new
-                // items before they are measured.
-                UpdateLayout();
-                if (Panel != null)
+                // The rest runs once the new path's items are in place.
+                UpdateSource(() =>
                 {
-                    var currentNodeTotalWidth = Panel.ActualWidth;
-                    if (Items.Count > 0)
+                    // Forces a layout pass so ActualWidth and container positions reflect the new
+                    // items before they are measured.
+                    UpdateLayout();
+                    if (Panel != null)
                     {
-                        // The last item is the deepest folder, the one to keep in view.
-                        var lastItem = ItemContainerGenerator.ContainerFromIndex(Items.Count - 1) as MCBreadcrumbItem;
-                        var point = lastItem.C1TransformToVisual(Panel).Transform(new Point());
+                        var currentNodeTotalWidth = Panel.ActualWidth;
+                        if (Items.Count > 0)
+                        {
+                            // The last item is the deepest folder, the one to keep in view.
+                            var lastItem = ItemContainerGenerator.ContainerFromIndex(Items.Count - 1) as MCBreadcrumbItem;
+                            var point = lastItem.C1TransformToVisual(Panel).Transform(new Point());
 
-                        var offset = ScrollViewer.HorizontalOffset;
-                        Action completed = () =>
-                        {
-                            // Restores automatic sizing once the animation no longer needs a fixed
-                            // width.
-                            Panel.Width = double.NaN;
-                        };
-                        // If the item is left of the view, align its left edge.
-                        if (point.X < offset)
-                        {
-                            ScrollToHorizontalOffset(point.X, completed);
-                        }
-                        else if (point.X + lastItem.ActualWidth - offset > ActualWidth)
-                        {
-                            // If it overflows on the right, align its right edge. Example: X 500,
-                            // width 120, view 480 gives offset 140. An item wider than the view
-                            // (600) uses 480 instead, so its left edge is shown.
-                            ScrollToHorizontalOffset(point.X + Math.Min(lastItem.ActualWidth,ActualWidth) - ActualWidth, completed);
-                        }
-                        else if (currentNodeTotalWidth < actualNodeTotalWidth)
-                        {
-                            // The path got shorter. Pin the old width so the scroll can animate
-                            // back from the old position instead of jumping, then release it in
-                            // completed.
-                            Panel.Width = actualNodeTotalWidth;
-                            UpdateLayout();
-                            ScrollToHorizontalOffset(currentNodeTotalWidth - ActualWidth, completed);
+                            var offset = ScrollViewer.HorizontalOffset;
+                            Action completed = () =>
+                            {
+                                // Restores automatic sizing once the animation no longer needs a fixed
+                                // width.
+                                Panel.Width = double.NaN;
+                            };
+                            // If the item is left of the view, align its left edge.
+                            if (point.X < offset)
+                            {
+                                ScrollToHorizontalOffset(point.X, completed);
+                            }
+                            else if (point.X + lastItem.ActualWidth - offset > ActualWidth)
+                            {
+                                // If it overflows on the right, align its right edge. Example: X 500,
+                                // width 120, view 480 gives offset 140. An item wider than the view
+                                // (600) uses 480 instead, so its left edge is shown.
+                                ScrollToHorizontalOffset(point.X + Math.Min(lastItem.ActualWidth,ActualWidth) - ActualWidth, completed);
+                            }
+                            else if (currentNodeTotalWidth < actualNodeTotalWidth)
+                            {
+                                // The path got shorter. Pin the old width so the scroll can animate
+                                // back from the old position instead of jumping, then release it in
+                                // completed.
+                                Panel.Width = actualNodeTotalWidth;
+                                UpdateLayout();
+                                ScrollToHorizontalOffset(currentNodeTotalWidth - ActualWidth, completed);
+                            }
                         }
                     }
-                }
+                });
             });
         }
 
@@ -188,9 +191,10 @@ namespace Obvovia.Phone.FileExplorer
 
         /// <summary>
         /// No-op without a manager or when the directory is unchanged. The path is loaded
-        /// asynchronously; on error only the root entry is shown.
+        /// asynchronously; on error only the root entry is shown. completed runs once the items
+        /// are replaced, unless another directory became current meanwhile.
         /// </summary>
-        void UpdateSource()
+        void UpdateSource(Action completed = null)
         {
             if (Currency != null)
             {
@@ -213,6 +217,9 @@ namespace Obvovia.Phone.FileExplorer
                     
                     FileSystem.GetFullPathAsync(curCurrentDirectoryId, r => new UIDispatcher(this).BeginInvoke(()=>
                     {
+                        // A path asked for an older directory is dropped.
+                        if (_currentDirectoryId != curCurrentDirectoryId)
+                            return;
                         if (r.Error == null)
                         {
                             string path = r.Result;
@@ -255,6 +262,8 @@ namespace Obvovia.Phone.FileExplorer
                                                     }, 
                                                 };
                         }
+                        if (completed != null)
+                            completed();
                     }));
                 }
             }
