@@ -110,22 +110,17 @@ namespace Obvovia.Phone.FileExplorer
             }
 
             // Forwards each item's Click as ItemClick, with the item as sender.
-            breadcrumbItem.Click += (s, e) =>
-                {
-                    if (ItemClick != null)
-                    {
-                        ItemClick(s, e);
-                    }
-                };
+            breadcrumbItem.Click += breadcrumbItem_Click;
 
             breadcrumbItem.SubDirectoriesRequested += breadcrumbItem_SubDirectoriesRequested;
         }
 
         protected override void ClearContainerForItemOverride(DependencyObject element, object item)
         {
-            var breadcrumbItem = item as MCBreadcrumbItem;
+            var breadcrumbItem = element as MCBreadcrumbItem;
             if (breadcrumbItem != null)
             {
+                breadcrumbItem.Click -= breadcrumbItem_Click;
                 breadcrumbItem.SubDirectoriesRequested -= breadcrumbItem_SubDirectoriesRequested;
             }
         }
@@ -162,6 +157,14 @@ namespace Obvovia.Phone.FileExplorer
                     }
                 }
                 return null;
+            }
+        }
+
+        private void breadcrumbItem_Click(object sender, RoutedEventArgs e)
+        {
+            if (ItemClick != null)
+            {
+                ItemClick(sender, e);
             }
         }
 
