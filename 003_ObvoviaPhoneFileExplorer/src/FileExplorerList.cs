@@ -318,7 +318,7 @@ namespace Obvovia.Phone.FileExplorer
 			var currentDir = CurrencyManager.GetCurrentDirectory();
 			// Only the first of several overlapping refreshes plays the out animation, so a
 			// refresh started while another is in flight swaps content without a second fade-out.
-			ExecuteOutAnimation(executeOutAnimation && _refreshingCount == 1, true, () =>
+			ExecuteOutAnimation(executeOutAnimation && _refreshingCount == 1, _enter, () =>
 			{
 				// OUT
 				if (CurrencyManager.GetCurrentDirectory() != currentDir)
@@ -366,7 +366,7 @@ namespace Obvovia.Phone.FileExplorer
 							ScrollViewer.Visibility = itemViewModels.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 							_emptyFolderTextBlock.Visibility = itemViewModels.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
 
-							ExecuteInAnimation(executeInAnimation, true, () =>
+							ExecuteInAnimation(executeInAnimation, _enter, () =>
 							{
 								_refreshingCount--;
 							});
