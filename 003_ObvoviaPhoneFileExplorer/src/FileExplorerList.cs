@@ -347,11 +347,12 @@ namespace Obvovia.Phone.FileExplorer
 								return;
 							}
 
-							// On a load error the list stays empty from the earlier clear, and no
-							// in animation runs.
+							// On a load error the list stays empty from the earlier clear, no in
+							// animation runs, and ErrorFound is raised.
 							if (r.Error != null)
 							{
 								_refreshingCount--;
+								OnErrorFound(r.Error);
 								return;
 							}
 
