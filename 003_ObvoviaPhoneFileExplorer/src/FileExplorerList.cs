@@ -260,7 +260,7 @@ namespace Obvovia.Phone.FileExplorer
 		protected override void ClearContainerForItemOverride(DependencyObject element, object item)
 		{
 			var lvi = element as ListViewItem;
-			FinalizeListViewItem(lvi, item as Obvovia.Phone.FileSystem.FileSystemItem);
+			FinalizeListViewItem(lvi, item as FileSystemItemViewModel);
 			base.ClearContainerForItemOverride(element, item);
 		}
 		#endregion
@@ -464,9 +464,9 @@ namespace Obvovia.Phone.FileExplorer
 			}
 		}
 
-		private void FinalizeListViewItem(ListViewItem lvi, FileSystemItem item)
+		private void FinalizeListViewItem(ListViewItem lvi, FileSystemItemViewModel itemViewModel)
 		{
-			if (item != null)
+			if (itemViewModel != null)
 			{
 				lvi.Tag = null;
 			}
