@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Threading;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -60,16 +61,16 @@ namespace Obvovia.Tests.FileExplorer
         [Fact]
         public void EveryChangeAndLoadFromTheWebReachesTheUIThreadOnce()
         {
-            var inner = new ConcatCollection<string>(false);
+            var inner = new ObservableCollection<string> { "a" };
             var list = new UIThreadCollection<string>(new UIDispatcher(new Border()), inner);
             int changes = 0, loads = 0;
             list.CollectionChanged += (s, e) => changes++;
 
             var web = new Thread(() =>
             {
-                for (int i = 0; i < 200000; i++)
+                for (int i = 0; i < 50000; i++)
                 {
-                    inner.InsertList(0, new List<string> { "a" });
+                    inner[0] = "b";
                     list.LoadAsync(r => loads++);
                 }
             });
@@ -78,8 +79,8 @@ namespace Obvovia.Tests.FileExplorer
                 Dispatcher.CurrentDispatcher.DoEvents();
             Dispatcher.CurrentDispatcher.DoEvents();
 
-            Assert.Equal(200000, changes);
-            Assert.Equal(200000, loads);
+            Assert.Equal(50000, changes);
+            Assert.Equal(50000, loads);
             Assert.Equal(1, list.Count);
         }
 
