@@ -260,7 +260,7 @@ namespace Obvovia.Phone.FileExplorer
 		protected override void ClearContainerForItemOverride(DependencyObject element, object item)
 		{
 			var lvi = element as ListViewItem;
-			FinalizeListViewItem(lvi, item as Obvovia.Phone.FileSystem.FileSystemItem);
+			FinalizeListViewItem(lvi, item as FileSystemItemViewModel);
 			base.ClearContainerForItemOverride(element, item);
 		}
 		#endregion
@@ -318,7 +318,7 @@ namespace Obvovia.Phone.FileExplorer
 			var currentDir = CurrencyManager.GetCurrentDirectory();
 			// Only the first of several overlapping refreshes plays the out animation, so a
 			// refresh started while another is in flight swaps content without a second fade-out.
-			ExecuteOutAnimation(executeOutAnimation && _refreshingCount == 1, true, () =>
+			ExecuteOutAnimation(executeOutAnimation && _refreshingCount == 1, _enter, () =>
 			{
 				// OUT
 				if (CurrencyManager.GetCurrentDirectory() != currentDir)
@@ -347,11 +347,12 @@ namespace Obvovia.Phone.FileExplorer
 								return;
 							}
 
-							// On a load error the list stays empty from the earlier clear, and no
-							// in animation runs.
+							// On a load error the list stays empty from the earlier clear, no in
+							// animation runs, and ErrorFound is raised.
 							if (r.Error != null)
 							{
 								_refreshingCount--;
+								OnErrorFound(r.Error);
 								return;
 							}
 
@@ -366,7 +367,7 @@ namespace Obvovia.Phone.FileExplorer
 							ScrollViewer.Visibility = itemViewModels.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 							_emptyFolderTextBlock.Visibility = itemViewModels.Count > 0 ? Visibility.Collapsed : Visibility.Visible;
 
-							ExecuteInAnimation(executeInAnimation, true, () =>
+							ExecuteInAnimation(executeInAnimation, _enter, () =>
 							{
 								_refreshingCount--;
 							});
@@ -463,9 +464,9 @@ namespace Obvovia.Phone.FileExplorer
 			}
 		}
 
-		private void FinalizeListViewItem(ListViewItem lvi, FileSystemItem item)
+		private void FinalizeListViewItem(ListViewItem lvi, FileSystemItemViewModel itemViewModel)
 		{
-			if (item != null)
+			if (itemViewModel != null)
 			{
 				lvi.Tag = null;
 			}
