@@ -47,6 +47,30 @@ namespace Obvovia.Tests.Providers
         }
 
         /// <summary>
+        /// Downloads are read as the app's global file system reads them, without a saved copy.
+        /// </summary>
+        [Fact]
+        public void AReloadedAccountSignsInAgainAndDownloadsAFileWhole()
+        {
+            string folder = NewName("Files");
+            Directory.CreateDirectory(System.IO.Path.Combine(LocalServices.Folder("skydrive"), folder));
+            File.WriteAllText(System.IO.Path.Combine(LocalServices.Folder("skydrive"), folder, "a.txt"), "hello");
+            var provider = new SkyDriveProvider();
+            string connection = Accounts.Connect(provider);
+            var fileSystem = (SkyDriveFileSystem)provider.CreateFileSystem(new GlobalDirectory());
+            fileSystem.Cache.SaveFiles = false;
+            Assert.Null(LocalServices.Wait<AsyncResult>(cb => fileSystem.Load(connection, cb)).Error);
+
+            fileSystem.Unload();
+            Assert.Null(LocalServices.Wait<AsyncResult>(cb => fileSystem.Load(connection, cb)).Error);
+
+            string folderId = Accounts.List(fileSystem.GetDirectories, "").Single(d => d.Name == folder).Id;
+            string file = folderId + "\\" + Accounts.List(fileSystem.GetFiles, folderId).Single().Id;
+            var text = new StreamReader(Accounts.Done<Stream>(cb => fileSystem.DownloadFile(file, p => { }, cb))).ReadToEnd();
+            Assert.Equal("hello", text);
+        }
+
+        /// <summary>
         /// The target of a move is the last id of the target's parent path, however deep.
         /// </summary>
         [Fact]

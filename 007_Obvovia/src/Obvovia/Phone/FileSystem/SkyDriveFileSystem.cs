@@ -77,9 +77,11 @@ namespace Obvovia.Phone.FileSystem
 
 				public void Unload()
 				{
-						// Only the access token and the item caches are cleared. The refresh token
-						// and root id stay, so a later Load or query can sign in again.
+						// Only the access token, its expiry time and the item caches are cleared.
+						// The refresh token and root id stay, so a later Load or query can sign in
+						// again.
 						_accessToken = null;
+						_refreshedTime = DateTime.MinValue;
 						_directoriesCache.Clear();
 						_filesCache.Clear();
 				}
@@ -677,6 +679,7 @@ namespace Obvovia.Phone.FileSystem
 													Stream downloadStream = _response.GetResponseStream();
 													MemoryStream stream = new MemoryStream();
 													downloadStream.CopyTo(stream);
+													stream.Position = 0;
 													transaction.End(stream);
 											}
 											catch (Exception ex)
