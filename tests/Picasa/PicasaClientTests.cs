@@ -191,8 +191,8 @@ namespace Obvovia.Tests.Picasa
             var added = LocalServices.Wait<AsyncResult>(cb => _client.AddCommentAsync(album.Id, photo.Id, "Nice & warm", cb));
             Assert.Null(added.Error);
 
-            // The app asks for the first page with start index 0.
-            var comments = LocalServices.Wait<GoogleFeedResponse<Comment>>(cb => _client.GetPhotoCommentsAsync(photo.Id, 0, 20, null, cb));
+            // The app asks for the first page with start index 1.
+            var comments = LocalServices.Wait<GoogleFeedResponse<Comment>>(cb => _client.GetPhotoCommentsAsync(photo.Id, 1, 20, null, cb));
             Assert.Null(comments.Error);
             Comment comment = Assert.Single(comments.Result);
             Assert.Equal("Nice & warm", comment.Value);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Obvovia.Phone.Common;
 using Obvovia.Phone.FileExplorer.Resources;
 using Obvovia.Phone.FileSystem;
 using Obvovia.Tests.Services;
@@ -34,6 +35,29 @@ namespace Obvovia.Tests.Providers
             Assert.True(upload.Success);
             Assert.Equal(new[] { "beach.png", "sunset.png" }, Accounts.List(fileSystem.GetFiles, album.Id).Select(p => p.Name).OrderBy(n => n));
             Assert.True(File.Exists(Path.Combine(folder, "sunset.png")));
+        }
+
+        /// <summary>
+        /// Read as the app's global file system reads an account's downloads, without a saved copy.
+        /// </summary>
+        [Fact]
+        public void AListedPhotoDownloadsWholeAndAnUnlistedOneIsAnError()
+        {
+            string name = "Provider " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string folder = Path.Combine(LocalServices.Folder("picasa"), name);
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "beach.png"), Accounts.Png(4, 3));
+            var fileSystem = Accounts.Open<PicasaFileSystem>(new PicasaProvider());
+            fileSystem.Cache.SaveFiles = false;
+            var album = Accounts.List(fileSystem.GetDirectories, "").Single(a => a.Name == name);
+            string beach = album.Id + "\\" + Accounts.List(fileSystem.GetFiles, album.Id).Single().Id;
+
+            var bytes = new MemoryStream();
+            Accounts.Done<Stream>(cb => fileSystem.DownloadFile(beach, p => { }, cb)).CopyTo(bytes);
+            Assert.Equal(Accounts.Png(4, 3), bytes.ToArray());
+
+            var unlisted = Accounts.Open<PicasaFileSystem>(new PicasaProvider());
+            Assert.NotNull(LocalServices.Wait<AsyncResult<FileSystemItem>>(cb => unlisted.GetFile(beach, cb)).Error);
         }
     }
 }

@@ -303,9 +303,16 @@ namespace Obvovia.Phone.FileSystem
         {
             var photoId = Path.GetFileName(path);
 
-            // The indexer throws KeyNotFoundException if the photo has not appeared in a fetched
-            // page yet.
-            completed(new AsyncResult<FileSystemItem>(_photosCache[photoId]));
+            // A photo that has not appeared in a fetched page yet is reported as
+            // KeyNotFoundException.
+            PicasaPhoto photo;
+            if (_photosCache.TryGetValue(photoId, out photo))
+            {
+                completed(new AsyncResult<FileSystemItem>(photo));
+                return;
+            }
+
+            completed(new AsyncResult<FileSystemItem>(new KeyNotFoundException()));
         }
 
         private void GetMetadataQuery(Transaction<Metadata> response)
@@ -521,6 +528,7 @@ namespace Obvovia.Phone.FileSystem
                     var memoryStream = new MemoryStream();
 
                     stream.CopyTo(memoryStream);
+                    memoryStream.Position = 0;
 
                     transaction.End(memoryStream);
                 }
@@ -721,9 +729,9 @@ namespace Obvovia.Phone.FileSystem
         {
             var photoName = Path.GetFileName(path);
 
-            // Only the first page of comments is asked for, with start index 0 and the provider's
-            // page size. Later comments are not fetched.
-            ExecuteQuery<string, int, int, GoogleResponse<FileSystemComment>>(GetCommentsQuery, photoName, 0, Provider.PageSize, r =>
+            // Only the first page of comments is asked for, with the one-based start index 1 and
+            // the provider's page size. Later comments are not fetched.
+            ExecuteQuery<string, int, int, GoogleResponse<FileSystemComment>>(GetCommentsQuery, photoName, 1, Provider.PageSize, r =>
             {
                 if (r.Error == null)
                 {
