@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
+using Obvovia.Phone;
 using Obvovia.Phone.Collections;
 using Obvovia.Phone.Common;
 using Obvovia.Phone.FileSystem;
@@ -127,6 +128,22 @@ namespace Obvovia.Tests.Core
             var list = new CountingCollection(true);
             Assert.True(list.IsReadOnly);
             Assert.Throws<NotImplementedException>(() => list.Add("x"));
+        }
+
+        /// <summary>
+        /// The photo viewer's list of view models over an album's items.
+        /// </summary>
+        [Fact]
+        public void AConvertedListShowsTheItemsThatFollowARemovedOne()
+        {
+            var items = new ObservableCollection<string> { "a", "b", "c" };
+            var list = new ConvertCollection<string, string>(items, s => s.ToUpperInvariant());
+            Assert.Equal("B", list[1]);
+            Assert.Equal("C", list[2]);
+
+            items.RemoveAt(0);
+
+            Assert.Equal(new[] { "B", "C" }, new[] { list[0], list[1] });
         }
 
         #region FileSystemList

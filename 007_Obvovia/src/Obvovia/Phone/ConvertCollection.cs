@@ -33,15 +33,15 @@ namespace Obvovia.Phone
 
         void ConvertCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Add and Reset drop the whole cache, while Remove and Replace drop only the entry at
-            // the affected index.
+            // Add, Remove and Reset drop the whole cache, as they shift the following indices,
+            // while Replace drops only the entry at the affected index.
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
                     _convertedCache.Clear();
                     break;
                 case NotifyCollectionChangedAction.Remove:
-                    _convertedCache.Remove(e.OldStartingIndex);
+                    _convertedCache.Clear();
                     break;
                 case NotifyCollectionChangedAction.Replace:
                     _convertedCache.Remove(e.NewStartingIndex);
