@@ -2,12 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Threading;
+using System.Windows.Controls;
+using Obvovia.Phone;
 using Obvovia.Phone.Common;
 using Obvovia.Phone.FileExplorer;
 using Obvovia.Phone.FileExplorer.Resources;
 using Obvovia.Phone.FileSystem;
 using Obvovia.Phone.UI.Resources;
 using Obvovia.Tests.FileExplorer;
+using Obvovia.Tests.Providers;
+using Obvovia.Tests.Services;
 using Xunit;
 
 namespace Obvovia.Tests.Global
@@ -181,6 +186,37 @@ namespace Obvovia.Tests.Global
             Assert.Equal(new[] { GlobalResources.BuyApplicationQuestion }, _app.Questions);
             Assert.Equal(1, _app.BuyAppCalls);
             Assert.Single(Start().Connections);
+        }
+
+        /// <summary>
+        /// The photo viewer reads a photo's comments through the app's global file system; the
+        /// list is bound, so its change comes on the view's thread.
+        /// </summary>
+        [Fact]
+        public void APhotosCommentsAreAnnouncedOnTheViewsThread()
+        {
+            string name = "Global " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string folder = System.IO.Path.Combine(LocalServices.Folder("picasa"), name);
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, "beach.png"), Accounts.Png(4, 3));
+            var provider = new PicasaProvider();
+            string connection = Accounts.Connect(provider);
+            MainViewModel.Instance.App = _app;
+            var fileSystem = (GlobalFileSystem)MainViewModel.Instance.GlobalManager.FileSystem;
+            Assert.Null(LocalServices.Wait<AsyncResult>(cb => fileSystem.AddConnection("Picasa", provider, connection, cb)).Error);
+            string album = "1\\" + Accounts.List(fileSystem.GetDirectories, "1").Single(a => a.Name == name).Id;
+            var beach = Accounts.List(fileSystem.GetFiles, album).Single();
+            Assert.Null(LocalServices.Wait<AsyncResult>(cb => fileSystem.AddCommentAsync(album + "\\" + beach.Id, "Nice", cb)).Error);
+            var view = new PhotoViewModel(album, beach) { Context = new UIDispatcher(new Border()) };
+
+            Thread announcedOn = LocalServices.Wait<Thread>(cb =>
+            {
+                view.PropertyChanged += (s, e) => { if (e.PropertyName == "Comments") cb(Thread.CurrentThread); };
+                Assert.Null(view.Comments);
+            });
+
+            Assert.Same(Thread.CurrentThread, announcedOn);
+            Assert.Equal("Nice", view.Comments.Single().Message);
         }
     }
 }

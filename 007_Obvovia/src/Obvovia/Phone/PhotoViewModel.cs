@@ -219,9 +219,13 @@ namespace Obvovia.Phone
                         {
                             if (r.Error == null)
                             {
-                                _comments = ConvertCollection(r.Result);
+                                // Bindings expect the notification on the UI thread.
+                                Context.BeginInvoke(() =>
+                                {
+                                    _comments = ConvertCollection(r.Result);
 
-                                RaisePropertyChanged("Comments");
+                                    RaisePropertyChanged("Comments");
+                                });
                             }
                         });
                     }
