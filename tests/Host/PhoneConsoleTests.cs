@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows;
+using Microsoft.Phone.Controls;
 using Obvovia.Host;
 using Obvovia.Tests.Platform;
 using Obvovia.Tests.Services;
@@ -114,6 +117,36 @@ namespace Obvovia.Tests.Host
                 foreach (string command in new[] { "back", "bar Search", "type QueryTextBox hostnotes" })
                     phone.Execute(command);
                 Assert.Contains("hostnotes.txt", phone.Screen());
+            }
+            finally
+            {
+                phone.Execute("quit");
+            }
+        }
+
+        [Fact]
+        public void APhotoDraggedAFullScreenWidthWithoutAFlickBecomesTheCurrentOne()
+        {
+            string folder = Path.Combine(LocalServices.Folder("dropbox"), "Host drag");
+            Directory.CreateDirectory(folder);
+            for (int i = 0; i < 3; i++)
+                File.WriteAllBytes(Path.Combine(folder, "drag" + i + ".png"), Obvovia.Tests.Providers.Accounts.Png(4, 3).Concat(new byte[100 * i]).ToArray());
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            try
+            {
+                foreach (string command in new[] { "tap DropBox", "tap DropBox", "tap Host drag", "tap drag1.png" })
+                    phone.Execute(command);
+                Assert.Contains("[image Photo] 129 bytes", phone.Screen());
+
+                var page = (UIElement)((PhoneApplicationFrame)Application.Current.RootVisual).Content;
+                page.RaiseDrag(-480, 0, 0, 0);
+                phone.WaitIdle();
+                Assert.Contains("[image Photo] 229 bytes", phone.Screen());
+
+                // Swiped up, the details below it are the third photo's.
+                phone.Execute("swipe up");
+                Assert.Contains("drag2.png", phone.Screen());
             }
             finally
             {

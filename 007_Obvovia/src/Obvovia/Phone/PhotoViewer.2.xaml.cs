@@ -570,7 +570,7 @@ namespace Obvovia.Phone
                         _verticalVelocity = 0;
                 }
             }
-            else if (translateX != 0 && translateX != _screenWidth && translateX != -_screenWidth)
+            else if (translateX != 0)
             {
                 if (_stepOffset == 0)
                 {
