@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -7,6 +9,7 @@ using System.Net.Sockets;
 using System.Windows;
 using Microsoft.Phone.Controls;
 using Obvovia.Host;
+using Obvovia.Phone;
 using Obvovia.Tests.Platform;
 using Obvovia.Tests.Services;
 using Xunit;
@@ -150,6 +153,37 @@ namespace Obvovia.Tests.Host
             }
             finally
             {
+                phone.Execute("quit");
+            }
+        }
+
+        [Fact]
+        public void MovingToTheNextPhotoTellsTheSlotsThatKeepTheirPhotoOfTheirNewPlace()
+        {
+            string folder = Path.Combine(LocalServices.Folder("dropbox"), "Host slots");
+            Directory.CreateDirectory(folder);
+            for (int i = 0; i < 3; i++)
+                File.WriteAllBytes(Path.Combine(folder, "slot" + i + ".png"), Obvovia.Tests.Providers.Accounts.Png(4, 3));
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            var raised = new List<string>();
+            PropertyChangedEventHandler changed = (s, e) => raised.Add(e.PropertyName);
+            try
+            {
+                foreach (string command in new[] { "tap DropBox", "tap DropBox", "tap Host slots", "tap slot1.png" })
+                    phone.Execute(command);
+                PhotoViewerViewModel.Instance.PropertyChanged += changed;
+                phone.Execute("swipe left");
+
+                // The second and third slots keep the second and third photos, now left of and at
+                // the centre.
+                Assert.Equal(new[] { -1, 0 }, new[] { PhotoViewerViewModel.Instance.SecondPhotoSign, PhotoViewerViewModel.Instance.ThirdPhotoSign });
+                Assert.Contains("SecondPhotoSign", raised);
+                Assert.Contains("ThirdPhotoSign", raised);
+            }
+            finally
+            {
+                PhotoViewerViewModel.Instance.PropertyChanged -= changed;
                 phone.Execute("quit");
             }
         }

@@ -294,8 +294,9 @@ namespace Obvovia.Phone
             _secondPhotoVisibility = posPhotoM2 >= 0 && posPhotoM2 < PhotosCount ? Visibility.Visible : Visibility.Collapsed;
             _thirdPhotoVisibility = posPhotoM3 >= 0 && posPhotoM3 < PhotosCount ? Visibility.Visible : Visibility.Collapsed;
 
-            // Change notices are raised only for slots whose photo changed. Slots that were left
-            // alone keep their bound views as they are.
+            // Photo and visibility notices are raised only for slots whose photo changed. Slots
+            // that were left alone keep their bound views as they are, but each slot's place may
+            // change, so the signs are always notified.
             if (!_firstPhoto.Equals(last[0]))
             {
                 RaisePropertyChanged("FirstPhoto");
@@ -311,6 +312,9 @@ namespace Obvovia.Phone
                 RaisePropertyChanged("ThirdPhoto");
                 RaisePropertyChanged("ThirdPhotoVisibility");
             }
+            RaisePropertyChanged("FirstPhotoSign");
+            RaisePropertyChanged("SecondPhotoSign");
+            RaisePropertyChanged("ThirdPhotoSign");
             RaisePropertyChanged("CurrentPhoto");
  
             // Reads ThumbUp and Comments of all three slots as soon as they are filled, so that
