@@ -33,12 +33,12 @@ namespace Obvovia.Phone
 
         /// <summary>
         /// Removes the request from the background transfer service, then raises a change
-        /// notification under the name "Transfers", not "Transactions".
+        /// notification for Transactions, so the bound list reads it again.
         /// </summary>
         public void RemoveTransfer(BackgroundTransferRequest request)
         {
             BackgroundTransferService.Remove(request);
-            RaisePropertyChanged("Transfers");
+            RaisePropertyChanged("Transactions");
         }
     }
 }
