@@ -245,10 +245,10 @@ namespace Obvovia.Phone.Views
             // is then lifted by its own height so it opens upward from there.
             contextMenu.Show(basket, new Point(0d, 0d));
             contextMenu.UpdateLayout();
-            // The lift is capped at the space between the basket's top and the bottom of the page.
+            // The lift is capped at the space between the top of the page and the basket's top.
             // For example, a 600 px menu with the basket top at 500 px on an 800 px page is lifted
-            // only 300 px.
-            var menuHeight = Math.Min(contextMenu.ActualHeight, ActualHeight - basket.C1TransformToVisual(this).Transform(new Point(0d, 0d)).Y);
+            // only 500 px.
+            var menuHeight = Math.Min(contextMenu.ActualHeight, basket.C1TransformToVisual(this).Transform(new Point(0d, 0d)).Y);
             contextMenu.RenderTransform = new TranslateTransform() { Y = -menuHeight };
 
             contextMenu.ItemTap += (s, e2) =>
