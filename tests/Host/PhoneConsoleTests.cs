@@ -10,6 +10,7 @@ using System.Windows;
 using Microsoft.Phone.Controls;
 using Obvovia.Host;
 using Obvovia.Phone;
+using Obvovia.Phone.FileExplorer;
 using Obvovia.Tests.Platform;
 using Obvovia.Tests.Services;
 using Xunit;
@@ -184,6 +185,37 @@ namespace Obvovia.Tests.Host
             finally
             {
                 PhotoViewerViewModel.Instance.PropertyChanged -= changed;
+                phone.Execute("quit");
+            }
+        }
+
+        [Fact]
+        public void AFormAndASignInOpenedWithoutACompletedActionCloseWithoutAnError()
+        {
+            LocalServices.Folder("dropbox");
+            var output = new StringWriter();
+            var phone = new PhoneConsole(output, () => null);
+            phone.Start();
+            try
+            {
+                var app = (App)Application.Current;
+                var dispatcher = new UIDispatcher(app.RootFrame);
+                app.ShowFormAsync(dispatcher, "a form");
+                phone.WaitIdle();
+                Assert.Contains("popup Form", phone.Screen());
+                phone.Execute("tap ok");
+                Assert.DoesNotContain("[error]", output.ToString());
+
+                app.AuthenticationBrokerAsync(dispatcher, new Uri("https://api.dropbox.com/1/account/info"), new Uri("http://callback.example/"));
+                phone.WaitIdle();
+                Assert.Contains("popup Authentication", phone.Screen());
+                phone.Execute("back");
+
+                Assert.DoesNotContain("popup", phone.Screen());
+                Assert.DoesNotContain("[error]", output.ToString());
+            }
+            finally
+            {
                 phone.Execute("quit");
             }
         }

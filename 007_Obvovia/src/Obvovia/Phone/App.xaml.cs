@@ -345,14 +345,14 @@ namespace Obvovia.Phone
                 dataContext.OK -= okCallback;
                 dataContext.Cancel -= cancelCallback;
                 (RootFrame as TransitionFrame).ClosePopup();
-                completed(MessageBoxResult.OK);
+                if (completed != null) completed(MessageBoxResult.OK);
             };
             cancelCallback = (s, e) =>
             {
                 dataContext.OK -= okCallback;
                 dataContext.Cancel -= cancelCallback;
                 (RootFrame as TransitionFrame).ClosePopup();
-                completed(MessageBoxResult.Cancel);
+                if (completed != null) completed(MessageBoxResult.Cancel);
             };
             dataContext.OK += okCallback;
             dataContext.Cancel += cancelCallback;
@@ -387,6 +387,8 @@ namespace Obvovia.Phone
                 {
                     // callbackUri is set only by AuthenticationCompleted. If this runs without it,
                     // completed gets a failure response.
+                    if (completed == null)
+                        return;
                     if (callbackUri != null)
                         completed(new AsyncResponse<Uri>(callbackUri));
                     else
@@ -407,6 +409,8 @@ namespace Obvovia.Phone
                     var task = new PhotoChooserTask();
                     task.Completed+= (s, e) =>
                             {
+                                if (completed == null)
+                                    return;
                                 if (e.TaskResult == TaskResult.OK)
                                     completed(new AsyncResponse<IEnumerable<Common.FileInfo>>(new List<Common.FileInfo>() { new Common.FileInfo(e) }));
                                 else
