@@ -405,7 +405,7 @@ namespace Obvovia.Phone
                 {
                     // PhotoChooserTask yields one photo, so a successful result is always a
                     // one-item list, and any other TaskResult reports failure. If showing the task
-                    // throws, the exception is swallowed and completed is never called.
+                    // throws, completed gets the exception as an error.
                     var task = new PhotoChooserTask();
                     task.Completed+= (s, e) =>
                             {
@@ -418,7 +418,10 @@ namespace Obvovia.Phone
                             };
                     task.Show();
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    if (completed != null) completed(new AsyncResponse<IEnumerable<Common.FileInfo>>(e));
+                }
             });
         }
 
