@@ -105,20 +105,21 @@ namespace Obvovia.Phone.FileSystem
                                         {
                                             if (r3.Error == null)
                                             {
+                                                AsyncResponse<string> response;
                                                 try
                                                 {
                                                     // The result string joins token and secret with "&",
                                                     // so whatever stores or parses it must split on the
                                                     // first "&".
-                                                    connectCompleted(new AsyncResponse<string>(r3.Result.Token + "&" + r3.Result.TokenSecret));
+                                                    response = new AsyncResponse<string>(r3.Result.Token + "&" + r3.Result.TokenSecret);
                                                 }
                                                 catch (Exception e)
                                                 {
-                                                    // An exception thrown by the first connectCompleted
-                                                    // call is passed to connectCompleted again as an
-                                                    // error, so callers may see it invoked twice.
-                                                    connectCompleted(new AsyncResponse<string>(e));
+                                                    // Only a failure to build the result is passed on as
+                                                    // an error; connectCompleted runs once either way.
+                                                    response = new AsyncResponse<string>(e);
                                                 }
+                                                connectCompleted(response);
                                             }
                                             else
                                             {
