@@ -338,6 +338,7 @@ namespace Obvovia.Phone
             // A draft comment never carries over to another photo.
             _comment = "";
             RaisePropertyChanged("Comment");
+            AddCommentCommand.RaiseCanExecuteChanged();
         }
 
         public bool AddingCommentsEnabled()
