@@ -34,11 +34,12 @@ namespace Obvovia.Phone.Views
         {
             if(_completed != null)
             {
-                _completed();
-                // Clearing after the call means an action that starts another animation from
-                // inside the callback has its new action wiped; the latest action also replaces
-                // any pending one.
+                // Cleared before the call, so an action that starts another animation from inside
+                // the callback keeps its new action; the latest action also replaces any pending
+                // one.
+                var completed = _completed;
                 _completed = null;
+                completed();
             }
         }
     }
