@@ -45,9 +45,9 @@ namespace Obvovia.Phone.Views
         {
             var viewModel = DocumentViewerViewModel.Instance;
             // The document stream is closed after one read, so a later update with the same
-            // unchanged stream would fail and show the error.
+            // unchanged stream (the page loaded again) leaves the text already shown.
             var document = viewModel.Document;
-            if (document != null)
+            if (document != null && document.CanRead)
             {
                 Stream stream = null;
                 try
