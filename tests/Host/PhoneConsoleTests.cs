@@ -1,9 +1,16 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows;
+using Microsoft.Phone.Controls;
 using Obvovia.Host;
+using Obvovia.Phone;
+using Obvovia.Phone.FileExplorer;
 using Obvovia.Tests.Platform;
 using Obvovia.Tests.Services;
 using Xunit;
@@ -114,6 +121,98 @@ namespace Obvovia.Tests.Host
                 foreach (string command in new[] { "back", "bar Search", "type QueryTextBox hostnotes" })
                     phone.Execute(command);
                 Assert.Contains("hostnotes.txt", phone.Screen());
+            }
+            finally
+            {
+                phone.Execute("quit");
+            }
+        }
+
+        [Fact]
+        public void APhotoDraggedAFullScreenWidthWithoutAFlickBecomesTheCurrentOne()
+        {
+            string folder = Path.Combine(LocalServices.Folder("dropbox"), "Host drag");
+            Directory.CreateDirectory(folder);
+            for (int i = 0; i < 3; i++)
+                File.WriteAllBytes(Path.Combine(folder, "drag" + i + ".png"), Obvovia.Tests.Providers.Accounts.Png(4, 3).Concat(new byte[100 * i]).ToArray());
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            try
+            {
+                foreach (string command in new[] { "tap DropBox", "tap DropBox", "tap Host drag", "tap drag1.png" })
+                    phone.Execute(command);
+                Assert.Contains("[image Photo] 129 bytes", phone.Screen());
+
+                var page = (UIElement)((PhoneApplicationFrame)Application.Current.RootVisual).Content;
+                page.RaiseDrag(-480, 0, 0, 0);
+                phone.WaitIdle();
+                Assert.Contains("[image Photo] 229 bytes", phone.Screen());
+
+                // Swiped up, the details below it are the third photo's.
+                phone.Execute("swipe up");
+                Assert.Contains("drag2.png", phone.Screen());
+            }
+            finally
+            {
+                phone.Execute("quit");
+            }
+        }
+
+        [Fact]
+        public void MovingToTheNextPhotoTellsTheSlotsThatKeepTheirPhotoOfTheirNewPlace()
+        {
+            string folder = Path.Combine(LocalServices.Folder("dropbox"), "Host slots");
+            Directory.CreateDirectory(folder);
+            for (int i = 0; i < 3; i++)
+                File.WriteAllBytes(Path.Combine(folder, "slot" + i + ".png"), Obvovia.Tests.Providers.Accounts.Png(4, 3));
+            var phone = new PhoneConsole(new StringWriter(), () => null);
+            phone.Start();
+            var raised = new List<string>();
+            PropertyChangedEventHandler changed = (s, e) => raised.Add(e.PropertyName);
+            try
+            {
+                foreach (string command in new[] { "tap DropBox", "tap DropBox", "tap Host slots", "tap slot1.png" })
+                    phone.Execute(command);
+                PhotoViewerViewModel.Instance.PropertyChanged += changed;
+                phone.Execute("swipe left");
+
+                // The second and third slots keep the second and third photos, now left of and at
+                // the centre.
+                Assert.Equal(new[] { -1, 0 }, new[] { PhotoViewerViewModel.Instance.SecondPhotoSign, PhotoViewerViewModel.Instance.ThirdPhotoSign });
+                Assert.Contains("SecondPhotoSign", raised);
+                Assert.Contains("ThirdPhotoSign", raised);
+            }
+            finally
+            {
+                PhotoViewerViewModel.Instance.PropertyChanged -= changed;
+                phone.Execute("quit");
+            }
+        }
+
+        [Fact]
+        public void AFormAndASignInOpenedWithoutACompletedActionCloseWithoutAnError()
+        {
+            LocalServices.Folder("dropbox");
+            var output = new StringWriter();
+            var phone = new PhoneConsole(output, () => null);
+            phone.Start();
+            try
+            {
+                var app = (App)Application.Current;
+                var dispatcher = new UIDispatcher(app.RootFrame);
+                app.ShowFormAsync(dispatcher, "a form");
+                phone.WaitIdle();
+                Assert.Contains("popup Form", phone.Screen());
+                phone.Execute("tap ok");
+                Assert.DoesNotContain("[error]", output.ToString());
+
+                app.AuthenticationBrokerAsync(dispatcher, new Uri("https://api.dropbox.com/1/account/info"), new Uri("http://callback.example/"));
+                phone.WaitIdle();
+                Assert.Contains("popup Authentication", phone.Screen());
+                phone.Execute("back");
+
+                Assert.DoesNotContain("popup", phone.Screen());
+                Assert.DoesNotContain("[error]", output.ToString());
             }
             finally
             {

@@ -345,14 +345,14 @@ namespace Obvovia.Phone
                 dataContext.OK -= okCallback;
                 dataContext.Cancel -= cancelCallback;
                 (RootFrame as TransitionFrame).ClosePopup();
-                completed(MessageBoxResult.OK);
+                if (completed != null) completed(MessageBoxResult.OK);
             };
             cancelCallback = (s, e) =>
             {
                 dataContext.OK -= okCallback;
                 dataContext.Cancel -= cancelCallback;
                 (RootFrame as TransitionFrame).ClosePopup();
-                completed(MessageBoxResult.Cancel);
+                if (completed != null) completed(MessageBoxResult.Cancel);
             };
             dataContext.OK += okCallback;
             dataContext.Cancel += cancelCallback;
@@ -387,6 +387,8 @@ namespace Obvovia.Phone
                 {
                     // callbackUri is set only by AuthenticationCompleted. If this runs without it,
                     // completed gets a failure response.
+                    if (completed == null)
+                        return;
                     if (callbackUri != null)
                         completed(new AsyncResponse<Uri>(callbackUri));
                     else
@@ -403,10 +405,12 @@ namespace Obvovia.Phone
                 {
                     // PhotoChooserTask yields one photo, so a successful result is always a
                     // one-item list, and any other TaskResult reports failure. If showing the task
-                    // throws, the exception is swallowed and completed is never called.
+                    // throws, completed gets the exception as an error.
                     var task = new PhotoChooserTask();
                     task.Completed+= (s, e) =>
                             {
+                                if (completed == null)
+                                    return;
                                 if (e.TaskResult == TaskResult.OK)
                                     completed(new AsyncResponse<IEnumerable<Common.FileInfo>>(new List<Common.FileInfo>() { new Common.FileInfo(e) }));
                                 else
@@ -414,7 +418,10 @@ namespace Obvovia.Phone
                             };
                     task.Show();
                 }
-                catch { }
+                catch (Exception e)
+                {
+                    if (completed != null) completed(new AsyncResponse<IEnumerable<Common.FileInfo>>(e));
+                }
             });
         }
 
