@@ -49,7 +49,7 @@ namespace Obvovia.Phone.FileExplorer
 		private TextBlock _emptyFolderTextBlock;
 		private bool _isAnimationCompleted = true;
 		private string _currentDirectory;
-		private bool _enter;
+		private bool _enter = true;
 		protected int _refreshingCount = 0;
 		private bool _updatingSelectionManager = false;
 		#endregion
