@@ -414,30 +414,32 @@ namespace Obvovia.Phone.Google.YouTube
                         requestStream.Write(byteArray, 0, byteArray.Length);
                         requestStream.Close();
                     }
-
-                    request.BeginGetResponse(asyncResponse =>
-                    {
-                        try
-                        {
-                            // Any HTTP error status surfaces as a WebException from EndGetResponse and
-                            // is delivered as a failed result.
-                            var resp = request.EndGetResponse(asyncResponse);
-
-                            XDocument XmlResult = XDocument.Load(resp.GetResponseStream());
-                            var token = UploadToken.Parse(XmlResult.Root);
-
-                            completed(new AsyncResult<UploadToken>(token));
-                        }
-                        catch (Exception exc)
-                        {
-                            completed(new AsyncResult<UploadToken>(exc));
-                        }
-                    }, null);
                 }
                 catch (Exception exc)
                 {
+                    // A failure opening or writing the request is a failed result too.
                     completed(new AsyncResult<UploadToken>(exc));
+                    return;
                 }
+
+                request.BeginGetResponse(asyncResponse =>
+                {
+                    try
+                    {
+                        // Any HTTP error status surfaces as a WebException from EndGetResponse and
+                        // is delivered as a failed result.
+                        var resp = request.EndGetResponse(asyncResponse);
+
+                        XDocument XmlResult = XDocument.Load(resp.GetResponseStream());
+                        var token = UploadToken.Parse(XmlResult.Root);
+
+                        completed(new AsyncResult<UploadToken>(token));
+                    }
+                    catch (Exception exc)
+                    {
+                        completed(new AsyncResult<UploadToken>(exc));
+                    }
+                }, null);
             }, null);
         }
 

@@ -18,6 +18,9 @@ namespace Obvovia.Tests.Picasa
     /// PicasaFileSystem. Albums are the folders of the data folder's picasa; each test uses its
     /// own album names.
     /// </summary>
+    /// <remarks>In the global tests' collection, as they add albums too: a paged listing of
+    /// the albums misses one when another is added while it is read.</remarks>
+    [Collection("Connections")]
     public class PicasaClientTests
     {
         private const string AlbumFields = "openSearch:totalResults,entry(gphoto:id,gphoto:location,gphoto:access,title,gphoto:numphotos,media:group(media:thumbnail,media:description,media:keywords),link[@rel='alternate'])";

@@ -14,6 +14,9 @@ namespace Obvovia.Tests.Providers
     /// The photo album account through PicasaProvider against the local Picasa, whose albums are
     /// the folders of the data folder's picasa.
     /// </summary>
+    /// <remarks>In the global tests' collection, as they add albums too: a paged listing of
+    /// the albums misses one when another is added while it is read.</remarks>
+    [Collection("Connections")]
     public class PicasaProviderTests
     {
         [Fact]
