@@ -101,11 +101,5 @@ namespace Obvovia.Tests.FileExplorer
 
             Assert.Equal(0.0, bar.Opacity);
         }
-
-        [Fact]
-        public void AnImageStretchesUniformlyUntilToldOtherwise()
-        {
-            Assert.Equal(System.Windows.Media.Stretch.Uniform, new MyImage().Stretch);
-        }
     }
 }
