@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using Obvovia.Phone.Common;
+using Obvovia.Phone.FileExplorer;
+using Obvovia.Phone.FileSystem;
 using Obvovia.Tests.Services;
 
 namespace Obvovia.Tests.FileExplorer
@@ -14,6 +16,25 @@ namespace Obvovia.Tests.FileExplorer
         public void BeginInvoke(Action action)
         {
             action();
+        }
+    }
+
+    /// <summary>
+    /// The explorer's manager over one file system, with the app's services as a test sets them.
+    /// </summary>
+    public class ExplorerManager : FileSystemManager
+    {
+        private readonly IFileSystemAsync _fileSystem;
+
+        public ExplorerManager(IFileSystemAsync fileSystem)
+            : base(new AppServiceDouble())
+        {
+            _fileSystem = fileSystem;
+        }
+
+        public override IFileSystemAsync FileSystem
+        {
+            get { return _fileSystem; }
         }
     }
 

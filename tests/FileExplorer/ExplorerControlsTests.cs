@@ -16,22 +16,6 @@ namespace Obvovia.Tests.FileExplorer
     /// </summary>
     public class ExplorerControlsTests
     {
-        private class Manager : FileSystemManager
-        {
-            private readonly IFileSystemAsync _fileSystem;
-
-            public Manager(IFileSystemAsync fileSystem)
-                : base(new AppServiceDouble())
-            {
-                _fileSystem = fileSystem;
-            }
-
-            public override IFileSystemAsync FileSystem
-            {
-                get { return _fileSystem; }
-            }
-        }
-
         private static void OnAnotherThread(ThreadStart work)
         {
             var thread = new Thread(work);
@@ -88,7 +72,7 @@ namespace Obvovia.Tests.FileExplorer
         public void TheProgressBarLetGoOfItsManagerIgnoresAnUpdateStillQueued()
         {
             var fileSystem = new Obvovia.Tests.Core.MemoryFileSystem("docs") { Deferred = true };
-            var bar = new FileExplorerProgressBar { GlobalManager = new Manager(fileSystem) };
+            var bar = new FileExplorerProgressBar { GlobalManager = new ExplorerManager(fileSystem) };
 
             // A listing begins and ends on a web thread.
             OnAnotherThread(() =>

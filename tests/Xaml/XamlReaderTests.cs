@@ -57,22 +57,6 @@ namespace Obvovia.Tests.Xaml
             public event PropertyChangedEventHandler PropertyChanged;
         }
 
-        private class ExplorerManager : FileSystemManager
-        {
-            private readonly IFileSystemAsync _fileSystem;
-
-            public ExplorerManager(IFileSystemAsync fileSystem)
-                : base(new AppServiceDouble())
-            {
-                _fileSystem = fileSystem;
-            }
-
-            public override IFileSystemAsync FileSystem
-            {
-                get { return _fileSystem; }
-            }
-        }
-
         // As the host does when the user taps an element.
         private static void Tap(UIElement element)
         {
