@@ -36,11 +36,11 @@ namespace Obvovia.Phone.Collections
 
 
 
-        protected override void GetPageAsync(int pageIndex, Action<Common.AsyncResult<IList<FileSystemItem>>> completed)
+        protected override void GetPageAsync(int offset, Action<Common.AsyncResult<IList<FileSystemItem>>> completed)
         {
             // The delegate receives the offset of the page's first item, then the page size, then
             // the completion handler.
-            this._getPageAction(pageIndex, this.PageSize, completed);
+            this._getPageAction(offset, this.PageSize, completed);
         }
 
     }

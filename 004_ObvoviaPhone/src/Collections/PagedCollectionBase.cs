@@ -19,9 +19,9 @@ namespace Obvovia.Phone.Collections
         /// <summary>
         /// Called when a page needs to be loaded.
         /// </summary>
-        /// <param name="pageIndex">Index of page.</param>
+        /// <param name="offset">Index of the page's first item.</param>
         /// <param name="completed">Completed handler</param>
-        protected abstract void GetPageAsync(int pageIndex, Action<Common.AsyncResult<IList<T>>> completed);
+        protected abstract void GetPageAsync(int offset, Action<Common.AsyncResult<IList<T>>> completed);
 
         /// <summary>
         /// Gets the page size.
@@ -84,16 +84,16 @@ namespace Obvovia.Phone.Collections
             int pageIndex = index / PageSize;
             // GetPageAsync receives the offset of the page's first item, not the page number. In
             // the example above, page 2 becomes offset 40.
-            var actualPageIndex = pageIndex * PageSize;
+            var pageOffset = pageIndex * PageSize;
 
-            GetPageAsync(actualPageIndex, resp =>
+            GetPageAsync(pageOffset, resp =>
             {
                 pendingPages--;
                 if (resp.Error == null)
                 {
                     // This is the item's position inside the returned page. For index 45 it is 45
                     // - 40 = 5.
-                    var i = index - actualPageIndex;
+                    var i = index - pageOffset;
 
                     // A page can come back shorter than PageSize, for example the last page. An
                     // index past its end is reported as IndexOutOfRangeException instead of
