@@ -212,16 +212,16 @@ namespace Obvovia.Phone.Collections
                 return;
             }
             Exception error = null;
-            Action afterGetCount = () => { if (pendings == 0) completed(error == null ? new AsyncResult<int>(0) : new AsyncResult<int>(error)); };
+            Action afterLoad = () => { if (pendings == 0) completed(error == null ? new AsyncResult<int>(0) : new AsyncResult<int>(error)); };
             foreach (var kvp in _collections)
             {
-                var al = kvp.Value as IAsyncCollection<T>;
-                if (al != null)
-                    al.LoadAsync(r => { pendings--; error = error ?? r.Error; afterGetCount(); });
+                var asyncList = kvp.Value as IAsyncCollection<T>;
+                if (asyncList != null)
+                    asyncList.LoadAsync(r => { pendings--; error = error ?? r.Error; afterLoad(); });
                 else
                 {
                     pendings--;
-                    afterGetCount();
+                    afterLoad();
                 }
             }
         }
