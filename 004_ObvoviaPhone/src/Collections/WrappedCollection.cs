@@ -17,8 +17,8 @@ namespace Obvovia.Phone.Collections
         {
             if (innerList is INotifyCollectionChanged)
             {
-                var l = (INotifyCollectionChanged)innerList;
-                l.CollectionChanged += new NotifyCollectionChangedEventHandler(OnInnerCollectionChanged);
+                var notifyingList = (INotifyCollectionChanged)innerList;
+                notifyingList.CollectionChanged += new NotifyCollectionChangedEventHandler(OnInnerCollectionChanged);
             }
 
             _innerList = innerList;
@@ -37,11 +37,11 @@ namespace Obvovia.Phone.Collections
         /// </summary>
         public virtual void LoadAsync(Action<AsyncResult> completed)
         {
-            var l = _innerList.GetType().GetInterfaces().FirstOrDefault(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IAsyncCollection<>));
-            if (l != null)
+            var asyncInterface = _innerList.GetType().GetInterfaces().FirstOrDefault(x => x.IsGenericType && x.GetGenericTypeDefinition() == typeof(IAsyncCollection<>));
+            if (asyncInterface != null)
             {
                 // call
-                l.GetMethod("LoadAsync").Invoke(_innerList, new object[] { completed });
+                asyncInterface.GetMethod("LoadAsync").Invoke(_innerList, new object[] { completed });
             }
             else
             {
