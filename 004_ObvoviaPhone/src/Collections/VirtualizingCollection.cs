@@ -29,7 +29,7 @@ namespace Obvovia.Phone.Collections
             {
                 foreach (KeyValuePair<int, T> pair in _cache)
                 {
-                    if (((T)pair.Value).Equals(item))
+                    if (pair.Value.Equals(item))
                     {
                         return pair.Key;
                     }
