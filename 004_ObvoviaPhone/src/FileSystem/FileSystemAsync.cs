@@ -154,9 +154,6 @@ namespace Obvovia.Phone.FileSystem
 
         protected virtual void GetFileIconOverride(string path, Action<AsyncResult<string>> completed)
         {
-            // The extension is computed but unused; the base class supplies no icon and completes
-            // with null.
-            var extension = System.IO.Path.GetExtension(path);
             completed(new AsyncResult<string>((string)null));
         }
 
