@@ -255,8 +255,7 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         public static string[] GetExtensionsFromContentType(string contentType)
         {
-            var x = contentType.ToLower().Trim();
-            switch (x)
+            switch (contentType.ToLower().Trim())
             {
                 case "image/jpeg":
                     return new[] { ".jpeg", ".jpg" };
