@@ -345,9 +345,9 @@ namespace Obvovia.Phone.Google.YouTube
             }, null);
         }
 
-        public void UpdateVideoAsync(string playlistId, string title, string description, Category category, string keywords, string location, bool isPrivate, bool noEmbed, GeoPoint where, Action<AsyncResult<Video>> completed)
+        public void UpdateVideoAsync(string videoId, string title, string description, Category category, string keywords, string location, bool isPrivate, bool noEmbed, GeoPoint where, Action<AsyncResult<Video>> completed)
         {
-            var builder = new UriBuilder(GetVideoUri(playlistId));
+            var builder = new UriBuilder(GetVideoUri(videoId));
 
             var client = CreateRequest(builder.Uri);
 
