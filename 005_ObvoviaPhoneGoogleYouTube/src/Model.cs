@@ -115,7 +115,7 @@ namespace Obvovia.Phone.Google.YouTube
             var attrEtag = entry.Attribute(XName.Get("etag", "http://schemas.google.com/g/2005"));
             // The count is parsed with the current culture and a missing element gives 0, so a
             // list with no count hint reads the same as an empty one.
-            var numHighlight = entry.Element(XName.Get("countHint", "http://gdata.youtube.com/schemas/2007"));
+            var countHint = entry.Element(XName.Get("countHint", "http://gdata.youtube.com/schemas/2007"));
             // Every Atom link must carry a rel attribute; one without it throws
             // NullReferenceException inside the predicate. The first match wins when several links
             // share a rel.
@@ -128,7 +128,7 @@ namespace Obvovia.Phone.Google.YouTube
                 Title = title != null ? title.Value : null,
                 Summary = summary != null ? summary.Value : null,
                 ETag = attrEtag != null ? attrEtag.Value : null,
-                NumVideos = numHighlight != null ? int.Parse(numHighlight.Value) : 0,
+                NumVideos = countHint != null ? int.Parse(countHint.Value) : 0,
                 Uri = uri != null ? uri.Attribute("href").Value : null,
                 Link = link != null ? link.Attribute("href").Value : null
             };
