@@ -24,7 +24,6 @@ namespace Obvovia.Phone
 
         private void Button_Loaded(object sender, RoutedEventArgs e)
         {
-            var t = MainViewModel.Instance.GlobalManager.FileSystem;
             var provider = (sender as FrameworkElement).DataContext as ProviderViewModel;
             provider.Provider.Load(r =>
                 {

@@ -65,8 +65,6 @@ namespace Obvovia.Phone.Views
 
         private void OnCurrentDirectoryChanged(object sender, EventArgs e)
         {
-            var currencyManager = MainViewModel.Instance.GlobalManager.CurrencyManager;
-
             UpdateApplicationBar();
         }
 
@@ -77,7 +75,6 @@ namespace Obvovia.Phone.Views
         /// </summary>
         private void UpdateApplicationBar()
         {
-            var fileSystem = MainViewModel.Instance.GlobalManager.FileSystem;
             var actionManager = MainViewModel.Instance.GlobalManager.ActionManager;
             var currencyManager = MainViewModel.Instance.GlobalManager.CurrencyManager;
             var appService = MainViewModel.Instance.GlobalManager.AppService;
