@@ -250,8 +250,8 @@ namespace Obvovia.Phone.Views
 
             contextMenu.ItemTap += (s, e2) =>
             {
-                var menuItem = ((s as C1MenuItem)).Tag as FileSystemAction;
-                menuItem.ExecuteAction(dispatcher, MainViewModel.Instance.App, r =>
+                var action = (s as C1MenuItem).Tag as FileSystemAction;
+                action.ExecuteAction(dispatcher, MainViewModel.Instance.App, r =>
                 {
                     dispatcher.BeginInvoke(() =>
                     {
