@@ -536,7 +536,7 @@ namespace Obvovia.Phone
                     // offset: a positive offset, dragged right, goes to the previous photo. The
                     // index is clamped to [0, PhotosCount-1], so the first and last photos stay
                     // put.
-                    var newIndex = Math.Max(0, Math.Min(ViewModel.PhotosCount - 1, ViewModel.CurrentIndex - (int)Math.Sign(translateX)));
+                    var newIndex = Math.Max(0, Math.Min(ViewModel.PhotosCount - 1, ViewModel.CurrentIndex - Math.Sign(translateX)));
                     if (newIndex != ViewModel.CurrentIndex)
                     {
                         ViewModel.CurrentIndex = newIndex;
@@ -596,7 +596,7 @@ namespace Obvovia.Phone
                 if (Math.Abs(translateX) == _screenWidth)
                 {
                     _stepOffset = 0;
-                    ViewModel.CurrentIndex = Math.Max(0, Math.Min(ViewModel.PhotosCount - 1, ViewModel.CurrentIndex - (int)Math.Sign(translateX)));
+                    ViewModel.CurrentIndex = Math.Max(0, Math.Min(ViewModel.PhotosCount - 1, ViewModel.CurrentIndex - Math.Sign(translateX)));
                     _translateX = 0;
                     _translateY = 0;
                     UpdateCurrentPhoto();
