@@ -376,36 +376,36 @@ namespace Obvovia.Phone
         {
             // ToLocalTime treats an Unspecified kind as UTC, so service times should be UTC or
             // local.
-            TimeSpan date = DateTime.Now - dateTime.ToLocalTime();
-            if (date < TimeSpan.Zero)
+            TimeSpan age = DateTime.Now - dateTime.ToLocalTime();
+            if (age < TimeSpan.Zero)
             {
                 return dateTime.ToString("d");
             }
-            if (date < TimeSpan.FromMinutes(2))
+            if (age < TimeSpan.FromMinutes(2))
             {
-                return string.Format(ApplicationResources.TimeSpanSeconds, (int)date.TotalSeconds);
+                return string.Format(ApplicationResources.TimeSpanSeconds, (int)age.TotalSeconds);
             }
-            if (date < TimeSpan.FromHours(1))
+            if (age < TimeSpan.FromHours(1))
             {
-                return string.Format(ApplicationResources.TimeSpanMinutes, (int)date.TotalMinutes);
+                return string.Format(ApplicationResources.TimeSpanMinutes, (int)age.TotalMinutes);
             }
-            if (date < TimeSpan.FromDays(2))
+            if (age < TimeSpan.FromDays(2))
             {
-                return string.Format(ApplicationResources.TimeSpanHours, (int)date.TotalHours);
+                return string.Format(ApplicationResources.TimeSpanHours, (int)age.TotalHours);
             }
-            if (date < TimeSpan.FromDays(14))
+            if (age < TimeSpan.FromDays(14))
             {
-                return string.Format(ApplicationResources.TimeSpanDays, (int)date.TotalDays);
+                return string.Format(ApplicationResources.TimeSpanDays, (int)age.TotalDays);
             }
-            if (date < TimeSpan.FromDays(62))
+            if (age < TimeSpan.FromDays(62))
             {
-                return string.Format(ApplicationResources.TimeSpanWeeks, (int)Math.Floor(date.TotalDays / 7));
+                return string.Format(ApplicationResources.TimeSpanWeeks, (int)Math.Floor(age.TotalDays / 7));
             }
-            if (date < TimeSpan.FromDays(730))
+            if (age < TimeSpan.FromDays(730))
             {
-                return string.Format(ApplicationResources.TimeSpanMonths, (int)Math.Floor(date.TotalDays / 31));
+                return string.Format(ApplicationResources.TimeSpanMonths, (int)Math.Floor(age.TotalDays / 31));
             }
-            return string.Format(ApplicationResources.TimeSpanYears, (int)Math.Floor(date.TotalDays / 365));
+            return string.Format(ApplicationResources.TimeSpanYears, (int)Math.Floor(age.TotalDays / 365));
         }
 
         /// <summary>
