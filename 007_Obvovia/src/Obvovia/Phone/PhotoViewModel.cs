@@ -279,9 +279,9 @@ namespace Obvovia.Phone
         /// <summary>
         /// Every comment must carry a From; a missing thumbnail collapses the avatar.
         /// </summary>
-        private IList<CommentViewModel> ConvertCollection(IList<FileSystemComment> r)
+        private IList<CommentViewModel> ConvertCollection(IList<FileSystemComment> comments)
         {
-            return r.Select(c => new CommentViewModel
+            return comments.Select(c => new CommentViewModel
                {
                    Message = c.Message,
                    UserName = c.From.Name,
