@@ -43,7 +43,7 @@ namespace Obvovia.Phone
 
         private double _scale;
         private IList<CommentViewModel> _comments;
-        private bool _donwloadingContent;
+        private bool _downloadingContent;
         private BitmapImage _content;
         private bool? _thumbUp;
         private bool _updatingThumbUp;
@@ -95,9 +95,9 @@ namespace Obvovia.Phone
                 if (_photo != null && _photo.Content != null && _content == null)
                 {
                     // Stops repeated reads during a download from starting another one.
-                    if (!_donwloadingContent)
+                    if (!_downloadingContent)
                     {
-                        _donwloadingContent = true;
+                        _downloadingContent = true;
                         RaisePropertyChanged("ProgressBarVisibility");
 
                         // Progress is ignored; the indicator only toggles visibility.
@@ -109,7 +109,7 @@ namespace Obvovia.Phone
                                 // expect notifications there.
                                 Context.BeginInvoke(() =>
                                {
-                                   _donwloadingContent = false;
+                                   _downloadingContent = false;
                                    RaisePropertyChanged("ProgressBarVisibility");
 
                                    if (t.Error == null)
@@ -132,7 +132,7 @@ namespace Obvovia.Phone
         {
             get
             {
-                if (_donwloadingContent)
+                if (_downloadingContent)
                 {
                     return Visibility.Visible;
                 }
@@ -194,7 +194,7 @@ namespace Obvovia.Phone
             get { return MainViewModel.Instance.GlobalManager.FileSystem as GlobalFileSystem; }
         }
 
-        public IFileSystemCurrency Currrency
+        public IFileSystemCurrency Currency
         {
             get
             {
