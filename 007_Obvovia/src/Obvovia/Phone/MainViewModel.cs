@@ -156,9 +156,9 @@ namespace Obvovia.Phone
         {
             get
             {
-                var act = GlobalManager.SelectionManager.Selection;
+                var selection = GlobalManager.SelectionManager.Selection;
                 var visuals = GlobalManager.VisualsManager;
-                foreach (var group in act.Groups)
+                foreach (var group in selection.Groups)
                 {
                     foreach (var file in group.Items)
                     {
