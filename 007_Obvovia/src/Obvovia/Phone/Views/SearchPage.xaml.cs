@@ -26,12 +26,12 @@ namespace Obvovia.Phone.UI.Views
 
         private void OnItemTap(object sender, System.Windows.Input.GestureEventArgs e)
         {
-            C1ListBoxItem c = sender as C1ListBoxItem;
-            SearchItemViewModel item = c.Content as SearchItemViewModel;
-            FileSystemItem f = item.Data.Item;
+            C1ListBoxItem listBoxItem = sender as C1ListBoxItem;
+            SearchItemViewModel item = listBoxItem.Content as SearchItemViewModel;
+            FileSystemItem fileSystemItem = item.Data.Item;
             // Directories open in the main view at their own id. Files run the default action
             // computed for a one-file group in their parent directory.
-            if (f.IsDirectory) (Application.Current as IAppService).GoToMain(new UIDispatcher(this), item.Data.DirectoryId);
+            if (fileSystemItem.IsDirectory) (Application.Current as IAppService).GoToMain(new UIDispatcher(this), item.Data.DirectoryId);
             else
             {
                 var actionManager = MainViewModel.Instance.GlobalManager.ActionManager;
@@ -39,13 +39,13 @@ namespace Obvovia.Phone.UI.Views
                 {
                     Groups = new List<FileSystemActionContextGroup>(){new FileSystemActionContextGroup(){
                         BaseDirectory = item.Data.DirectoryId,
-                        Files = new FileSystemItem[]{f}
+                        Files = new FileSystemItem[]{fileSystemItem}
                     }}
                 }, item.Data.DirectoryId);
                 // A file with no default action is left alone, and the empty callback drops the
                 // action's result.
-                var act = actions.FirstOrDefault(a => a.IsDefault);
-                if (act != null) act.ExecuteAction(new UIDispatcher(this), MainViewModel.Instance.GlobalManager.AppService, r => { });
+                var defaultAction = actions.FirstOrDefault(a => a.IsDefault);
+                if (defaultAction != null) defaultAction.ExecuteAction(new UIDispatcher(this), MainViewModel.Instance.GlobalManager.AppService, r => { });
             }
         }
     }
