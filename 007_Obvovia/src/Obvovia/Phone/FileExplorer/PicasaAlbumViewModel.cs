@@ -16,16 +16,16 @@ namespace Obvovia.Phone.FileExplorer
         {
             get
             {
-                var a = this.Data as PicasaAlbum;
+                var album = this.Data as PicasaAlbum;
                 // Returns the option whose Value matches the album's access, or null if none does.
                 // Data that is not a PicasaAlbum throws.
-                return AccessTypes.FirstOrDefault(a1 => a.Access == a1.Value);
+                return AccessTypes.FirstOrDefault(option => album.Access == option.Value);
             }
             set
             {
-                var a = this.Data as PicasaAlbum;
+                var album = this.Data as PicasaAlbum;
                 // Writes straight through to the album; a null value throws.
-                a.Access = value.Value;
+                album.Access = value.Value;
             }
         }
 
