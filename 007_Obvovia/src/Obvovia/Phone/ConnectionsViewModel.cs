@@ -69,7 +69,7 @@ namespace Obvovia.Phone
 
                 foreach (var item in Providers)
                 {
-                    item.RaseIsEnabledChanged();
+                    item.RaiseIsEnabledChanged();
                 }
             }
         }

@@ -24,7 +24,7 @@ namespace Obvovia.Phone
 
         /// <summary>
         /// IsEnabled and Opacity read shared state, so bindings refresh only when
-        /// RaseIsEnabledChanged raises both notices.
+        /// RaiseIsEnabledChanged raises both notices.
         /// </summary>
         public bool IsEnabled
         {
@@ -43,7 +43,7 @@ namespace Obvovia.Phone
             }
         }
 
-        internal void RaseIsEnabledChanged()
+        internal void RaiseIsEnabledChanged()
         {
             // These names must match the property names exactly, or the bound button keeps its old
             // state.
