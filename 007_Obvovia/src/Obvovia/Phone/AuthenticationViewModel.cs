@@ -29,11 +29,11 @@ namespace Obvovia.Phone
             get
             {
                 // Get the top 2 levels - eg, "xyz.com" from "oauth.xyz.com"
-                var url = Url.GetComponents(UriComponents.Host, UriFormat.SafeUnescaped);
+                var host = Url.GetComponents(UriComponents.Host, UriFormat.SafeUnescaped);
                 // Keeps only the last two host labels, so "a.b.co.uk" gives "co.uk". A
                 // single-label host is returned unchanged.
-                url = string.Join(".", url.Split('.').Reverse().Take(2).Reverse());
-                return string.Format(ApplicationResources.RedirectMessage, url);
+                host = string.Join(".", host.Split('.').Reverse().Take(2).Reverse());
+                return string.Format(ApplicationResources.RedirectMessage, host);
             }
         }
 
@@ -48,10 +48,10 @@ namespace Obvovia.Phone
 
             foreach (var str in baseSplit)
             {
-                var pos = str.Split('=');
+                var pair = str.Split('=');
                 // Parts without exactly one '=' are skipped, and a repeated key makes Add throw.
-                if (pos.Length == 2)
-                    result.Add(pos[0], HttpUtility.UrlDecode(pos[1]));
+                if (pair.Length == 2)
+                    result.Add(pair[0], HttpUtility.UrlDecode(pair[1]));
             }
             return result;
         }
