@@ -321,18 +321,18 @@ namespace Obvovia.Phone
             // neighbouring photos have this data before they are shown.
             if (_firstPhoto != null)
             {
-                var f1 = _firstPhoto.ThumbUp;
-                var f2 = _firstPhoto.Comments;
+                var thumbUp = _firstPhoto.ThumbUp;
+                var comments = _firstPhoto.Comments;
             }
             if (_secondPhoto != null)
             {
-                var f1 = _secondPhoto.ThumbUp;
-                var f2 = _secondPhoto.Comments;
+                var thumbUp = _secondPhoto.ThumbUp;
+                var comments = _secondPhoto.Comments;
             }
             if (_thirdPhoto != null)
             {
-                var f1 = _thirdPhoto.ThumbUp;
-                var f2 = _thirdPhoto.Comments;
+                var thumbUp = _thirdPhoto.ThumbUp;
+                var comments = _thirdPhoto.Comments;
             }
 
             // A draft comment never carries over to another photo.
