@@ -1,5 +1,4 @@
 using Obvovia.Phone.FileSystem;
-using Obvovia.Phone.Google.Resources;
 using Obvovia.Phone.Google.Drive;
 
 
