@@ -21,8 +21,7 @@ using Microsoft.Phone.Net.NetworkInformation;
 using System.Linq;
 using Obvovia.Phone.Views;
 using C1.Phone;
-using 
-Obvovia.Phone.FileSystem;
+using Obvovia.Phone.FileSystem;
 using Obvovia.Phone.UI.Resources;
 using Microsoft.Phone.Controls.Primitives;
 
