@@ -43,7 +43,7 @@ namespace Obvovia.Phone
 
         private double _scale;
         private IList<CommentViewModel> _comments;
-        private bool _donwloadingContent;
+        private bool _downloadingContent;
         private BitmapImage _content;
         private bool? _thumbUp;
         private bool _updatingThumbUp;
@@ -95,9 +95,9 @@ namespace Obvovia.Phone
                 if (_photo != null && _photo.Content != null && _content == null)
                 {
                     // Stops repeated reads during a download from starting another one.
-                    if (!_donwloadingContent)
+                    if (!_downloadingContent)
                     {
-                        _donwloadingContent = true;
+                        _downloadingContent = true;
                         RaisePropertyChanged("ProgressBarVisibility");
 
                         // Progress is ignored; the indicator only toggles visibility.
@@ -109,7 +109,7 @@ namespace Obvovia.Phone
                                 // expect notifications there.
                                 Context.BeginInvoke(() =>
                                {
-                                   _donwloadingContent = false;
+                                   _downloadingContent = false;
                                    RaisePropertyChanged("ProgressBarVisibility");
 
                                    if (t.Error == null)
@@ -132,7 +132,7 @@ namespace Obvovia.Phone
         {
             get
             {
-                if (_donwloadingContent)
+                if (_downloadingContent)
                 {
                     return Visibility.Visible;
                 }
@@ -194,7 +194,7 @@ namespace Obvovia.Phone
             get { return MainViewModel.Instance.GlobalManager.FileSystem as GlobalFileSystem; }
         }
 
-        public IFileSystemCurrency Currrency
+        public IFileSystemCurrency Currency
         {
             get
             {
@@ -279,9 +279,9 @@ namespace Obvovia.Phone
         /// <summary>
         /// Every comment must carry a From; a missing thumbnail collapses the avatar.
         /// </summary>
-        private IList<CommentViewModel> ConvertCollection(IList<FileSystemComment> r)
+        private IList<CommentViewModel> ConvertCollection(IList<FileSystemComment> comments)
         {
-            return r.Select(c => new CommentViewModel
+            return comments.Select(c => new CommentViewModel
                {
                    Message = c.Message,
                    UserName = c.From.Name,
@@ -376,36 +376,36 @@ namespace Obvovia.Phone
         {
             // ToLocalTime treats an Unspecified kind as UTC, so service times should be UTC or
             // local.
-            TimeSpan date = DateTime.Now - dateTime.ToLocalTime();
-            if (date < TimeSpan.Zero)
+            TimeSpan age = DateTime.Now - dateTime.ToLocalTime();
+            if (age < TimeSpan.Zero)
             {
                 return dateTime.ToString("d");
             }
-            if (date < TimeSpan.FromMinutes(2))
+            if (age < TimeSpan.FromMinutes(2))
             {
-                return string.Format(ApplicationResources.TimeSpanSeconds, (int)date.TotalSeconds);
+                return string.Format(ApplicationResources.TimeSpanSeconds, (int)age.TotalSeconds);
             }
-            if (date < TimeSpan.FromHours(1))
+            if (age < TimeSpan.FromHours(1))
             {
-                return string.Format(ApplicationResources.TimeSpanMinutes, (int)date.TotalMinutes);
+                return string.Format(ApplicationResources.TimeSpanMinutes, (int)age.TotalMinutes);
             }
-            if (date < TimeSpan.FromDays(2))
+            if (age < TimeSpan.FromDays(2))
             {
-                return string.Format(ApplicationResources.TimeSpanHours, (int)date.TotalHours);
+                return string.Format(ApplicationResources.TimeSpanHours, (int)age.TotalHours);
             }
-            if (date < TimeSpan.FromDays(14))
+            if (age < TimeSpan.FromDays(14))
             {
-                return string.Format(ApplicationResources.TimeSpanDays, (int)date.TotalDays);
+                return string.Format(ApplicationResources.TimeSpanDays, (int)age.TotalDays);
             }
-            if (date < TimeSpan.FromDays(62))
+            if (age < TimeSpan.FromDays(62))
             {
-                return string.Format(ApplicationResources.TimeSpanWeeks, (int)Math.Floor(date.TotalDays / 7));
+                return string.Format(ApplicationResources.TimeSpanWeeks, (int)Math.Floor(age.TotalDays / 7));
             }
-            if (date < TimeSpan.FromDays(730))
+            if (age < TimeSpan.FromDays(730))
             {
-                return string.Format(ApplicationResources.TimeSpanMonths, (int)Math.Floor(date.TotalDays / 31));
+                return string.Format(ApplicationResources.TimeSpanMonths, (int)Math.Floor(age.TotalDays / 31));
             }
-            return string.Format(ApplicationResources.TimeSpanYears, (int)Math.Floor(date.TotalDays / 365));
+            return string.Format(ApplicationResources.TimeSpanYears, (int)Math.Floor(age.TotalDays / 365));
         }
 
         /// <summary>

@@ -65,8 +65,6 @@ namespace Obvovia.Phone.Views
 
         private void OnCurrentDirectoryChanged(object sender, EventArgs e)
         {
-            var currencyManager = MainViewModel.Instance.GlobalManager.CurrencyManager;
-
             UpdateApplicationBar();
         }
 
@@ -77,7 +75,6 @@ namespace Obvovia.Phone.Views
         /// </summary>
         private void UpdateApplicationBar()
         {
-            var fileSystem = MainViewModel.Instance.GlobalManager.FileSystem;
             var actionManager = MainViewModel.Instance.GlobalManager.ActionManager;
             var currencyManager = MainViewModel.Instance.GlobalManager.CurrencyManager;
             var appService = MainViewModel.Instance.GlobalManager.AppService;
@@ -253,8 +250,8 @@ namespace Obvovia.Phone.Views
 
             contextMenu.ItemTap += (s, e2) =>
             {
-                var menuItem = ((s as C1MenuItem)).Tag as FileSystemAction;
-                menuItem.ExecuteAction(dispatcher, MainViewModel.Instance.App, r =>
+                var action = (s as C1MenuItem).Tag as FileSystemAction;
+                action.ExecuteAction(dispatcher, MainViewModel.Instance.App, r =>
                 {
                     dispatcher.BeginInvoke(() =>
                     {
