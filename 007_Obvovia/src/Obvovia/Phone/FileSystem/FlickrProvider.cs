@@ -75,15 +75,15 @@ namespace Obvovia.Phone.FileSystem
         {
             string callbackUrl = "http://www.obvovia.com";
             
-            Action<AsyncResult<OAuthToken>> cb1 = r =>
+            Action<AsyncResult<OAuthToken>> requestTokenCompleted = r =>
             {
                 if (r.Error == null)
                 {
                     OAuthToken oauthToken = r.Result;
-                    string addFiles = "delete";
+                    string perms = "delete";
                     bool isWrite = false;
-                    Uri authorizeUrl = new Uri(FlickrClient.GetAuthorizeUrl(FlickrFileSystem.ConsumerToken, FlickrFileSystem.ConsumerTokenSecret, oauthToken.Token, addFiles, isWrite));
-                    Action<AsyncResponse<Uri>> ar =
+                    Uri authorizeUrl = new Uri(FlickrClient.GetAuthorizeUrl(FlickrFileSystem.ConsumerToken, FlickrFileSystem.ConsumerTokenSecret, oauthToken.Token, perms, isWrite));
+                    Action<AsyncResponse<Uri>> authorized =
                         r2 =>
                         {
                             if (r2.Success)
@@ -144,14 +144,14 @@ namespace Obvovia.Phone.FileSystem
                         };
                     // The broker watches for navigation to the same callback URL that was sent
                     // with the request token, so the two must match.
-                    MainViewModel.Instance.App.AuthenticationBrokerAsync(dispatcher, authorizeUrl, new Uri(callbackUrl), false, 480, 320, ar);
+                    MainViewModel.Instance.App.AuthenticationBrokerAsync(dispatcher, authorizeUrl, new Uri(callbackUrl), false, 480, 320, authorized);
                 }
                 else
                 {
                     connectCompleted(new AsyncResponse<string>(r.Error));
                 }
             };
-            FlickrClient.GetRequestTokenAsync(FlickrFileSystem.ConsumerToken, FlickrFileSystem.ConsumerTokenSecret, callbackUrl, cb1);
+            FlickrClient.GetRequestTokenAsync(FlickrFileSystem.ConsumerToken, FlickrFileSystem.ConsumerTokenSecret, callbackUrl, requestTokenCompleted);
         }
 
         public IVisualsManager GetVisualsManager()
