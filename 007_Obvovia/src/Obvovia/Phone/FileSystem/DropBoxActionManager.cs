@@ -81,7 +81,7 @@ namespace Obvovia.Phone.FileSystem
             //Operations
 
             AddUploadFiles<DropBoxFileViewModel>(context, actions, () => new DropBoxFile(),
-                (item, name, fileStream) =>
+                (item, name, file) =>
                 {
                     // Only the extension of the picked file is kept; the name comes from the
                     // new-file label, e.g. "photo.jpg" becomes that label plus ".jpg".

@@ -42,9 +42,9 @@ namespace Obvovia.Phone.FileSystem
                 // not offered for upload.
                 var extensions = new string[] { ".jpg", ".jpeg", ".png", ".gif", ".psd", ".tiff", ".jp2", ".iff", ".wbmp", ".xbm" };
                 // New photos start with default settings and the picked file's name; the picked
-                // file stream and the new photo are wrapped together in one view model.
+                // file and the new photo are wrapped together in one view model.
                 AddUploadFiles<FacebookPhotoViewModel>(context, actions, () => new FacebookPhoto(),
-                    (item, name, filestream) => { item.Name = name; return new FacebookPhotoViewModel { File = filestream, Data = item as FacebookPhoto }; },
+                    (item, name, file) => { item.Name = name; return new FacebookPhotoViewModel { File = file, Data = item as FacebookPhoto }; },
                     label, extensions, false);
             }
 
