@@ -25,7 +25,6 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         public override IEnumerable<FileSystemAction> GetActions(FileSystemActionContext context, string targetDirectoryId)
         {
-            context.Groups.FirstOrDefault();
             var actions = new List<FileSystemAction>();
 
             AddOpenDirectoryAction(context, actions);
