@@ -45,7 +45,7 @@ namespace Obvovia.Phone.FileSystem
                 // and fails inside the action.
                 DropBoxFile file = context.SingleFile as DropBoxFile;
                 actions.Add(new FileSystemAction(Obvovia.Phone.UI.Resources.DropBoxResources.OpenLabel, context,
-                    new Action<FileSystemAction, FileSystemActionEventArgs, Action<AsyncResponse>>((s, e, completed) =>
+                    (s, e, completed) =>
                     {
                         // The link request needs the group's base directory joined with the file
                         // id, not the bare id.
@@ -67,7 +67,7 @@ namespace Obvovia.Phone.FileSystem
                                     completed(new AsyncResponse(false));
                                 }
                             });
-                    }))
+                    })
                 {
                     // Marked default, so this link-based Open is the one chosen when the file is
                     // activated.
