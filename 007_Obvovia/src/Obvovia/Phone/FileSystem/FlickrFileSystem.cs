@@ -237,7 +237,7 @@ namespace Obvovia.Phone.FileSystem
         {
             FlickrPhoto photo;
             _photosCache.TryGetValue(Path.GetFileName(path), out photo);
-            completed(new AsyncResult<FileSystemItem>((FileSystemItem)photo));
+            completed(new AsyncResult<FileSystemItem>(photo));
         }
 
         [Description("Get Flickr photosets.")]
