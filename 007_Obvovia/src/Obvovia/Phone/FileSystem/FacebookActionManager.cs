@@ -25,7 +25,6 @@ namespace Obvovia.Phone.FileSystem
         /// </summary>
         public override IEnumerable<FileSystemAction> GetActions(FileSystemActionContext context, string targetDirectoryId)
         {
-            context.Groups.FirstOrDefault();
             var actions = new List<FileSystemAction>();
 
             AddOpenDirectoryAction(context, actions);
@@ -42,9 +41,9 @@ namespace Obvovia.Phone.FileSystem
                 // not offered for upload.
                 var extensions = new string[] { ".jpg", ".jpeg", ".png", ".gif", ".psd", ".tiff", ".jp2", ".iff", ".wbmp", ".xbm" };
                 // New photos start with default settings and the picked file's name; the picked
-                // file stream and the new photo are wrapped together in one view model.
+                // file and the new photo are wrapped together in one view model.
                 AddUploadFiles<FacebookPhotoViewModel>(context, actions, () => new FacebookPhoto(),
-                    (item, name, filestream) => { item.Name = name; return new FacebookPhotoViewModel { File = filestream, Data = item as FacebookPhoto }; },
+                    (item, name, file) => { item.Name = name; return new FacebookPhotoViewModel { File = file, Data = item as FacebookPhoto }; },
                     label, extensions, false);
             }
 
