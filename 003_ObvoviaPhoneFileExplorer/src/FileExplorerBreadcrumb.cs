@@ -60,8 +60,8 @@ namespace Obvovia.Phone.FileExplorer
             DependencyProperty.Register("GlobalManager", typeof(IFileSystemManager), typeof(FileExplorerBreadcrumb), new PropertyMetadata(null, (d, a) =>
             {
                 var b = d as FileExplorerBreadcrumb;
-                var actionManager = a.NewValue as IFileSystemManager;
-                b.OnActionMangerChanged(actionManager);
+                var fileSystemManager = a.NewValue as IFileSystemManager;
+                b.OnFileSystemManagerChanged(fileSystemManager);
             }));
 
         /// <summary>
@@ -78,22 +78,22 @@ namespace Obvovia.Phone.FileExplorer
         /// _fileSystemManager. Detach must therefore run before the field is replaced, and attach
         /// after.
         /// </summary>
-        void OnActionMangerChanged(IFileSystemManager actionManager)
+        void OnFileSystemManagerChanged(IFileSystemManager fileSystemManager)
         {
             if (_fileSystemManager != null)
                 DettachFileSystemManager(_fileSystemManager);
-            _fileSystemManager = actionManager;
+            _fileSystemManager = fileSystemManager;
             if (_fileSystemManager != null)
                 AttachFileSystemManager(_fileSystemManager);
         }
 
-        void AttachFileSystemManager(IFileSystemManager actionManager)
+        void AttachFileSystemManager(IFileSystemManager fileSystemManager)
         {
             Currency.CurrentDirectoryChanged += fileSystem_CurrentDirectoryChanged;
             UpdateSource();
         }
 
-        void DettachFileSystemManager(IFileSystemManager actionManager)
+        void DettachFileSystemManager(IFileSystemManager fileSystemManager)
         {
             Currency.CurrentDirectoryChanged -= fileSystem_CurrentDirectoryChanged;
         }
