@@ -27,7 +27,7 @@ namespace Obvovia.Phone.FileExplorer
         public FileExplorerBreadcrumb()
         {
             DefaultStyleKey = typeof(FileExplorerBreadcrumb); 
-            base.ItemClick += MCFileExplorerBreadcrumb_ItemClick;
+            base.ItemClick += FileExplorerBreadcrumb_ItemClick;
         }        
 
         public override void OnApplyTemplate()
@@ -273,7 +273,7 @@ namespace Obvovia.Phone.FileExplorer
         /// Navigates to the clicked entry's directory, the root included, unless it is already
         /// current.
         /// </summary>
-        void MCFileExplorerBreadcrumb_ItemClick(object sender, RoutedEventArgs e)
+        void FileExplorerBreadcrumb_ItemClick(object sender, RoutedEventArgs e)
         {
             // Assumes the sender is an MCBreadcrumbItem whose Content is a
             // FileExplorerBreadcrumbItem; anything else throws.
