@@ -223,7 +223,7 @@ namespace Obvovia.Phone.FileExplorer
                         if (r.Error == null)
                         {
                             string path = r.Result;
-                            var ret = new FileExplorerBreadcrumbItem[] 
+                            base.ItemsSource = new FileExplorerBreadcrumbItem[] 
                                                 { 
                                                     new FileExplorerBreadcrumbItem()
                                                     {
@@ -249,7 +249,6 @@ namespace Obvovia.Phone.FileExplorer
                                                     return breadcrumbItem;
                                                 })
                                             );
-                            base.ItemsSource =  ret;
                         }
                         else
                         {
