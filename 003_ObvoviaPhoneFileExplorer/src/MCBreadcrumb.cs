@@ -152,8 +152,7 @@ namespace Obvovia.Phone.FileExplorer
                     DependencyObject depObj = this.ItemContainerGenerator.ContainerFromIndex(0);
                     if (depObj != null)
                     {
-                        var parent = VisualTreeHelper.GetParent(depObj) as Panel;
-                        return parent;
+                        return VisualTreeHelper.GetParent(depObj) as Panel;
                     }
                 }
                 return null;
