@@ -55,12 +55,12 @@ namespace Obvovia.Phone.FileExplorer
              DependencyProperty.Register("GlobalManager", typeof(IFileSystemManager), typeof(MCFileExplorerTransactionsViewer), new PropertyMetadata(null,
                  (d, a) =>
                  {
-                     var _this = d as MCFileExplorerTransactionsViewer;
+                     var viewer = d as MCFileExplorerTransactionsViewer;
                      var newValue = a.NewValue as IFileSystemManager;
 
                      // A null manager is passed through as well, so clearing the property detaches
                      // the old one.
-                     _this.OnGlobalMangerChanged(newValue);
+                     viewer.OnGlobalMangerChanged(newValue);
                  }));
 
         public IFileSystemManager GlobalManager
