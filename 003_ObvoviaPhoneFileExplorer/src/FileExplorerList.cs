@@ -62,16 +62,16 @@ namespace Obvovia.Phone.FileExplorer
 			// The application bar is hidden while the menu is open and shown again when it closes.
 			_contextMenu.Opened += (s, e) =>
 			{
-				var app = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
-				var page = app.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
+				var frame = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
+				var page = frame.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
 				if (page != null)
 					if (page.ApplicationBar != null)
 						page.ApplicationBar.IsVisible = false;
 			};
 			_contextMenu.Closed += (s, e) =>
 			{
-				var app = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
-				var page = app.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
+				var frame = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
+				var page = frame.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
 				if (page != null)
 					if (page.ApplicationBar != null)
 						page.ApplicationBar.IsVisible = true;
