@@ -529,11 +529,11 @@ namespace Obvovia.Phone.FileExplorer
 						// API para quitarlo como seleccionado
 						SelectionManager.RemoveItem(currentDirectoryId, fileItem);
 
-			foreach (var rfi in selection)
-				if (group == null || !group.Items.Contains(rfi))
+			foreach (var selectedItem in selection)
+				if (group == null || !group.Items.Contains(selectedItem))
 					// No está como seleccionado en el selectedlist, así que se actualiza el
 					// API para ponerlo como seleccionado
-					SelectionManager.AddItem(currentDirectoryId, rfi);
+					SelectionManager.AddItem(currentDirectoryId, selectedItem);
 
 			this._updatingSelectionManager = false;
 
@@ -627,7 +627,7 @@ namespace Obvovia.Phone.FileExplorer
 				// handlers have had a chance to change the list; with no default, a tap does
 				// nothing.
 				var action = (GetActualFileActions(context, baseDir))
-					.FirstOrDefault(fea => fea.IsDefault);
+					.FirstOrDefault(act => act.IsDefault);
 				if (action != null)
 				{
 
@@ -696,11 +696,11 @@ namespace Obvovia.Phone.FileExplorer
 		private void OnContextMenuItemClick(object sender, GestureEventArgs e)
 		{
 			var menuItem = sender as C1MenuItem;
-			var desc = menuItem.Tag as FileSystemAction;
+			var action = menuItem.Tag as FileSystemAction;
 
-			if (desc != null)
+			if (action != null)
 			{
-				desc.ExecuteAction(
+				action.ExecuteAction(
 					new UIDispatcher(this),
 					this.GlobalManager.AppService,
 					r => { });
@@ -717,7 +717,7 @@ namespace Obvovia.Phone.FileExplorer
 			var selectedItems = new List<FileSystemItem>();
 			// The selected list is always empty here, so the context holds just the held item, or
 			// no items for a hold on empty space.
-			if (data == null || selectedItems.Any(fei => fei.Id == data.Id))
+			if (data == null || selectedItems.Any(selectedItem => selectedItem.Id == data.Id))
 				allItems = selectedItems;
 			else
 				allItems = new List<FileSystemItem>() { data };
