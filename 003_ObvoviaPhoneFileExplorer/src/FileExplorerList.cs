@@ -384,8 +384,7 @@ namespace Obvovia.Phone.FileExplorer
 			var group = SelectionManager.Selection.Groups.FirstOrDefault(g => g.BaseDirectory == currentDirId);
 			if (group != null)
 			{
-				var items = group.Items.Select(i => GetViewModel(i)).ToList();
-				this.SelectedItems = items;
+				this.SelectedItems = group.Items.Select(i => GetViewModel(i)).ToList();
 			}
 			else
 				ClearSelection();
@@ -722,7 +721,7 @@ namespace Obvovia.Phone.FileExplorer
 			else
 				allItems = new List<FileSystemItem>() { data };
 
-			var context = new FileSystemActionContext()
+			return new FileSystemActionContext()
 			{
 				Groups = new List<FileSystemActionContextGroup>()
 				    {
@@ -734,7 +733,6 @@ namespace Obvovia.Phone.FileExplorer
 				        }
 				    }
 			};
-			return context;
 		}
 
 		/// <summary>
