@@ -177,7 +177,7 @@ namespace Obvovia.Phone.FileExplorer
 											if (index == -1 && r.Result is IAsyncCollection<FileSystemItem>)
 											{
 												// Use async index find if the list is not completely loaded
-												(r.Result as IAsyncCollection<FileSystemItem>).GetIndexOfAsync((FileSystemItem)file, r2 =>
+												(r.Result as IAsyncCollection<FileSystemItem>).GetIndexOfAsync(file, r2 =>
 												{
 													// If the async lookup fails, the index keeps the
 													// value from IndexOf and the album is opened with
@@ -910,7 +910,7 @@ namespace Obvovia.Phone.FileExplorer
 								// The singular question is filled with the directory's name; the
 								// plural one gets a count, for example 4 for four directories.
 								var message = context.IsSingleDirectory ? 
-									string.Format(questionSingular ?? GlobalResources.DeleteFolderQuestion, ((FileSystemItem)context.SingleDirectory).Name)
+									string.Format(questionSingular ?? GlobalResources.DeleteFolderQuestion, context.SingleDirectory.Name)
 									: string.Format(questionPlural ?? GlobalResources.DeleteFoldersQuestion, context.SingleGroup.Directories.Count());
 
 								AppService.ShowQuestionAsync(e.Dispatcher, message, null, result =>
@@ -984,7 +984,7 @@ namespace Obvovia.Phone.FileExplorer
 								// The singular question shows the file name, and the plural one
 								// shows the number of files in the group.
 								var message = context.IsSingleFile ?
-									string.Format(questionSingular ?? GlobalResources.DeleteFileQuestion, ((FileSystemItem)context.SingleFile).Name)
+									string.Format(questionSingular ?? GlobalResources.DeleteFileQuestion, context.SingleFile.Name)
 									: string.Format(questionPlural ?? GlobalResources.DeleteFilesQuestion, context.SingleGroup.Files.Count());
 
 								AppService.ShowQuestionAsync(e.Dispatcher, message, null, result =>
