@@ -446,7 +446,7 @@ namespace Obvovia.Phone.FileExplorer
 							{
 								// Source and target paths are built from the same Id, so moved
 								// items keep their names in the target directory.
-								var transfers = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Files.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceFilePath, targetFilePath, item, completed2) =>
 										FileSystem.MoveFile(sourceFilePath, targetFilePath, r => 
@@ -497,7 +497,7 @@ namespace Obvovia.Phone.FileExplorer
 								AppService.ShowQuestionAsync(e.Dispatcher, GlobalResources.BuyApplicationQuestion, null, r => { if (r == MessageBoxResult.OK) AppService.BuyApp(e.Dispatcher); completed(new AsyncResponse(true)); });
 							else
 							{
-								var transfers = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Directories.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceDirPath, targetDirPath, item, completed2) =>
 										FileSystem.MoveDirectory(sourceDirPath, targetDirPath, r => 
@@ -556,7 +556,7 @@ namespace Obvovia.Phone.FileExplorer
 								AppService.ShowQuestionAsync(e.Dispatcher, GlobalResources.BuyApplicationQuestion, null, r => { if (r == MessageBoxResult.OK) AppService.BuyApp(e.Dispatcher); completed(new AsyncResponse(true)); });
 							else
 							{
-								var source = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Files.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceFilePath, targetFilePath, item, completed2) =>
 										FileSystem.CopyFile(sourceFilePath, targetFilePath, r =>
@@ -568,7 +568,7 @@ namespace Obvovia.Phone.FileExplorer
 												SelectionManager.RemoveItem(Path.GetParentPath(sourceFilePath), item);
 											completed2(r);
 											}),
-									source,
+									transfers,
 									results =>
 									{
 										var errors = results.Where(r => r.Error != null).Select(r => r.Error);
@@ -611,7 +611,7 @@ namespace Obvovia.Phone.FileExplorer
 								AppService.ShowQuestionAsync(e.Dispatcher, GlobalResources.BuyApplicationQuestion, null, r => { if (r == MessageBoxResult.OK) AppService.BuyApp(e.Dispatcher); completed(new AsyncResponse(true)); });
 							else
 							{
-								var source = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Directories.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceDirPath, targetDirPath, item, completed2) =>
 										FileSystem.CopyDirectory(sourceDirPath, targetDirPath, true, r => 
@@ -620,7 +620,7 @@ namespace Obvovia.Phone.FileExplorer
 													SelectionManager.RemoveItem(Path.GetParentPath(sourceDirPath), item);
 												completed2(r);
 											}),
-									source,
+									transfers,
 									results =>
 									{
 										var errors = results.Where(r => r.Error != null).Select(r => r.Error);
@@ -919,7 +919,7 @@ namespace Obvovia.Phone.FileExplorer
 									// set the question dialog shows.
 									if (result == MessageBoxResult.Yes || result == MessageBoxResult.OK)
 									{
-										var items = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), fei))).ToList();
+										var items = context.Groups.SelectMany(g => g.Directories.Select(item => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), item))).ToList();
 										ExecuteMany<string, FileSystemItem, bool>(
 											(sourceDirPath, item, completed2) => FileSystem.DeleteDirectory(sourceDirPath,
 												r =>
@@ -943,8 +943,8 @@ namespace Obvovia.Phone.FileExplorer
 													// One failure gives the single-folder message. More
 													// than one gives the plural message formatted with
 													// the count.
-													var message2 = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFolderError, errors.First().Message) : string.Format(GlobalResources.DeleteFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
-													AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
+													var errorMessage = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFolderError, errors.First().Message) : string.Format(GlobalResources.DeleteFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
+													AppService.ShowErrorAsync(e.Dispatcher, errorMessage, null, null);
 													completed(new AsyncResponse(new AggregateException(errors)));
 												}
 												else
@@ -992,7 +992,7 @@ namespace Obvovia.Phone.FileExplorer
 									// Either confirming button starts the delete.
 									if (result == MessageBoxResult.Yes || result == MessageBoxResult.OK)
 									{
-										var items = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), fei))).ToList();
+										var items = context.Groups.SelectMany(g => g.Files.Select(item => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), item))).ToList();
 										ExecuteMany<string, FileSystemItem, bool>(
 											(sourceFilePath, item, completed2) => FileSystem.DeleteFile(sourceFilePath,
 												r =>
@@ -1013,8 +1013,8 @@ namespace Obvovia.Phone.FileExplorer
 													{
 														// For example, 2 failures give DeleteFilesError
 														// formatted with 2.
-														var message2 = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFileError, errors.First().Message) : string.Format(GlobalResources.DeleteFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
-														AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
+														var errorMessage = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFileError, errors.First().Message) : string.Format(GlobalResources.DeleteFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
+														AppService.ShowErrorAsync(e.Dispatcher, errorMessage, null, null);
 														completed(new AsyncResponse(new AggregateException(errors)));
 													}
 													else
@@ -1083,7 +1083,7 @@ namespace Obvovia.Phone.FileExplorer
 			{
 				action(parameter.Item1, parameter.Item2, r =>
 				{
-					bool all;
+					bool allCompleted;
 					lock (results)
 					{
 						// Results are stored in the order they arrive, not the order of
@@ -1091,11 +1091,11 @@ namespace Obvovia.Phone.FileExplorer
 						// at positions.
 						results.Add(r);
 						pendingActions--;
-						all = pendingActions == 0;
+						allCompleted = pendingActions == 0;
 					}
 					// The check runs outside the lock, using the flag captured inside it, so
 					// completed is not called while the lock is held.
-					if (all)
+					if (allCompleted)
 					{
 						completed(results);
 					}
@@ -1120,18 +1120,18 @@ namespace Obvovia.Phone.FileExplorer
         	{
         		action(parameter.Item1, parameter.Item2, parameter.Item3, r =>
         		{
-        			bool all;
+        			bool allCompleted;
         			lock (results)
         			{
         				// Arrival order, not parameter order; callers only filter these results by
         				// Error.
         				results.Add(r);
         				pendingActions--;
-        				all = pendingActions == 0;
+        				allCompleted = pendingActions == 0;
         			}
         			// The flag was captured under the lock, so only the last callback to report
         			// runs completed.
-        			if (all)
+        			if (allCompleted)
         			{
         				completed(results);
         			}
