@@ -323,8 +323,7 @@ namespace Obvovia.Phone.FileExplorer
 														// can edit the item before its Id is used to build
 														// the upload path.
 														var item = createItem();
-														var fileName = fileInfo.Name;
-														var viewModel = createViewModel(item, fileName, fileInfo);
+														var viewModel = createViewModel(item, fileInfo.Name, fileInfo);
 														itemsViewModels.Add(new Tuple<FileSystemItem, T, FileInfo>(item, viewModel, fileInfo));
 													}
 
