@@ -146,17 +146,15 @@ namespace Obvovia.Phone.FileExplorer
         {
             // Opacity may only be set on the UI thread, and collection notifications are not
             // guaranteed to arrive there, so the update is queued rather than run inline.
-            var ui = new UIDispatcher(this);
-            ui.BeginInvoke(SetProgressBar);
+            new UIDispatcher(this).BeginInvoke(SetProgressBar);
         }
         private static void LinearRegression(IList<double> x, IList<double> y, out double a, out double b)
         {
-            double res = 0.0;
-            double sum_x = res;
-            double sum_xy = res;
-            double sum_y = res;
-            double sum_x2 = res;
-            double sum_y2 = res;
+            double sum_x = 0.0;
+            double sum_xy = 0.0;
+            double sum_y = 0.0;
+            double sum_x2 = 0.0;
+            double sum_y2 = 0.0;
             double count = x.Count();
             for (int i = 0; i < count; i++)
             {
