@@ -16,7 +16,7 @@ namespace Obvovia.Phone.FileExplorer
         Func<FileSystemItem, FileSystemItemViewModel> _transform;
 
         public FileViewCollection(IVirtualizingCollection<FileSystemItem> innerList, Func<FileSystemItem, FileSystemItemViewModel> transform)
-            : base((IList<FileSystemItem>)innerList)
+            : base(innerList)
         {
             _transform = transform;
         }
