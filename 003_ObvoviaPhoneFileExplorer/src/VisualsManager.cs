@@ -154,8 +154,7 @@ namespace Obvovia.Phone.FileExplorer
         public static ResourceDictionary GetGenericDictionary()
         {
             var resource = new ResourceDictionary();
-            var uri = new Uri(@"/Obvovia.Phone.FileExplorer;component/themes/generic.xaml", UriKind.Relative);
-            resource.Source = uri;
+            resource.Source = new Uri(@"/Obvovia.Phone.FileExplorer;component/themes/generic.xaml", UriKind.Relative);
             return resource;
         }
 
