@@ -27,7 +27,7 @@ namespace Obvovia.Phone.FileExplorer
         public FileExplorerBreadcrumb()
         {
             DefaultStyleKey = typeof(FileExplorerBreadcrumb); 
-            base.ItemClick += MCFileExplorerBreadcrumb_ItemClick;
+            base.ItemClick += FileExplorerBreadcrumb_ItemClick;
         }        
 
         public override void OnApplyTemplate()
@@ -60,8 +60,8 @@ namespace Obvovia.Phone.FileExplorer
             DependencyProperty.Register("GlobalManager", typeof(IFileSystemManager), typeof(FileExplorerBreadcrumb), new PropertyMetadata(null, (d, a) =>
             {
                 var b = d as FileExplorerBreadcrumb;
-                var actionManager = a.NewValue as IFileSystemManager;
-                b.OnActionMangerChanged(actionManager);
+                var fileSystemManager = a.NewValue as IFileSystemManager;
+                b.OnFileSystemManagerChanged(fileSystemManager);
             }));
 
         /// <summary>
@@ -78,22 +78,22 @@ namespace Obvovia.Phone.FileExplorer
         /// _fileSystemManager. Detach must therefore run before the field is replaced, and attach
         /// after.
         /// </summary>
-        void OnActionMangerChanged(IFileSystemManager actionManager)
+        void OnFileSystemManagerChanged(IFileSystemManager fileSystemManager)
         {
             if (_fileSystemManager != null)
                 DettachFileSystemManager(_fileSystemManager);
-            _fileSystemManager = actionManager;
+            _fileSystemManager = fileSystemManager;
             if (_fileSystemManager != null)
                 AttachFileSystemManager(_fileSystemManager);
         }
 
-        void AttachFileSystemManager(IFileSystemManager actionManager)
+        void AttachFileSystemManager(IFileSystemManager fileSystemManager)
         {
             Currency.CurrentDirectoryChanged += fileSystem_CurrentDirectoryChanged;
             UpdateSource();
         }
 
-        void DettachFileSystemManager(IFileSystemManager actionManager)
+        void DettachFileSystemManager(IFileSystemManager fileSystemManager)
         {
             Currency.CurrentDirectoryChanged -= fileSystem_CurrentDirectoryChanged;
         }
@@ -223,7 +223,7 @@ namespace Obvovia.Phone.FileExplorer
                         if (r.Error == null)
                         {
                             string path = r.Result;
-                            var ret = new FileExplorerBreadcrumbItem[] 
+                            base.ItemsSource = new FileExplorerBreadcrumbItem[] 
                                                 { 
                                                     new FileExplorerBreadcrumbItem()
                                                     {
@@ -249,7 +249,6 @@ namespace Obvovia.Phone.FileExplorer
                                                     return breadcrumbItem;
                                                 })
                                             );
-                            base.ItemsSource =  ret;
                         }
                         else
                         {
@@ -273,7 +272,7 @@ namespace Obvovia.Phone.FileExplorer
         /// Navigates to the clicked entry's directory, the root included, unless it is already
         /// current.
         /// </summary>
-        void MCFileExplorerBreadcrumb_ItemClick(object sender, RoutedEventArgs e)
+        void FileExplorerBreadcrumb_ItemClick(object sender, RoutedEventArgs e)
         {
             // Assumes the sender is an MCBreadcrumbItem whose Content is a
             // FileExplorerBreadcrumbItem; anything else throws.

@@ -62,16 +62,16 @@ namespace Obvovia.Phone.FileExplorer
 			// The application bar is hidden while the menu is open and shown again when it closes.
 			_contextMenu.Opened += (s, e) =>
 			{
-				var app = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
-				var page = app.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
+				var frame = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
+				var page = frame.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
 				if (page != null)
 					if (page.ApplicationBar != null)
 						page.ApplicationBar.IsVisible = false;
 			};
 			_contextMenu.Closed += (s, e) =>
 			{
-				var app = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
-				var page = app.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
+				var frame = global::System.Windows.Application.Current.RootVisual as Microsoft.Phone.Controls.PhoneApplicationFrame;
+				var page = frame.Content as Microsoft.Phone.Controls.PhoneApplicationPage;
 				if (page != null)
 					if (page.ApplicationBar != null)
 						page.ApplicationBar.IsVisible = true;
@@ -384,8 +384,7 @@ namespace Obvovia.Phone.FileExplorer
 			var group = SelectionManager.Selection.Groups.FirstOrDefault(g => g.BaseDirectory == currentDirId);
 			if (group != null)
 			{
-				var items = group.Items.Select(i => GetViewModel(i)).ToList();
-				this.SelectedItems = items;
+				this.SelectedItems = group.Items.Select(i => GetViewModel(i)).ToList();
 			}
 			else
 				ClearSelection();
@@ -529,11 +528,11 @@ namespace Obvovia.Phone.FileExplorer
 						// API para quitarlo como seleccionado
 						SelectionManager.RemoveItem(currentDirectoryId, fileItem);
 
-			foreach (var rfi in selection)
-				if (group == null || !group.Items.Contains(rfi))
+			foreach (var selectedItem in selection)
+				if (group == null || !group.Items.Contains(selectedItem))
 					// No está como seleccionado en el selectedlist, así que se actualiza el
 					// API para ponerlo como seleccionado
-					SelectionManager.AddItem(currentDirectoryId, rfi);
+					SelectionManager.AddItem(currentDirectoryId, selectedItem);
 
 			this._updatingSelectionManager = false;
 
@@ -627,7 +626,7 @@ namespace Obvovia.Phone.FileExplorer
 				// handlers have had a chance to change the list; with no default, a tap does
 				// nothing.
 				var action = (GetActualFileActions(context, baseDir))
-					.FirstOrDefault(fea => fea.IsDefault);
+					.FirstOrDefault(act => act.IsDefault);
 				if (action != null)
 				{
 
@@ -696,11 +695,11 @@ namespace Obvovia.Phone.FileExplorer
 		private void OnContextMenuItemClick(object sender, GestureEventArgs e)
 		{
 			var menuItem = sender as C1MenuItem;
-			var desc = menuItem.Tag as FileSystemAction;
+			var action = menuItem.Tag as FileSystemAction;
 
-			if (desc != null)
+			if (action != null)
 			{
-				desc.ExecuteAction(
+				action.ExecuteAction(
 					new UIDispatcher(this),
 					this.GlobalManager.AppService,
 					r => { });
@@ -717,12 +716,12 @@ namespace Obvovia.Phone.FileExplorer
 			var selectedItems = new List<FileSystemItem>();
 			// The selected list is always empty here, so the context holds just the held item, or
 			// no items for a hold on empty space.
-			if (data == null || selectedItems.Any(fei => fei.Id == data.Id))
+			if (data == null || selectedItems.Any(selectedItem => selectedItem.Id == data.Id))
 				allItems = selectedItems;
 			else
 				allItems = new List<FileSystemItem>() { data };
 
-			var context = new FileSystemActionContext()
+			return new FileSystemActionContext()
 			{
 				Groups = new List<FileSystemActionContextGroup>()
 				    {
@@ -734,7 +733,6 @@ namespace Obvovia.Phone.FileExplorer
 				        }
 				    }
 			};
-			return context;
 		}
 
 		/// <summary>

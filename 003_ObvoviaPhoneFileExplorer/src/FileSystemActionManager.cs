@@ -177,7 +177,7 @@ namespace Obvovia.Phone.FileExplorer
 											if (index == -1 && r.Result is IAsyncCollection<FileSystemItem>)
 											{
 												// Use async index find if the list is not completely loaded
-												(r.Result as IAsyncCollection<FileSystemItem>).GetIndexOfAsync((FileSystemItem)file, r2 =>
+												(r.Result as IAsyncCollection<FileSystemItem>).GetIndexOfAsync(file, r2 =>
 												{
 													// If the async lookup fails, the index keeps the
 													// value from IndexOf and the album is opened with
@@ -323,8 +323,7 @@ namespace Obvovia.Phone.FileExplorer
 														// can edit the item before its Id is used to build
 														// the upload path.
 														var item = createItem();
-														var fileName = fileInfo.Name;
-														var viewModel = createViewModel(item, fileName, fileInfo);
+														var viewModel = createViewModel(item, fileInfo.Name, fileInfo);
 														itemsViewModels.Add(new Tuple<FileSystemItem, T, FileInfo>(item, viewModel, fileInfo));
 													}
 
@@ -446,7 +445,7 @@ namespace Obvovia.Phone.FileExplorer
 							{
 								// Source and target paths are built from the same Id, so moved
 								// items keep their names in the target directory.
-								var transfers = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Files.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceFilePath, targetFilePath, item, completed2) =>
 										FileSystem.MoveFile(sourceFilePath, targetFilePath, r => 
@@ -497,7 +496,7 @@ namespace Obvovia.Phone.FileExplorer
 								AppService.ShowQuestionAsync(e.Dispatcher, GlobalResources.BuyApplicationQuestion, null, r => { if (r == MessageBoxResult.OK) AppService.BuyApp(e.Dispatcher); completed(new AsyncResponse(true)); });
 							else
 							{
-								var transfers = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Directories.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceDirPath, targetDirPath, item, completed2) =>
 										FileSystem.MoveDirectory(sourceDirPath, targetDirPath, r => 
@@ -556,7 +555,7 @@ namespace Obvovia.Phone.FileExplorer
 								AppService.ShowQuestionAsync(e.Dispatcher, GlobalResources.BuyApplicationQuestion, null, r => { if (r == MessageBoxResult.OK) AppService.BuyApp(e.Dispatcher); completed(new AsyncResponse(true)); });
 							else
 							{
-								var source = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Files.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceFilePath, targetFilePath, item, completed2) =>
 										FileSystem.CopyFile(sourceFilePath, targetFilePath, r =>
@@ -568,7 +567,7 @@ namespace Obvovia.Phone.FileExplorer
 												SelectionManager.RemoveItem(Path.GetParentPath(sourceFilePath), item);
 											completed2(r);
 											}),
-									source,
+									transfers,
 									results =>
 									{
 										var errors = results.Where(r => r.Error != null).Select(r => r.Error);
@@ -611,7 +610,7 @@ namespace Obvovia.Phone.FileExplorer
 								AppService.ShowQuestionAsync(e.Dispatcher, GlobalResources.BuyApplicationQuestion, null, r => { if (r == MessageBoxResult.OK) AppService.BuyApp(e.Dispatcher); completed(new AsyncResponse(true)); });
 							else
 							{
-								var source = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), Path.Combine(targetDirectoryId, fei.Id), fei))).ToList();
+								var transfers = context.Groups.SelectMany(g => g.Directories.Select(item => new Tuple<string, string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), Path.Combine(targetDirectoryId, item.Id), item))).ToList();
 								ExecuteMany<string, string, FileSystemItem, FileSystemItem>(
 									(sourceDirPath, targetDirPath, item, completed2) =>
 										FileSystem.CopyDirectory(sourceDirPath, targetDirPath, true, r => 
@@ -620,7 +619,7 @@ namespace Obvovia.Phone.FileExplorer
 													SelectionManager.RemoveItem(Path.GetParentPath(sourceDirPath), item);
 												completed2(r);
 											}),
-									source,
+									transfers,
 									results =>
 									{
 										var errors = results.Where(r => r.Error != null).Select(r => r.Error);
@@ -910,7 +909,7 @@ namespace Obvovia.Phone.FileExplorer
 								// The singular question is filled with the directory's name; the
 								// plural one gets a count, for example 4 for four directories.
 								var message = context.IsSingleDirectory ? 
-									string.Format(questionSingular ?? GlobalResources.DeleteFolderQuestion, ((FileSystemItem)context.SingleDirectory).Name)
+									string.Format(questionSingular ?? GlobalResources.DeleteFolderQuestion, context.SingleDirectory.Name)
 									: string.Format(questionPlural ?? GlobalResources.DeleteFoldersQuestion, context.SingleGroup.Directories.Count());
 
 								AppService.ShowQuestionAsync(e.Dispatcher, message, null, result =>
@@ -919,7 +918,7 @@ namespace Obvovia.Phone.FileExplorer
 									// set the question dialog shows.
 									if (result == MessageBoxResult.Yes || result == MessageBoxResult.OK)
 									{
-										var items = context.Groups.SelectMany(g => g.Directories.Select(fei => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), fei))).ToList();
+										var items = context.Groups.SelectMany(g => g.Directories.Select(item => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), item))).ToList();
 										ExecuteMany<string, FileSystemItem, bool>(
 											(sourceDirPath, item, completed2) => FileSystem.DeleteDirectory(sourceDirPath,
 												r =>
@@ -943,8 +942,8 @@ namespace Obvovia.Phone.FileExplorer
 													// One failure gives the single-folder message. More
 													// than one gives the plural message formatted with
 													// the count.
-													var message2 = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFolderError, errors.First().Message) : string.Format(GlobalResources.DeleteFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
-													AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
+													var errorMessage = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFolderError, errors.First().Message) : string.Format(GlobalResources.DeleteFoldersError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
+													AppService.ShowErrorAsync(e.Dispatcher, errorMessage, null, null);
 													completed(new AsyncResponse(new AggregateException(errors)));
 												}
 												else
@@ -984,7 +983,7 @@ namespace Obvovia.Phone.FileExplorer
 								// The singular question shows the file name, and the plural one
 								// shows the number of files in the group.
 								var message = context.IsSingleFile ?
-									string.Format(questionSingular ?? GlobalResources.DeleteFileQuestion, ((FileSystemItem)context.SingleFile).Name)
+									string.Format(questionSingular ?? GlobalResources.DeleteFileQuestion, context.SingleFile.Name)
 									: string.Format(questionPlural ?? GlobalResources.DeleteFilesQuestion, context.SingleGroup.Files.Count());
 
 								AppService.ShowQuestionAsync(e.Dispatcher, message, null, result =>
@@ -992,7 +991,7 @@ namespace Obvovia.Phone.FileExplorer
 									// Either confirming button starts the delete.
 									if (result == MessageBoxResult.Yes || result == MessageBoxResult.OK)
 									{
-										var items = context.Groups.SelectMany(g => g.Files.Select(fei => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, fei.Id), fei))).ToList();
+										var items = context.Groups.SelectMany(g => g.Files.Select(item => new Tuple<string, FileSystemItem>(Path.Combine(g.BaseDirectory, item.Id), item))).ToList();
 										ExecuteMany<string, FileSystemItem, bool>(
 											(sourceFilePath, item, completed2) => FileSystem.DeleteFile(sourceFilePath,
 												r =>
@@ -1013,8 +1012,8 @@ namespace Obvovia.Phone.FileExplorer
 													{
 														// For example, 2 failures give DeleteFilesError
 														// formatted with 2.
-														var message2 = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFileError, errors.First().Message) : string.Format(GlobalResources.DeleteFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
-														AppService.ShowErrorAsync(e.Dispatcher, message2, null, null);
+														var errorMessage = errors.Count() == 1 ? string.Format(GlobalResources.DeleteFileError, errors.First().Message) : string.Format(GlobalResources.DeleteFilesError, errors.Count(), string.Join(", ", errors.Select(x => x.Message)));
+														AppService.ShowErrorAsync(e.Dispatcher, errorMessage, null, null);
 														completed(new AsyncResponse(new AggregateException(errors)));
 													}
 													else
@@ -1083,7 +1082,7 @@ namespace Obvovia.Phone.FileExplorer
 			{
 				action(parameter.Item1, parameter.Item2, r =>
 				{
-					bool all;
+					bool allCompleted;
 					lock (results)
 					{
 						// Results are stored in the order they arrive, not the order of
@@ -1091,11 +1090,11 @@ namespace Obvovia.Phone.FileExplorer
 						// at positions.
 						results.Add(r);
 						pendingActions--;
-						all = pendingActions == 0;
+						allCompleted = pendingActions == 0;
 					}
 					// The check runs outside the lock, using the flag captured inside it, so
 					// completed is not called while the lock is held.
-					if (all)
+					if (allCompleted)
 					{
 						completed(results);
 					}
@@ -1120,18 +1119,18 @@ namespace Obvovia.Phone.FileExplorer
         	{
         		action(parameter.Item1, parameter.Item2, parameter.Item3, r =>
         		{
-        			bool all;
+        			bool allCompleted;
         			lock (results)
         			{
         				// Arrival order, not parameter order; callers only filter these results by
         				// Error.
         				results.Add(r);
         				pendingActions--;
-        				all = pendingActions == 0;
+        				allCompleted = pendingActions == 0;
         			}
         			// The flag was captured under the lock, so only the last callback to report
         			// runs completed.
-        			if (all)
+        			if (allCompleted)
         			{
         				completed(results);
         			}
