@@ -389,11 +389,11 @@ namespace Obvovia.Phone.FileSystem
 
                     foreach (var file in r.Result)
                     {
-                        var obj = ConvertFile(file) as GoogleDriveFile;
+                        var item = ConvertFile(file) as GoogleDriveFile;
                         // Each listed file is remembered by id. Download and delete checks depend
                         // on the file having been listed first.
-                        _filesCache[file.Id] = obj;
-                        files.Add(obj);
+                        _filesCache[file.Id] = item;
+                        files.Add(item);
                     }
 
                     response.End(files);
@@ -550,10 +550,10 @@ namespace Obvovia.Phone.FileSystem
 
         private void CreateDirectoryTransaction(string path, FileSystemItem item, Transaction<FileSystemItem> transaction)
         {
-            var fileId = Path.GetFileName(path);
-            if (string.IsNullOrWhiteSpace(fileId))
+            var parentId = Path.GetFileName(path);
+            if (string.IsNullOrWhiteSpace(parentId))
             {
-                fileId = "root";
+                parentId = "root";
             }
 
             var file = new Google.Drive.File
@@ -564,7 +564,7 @@ namespace Obvovia.Phone.FileSystem
                                      {
                                          new Parent
                                          {
-                                             Id = fileId
+                                             Id = parentId
                                          }
                                      }
                        };
@@ -742,7 +742,7 @@ namespace Obvovia.Phone.FileSystem
 
             var client = new GoogleDriveClient(_authToken);
 
-            var insertFile = new Google.Drive.File
+            var body = new Google.Drive.File
                           {
                               Id = sourceFileId,
                               Parents = new[]
@@ -754,7 +754,7 @@ namespace Obvovia.Phone.FileSystem
                                         }
                           };
 
-            client.UpdateFileAsync(insertFile, null, r =>
+            client.UpdateFileAsync(body, null, r =>
             {
                 if (r.Error == null)
                 {
@@ -827,9 +827,9 @@ namespace Obvovia.Phone.FileSystem
 
         protected override bool CanDeleteDirectoryOverride(string path)
         {
-            var fileId = Path.GetFileName(path);
+            var dirId = Path.GetFileName(path);
             // Deletion is offered only for folders and files seen in a listing.
-            return _directoriesCache.ContainsKey(fileId);
+            return _directoriesCache.ContainsKey(dirId);
         }
 
         protected override void DeleteDirectoryOverride(string path, Action<AsyncResult> completed)
