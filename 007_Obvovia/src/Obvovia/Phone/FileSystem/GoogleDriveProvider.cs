@@ -107,13 +107,13 @@ namespace Obvovia.Phone.FileSystem
                 {
                     // The browser page finishes on the callback address, and the sign-in result
                     // arrives in its query string as name/value pairs.
-                    Dictionary<string, string> dictionary = AuthenticationViewModel.ProcessFragments(resp.Result.Query);
-                    string text;
-                    if (dictionary.TryGetValue("code", out text))
+                    Dictionary<string, string> fragments = AuthenticationViewModel.ProcessFragments(resp.Result.Query);
+                    string code;
+                    if (fragments.TryGetValue("code", out code))
                     {
                         if (this.HasElevatedPermissions)
                         {
-                            GoogleClient.ExchangeCodeForAccessTokenAsync(text, GoogleDriveFileSystem.ClientId, GoogleDriveFileSystem.ClientSecret, this._callbackUrl, delegate(AsyncResult<OAuth2Token> r)
+                            GoogleClient.ExchangeCodeForAccessTokenAsync(code, GoogleDriveFileSystem.ClientId, GoogleDriveFileSystem.ClientSecret, this._callbackUrl, delegate(AsyncResult<OAuth2Token> r)
                             {
                                 if (r.Error == null)
                                 {
