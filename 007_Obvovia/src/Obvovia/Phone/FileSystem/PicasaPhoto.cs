@@ -22,9 +22,9 @@ namespace Obvovia.Phone.FileSystem
             this.Uri = photo.Uri;
             this.ETag = photo.ETag;
             // Takes the second thumbnail; with fewer than two, Thumbnail stays unset.
-            var t = photo.Thumbnails.Skip(1).FirstOrDefault();
+            var thumbnail = photo.Thumbnails.Skip(1).FirstOrDefault();
             // Every "https" occurrence in the URL is replaced with "http", not only the scheme.
-            if (t != null) this.Thumbnail = t.Url.Replace("https","http");
+            if (thumbnail != null) this.Thumbnail = thumbnail.Url.Replace("https","http");
             // Link is required here: a null or non-absolute value throws. Content, by contrast, is
             // skipped when absent and stays null.
             this.Link = new Uri(photo.Link);
