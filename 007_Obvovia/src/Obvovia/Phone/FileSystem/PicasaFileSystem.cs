@@ -495,8 +495,8 @@ namespace Obvovia.Phone.FileSystem
 
         protected override bool CanDownloadFileOverride(string path)
         {
-            var photoName = Path.GetFileName(path);
-            return _photosCache.ContainsKey(photoName);
+            var photoId = Path.GetFileName(path);
+            return _photosCache.ContainsKey(photoId);
         }
 
         protected override void DownloadFileOverride(string path, Action<double> progressChanged, Action<AsyncResult<Stream>> openCompleted)
@@ -506,23 +506,23 @@ namespace Obvovia.Phone.FileSystem
 
         private void DownloadFileTransaction(string path, Transaction<Stream> transaction)
         {
-            var photoName = Path.GetFileName(path);
-            var photo = _photosCache[photoName];
+            var photoId = Path.GetFileName(path);
+            var photo = _photosCache[photoId];
 
             var content = photo.Content;
 
             // The request goes through the client HTTP stack.
-            var _request = CreateRequest(content);
-            _request.Method = "GET";
+            var request = CreateRequest(content);
+            request.Method = "GET";
             // Read buffering is off, so the response stream is read as it arrives. It is copied
             // into memory so the caller gets a stream that does not depend on the open response.
-            _request.AllowReadStreamBuffering = false;
+            request.AllowReadStreamBuffering = false;
 
-            _request.BeginGetResponse(asyncResponse =>
+            request.BeginGetResponse(asyncResponse =>
             {
                 try
                 {
-                    var response = (HttpWebResponse)_request.EndGetResponse(asyncResponse);
+                    var response = (HttpWebResponse)request.EndGetResponse(asyncResponse);
                     var stream = response.GetResponseStream();
 
                     var memoryStream = new MemoryStream();
@@ -668,8 +668,8 @@ namespace Obvovia.Phone.FileSystem
 
         protected override bool CanDeleteFileOverride(string path)
         {
-            var photoName = Path.GetFileName(path);
-            return _photosCache.ContainsKey(photoName);
+            var photoId = Path.GetFileName(path);
+            return _photosCache.ContainsKey(photoId);
         }
 
         protected override void DeleteFileOverride(string path, Action<AsyncResult> completed)
@@ -693,8 +693,7 @@ namespace Obvovia.Phone.FileSystem
             // the delete.
             var albumPath = Path.SplitPath(path).FirstOrDefault();
             var photoId = Path.GetFileName(path);
-            var photoName = Path.GetFileName(path);
-            var photo = _photosCache[photoName];
+            var photo = _photosCache[photoId];
             if (HasElevatedPermissions)
             {
                 var picasaClient = new PicasaClient(_accessToken);
@@ -721,17 +720,17 @@ namespace Obvovia.Phone.FileSystem
 
         public bool CanAddComment(string path)
         {
-            var photoName = Path.GetFileName(path);
-            return _photosCache.ContainsKey(photoName);
+            var photoId = Path.GetFileName(path);
+            return _photosCache.ContainsKey(photoId);
         }
 
         public void GetCommentsAsync(string path, Action<AsyncResult<IList<FileSystemComment>>> completed)
         {
-            var photoName = Path.GetFileName(path);
+            var photoId = Path.GetFileName(path);
 
             // Only the first page of comments is asked for, with the one-based start index 1 and
             // the provider's page size. Later comments are not fetched.
-            ExecuteQuery<string, int, int, GoogleResponse<FileSystemComment>>(GetCommentsQuery, photoName, 1, Provider.PageSize, r =>
+            ExecuteQuery<string, int, int, GoogleResponse<FileSystemComment>>(GetCommentsQuery, photoId, 1, Provider.PageSize, r =>
             {
                 if (r.Error == null)
                 {
