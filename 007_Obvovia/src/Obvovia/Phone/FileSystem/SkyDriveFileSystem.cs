@@ -664,19 +664,19 @@ namespace Obvovia.Phone.FileSystem
 								SkyDriveFile file = _filesCache[fileId];
 
 								Uri uri = file.Content;
-								HttpWebRequest _request = CreateRequest(uri);
-								_request.Method = "GET";
+								HttpWebRequest request = CreateRequest(uri);
+								request.Method = "GET";
 								// With read-stream buffering turned off, the response body arrives
 								// as it downloads. It is then copied into memory, so the returned
 								// stream no longer depends on the connection.
-								_request.AllowReadStreamBuffering = false;
+								request.AllowReadStreamBuffering = false;
 
-								_request.BeginGetResponse(asyncResponse =>
+								request.BeginGetResponse(asyncResponse =>
 									{
 											try
 											{
-													HttpWebResponse _response = (HttpWebResponse)_request.EndGetResponse(asyncResponse);
-													Stream downloadStream = _response.GetResponseStream();
+													HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(asyncResponse);
+													Stream downloadStream = response.GetResponseStream();
 													MemoryStream stream = new MemoryStream();
 													downloadStream.CopyTo(stream);
 													stream.Position = 0;
@@ -782,11 +782,11 @@ namespace Obvovia.Phone.FileSystem
 
 				private void DeleteFileTransaction(string path, Transaction<bool> transaction)
 				{
-						string dirId = Path.GetFileName(path);
+						string fileId = Path.GetFileName(path);
 
 						// The file must be in the cache, as CanDeleteFileOverride checks. Deletion
 						// goes by the cached item's Id.
-						SkyDriveFile file = _filesCache[dirId];
+						SkyDriveFile file = _filesCache[fileId];
 
 						if (HasElevatedPermissions)
 						{
