@@ -362,8 +362,7 @@ namespace Obvovia.Phone.FileSystem
                 {
                     if (r.Error == null)
                     {
-                        var file = r.Result;
-                        response.End(ConvertFile(file) as GoogleDriveDirectory);
+                        response.End(ConvertFile(r.Result) as GoogleDriveDirectory);
                     }
                     else
                     {
@@ -417,7 +416,7 @@ namespace Obvovia.Phone.FileSystem
             }
             else if (file.MimeType == "image/jpeg" || file.MimeType == "image/png")
             {
-                result = new GoogleDrivePhoto(file) as GoogleDrivePhoto;
+                result = new GoogleDrivePhoto(file);
             }
             else
             {
@@ -495,8 +494,6 @@ namespace Obvovia.Phone.FileSystem
 
         void UploadFileTransaction(string path, GoogleDriveFile item, Stream fileStream, Transaction<GoogleDriveFile> transaction)
         {
-            var fileId = Path.GetFileName(path);
-
             GoogleDriveClient client = new GoogleDriveClient(_authToken);
 
             var dirId = Path.GetFileName(path);
@@ -526,8 +523,7 @@ namespace Obvovia.Phone.FileSystem
                 {
                     if (r.Error == null)
                     {
-                        var f = r.Result;
-                        transaction.End(new GoogleDriveFile(f));
+                        transaction.End(new GoogleDriveFile(r.Result));
                     }
                     else
                     {
@@ -791,7 +787,6 @@ namespace Obvovia.Phone.FileSystem
 
         private void UpdateFileTransaction(string path, FileSystemItem item, Transaction<FileSystemItem> transaction)
         {
-            var fileId = Path.GetFileName(path);
             var folderPath = Path.GetParentPath(path);
 
             // A rename sends only the id and the new title, so other properties are left
