@@ -542,8 +542,7 @@ namespace Obvovia.Phone.FileSystem
 
         private HttpWebRequest CreateRequest(Uri uri)
         {
-            var request = WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
-            return request;
+            return WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
         }
 
         protected override bool CanUpdateDirectoryOverride(string path)
@@ -560,7 +559,7 @@ namespace Obvovia.Phone.FileSystem
         {
             // The update is built from the cached album, including its ETag. If the album changed
             // on the service since it was listed, the ETag may no longer match.
-            var album = _albumsCache[path] as PicasaAlbum;
+            var album = _albumsCache[path];
             if (HasElevatedPermissions)
             {
                 var picasaClient = new PicasaClient(_accessToken);
@@ -598,7 +597,6 @@ namespace Obvovia.Phone.FileSystem
 
         private void UpdateFileTransaction(string path, FileSystemItem item, Transaction<FileSystemItem> transaction)
         {
-            var fileName = Path.GetFileName(path);
             // The parent path is used directly as the album id, which works because album paths
             // are album ids.
             var albumId = Path.GetParentPath(path);
