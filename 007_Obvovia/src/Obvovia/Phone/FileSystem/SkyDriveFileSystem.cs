@@ -53,8 +53,7 @@ namespace Obvovia.Phone.FileSystem
 										{
 												if (r.Error == null)
 												{
-														Item item = r.Result;
-														_rootFolderId = item.Id;
+														_rootFolderId = r.Result.Id;
 
 														// The root listing is dropped from the query cache
 														// after loading, so the first listing runs against
@@ -109,8 +108,7 @@ namespace Obvovia.Phone.FileSystem
 								return;
 						}
 
-						Action<Common.AsyncResult<string>> callback = completed;
-						GetFullPathWithRetriesAsync(directoryId, 10, callback);
+						GetFullPathWithRetriesAsync(directoryId, 10, completed);
 				}
 
 				private void GetFullPathWithRetriesAsync(string directoryId, int retries = 10, Action<Common.AsyncResult<string>> completed = null)
@@ -132,14 +130,13 @@ namespace Obvovia.Phone.FileSystem
 												return;
 										}
 
-										string dirId = parentId;
 										int localRetries = retries - 1;
 										// The path is built from ancestor ids, not from names. For
 										// root R, then folder A, then folder B, asking for B gives
 										// Combine(Combine("", A), B), which is "A" and then "B"
 										// joined by the path separator. Any error at any level
 										// ends the whole lookup with that error.
-										GetFullPathWithRetriesAsync(dirId, localRetries, r2 =>
+										GetFullPathWithRetriesAsync(parentId, localRetries, r2 =>
 										{
 												if (r2.Error == null)
 												{
@@ -395,8 +392,7 @@ namespace Obvovia.Phone.FileSystem
 												{
 														if (r2.Error == null)
 														{
-																FileSystemItem fileSystemItem = ConvertItem(r2.Result);
-																response.End(fileSystemItem);
+																response.End(ConvertItem(r2.Result));
 														}
 														else
 														{
@@ -694,9 +690,7 @@ namespace Obvovia.Phone.FileSystem
 				{
 						// The client HTTP stack is used instead of the browser stack for the
 						// content request.
-						HttpWebRequest request = System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
-
-						return request;
+						return System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
 				}
 
 				#endregion
