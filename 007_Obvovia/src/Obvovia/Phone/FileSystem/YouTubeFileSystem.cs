@@ -586,8 +586,7 @@ namespace Obvovia.Phone.FileSystem
                         // The root listing is refreshed so the new playlist appears. The returned
                         // playlist is not added to the cache until the root is listed again.
                         this.Refresh(Path.GetParentPath(path), true, true);
-                        var playlist = new YoutubePlaylist(r.Result);
-                        transaction.End(playlist);
+                        transaction.End(new YoutubePlaylist(r.Result));
                     }
                     else
                     {
