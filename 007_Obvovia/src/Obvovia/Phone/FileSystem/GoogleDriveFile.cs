@@ -57,7 +57,7 @@ namespace Obvovia.Phone.FileSystem
         {
             get 
             {
-                return _contentType; ;
+                return _contentType;
             }
         }
 
