@@ -158,7 +158,7 @@ namespace Obvovia.Phone.FileSystem
         /// Starts as false rather than null, so the provider reads as not loaded until Load
         /// completes.
         /// </summary>
-        private bool? _isLoaded = new bool?(false);
+        private bool? _isLoaded = false;
 
         public IVisualsManager GetVisualsManager()
         {
