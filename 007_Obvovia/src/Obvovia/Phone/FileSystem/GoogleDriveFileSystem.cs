@@ -362,8 +362,7 @@ namespace Obvovia.Phone.FileSystem
                 {
                     if (r.Error == null)
                     {
-                        var file = r.Result;
-                        response.End(ConvertFile(file) as GoogleDriveDirectory);
+                        response.End(ConvertFile(r.Result) as GoogleDriveDirectory);
                     }
                     else
                     {
@@ -389,11 +388,11 @@ namespace Obvovia.Phone.FileSystem
 
                     foreach (var file in r.Result)
                     {
-                        var obj = ConvertFile(file) as GoogleDriveFile;
+                        var item = ConvertFile(file) as GoogleDriveFile;
                         // Each listed file is remembered by id. Download and delete checks depend
                         // on the file having been listed first.
-                        _filesCache[file.Id] = obj;
-                        files.Add(obj);
+                        _filesCache[file.Id] = item;
+                        files.Add(item);
                     }
 
                     response.End(files);
@@ -417,7 +416,7 @@ namespace Obvovia.Phone.FileSystem
             }
             else if (file.MimeType == "image/jpeg" || file.MimeType == "image/png")
             {
-                result = new GoogleDrivePhoto(file) as GoogleDrivePhoto;
+                result = new GoogleDrivePhoto(file);
             }
             else
             {
@@ -495,8 +494,6 @@ namespace Obvovia.Phone.FileSystem
 
         void UploadFileTransaction(string path, GoogleDriveFile item, Stream fileStream, Transaction<GoogleDriveFile> transaction)
         {
-            var fileId = Path.GetFileName(path);
-
             GoogleDriveClient client = new GoogleDriveClient(_authToken);
 
             var dirId = Path.GetFileName(path);
@@ -526,8 +523,7 @@ namespace Obvovia.Phone.FileSystem
                 {
                     if (r.Error == null)
                     {
-                        var f = r.Result;
-                        transaction.End(new GoogleDriveFile(f));
+                        transaction.End(new GoogleDriveFile(r.Result));
                     }
                     else
                     {
@@ -550,10 +546,10 @@ namespace Obvovia.Phone.FileSystem
 
         private void CreateDirectoryTransaction(string path, FileSystemItem item, Transaction<FileSystemItem> transaction)
         {
-            var fileId = Path.GetFileName(path);
-            if (string.IsNullOrWhiteSpace(fileId))
+            var parentId = Path.GetFileName(path);
+            if (string.IsNullOrWhiteSpace(parentId))
             {
-                fileId = "root";
+                parentId = "root";
             }
 
             var file = new Google.Drive.File
@@ -564,7 +560,7 @@ namespace Obvovia.Phone.FileSystem
                                      {
                                          new Parent
                                          {
-                                             Id = fileId
+                                             Id = parentId
                                          }
                                      }
                        };
@@ -742,7 +738,7 @@ namespace Obvovia.Phone.FileSystem
 
             var client = new GoogleDriveClient(_authToken);
 
-            var insertFile = new Google.Drive.File
+            var body = new Google.Drive.File
                           {
                               Id = sourceFileId,
                               Parents = new[]
@@ -754,7 +750,7 @@ namespace Obvovia.Phone.FileSystem
                                         }
                           };
 
-            client.UpdateFileAsync(insertFile, null, r =>
+            client.UpdateFileAsync(body, null, r =>
             {
                 if (r.Error == null)
                 {
@@ -791,7 +787,6 @@ namespace Obvovia.Phone.FileSystem
 
         private void UpdateFileTransaction(string path, FileSystemItem item, Transaction<FileSystemItem> transaction)
         {
-            var fileId = Path.GetFileName(path);
             var folderPath = Path.GetParentPath(path);
 
             // A rename sends only the id and the new title, so other properties are left
@@ -827,9 +822,9 @@ namespace Obvovia.Phone.FileSystem
 
         protected override bool CanDeleteDirectoryOverride(string path)
         {
-            var fileId = Path.GetFileName(path);
+            var dirId = Path.GetFileName(path);
             // Deletion is offered only for folders and files seen in a listing.
-            return _directoriesCache.ContainsKey(fileId);
+            return _directoriesCache.ContainsKey(dirId);
         }
 
         protected override void DeleteDirectoryOverride(string path, Action<AsyncResult> completed)
