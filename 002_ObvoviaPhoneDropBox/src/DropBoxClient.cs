@@ -770,12 +770,12 @@ namespace Obvovia.Phone.DropBox
     /// </summary>
     public class DropboxAsyncResult<T> : IAsyncResult
     {
-        private T _json;
+        private T _result;
         private Exception _error;
 
-        public DropboxAsyncResult(T json)
+        public DropboxAsyncResult(T result)
         {
-            _json = json;
+            _result = result;
         }
        
         public DropboxAsyncResult(Exception error)
@@ -802,7 +802,7 @@ namespace Obvovia.Phone.DropBox
 
         public bool IsCompleted
         {
-            get { return _json != null || _error != null; }
+            get { return _result != null || _error != null; }
         }
         #endregion
 
@@ -818,7 +818,7 @@ namespace Obvovia.Phone.DropBox
                 {
                     throw _error;
                 }
-                return _json;
+                return _result;
             }
         }
 
