@@ -103,8 +103,8 @@ namespace Obvovia.Phone.DropBox
                 try
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
-                    StreamReader responseStream = new StreamReader(response.GetResponseStream());
-                    var parameter = ParseResponse(responseStream.ReadToEnd());
+                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                    var parameter = ParseResponse(reader.ReadToEnd());
                                        
                     // Throws KeyNotFoundException if the reply lacks either key. The catch below
                     // reports that as an error result.
@@ -163,8 +163,8 @@ namespace Obvovia.Phone.DropBox
                 try
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
-                    StreamReader responseStream = new StreamReader(response.GetResponseStream());
-                    var parameter = ParseResponse(responseStream.ReadToEnd());
+                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                    var parameter = ParseResponse(reader.ReadToEnd());
 
                     completed(new DropboxAsyncResult<DropBoxToken>(new DropBoxToken { Token = parameter["oauth_token"], Secret = parameter["oauth_token_secret"] }));
                     
@@ -295,9 +295,9 @@ namespace Obvovia.Phone.DropBox
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
                     var jsonSerializer = new DataContractJsonSerializer(typeof(DropBoxItem[]));
-                    DropBoxItem[] item = jsonSerializer.ReadObject(response.GetResponseStream()) as DropBoxItem[];
+                    DropBoxItem[] items = jsonSerializer.ReadObject(response.GetResponseStream()) as DropBoxItem[];
                     
-                    completed?.Invoke(new DropboxAsyncResult<IList<DropBoxItem>>(item));
+                    completed?.Invoke(new DropboxAsyncResult<IList<DropBoxItem>>(items));
                 }
                 catch (Exception ex)
                 {
@@ -344,9 +344,9 @@ namespace Obvovia.Phone.DropBox
                 try
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
-                    var ms = response.GetResponseStream();
-                    byte[] thumbnailBytes = new byte[ms.Length];
-                    ms.Read(thumbnailBytes, 0, thumbnailBytes.Length);
+                    var stream = response.GetResponseStream();
+                    byte[] thumbnailBytes = new byte[stream.Length];
+                    stream.Read(thumbnailBytes, 0, thumbnailBytes.Length);
                     completed?.Invoke(new DropboxAsyncResult<byte[]>(thumbnailBytes));
                 }
                 catch (Exception ex)
@@ -678,17 +678,17 @@ namespace Obvovia.Phone.DropBox
             string url = CreateOAuthUrl(BuildUri(_downloadFileUri, filePath),
                                         _consumerToken, _consumerSecret,
                                         _accessToken, _accessSecret);
-            HttpWebRequest _request = CreateRequest(new Uri(url));
-            _request.Method = "GET";
+            HttpWebRequest request = CreateRequest(new Uri(url));
+            request.Method = "GET";
             // Turns off buffering so the response arrives when the headers do and the body is then
             // read as a stream.
-            _request.AllowReadStreamBuffering = false;
+            request.AllowReadStreamBuffering = false;
 
-            _request.BeginGetResponse((asyncResponse) =>
+            request.BeginGetResponse((asyncResponse) =>
             {
                 try
                 { 
-                    HttpWebResponse response = _request.EndGetResponse(asyncResponse) as HttpWebResponse;
+                    HttpWebResponse response = request.EndGetResponse(asyncResponse) as HttpWebResponse;
                     var stream = response.GetResponseStream();
                     MemoryStream ms = new MemoryStream();
                     // After CopyTo the MemoryStream's position is at its end. Callers must rewind
