@@ -374,8 +374,7 @@ namespace Obvovia.Phone.DropBox
             {
                 parameters.Add("format", format); 
             }
-            string url = CreateOAuthUrl(BuildUri(_thumbnailUri, path), _consumerToken, _consumerSecret, _accessToken, _accessSecret, extraParameters: parameters);
-            return url;
+            return CreateOAuthUrl(BuildUri(_thumbnailUri, path), _consumerToken, _consumerSecret, _accessToken, _accessSecret, extraParameters: parameters);
         }
         #endregion
         #region GetLink Share
@@ -660,7 +659,7 @@ namespace Obvovia.Phone.DropBox
             char[] boundryChar = new char[length];
             for (int i = 0; i < length; ++i)
             {
-                boundryChar[i] = (char)(rand.Next(10) + (int)'0');
+                boundryChar[i] = (char)(rand.Next(10) + '0');
             }
 
             return new string(boundryChar);
@@ -711,8 +710,7 @@ namespace Obvovia.Phone.DropBox
         /// </summary>
         private HttpWebRequest CreateRequest(Uri uri)
         {
-            var request = WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
-            return request;
+            return WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
         }
         #endregion
     }
