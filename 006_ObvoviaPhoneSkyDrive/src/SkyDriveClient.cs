@@ -386,11 +386,11 @@ namespace Obvovia.Phone.SkyDrive
         {
             var multipartRequest = new MultiPartPostRequest();
             // Sent as the query parameter overwrite=false.
-            var postparts = new Dictionary<string, string> { { "overwrite", "false" } };
+            var parameters = new Dictionary<string, string> { { "overwrite", "false" } };
 
             // The parameters are built into the URI, so the multipart body carries only the file
             // part.
-            multipartRequest.BeginUpload(BuildApiUri(string.Format("{0}/files", GetFolderPath(folderId)), postparts),
+            multipartRequest.BeginUpload(BuildApiUri(string.Format("{0}/files", GetFolderPath(folderId)), parameters),
                  "multipart/form-data",
                  null,
                  new MultiPartPostPart[] {
@@ -763,9 +763,9 @@ namespace Obvovia.Phone.SkyDrive
             ser.WriteObject(memoryStream, folder);
             memoryStream.Flush();
             memoryStream.Seek(0, SeekOrigin.Begin);
-            var buffer = reader.ReadToEnd();
+            var json = reader.ReadToEnd();
             memoryStream.Close();
-            return buffer;
+            return json;
         }
 
         private HttpWebRequest CreateRequest(Uri uri)
