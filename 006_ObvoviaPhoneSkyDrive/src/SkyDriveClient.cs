@@ -413,8 +413,7 @@ namespace Obvovia.Phone.SkyDrive
                 }
                 else
                 {
-                    var exc = ProcessException(r.Error);
-                    completed(new AsyncResult<Item>(exc));
+                    completed(new AsyncResult<Item>(ProcessException(r.Error)));
                 }
             });
         }
@@ -437,7 +436,7 @@ namespace Obvovia.Phone.SkyDrive
             {
                 try
                 {
-                    var response = client.EndGetResponse(r);
+                    client.EndGetResponse(r);
 
                     // The response body is not read; a success result means only that the request
                     // returned without error.
@@ -772,8 +771,7 @@ namespace Obvovia.Phone.SkyDrive
         {
             // The client HTTP stack, unlike the browser stack, allows custom verbs such as MOVE
             // and COPY.
-            var request = System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
-            return request;
+            return System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
         }
 
         private static SkyDriveException ProcessException(Exception exc)
