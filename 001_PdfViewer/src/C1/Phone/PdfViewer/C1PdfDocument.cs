@@ -382,7 +382,7 @@ namespace C1.Phone.PdfViewer
             // Enumerating through this creates a context and page element for every page.
             foreach (var page in this)
             {
-                pageElements.Add(((C1PdfPageContext)page).Page);
+                pageElements.Add(page.Page);
             }
 
             return pageElements;
