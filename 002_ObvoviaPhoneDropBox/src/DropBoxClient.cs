@@ -103,8 +103,8 @@ namespace Obvovia.Phone.DropBox
                 try
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
-                    StreamReader responseStream = new StreamReader(response.GetResponseStream());
-                    var parameter = ParseResponse(responseStream.ReadToEnd());
+                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                    var parameter = ParseResponse(reader.ReadToEnd());
                                        
                     // Throws KeyNotFoundException if the reply lacks either key. The catch below
                     // reports that as an error result.
@@ -163,8 +163,8 @@ namespace Obvovia.Phone.DropBox
                 try
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
-                    StreamReader responseStream = new StreamReader(response.GetResponseStream());
-                    var parameter = ParseResponse(responseStream.ReadToEnd());
+                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                    var parameter = ParseResponse(reader.ReadToEnd());
 
                     completed(new DropboxAsyncResult<DropBoxToken>(new DropBoxToken { Token = parameter["oauth_token"], Secret = parameter["oauth_token_secret"] }));
                     
@@ -295,9 +295,9 @@ namespace Obvovia.Phone.DropBox
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
                     var jsonSerializer = new DataContractJsonSerializer(typeof(DropBoxItem[]));
-                    DropBoxItem[] item = jsonSerializer.ReadObject(response.GetResponseStream()) as DropBoxItem[];
+                    DropBoxItem[] items = jsonSerializer.ReadObject(response.GetResponseStream()) as DropBoxItem[];
                     
-                    completed?.Invoke(new DropboxAsyncResult<IList<DropBoxItem>>(item));
+                    completed?.Invoke(new DropboxAsyncResult<IList<DropBoxItem>>(items));
                 }
                 catch (Exception ex)
                 {
@@ -344,9 +344,9 @@ namespace Obvovia.Phone.DropBox
                 try
                 {
                     WebResponse response = request.EndGetResponse(asyncResponse);
-                    var ms = response.GetResponseStream();
-                    byte[] thumbnailBytes = new byte[ms.Length];
-                    ms.Read(thumbnailBytes, 0, thumbnailBytes.Length);
+                    var stream = response.GetResponseStream();
+                    byte[] thumbnailBytes = new byte[stream.Length];
+                    stream.Read(thumbnailBytes, 0, thumbnailBytes.Length);
                     completed?.Invoke(new DropboxAsyncResult<byte[]>(thumbnailBytes));
                 }
                 catch (Exception ex)
@@ -374,8 +374,7 @@ namespace Obvovia.Phone.DropBox
             {
                 parameters.Add("format", format); 
             }
-            string url = CreateOAuthUrl(BuildUri(_thumbnailUri, path), _consumerToken, _consumerSecret, _accessToken, _accessSecret, extraParameters: parameters);
-            return url;
+            return CreateOAuthUrl(BuildUri(_thumbnailUri, path), _consumerToken, _consumerSecret, _accessToken, _accessSecret, extraParameters: parameters);
         }
         #endregion
         #region GetLink Share
@@ -660,7 +659,7 @@ namespace Obvovia.Phone.DropBox
             char[] boundryChar = new char[length];
             for (int i = 0; i < length; ++i)
             {
-                boundryChar[i] = (char)(rand.Next(10) + (int)'0');
+                boundryChar[i] = (char)(rand.Next(10) + '0');
             }
 
             return new string(boundryChar);
@@ -678,17 +677,17 @@ namespace Obvovia.Phone.DropBox
             string url = CreateOAuthUrl(BuildUri(_downloadFileUri, filePath),
                                         _consumerToken, _consumerSecret,
                                         _accessToken, _accessSecret);
-            HttpWebRequest _request = CreateRequest(new Uri(url));
-            _request.Method = "GET";
+            HttpWebRequest request = CreateRequest(new Uri(url));
+            request.Method = "GET";
             // Turns off buffering so the response arrives when the headers do and the body is then
             // read as a stream.
-            _request.AllowReadStreamBuffering = false;
+            request.AllowReadStreamBuffering = false;
 
-            _request.BeginGetResponse((asyncResponse) =>
+            request.BeginGetResponse((asyncResponse) =>
             {
                 try
                 { 
-                    HttpWebResponse response = _request.EndGetResponse(asyncResponse) as HttpWebResponse;
+                    HttpWebResponse response = request.EndGetResponse(asyncResponse) as HttpWebResponse;
                     var stream = response.GetResponseStream();
                     MemoryStream ms = new MemoryStream();
                     // After CopyTo the MemoryStream's position is at its end. Callers must rewind
@@ -711,8 +710,7 @@ namespace Obvovia.Phone.DropBox
         /// </summary>
         private HttpWebRequest CreateRequest(Uri uri)
         {
-            var request = WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
-            return request;
+            return WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
         }
         #endregion
     }
@@ -770,12 +768,12 @@ namespace Obvovia.Phone.DropBox
     /// </summary>
     public class DropboxAsyncResult<T> : IAsyncResult
     {
-        private T _json;
+        private T _result;
         private Exception _error;
 
-        public DropboxAsyncResult(T json)
+        public DropboxAsyncResult(T result)
         {
-            _json = json;
+            _result = result;
         }
        
         public DropboxAsyncResult(Exception error)
@@ -802,7 +800,7 @@ namespace Obvovia.Phone.DropBox
 
         public bool IsCompleted
         {
-            get { return _json != null || _error != null; }
+            get { return _result != null || _error != null; }
         }
         #endregion
 
@@ -818,7 +816,7 @@ namespace Obvovia.Phone.DropBox
                 {
                     throw _error;
                 }
-                return _json;
+                return _result;
             }
         }
 

@@ -386,11 +386,11 @@ namespace Obvovia.Phone.SkyDrive
         {
             var multipartRequest = new MultiPartPostRequest();
             // Sent as the query parameter overwrite=false.
-            var postparts = new Dictionary<string, string> { { "overwrite", "false" } };
+            var parameters = new Dictionary<string, string> { { "overwrite", "false" } };
 
             // The parameters are built into the URI, so the multipart body carries only the file
             // part.
-            multipartRequest.BeginUpload(BuildApiUri(string.Format("{0}/files", GetFolderPath(folderId)), postparts),
+            multipartRequest.BeginUpload(BuildApiUri(string.Format("{0}/files", GetFolderPath(folderId)), parameters),
                  "multipart/form-data",
                  null,
                  new MultiPartPostPart[] {
@@ -413,8 +413,7 @@ namespace Obvovia.Phone.SkyDrive
                 }
                 else
                 {
-                    var exc = ProcessException(r.Error);
-                    completed(new AsyncResult<Item>(exc));
+                    completed(new AsyncResult<Item>(ProcessException(r.Error)));
                 }
             });
         }
@@ -437,7 +436,7 @@ namespace Obvovia.Phone.SkyDrive
             {
                 try
                 {
-                    var response = client.EndGetResponse(r);
+                    client.EndGetResponse(r);
 
                     // The response body is not read; a success result means only that the request
                     // returned without error.
@@ -763,17 +762,16 @@ namespace Obvovia.Phone.SkyDrive
             ser.WriteObject(memoryStream, folder);
             memoryStream.Flush();
             memoryStream.Seek(0, SeekOrigin.Begin);
-            var buffer = reader.ReadToEnd();
+            var json = reader.ReadToEnd();
             memoryStream.Close();
-            return buffer;
+            return json;
         }
 
         private HttpWebRequest CreateRequest(Uri uri)
         {
             // The client HTTP stack, unlike the browser stack, allows custom verbs such as MOVE
             // and COPY.
-            var request = System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
-            return request;
+            return System.Net.Browser.WebRequestCreator.ClientHttp.Create(uri) as HttpWebRequest;
         }
 
         private static SkyDriveException ProcessException(Exception exc)
