@@ -68,19 +68,19 @@ namespace Obvovia.Phone.DropBox
         /// Use this constructor for the sign-in steps only. The access token stays null until a
         /// client is built with both tokens.
         /// </summary>
-        public DropBoxClient(DropBoxToken conumerToken)
+        public DropBoxClient(DropBoxToken consumerToken)
             : this()
         {
-            _consumerToken = conumerToken.Token;
-            _consumerSecret = conumerToken.Secret;
+            _consumerToken = consumerToken.Token;
+            _consumerSecret = consumerToken.Secret;
         }
 
 
-        public DropBoxClient(DropBoxToken conumerToken, DropBoxToken accessToken)
+        public DropBoxClient(DropBoxToken consumerToken, DropBoxToken accessToken)
             : this()
         {
-            _consumerToken = conumerToken.Token;
-            _consumerSecret = conumerToken.Secret;
+            _consumerToken = consumerToken.Token;
+            _consumerSecret = consumerToken.Secret;
             _accessToken = accessToken.Token;
             _accessSecret = accessToken.Secret;
         }
