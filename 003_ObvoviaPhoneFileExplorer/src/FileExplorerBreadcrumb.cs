@@ -81,7 +81,7 @@ namespace Obvovia.Phone.FileExplorer
         void OnFileSystemManagerChanged(IFileSystemManager fileSystemManager)
         {
             if (_fileSystemManager != null)
-                DettachFileSystemManager(_fileSystemManager);
+                DetachFileSystemManager(_fileSystemManager);
             _fileSystemManager = fileSystemManager;
             if (_fileSystemManager != null)
                 AttachFileSystemManager(_fileSystemManager);
@@ -93,7 +93,7 @@ namespace Obvovia.Phone.FileExplorer
             UpdateSource();
         }
 
-        void DettachFileSystemManager(IFileSystemManager fileSystemManager)
+        void DetachFileSystemManager(IFileSystemManager fileSystemManager)
         {
             Currency.CurrentDirectoryChanged -= fileSystem_CurrentDirectoryChanged;
         }

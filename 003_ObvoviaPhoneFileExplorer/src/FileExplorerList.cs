@@ -27,7 +27,7 @@ namespace Obvovia.Phone.FileExplorer
 				    	var c = d as FileExplorerList;
 				    	var globalManager = a.NewValue as IFileSystemManager;
 
-				    	c.OnGlobalMangerChanged(globalManager);
+				    	c.OnGlobalManagerChanged(globalManager);
 				    }));
 
 		public static readonly DependencyProperty DragModeProperty =
@@ -201,12 +201,12 @@ namespace Obvovia.Phone.FileExplorer
 		public event EventHandler ContextChanged;
 		#endregion
 
-		private void OnGlobalMangerChanged(IFileSystemManager globalManager)
+		private void OnGlobalManagerChanged(IFileSystemManager globalManager)
 		{
 			// Handlers on the old manager are removed before switching, so a replaced manager no
 			// longer drives refreshes.
 			if (_globalManager != null)
-				DettachGlobalManager(_globalManager);
+				DetachGlobalManager(_globalManager);
 
 			_globalManager = globalManager;
 
@@ -227,7 +227,7 @@ namespace Obvovia.Phone.FileExplorer
 			Refresh(false, true);
 		}
 
-		private void DettachGlobalManager(IFileSystemManager globalManager)
+		private void DetachGlobalManager(IFileSystemManager globalManager)
 		{
 			CurrencyManager.CurrentDirectoryChanged -= OnCurrentDirectoryChanged;
 			CurrencyManager.CurrentDirectoryChanging -= OnCurrentDirectoryChanging;

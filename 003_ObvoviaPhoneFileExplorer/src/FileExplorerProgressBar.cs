@@ -80,7 +80,7 @@ namespace Obvovia.Phone.FileExplorer
         {
             if (_fileSystemManager != null)
             {
-                DettachFileSystemManager(_fileSystemManager);
+                DetachFileSystemManager(_fileSystemManager);
             }
 
             _fileSystemManager = fileSystemManager;
@@ -122,7 +122,7 @@ namespace Obvovia.Phone.FileExplorer
             // attached.
             Update();
         }
-        private void DettachFileSystemManager(IFileSystemManager fileSystemManager)
+        private void DetachFileSystemManager(IFileSystemManager fileSystemManager)
         {
             if (this.FileSystem.Transactions is INotifyCollectionChanged)
             {

@@ -60,7 +60,7 @@ namespace Obvovia.Phone.FileExplorer
 
                      // A null manager is passed through as well, so clearing the property detaches
                      // the old one.
-                     viewer.OnGlobalMangerChanged(newValue);
+                     viewer.OnGlobalManagerChanged(newValue);
                  }));
 
         public IFileSystemManager GlobalManager
@@ -75,11 +75,11 @@ namespace Obvovia.Phone.FileExplorer
         /// Detach must run before the field is replaced, because it reaches the old file system
         /// through FileSystem, which reads _globalManager.
         /// </summary>
-        private void OnGlobalMangerChanged(IFileSystemManager globalManager)
+        private void OnGlobalManagerChanged(IFileSystemManager globalManager)
         {
             if (_globalManager != null)
             {
-                DettachGlobalManager(_globalManager);
+                DetachGlobalManager(_globalManager);
             }
 
             _globalManager = globalManager;
@@ -115,7 +115,7 @@ namespace Obvovia.Phone.FileExplorer
             }
         }
 
-        private void DettachGlobalManager(IFileSystemManager globalManager)
+        private void DetachGlobalManager(IFileSystemManager globalManager)
         {
             // Unsubscribing from the same list that Attach subscribed to stops the old file system
             // from keeping this control alive.
