@@ -19,14 +19,14 @@ namespace Obvovia.Phone.FileSystem {
         /// <summary>
         /// Accepts only rename actions, for both files and directories.
         /// </summary>
-        public DirectoryChangedEventArgs(string origianlFullPath, string path, DirectoryChangedAction action) {
+        public DirectoryChangedEventArgs(string originalFullPath, string path, DirectoryChangedAction action) {
             if (action != DirectoryChangedAction.DirectoryRenamed
                 && action != DirectoryChangedAction.FileRenamed)
                 throw new ArgumentException("Use this constructor only to rename actions.");
 
             FullPath = path;
             Action = action;
-            OriginalFullPath = origianlFullPath;
+            OriginalFullPath = originalFullPath;
         }
 
         public string FullPath { get; private set; }

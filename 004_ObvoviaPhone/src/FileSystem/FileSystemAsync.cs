@@ -253,7 +253,7 @@ namespace Obvovia.Phone.FileSystem
 
             // Wrapped so both the cache-miss path and the no-cache path share one download
             // sequence.
-            var downloadActtion = new Action(() =>
+            var downloadAction = new Action(() =>
                 {
                     DownloadFileOverride(path, progressChanged, r =>
                     {
@@ -287,10 +287,10 @@ namespace Obvovia.Phone.FileSystem
                             return;
                         }
 
-                        downloadActtion();
+                        downloadAction();
                     });
             else
-                downloadActtion();
+                downloadAction();
         }
 
         protected virtual void DownloadFileOverride(string path, Action<double> progressChanged, Action<AsyncResult<Stream>> completed)

@@ -129,9 +129,9 @@ namespace Obvovia.Phone.FileSystem
         {
             try
             {
-                var invalidaChars = System.IO.Path.GetInvalidPathChars();
+                var invalidChars = System.IO.Path.GetInvalidPathChars();
                 // No invalid char
-                if (path.ToCharArray().All(c => !invalidaChars.Contains(c)))
+                if (path.ToCharArray().All(c => !invalidChars.Contains(c)))
                 {
                     return System.IO.Path.HasExtension(path);
                 }
