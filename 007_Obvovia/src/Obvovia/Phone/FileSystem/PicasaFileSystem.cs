@@ -347,7 +347,7 @@ namespace Obvovia.Phone.FileSystem
                 {
                     if (r.Error == null)
                     {
-                        var albumbs = new List<PicasaAlbum>();
+                        var albums = new List<PicasaAlbum>();
                         PicasaAlbum picasaAlbum;
 
                         foreach (var album in r.Result)
@@ -356,10 +356,10 @@ namespace Obvovia.Phone.FileSystem
                             // Each fetched album replaces any earlier entry with the same id, so
                             // the cache holds the latest title, ETag and counts.
                             _albumsCache[album.Id] = picasaAlbum;
-                            albumbs.Add(picasaAlbum);
+                            albums.Add(picasaAlbum);
                         }
 
-                        response.End(new GoogleResponse<PicasaAlbum>(r.TotalResults, r.StartIndex, r.ItemsPerPage, albumbs));
+                        response.End(new GoogleResponse<PicasaAlbum>(r.TotalResults, r.StartIndex, r.ItemsPerPage, albums));
                     }
                     else
                     {

@@ -44,7 +44,7 @@ namespace Obvovia.Phone.FileSystem
 						// The connection string is the stored refresh token. A new access token is
 						// always obtained from it before anything else.
 						_refreshToken = connection;
-						ExecuteQuery<string>(RefreshAccessTokenIfNecesary, (resp) =>
+						ExecuteQuery<string>(RefreshAccessTokenIfNecessary, (resp) =>
 						{
 								if (resp.Error == null)
 								{
@@ -166,7 +166,7 @@ namespace Obvovia.Phone.FileSystem
 
 				#region Private Persistence Methods
 
-				public void RefreshAccessTokenIfNecesary(Transaction<string> transaction)
+				public void RefreshAccessTokenIfNecessary(Transaction<string> transaction)
 				{
 						// _refreshedTime starts at DateTime.MinValue, so the first call after
 						// construction always asks for a new token. Later calls reuse _accessToken
@@ -339,7 +339,7 @@ namespace Obvovia.Phone.FileSystem
 				[Description("Gets skydrive directory content.")]
 				void GetItemsQuery(string folderId, Transaction<IList<FileSystemItem>> response)
 				{
-						ExecuteQuery<string>(RefreshAccessTokenIfNecesary, r =>
+						ExecuteQuery<string>(RefreshAccessTokenIfNecessary, r =>
 						{
 								if (r.Error == null)
 								{
@@ -381,7 +381,7 @@ namespace Obvovia.Phone.FileSystem
 				[Description("Gets skydrive item.")]
 				void GetItemQuery(string itemId, Transaction<FileSystemItem> response)
 				{
-						ExecuteQuery<string>(RefreshAccessTokenIfNecesary, r =>
+						ExecuteQuery<string>(RefreshAccessTokenIfNecessary, r =>
 						{
 								if (r.Error == null)
 								{
@@ -411,7 +411,7 @@ namespace Obvovia.Phone.FileSystem
 				[Description("Gets skydrive comments.")]
 				void GetCommentsQuery(string itemId, Transaction<IList<FileSystemComment>> response)
 				{
-						ExecuteQuery<string>(RefreshAccessTokenIfNecesary, r =>
+						ExecuteQuery<string>(RefreshAccessTokenIfNecessary, r =>
 						{
 								if (r.Error == null)
 								{

@@ -39,9 +39,9 @@ namespace Obvovia.Phone
         private ApplicationBarIconButton _thumbUpButton;
         private ApplicationBarIconButton _commentButton;
         private Point _zoomCenter;
-        private Point _zoomScreenPostion;
+        private Point _zoomScreenPosition;
         private bool _pinching;
-        private double _deaceleration = 0.98;
+        private double _deceleration = 0.98;
         private PhotoViewerMode _mode = PhotoViewerMode.OnePicture;
         private double _initialZoom = 1;
         private double _zoom = 1;
@@ -132,7 +132,7 @@ namespace Obvovia.Phone
             // CompositeTransform scales around the centre. OnPinchDelta and the zoom animation
             // both rely on this convention.
             Point where = e.GetPosition(CurrentPhoto, 0.5);
-            _zoomScreenPostion = e.GetPosition(this, 0.5);
+            _zoomScreenPosition = e.GetPosition(this, 0.5);
             var x = where.X - CurrentPhoto.ActualWidth / 2;
             var y = where.Y - CurrentPhoto.ActualHeight / 2;
             _zoomCenter = new Point(x, y);
@@ -154,8 +154,8 @@ namespace Obvovia.Phone
                 // now: start from the screen position relative to the page centre, subtract the
                 // scaled offset of that point from the photo centre, then add how far the fingers
                 // have moved since.
-                var x = _zoomScreenPostion.X - ActualWidth / 2 - _zoomCenter.X * _zoom + (where.X - _zoomScreenPostion.X);
-                var y = _zoomScreenPostion.Y - ActualHeight / 2 - _zoomCenter.Y * _zoom + (where.Y - _zoomScreenPostion.Y);
+                var x = _zoomScreenPosition.X - ActualWidth / 2 - _zoomCenter.X * _zoom + (where.X - _zoomScreenPosition.X);
+                var y = _zoomScreenPosition.Y - ActualHeight / 2 - _zoomCenter.Y * _zoom + (where.Y - _zoomScreenPosition.Y);
 
                 if (_mode != PhotoViewerMode.Magnified && _zoom > 1.01)
                 {
@@ -200,7 +200,7 @@ namespace Obvovia.Phone
             // Only taps on an Image zoom, so a double-tap on the comments panel does nothing.
             if (e.OriginalSource is Image)
             {
-                _zoomScreenPostion = e.GetPosition(this);
+                _zoomScreenPosition = e.GetPosition(this);
                 Point where = e.GetPosition(CurrentPhoto);
                 var x = where.X - CurrentPhoto.ActualWidth / 2;
                 var y = where.Y - CurrentPhoto.ActualHeight / 2;
@@ -403,7 +403,7 @@ namespace Obvovia.Phone
                 if (Math.Round(originalTranslateX, 2) != Math.Round(translateX, 2))
                 {
                     transform.TranslateX = translateX;
-                    _horizontalVelocity *= _deaceleration;
+                    _horizontalVelocity *= _deceleration;
                     if (Math.Abs(_horizontalVelocity) < 1)
                         _horizontalVelocity = 0;
                 }
@@ -415,7 +415,7 @@ namespace Obvovia.Phone
                 if (Math.Round(originalTranslateY, 2) != Math.Round(translateY, 2))
                 {
                     transform.TranslateY = translateY;
-                    _verticalVelocity *= _deaceleration;
+                    _verticalVelocity *= _deceleration;
                     if (Math.Abs(_verticalVelocity) < 1)
                         _verticalVelocity = 0;
                 }
@@ -438,7 +438,7 @@ namespace Obvovia.Phone
                 }
                 else
                 {
-                    _stepOffset *= 1 / _deaceleration;
+                    _stepOffset *= 1 / _deceleration;
                 }
 
                 // Zooming
@@ -450,8 +450,8 @@ namespace Obvovia.Phone
                     // point stays at its screen position.
                     var intermediateZoom = _zoom + (_targetZoom - _zoom) / 10;
                     _zoom = _targetZoom > _zoom ? Math.Min(_targetZoom, intermediateZoom) : Math.Max(_targetZoom, intermediateZoom);
-                    translateX = _zoomScreenPostion.X - ActualWidth / 2 - _zoomCenter.X * _zoom;
-                    translateY = _zoomScreenPostion.Y - ActualHeight / 2 - _zoomCenter.Y * _zoom;
+                    translateX = _zoomScreenPosition.X - ActualWidth / 2 - _zoomCenter.X * _zoom;
+                    translateY = _zoomScreenPosition.Y - ActualHeight / 2 - _zoomCenter.Y * _zoom;
                     translateX = Math.Max(-maxTranslateX, Math.Min(maxTranslateX, translateX));
                     translateY = Math.Max(-maxTranslateY, Math.Min(maxTranslateY, translateY));
                 }
@@ -547,7 +547,7 @@ namespace Obvovia.Phone
                 }
                 else
                 {
-                    _horizontalVelocity *= _deaceleration;
+                    _horizontalVelocity *= _deceleration;
                     if (Math.Abs(_horizontalVelocity) < 1)
                         _horizontalVelocity = 0;
                 }
@@ -565,7 +565,7 @@ namespace Obvovia.Phone
                 }
                 else
                 {
-                    _verticalVelocity *= _deaceleration;
+                    _verticalVelocity *= _deceleration;
                     if (Math.Abs(_verticalVelocity) < 1)
                         _verticalVelocity = 0;
                 }
@@ -578,7 +578,7 @@ namespace Obvovia.Phone
                 }
                 else
                 {
-                    _stepOffset *= 1 / _deaceleration;
+                    _stepOffset *= 1 / _deceleration;
                 }
 
                 if (translateX > _screenWidth / 2)
@@ -614,7 +614,7 @@ namespace Obvovia.Phone
                 }
                 else
                 {
-                    _stepOffset *= 1 / _deaceleration;
+                    _stepOffset *= 1 / _deceleration;
                 }
 
                 if (translateY < _maxY)
@@ -636,7 +636,7 @@ namespace Obvovia.Phone
                 }
                 else
                 {
-                    _stepOffset *= 1 / _deaceleration;
+                    _stepOffset *= 1 / _deceleration;
                 }
 
                 if (translateY < _maxY)
