@@ -1,1 +1,9 @@
-namespace Obvovia.Phone.FileSystem{public enum FacebookPermission:int{Public=0,Friends=1,OnlyMe=2,}}
+namespace Obvovia.Phone.FileSystem
+{
+    public enum FacebookPermission
+    {
+        Public = 0,
+        Friends = 1,
+        OnlyMe = 2
+    }
+}
